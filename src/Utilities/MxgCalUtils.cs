@@ -1,0 +1,164 @@
+using System;
+
+using Agilent.TMFramework.ComponentModel;
+using Agilent.CalTest.ModuleCommon;
+using Agilent.Apa.MfgTools.MfgUtils;
+using Agilent.Apa.MfgUtils.MxgUtils;
+using Agilent.Etms.MeasurementDrivers.Interfaces;
+using Agilent.Etms.MeasurementDrivers.Standalone;
+using Agilent.CalTest.Modules.MxgCalibration.Measurements;
+
+namespace Agilent.CalTest.Modules.MxgCalibration.Utilities
+{
+    public class MxgCalUtils
+    {
+        public static bool writeLogfileHeader(MxgAdjustmentBase measurement)
+        {
+
+            return true;
+        }
+
+        public static bool writeLogfileFooter(MxgAdjustmentBase measurement, PrimaryOutcome passStatus)
+        {
+            return true;
+        }
+
+        public static bool writeLogfileFooter(MxgAdjustmentBase measurement, bool passStatus)
+        {
+            PrimaryOutcome tempOutcome;
+
+            if (passStatus) tempOutcome = PrimaryOutcome.Success;
+            else tempOutcome = PrimaryOutcome.Failure;
+
+            return writeLogfileFooter(measurement, tempOutcome);
+        }
+
+        private static void grabSubstring(string inputString, int startIndex, int stopIndex, out string outputString)
+        {
+            //*** over run error check***
+            if (stopIndex > inputString.Length)
+            {
+                stopIndex = inputString.Length;
+            }
+            //*** check start index is within the string***
+            if (startIndex <= inputString.Length)
+            {
+                outputString = inputString.Substring(startIndex, stopIndex - startIndex);
+            }
+            else
+            {
+                outputString = "";
+            }
+        }
+
+        /// <summary>
+        /// Reads the value of the error queue on the connected instrument and logs errors.
+        /// </summary>
+        /// <param name="dut"></param>
+        /// <returns></returns>
+        public static bool checkInstErrors(Agilent.Etms.MeasurementDrivers.Interfaces.IMxgAdjustment dut)
+        {
+            string instTemp = "";
+            string instOut = "";
+            string instOutTemp = "+0,No error";
+            bool encounteredError = false;
+            int instErrCount = 0;
+            // Caps the number of error queue reads so that an instrument that never reports "+0,No
+            // error" cannot keep the loop running.
+            int maxInstErrCount = 30;   // insures an infinite loop never occurs via instable instruments
+
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MoreVerbose, "Checking Instrument Errors.");
+            dut.WriteDevice("SYST:ERR:COUN?");
+            instTemp = dut.ReadDevice();
+            // The error count is parsed with the invariant culture so that the instrument's
+            // numeric reply does not depend on the host locale.
+            if (Convert.ToInt32(instTemp, System.Globalization.CultureInfo.InvariantCulture) > 0)
+                encounteredError = true;
+
+            instTemp = getInstError(dut);
+            // The loop ends at the no-error reply, which must match exactly, including the "+0"
+            // sign.
+            while (encounteredError && instTemp != instOutTemp && instErrCount < maxInstErrCount)
+            {
+                instErrCount++;
+                // Formats the line as "Error " plus the count right-aligned in 2 characters; for
+                // example, "Error  3: ...".
+                instOut = String.Format("{0}{1,2:d}{2}{3}", "Error ", instErrCount, ": ", instTemp);
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Default, instOut);
+                instTemp = getInstError(dut);
+            }
+            if (!encounteredError)
+            {
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MoreVerbose, "No Instrument Errors Found.");
+            }
+
+            return encounteredError;
+        }
+
+        /// <summary>
+        /// Gets a single error item from the connected instrument.
+        /// Can throw an exception.
+        /// </summary>
+        /// <param name="dut"></param>
+        public static string getInstError(Agilent.Etms.MeasurementDrivers.Interfaces.IMxgAdjustment dut)
+        {
+            string errInfo = "";
+
+            // no need for a loop since the errors entry is just 1 item at a time
+            dut.WriteDevice("SYST:ERR?");
+            errInfo = dut.ReadDevice();
+
+            return errInfo;
+        }
+
+
+
+
+
+
+        private static bool checkBit(int decimalNumber, int bitNumber)
+        {
+            int maxBits = 0;
+            int twoPower = 1;
+            int twoPowerTemp = 0;
+            bool checkBit = false;
+
+            // Doubles until the power exceeds the number, while keeping enough bits to cover
+            // bitNumber; for example, 5 gives twoPower 8 with maxBits 3.
+            if (decimalNumber > 1)
+            {
+                do
+                {
+                    twoPower = twoPower * 2;
+                    maxBits++;
+                }
+                while (twoPower <= decimalNumber || maxBits + 1 < bitNumber);
+            }
+
+            twoPowerTemp = decimalNumber;    //a temporary variable to preserve the decimal number integrity.
+
+
+            // Subtracts powers of two from the top down. The flag is set only when the bit at
+            // bitNumber is subtracted; for example, 5 with bit 2 gives true.
+            do
+            {
+                twoPower = twoPower / 2;
+                maxBits--;
+
+                if (twoPowerTemp >= twoPower)
+                {
+                    twoPowerTemp = twoPowerTemp - twoPower;
+
+                    if (maxBits == bitNumber)
+                    {
+                        checkBit = true;
+                    }
+                }
+
+            } while (maxBits >= bitNumber);
+
+            return checkBit;
+
+        }
+    }
+}
