@@ -82,7 +82,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration
             
             // Check for the existence of a properties file and use that to initialize the
             // algorithm.
-            string propertyFileName = ConfigurationService.WorkingDirectory + "\\Op" + operationID.ToString() + "Serial.csv";
+            string propertyFileName = Path.Combine(ConfigurationService.WorkingDirectory, "Op" + operationID.ToString() + "Serial.csv");
 
             if (File.Exists(propertyFileName) && newAlgoCreated)
             {

@@ -23,7 +23,7 @@ using Agilent.CalTest.MeasurementDrivers.SS.Common;
 using Agilent.CalTest.MeasurementDrivers.SS.Interfaces.TemperatureChamber;
 
 using System.Collections.Generic;
-using Agilent.CalTest.Modules.MxgCalibration.Support;
+using Agilent.CalTest.Modules.MxgCalibration.Utilities;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {
@@ -89,7 +89,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			};
             // Errors left from earlier steps are checked and cleared here so they are not blamed
             // on this step's commands.
-            MxgUtilities.checkInstErrors(mDut);
+            MxgCalUtils.checkInstErrors(mDut);
             mDut.ClearErrorQueue();
             // Status starts as Fail so an exception before the final verdict leaves the step
             // failed.
@@ -104,7 +104,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				mDut.WriteDevice(calCmd);
 				// The && order matters: the error check runs every time, so one failure never
 				// skips checking later commands, and allPass stays false once any check fails.
-				allPass = !MxgUtilities.checkInstErrors(mDut) && allPass;
+				allPass = !MxgCalUtils.checkInstErrors(mDut) && allPass;
                 toBeLogged = i.ToString() + ": Overwriting cal array -> " + mCalArrayNamesUsingAPIs[i] +
                     " with factory version stored on Carronade NVRAM";
 				LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Medium, toBeLogged);
@@ -112,11 +112,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 			calCmd = "SERV:PROD:CAL:RELOAD";
 			mDut.WriteDevice(calCmd);
-			allPass = !MxgUtilities.checkInstErrors(mDut) && allPass;
+			allPass = !MxgCalUtils.checkInstErrors(mDut) && allPass;
 
 			calCmd = "SERV:PROD:CAL:REFR";
 			mDut.WriteDevice(calCmd);
-			allPass = !MxgUtilities.checkInstErrors(mDut) && allPass;
+			allPass = !MxgCalUtils.checkInstErrors(mDut) && allPass;
 			toBeLogged = "\nREFRESHing the calibration arrays from RAM to FW.";
 			LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Low, toBeLogged);
 

@@ -14,12 +14,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Utilities
     {
         public static bool writeLogfileHeader(MxgAdjustmentBase measurement)
         {
-
+            ((TmrCalTestModule)measurement.Container).WriteLogfileHeader(measurement);
             return true;
         }
 
         public static bool writeLogfileFooter(MxgAdjustmentBase measurement, PrimaryOutcome passStatus)
         {
+            ((TmrCalTestModule)measurement.Container).WriteLogfileFooter(measurement, (CalTestStatusEnum)passStatus);
             return true;
         }
 

@@ -1,0 +1,67 @@
+// Stand-in for the host test executive: creates the module, lists the operations it offers for
+// the simulated DUT, or runs the chosen ones, printing the log.
+//   list [bench options]
+//   run ID [ID ...] [bench options]
+// Bench options: --model M --fw REV --options A,B --hwid BOARD=ID --ofrev BOARD=REV
+//   --level-offset DB --without NAME --flag NAME=VALUE --workdir DIR --verbosity LEVEL
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using Agilent.Apa.MfgTools.MfgUtils;
+using Agilent.CalTest.Modules.MxgCalibration;
+using Agilent.TMFramework.ComponentModel;
+using Agilent.CalTest.ModuleCommon;
+using Stubs.Bench;
+using Stubs.Host;
+
+static class Program
+{
+    static int Main(string[] args)
+    {
+        if (args.Length == 0 || (args[0] != "list" && args[0] != "run"))
+        {
+            Console.Error.WriteLine("usage: list|run [ID ...] [--model M] [--fw REV] [--options A,B] [--hwid BOARD=ID] [--ofrev BOARD=REV] [--level-offset DB] [--without NAME] [--flag NAME=VALUE] [--workdir DIR] [--verbosity LEVEL]");
+            return 2;
+        }
+        SimBench bench = new SimBench();
+        Dictionary<string, string> flags = new Dictionary<string, string>();
+        string workdir = Directory.GetCurrentDirectory();
+        List<int> ids = new List<int>();
+        for (int i = 1; i < args.Length; i++)
+        {
+            string value = i + 1 < args.Length ? args[i + 1] : "";
+            switch (args[i])
+            {
+                case "--model": bench.Dut.Model = value; i++; break;
+                case "--fw": bench.Dut.FwRev = value; i++; break;
+                case "--options": bench.Dut.Options.AddRange(value.Split(',')); i++; break;
+                case "--hwid": bench.Dut.Hwids[value.Split('=')[0]] = value.Split('=')[1]; i++; break;
+                case "--ofrev": bench.Dut.OfRevs[value.Split('=')[0]] = value.Split('=')[1]; i++; break;
+                case "--level-offset": bench.LevelOffset_dB = double.Parse(value, CultureInfo.InvariantCulture); i++; break;
+                case "--without": bench.Instruments.Remove(value); i++; break;
+                case "--flag": flags[value.Substring(0, value.IndexOf('='))] = value.Substring(value.IndexOf('=') + 1); i++; break;
+                case "--workdir": workdir = value; i++; break;
+                case "--verbosity": LoggingUtils.Threshold = (LogVerbosityEnum)Enum.Parse(typeof(LogVerbosityEnum), value, true); i++; break;
+                default: ids.Add(int.Parse(args[i], CultureInfo.InvariantCulture)); break;
+            }
+        }
+
+        MxgCalibrationModule module = new MxgCalibrationModule();
+        HostSession session = new HostSession(module, bench, workdir, flags, Console.In, Console.Out);
+        if (args[0] == "list")
+        {
+            foreach (Tuple<int, string, string> op in session.ListOperations())
+                Console.WriteLine(string.Format("{0,4}  {1,-28} {2}", op.Item1, op.Item2, op.Item3));
+            return 0;
+        }
+        bool allPassed = true;
+        foreach (int id in ids)
+        {
+            TmrMeasurementModule measurement;
+            allPassed &= session.Run(id, out measurement) == PrimaryOutcome.Pass;
+        }
+        module.Dispose();
+        return allPassed ? 0 : 1;
+    }
+}

@@ -1,0 +1,46 @@
+// Simulated bench: the one place where the simulated DUT and instruments meet. The host
+// program builds it from its command line and hands out a port per instrument name.
+using System;
+using System.Collections.Generic;
+using Agilent.Etms.Drivers.Interfaces;
+
+namespace Stubs.Bench
+{
+    public partial class SimBench
+    {
+        public readonly SimDut Dut = new SimDut();
+        /// <summary>Instrument names that are on the bench besides the DUT.</summary>
+        public readonly HashSet<string> Instruments = new HashSet<string>(new string[] { "LF", "SA" });
+        /// <summary>Error of the DUT's output level, as the sensor and the analyzer see it.</summary>
+        public double LevelOffset_dB;
+
+        /// <summary>The I/O port of a named instrument, or null when it is not on the bench.</summary>
+        public IDirectIO Port(string name)
+        {
+            if (name == "DUT")
+                return new RpcDrivers.RpcDirectIO(this);
+            return Instruments.Contains(name) ? new BenchPort(this, name) : null;
+        }
+    }
+
+    /// <summary>The I/O port of one simulated instrument.</summary>
+    public class BenchPort : IDirectIO
+    {
+        public BenchPort(SimBench bench, string name)
+        {
+            Bench = bench;
+            Name = name;
+        }
+
+        public SimBench Bench { get; private set; }
+        public string Name { get; private set; }
+
+        public static SimBench BenchOf(IDirectIO port)
+        {
+            BenchPort benchPort = port as BenchPort;
+            if (benchPort == null)
+                throw new ArgumentException("No instrument on this port");
+            return benchPort.Bench;
+        }
+    }
+}
