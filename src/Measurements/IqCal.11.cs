@@ -3,6 +3,7 @@ using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.Apa.MfgTools.MxgUtils;
 using Agilent.CalTest.Common.CommonTypes;
 using Agilent.TMFramework.ComponentModel;
+using Agilent.CalTest.Modules.MxgCalibration.Utilities;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {
@@ -11,7 +12,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         #region "Methods"
 
         // ----------------------------------------------------------------------
-        private bool CalIqExternalInputs_MinetiaMod(double calFreq, double scaleFactor)
+        private bool CalIqExternalInputs_BroadcomMod(double calFreq, double scaleFactor)
         {
             // Any failed iteration clears this, but the method keeps running. Each store below is
             // guarded by it, and each stage boundary returns false on abort.
@@ -73,7 +74,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // attenuator stage sets it false, but a later stage can set it true again.
             calExternIqInputFlag = false;
 
-            instErrorsFound = MxgUtilities.checkInstErrors(mDut);
+            instErrorsFound = MxgCalUtils.checkInstErrors(mDut);
 
             // --------------------------------------------------------------------------------
             // ALC2MOD_OFFSET DAC against the ALC loop integrator
@@ -676,7 +677,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // Instrument errors are checked before storing, so any error raised by the sweeps
             // fails the result and blocks the sum arrays.
-            if (MxgUtilities.checkInstErrors(mDut)) resultOK = false;
+            if (MxgCalUtils.checkInstErrors(mDut)) resultOK = false;
 
             if (resultOK && !AbortRequested)
             {
@@ -688,7 +689,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // Errors raised by the store calls fail the reported result, but the arrays have
             // already been written.
-            if (MxgUtilities.checkInstErrors(mDut)) resultOK = false;
+            if (MxgCalUtils.checkInstErrors(mDut)) resultOK = false;
 
             if (resultOK && !AbortRequested)
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMajor, "External Input Calibration: CalIqExternalInputs() --> PASSED");

@@ -7,6 +7,7 @@ using Agilent.TMFramework.ComponentModel;
 
 using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.Apa.MfgTools.MxgUtils;
+using Agilent.CalTest.Modules.MxgCalibration.Utilities;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {
@@ -19,7 +20,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         /// returns false immediately. The output-enable latch is written back only on the path that
         /// reaches cleanup.
         /// </summary>
-        private bool CalIqImpairmentScaling_MinetiaMod()
+        private bool CalIqImpairmentScaling_BroadcomMod()
         {
             #region Initialize Variable  
 
@@ -82,7 +83,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Brief, "**********************************************************************");
 
             // Initialize the Cal pass and fail flags
-            cal_iq_impairment_scaling_pass = !MxgUtilities.checkInstErrors(mDut);
+            cal_iq_impairment_scaling_pass = !MxgCalUtils.checkInstErrors(mDut);
 
 
             mDut.WriteDevice("DIAG:BBG:CAL:GAIN RATIO, 0");
@@ -522,7 +523,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // The value returned on a normal finish is the instrument error check made here, after
             // the latch is restored.
-            cal_iq_impairment_scaling_pass = !MxgUtilities.checkInstErrors(mDut);
+            cal_iq_impairment_scaling_pass = !MxgCalUtils.checkInstErrors(mDut);
 
             // An abort seen after cleanup still leaves every calibration array uncommitted.
             // calImpairmentScaleFlag keeps its previous value.

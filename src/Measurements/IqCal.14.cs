@@ -2,7 +2,6 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {
 	using Agilent.CalTest.Common;
 	using Agilent.CalTest.ModuleCommon;
-	using Agilent.CalTest.Modules.MxgCalibration.UI;
 	using Agilent.Apa.MfgUtils.MxgUtils;
 	using Agilent.Etms.Drivers.Interfaces;
 	using Agilent.Etms.MeasurementDrivers.Interfaces;

@@ -5,6 +5,7 @@ using Agilent.Etms.MeasurementDrivers.Interfaces;
 using Agilent.TMFramework.ComponentModel;
 using Agilent.Apa.MfgTools.MxgUtils;
 using Agilent.Apa.MfgTools.MfgUtils;
+using Agilent.CalTest.Modules.MxgCalibration.Utilities;
 
 
 
@@ -25,56 +26,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
     System.ComponentModel.DesignerCategory("Code")
     ]
 
-    public class IqCal : MxgAdjustmentBase
+    public partial class IqCal : MxgAdjustmentBase
     {
 
-        private double mSpeedupFreqMHz;
-        private double mOpampBand;
-
-        /// <summary>
-        /// Selects which CAL:IQ:TYPE command UserSetup sends. Any value outside the four handled
-        /// cases makes UserSetup throw before any cal table is read.
-        /// </summary>
-        public CalIqTypeEnum IQCalType { get; set; }
-
-        private List<double> mMinSpeedupFreq;
-        private List<double> mCalArrayIGainDacLinearity;
-        private List<double> mCalArrayQGainDacLinearity;
-        private List<double> mCalArrayQuad;
-        private List<double> mCalArrayGain;
-        private List<double> mCalArrayIOff;
-        private List<double> mCalArrayQOff;
-        private List<double> mCalArrayIOffSum;
-        private List<double> mCalArrayQOffSum;
-        private List<double> mCalArrayGainImbSum;
-        private List<double> mCalArrayIOffExtIn;
-        private List<double> mCalArrayQOffExtIn;
-        private List<double> mCalArrayExtInAttenFsCorr;
-        private List<double> mCalArrayExtInGainImb;
-        private List<double> mCalArrayExtInFineDacSens;
-        private List<double> mCalArrayExtInFineDacZero;
-        private List<double> mCalArrayExtInIAttenGain;
-        private List<double> mCalArrayExtInQAttenGain;
-        private List<double> mCalArrayIOffExtOutCm;
-        private List<double> mCalArrayQOffExtOutCm;
-        private List<double> mCalArrayGainImbExtOut;
-        private List<double> mCalArrayIOffExtOutZero;
-        private List<double> mCalArrayQOffExtOutZero;
-        private List<double> mCalArrayExtOutFineOffsetGain;
-        private List<double> mCalArrayISpitfireExtOfstSens;
-        private List<double> mCalArrayQSpitfireExtOfstSens;
-        private List<double> mCalArrayImpairmentScaling;
-
-        /// <summary>
-        /// Static, so this count is shared by every IqCal instance in the process, not held per
-        /// run. UserSetup resets it to 0 on every path that gets past the aborts.
-        /// </summary>
-        private static int mTestFreqs;
-        /// <summary>
-        /// Static and written twice in UserSetup from the same firmware check. It decides whether
-        /// the two OFFSET ZERO tables are read and then padded.
-        /// </summary>
-        private static bool post1_31_fw;
 
         /// <summary>
         /// Prepares the instrument for I/Q calibration. It selects the cal type, and on every type
@@ -104,7 +58,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // Existing instrument errors are checked and the queue is then cleared, so any error
             // seen later comes from this step.
-            MxgUtilities.checkInstErrors(mDut);
+            MxgCalUtils.checkInstErrors(mDut);
             ((IInstrument)mDut).ClearErrorQueue();
 
             // Checked before any cal state changes, so an abort here leaves the instrument's cal

@@ -9,28 +9,16 @@ using Agilent.TMDeveloper.ComponentModel.Common;
 using System.Collections.Generic;
 using Agilent.Apa.Math;
 using System.Globalization;
+using Agilent.CalTest.Modules.MxgCalibration.Utilities;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {
     /// <summary>
     /// This is the main body of IQ Calibration as defined in the ACE test
     /// </summary>
-    [CalTestAlgorithm(203, "I/Q Calibration")]
-    [DesignerCategory("Code")]
-    public class IqCal : MxgAdjustmentBase
+    public partial class IqCal : MxgAdjustmentBase
     {
         #region private variables
-        /// <summary>
-        /// Set only by IqCalDc when the radio query returns something other than "*NONE*".
-        /// UserCleanup reads it to decide whether to stop the baseband generator.
-        /// </summary>
-        bool mDCBbgState = false;
-        private List<double> mCalArrayFreqIndex;
-        /// <summary>
-        /// Static, so the count is shared by every instance. The FULL branch zeroes it before
-        /// counting, so a second run does not add to an old total.
-        /// </summary>
-        private static int mTestFreqs = 0;
         #endregion
 
         //***************************************************************************
@@ -181,7 +169,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     mDut.Reset();
                 mDut.OperationComplete();
                 MiscUtils.sleep(2000);
-                MxgUtilities.checkInstErrors(mDut);
+                MxgCalUtils.checkInstErrors(mDut);
                 mDut.ClearErrorQueue();
 
                 startCalFreq = 0.1;
@@ -242,7 +230,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     mDut.Reset();
                 mDut.OperationComplete();
                 MiscUtils.sleep(2000);
-                MxgUtilities.checkInstErrors(mDut);
+                MxgCalUtils.checkInstErrors(mDut);
                 mDut.ClearErrorQueue();
 
                 startCalFreq = 0.1;
@@ -646,7 +634,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // Any pending instrument error turns a successful calibration into a failure. It never
             // turns a failure into a success.
-            cal_ok = MxgUtilities.checkInstErrors(mDut) ? false : cal_ok;
+            cal_ok = MxgCalUtils.checkInstErrors(mDut) ? false : cal_ok;
 
             return cal_ok;
         }

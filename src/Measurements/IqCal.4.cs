@@ -8,21 +8,12 @@ using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.Gondor.Base;
 
 using Agilent.TMFramework.ComponentModel;
+using Agilent.CalTest.Modules.MxgCalibration.Utilities;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {
     public partial class IqCal : MxgAdjustmentBase
     {
-        /// <summary>
-        /// Counts entries of the calibration frequency index that fall inside the unit's
-        /// calibratable range; the count sizes the progress bar.
-        /// </summary>
-        private static int mTestFreqs;
-        private static bool calGainDacFlag = false;
-        private static bool calRFOutputFlag = false;
-        private static bool calExternIqInputFlag = false;
-        private static bool calExternIqOutputFlag = false;
-        private static bool calImpairmentScaleFlag = false;
 
 		/// <summary>
 		/// Performs the IQ Calibration procedure.
@@ -498,7 +489,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // This result is only a starting value; rtnFlag is set again from the second error
             // check after the sweep.
-            errorFound = MxgUtilities.checkInstErrors(mDut);
+            errorFound = MxgCalUtils.checkInstErrors(mDut);
 
             if (!(errorFound))
                 rtnFlag = true;     //No SCPI errors occured -> true
@@ -625,7 +616,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // check is clean.
             mDut.WriteDevice("DM:CORR:OPT RFO");
             
-            errorFound = MxgUtilities.checkInstErrors(mDut);
+            errorFound = MxgCalUtils.checkInstErrors(mDut);
 
             if (!(errorFound))
                 rtnFlag = true;     //No SCPI errors occured -> true

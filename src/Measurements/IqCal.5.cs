@@ -6,6 +6,7 @@ using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.Apa.MfgTools.MxgUtils;
 using Agilent.TMFramework.ComponentModel;
 using Agilent.Gondor.Base;
+using Agilent.CalTest.Modules.MxgCalibration.Utilities;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {
@@ -597,7 +598,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 					base.IncrementProgress();
 				   
 					// Check for E44x1B MUX error
-					MxgUtilities.checkInstErrors(mDut);
+					MxgCalUtils.checkInstErrors(mDut);
 					// Clearing after every point means the check after the loop sees only errors
 					// raised since the last point.
 					mDut.ClearErrorQueue();
@@ -632,7 +633,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 				// Going by how its result is negated, any error left in the queue fails the run
 				// even when every point passed.
-				return1 = !(MxgUtilities.checkInstErrors(mDut)) && return1;
+				return1 = !(MxgCalUtils.checkInstErrors(mDut)) && return1;
 
 				LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.INFORMATION, "\n");	// skip some space for console
 
@@ -643,7 +644,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 					formattedValue += "Do not modify any of the Calibration Arrays. ";
 
 					LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.INFORMATION, formattedValue);	// log abort error
-					base.Status = CalStatusEnum.CALSTATUS_ABORT;
+					base.Status = PrimaryOutcome.Aborted;
 					return1 = false;
 
 					return return1;
@@ -654,7 +655,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				if (return1)
 				{
 					calRFOutputFlag = true;
-					base.Status = CalStatusEnum.CALSTATUS_PASSED;	// set status of return pass/pass flag
+					base.Status = PrimaryOutcome.Passed;	// set status of return pass/pass flag
 
 					CommitModifiedArrayToDut(true, "BB: IQ QUAD");
 					CommitModifiedArrayToDut(true, "BB: IQ GAIN IMB");
@@ -667,7 +668,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				}
 				else
 				{
-					base.Status = CalStatusEnum.CALSTATUS_FAILED;	// set status of return pass/fail flag
+					base.Status = PrimaryOutcome.Failed;	// set status of return pass/fail flag
 
 					formattedValue = "\nIQ RF Output Calibration:CalIqRfOutput() --> FAILED";
 

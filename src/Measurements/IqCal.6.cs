@@ -9,6 +9,7 @@ using Agilent.Etms.MeasurementDrivers.SS.Standalone;
 using Agilent.Etms.MeasurementDrivers.Standalone;
 using Agilent.CalTest.Common;
 using Agilent.CalTest.Common.CommonTypes;
+using Agilent.CalTest.Modules.MxgCalibration.Utilities;
 
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
@@ -86,7 +87,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             calExternIqInputFlag = false;
 
             //Check for bench errors first....
-            bPassed = MxgUtilities.checkInstErrors(mDut);
+            bPassed = MxgCalUtils.checkInstErrors(mDut);
 
             // Measure the Cal test signals as specified here: 16A
             // I/Q External Input Calibration
@@ -219,7 +220,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.WriteLatch("BB: IQ_EXT_IN_MOD_DISABLE", 0);
             mDut.WriteLatch("BB: IQ_ARB_MOD_DISABLE", 1);
             iqIOffExtInMinimizeOffsetIterationObj.ApplySetting(32768);
-            iqIOffExtInMinimizeOffsetIterationObj.ApplySetting(32768);
+            iqQOffExtInMinimizeOffsetIterationObj.ApplySetting(32768);
             iqIOffExtInMinimizeOffsetIterationObj.MeasValue = 0;
             passed &= IterationRoutines.minimizeOffset(iqIOffExtInMinimizeOffsetIterationObj, out iterCount,
               out iterStatus);
@@ -591,7 +592,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             }
 
             // Store the modified values...
-            passed &= !MxgUtilities.checkInstErrors(mDut);
+            passed &= !MxgCalUtils.checkInstErrors(mDut);
             // The sum-mode arrays are committed only if no instrument error was reported after the
             // sum-mode sweep.
             if (passed && !AbortRequested)
@@ -603,7 +604,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             }
 
             //Check for instrument errors...
-            passed &= !MxgUtilities.checkInstErrors(mDut);
+            passed &= !MxgCalUtils.checkInstErrors(mDut);
 
             // The final verdict also requires no error after the commits, so an error raised while
             // committing still fails the calibration.

@@ -13,6 +13,7 @@ using Agilent.Etms.MeasurementDrivers.SS.Standalone;
 using Agilent.CalTest.MeasurementDrivers.SS.Interfaces;
 using Agilent.TMDeveloper.ComponentModel.Common;
 using Agilent.TMFramework.ComponentModel;
+using Agilent.CalTest.Modules.MxgCalibration.Utilities;
 #endregion USING Statements
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
@@ -20,12 +21,6 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
     public partial class IqCal : MxgAdjustmentBase
     {
         #region Data Members
-        private static bool calExternIqOutputFlag = false;
-        /// <summary>
-        /// This is recomputed from the DUT firmware revision at each branch, so a stale value from
-        /// an earlier DUT is not used.
-        /// </summary>
-        private static bool post1_31_fw = false; //Firmware after B.01.31 uses new method for I/Q Ext calibration.
         #endregion Data Members
 
         private bool CalIqExternalOutputs()
@@ -64,7 +59,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // abort, leaves it false.
             calExternIqOutputFlag = false;
 
-            status = MxgUtilities.checkInstErrors(mDut);
+            status = MxgCalUtils.checkInstErrors(mDut);
 
             // checkInstErrors returns true when errors are queued. The run starts as passing only
             // if the queue is clear.
@@ -422,7 +417,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Turn Off Ramping Power
             mDut.WriteDevice("DM:CORR:OPT RFO");
 
-            status = MxgUtilities.checkInstErrors(mDut);
+            status = MxgCalUtils.checkInstErrors(mDut);
             // Errors raised during the run turn a passing result into a fail, which also blocks
             // the commit below.
             if (status != false)

@@ -13,11 +13,10 @@ using Agilent.Apa.MfgTools.MxgUtils;				//MxgUtilities
 using Agilent.CalTest.Common.CommonTypes;			//SsTraceSetting, AbusMeas
 using Agilent.Apa.MfgUtils;
 using Agilent.Apa.Math;
+using Agilent.CalTest.Modules.MxgCalibration.Utilities;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {
-    [CalTestAlgorithmAttribute(203, "I/Q Calibration", OperationTypeEnum.Production, OperationRecoverTypeEnum.None)]
-    [System.ComponentModel.DesignerCategory("Code")]
     public partial class IqCal : MxgAdjustmentBase
     {
         /// <summary>
@@ -94,7 +93,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, "*************************************************************************");
 
             // WAIT FOR PENDING OPERATIONS TO COMPLETE 
-            returnCode = (!(MxgUtilities.checkInstErrors(mDut)));
+            returnCode = (!(MxgCalUtils.checkInstErrors(mDut)));
             // Gain ratio is written before any AbusMeas or DacSetting object is created, so every
             // measurement in this method sees it.
             mDut.WriteDevice("DIAG:BBG:CAL:GAIN RATIO, 0");
@@ -592,7 +591,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 return returnCode;
             }
 
-            returnCode = (!(MxgUtilities.checkInstErrors(mDut)));
+            returnCode = (!(MxgCalUtils.checkInstErrors(mDut)));
 
             
             // This check runs after the final error check. A late abort still skips every commit

@@ -554,7 +554,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 secondVoltage = mDut.ReadAbus(abusNode2, measNumAverages, 0.0, 0.1);
                 averageVoltage = (firstVoltage + secondVoltage) / 2;
                 iterationObj.DesiredMeas = averageVoltage;
-                iqQQBarMinimizeDiffIterationObj.MeasValue = 0.0;
+                iterationObj.MeasValue = 0.0;
                 nocheckAllSignalChains = IterationRoutines.minimizeOffset(iterationObj, out numIterations, out numMeas);
                 iqDiffDac = iterationObj.SettingValue;
                 firstVoltage = mDut.ReadAbus(abusNode1, measNumAverages, 0.0, 0.1);

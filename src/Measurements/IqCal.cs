@@ -16,8 +16,6 @@ using Agilent.CalTest.ModuleCommon;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {
-    [CalTestAlgorithmAttribute(203, "I/Q Calibration", OperationTypeEnum.Measurement)]
-    [DesignerCategory("Code")]
     public partial class IqCal : MxgAdjustmentBase
     {
         #region variables
@@ -31,6 +29,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         private List<double> mCalArrayAlcMidv = new List<double>(MAX_NUM_CAL_ELEMENTS);
         private double mSpeedupFreqMHz;
         private double mOpampBand;
+        /// <summary>
+        /// Set only by IqCalDc when the radio query returns something other than "*NONE*".
+        /// UserCleanup reads it to decide whether to stop the baseband generator.
+        /// </summary>
         private bool mDCBbgState;
         private List<double> mCalArrayFreqIndex = new List<double>(MAX_NUM_CAL_ELEMENTS);
         /// <summary>

@@ -5,13 +5,13 @@ using Agilent.CalTest.ModuleCommon;
 using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.CalTest.Common.CommonTypes;
 using System;
+using Agilent.CalTest.Modules.MxgCalibration.Utilities;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {
     public partial class IqCal : MxgAdjustmentBase
     {
-        private static bool calExternIqOutputFlag;
-        #region private bool CalIqExternalOutputs_MinetiaMod()
+        #region private bool CalIqExternalOutputs_BroadcomMod()
         /// <summary>  
         /// //; This function performs calibration for external I/Q outputs.)
         /// //; First, the offset for external I and Q inputs (I_OFFSET_EXT_OUT_CM[0], Q_OFFSET_EXT_OUT_CM[0])
@@ -20,7 +20,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         /// //; Then, the calibration for to Port14 (Iout/Qout) is done.                                              
         /// </summary>
         /// <returns>true for success</returns>
-        private bool CalIqExternalOutputs_MinetiaMod()
+        private bool CalIqExternalOutputs_BroadcomMod()
         {
             bool ret = false;
             double minAmp = 0;
@@ -43,7 +43,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             string requestString;
             // checkInstErrors returns true when errors are present, so ret starts true only on a
             // clean instrument.
-            if (!MxgUtilities.checkInstErrors(mDut))
+            if (!MxgCalUtils.checkInstErrors(mDut))
             {
                 ret = true;
             }
@@ -234,7 +234,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // forced it off.
                 mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", ((double)iByteMax));
                 // Set Function complete Status
-                if (MxgUtilities.checkInstErrors(mDut))
+                if (MxgCalUtils.checkInstErrors(mDut))
                 {
                     ret = false;
                 }
