@@ -43,9 +43,13 @@ namespace Stubs.Bench
             get { return false; }
         }
 
-        /// <summary>Voltage of an analog bus node, averaged, scaled and offset.</summary>
+        /// <summary>
+        /// Voltage of an analog bus node, averaged: each area's file answers its own nodes (one
+        /// line each below); a node no area knows reads the offset.
+        /// </summary>
         public double ReadAbus(string node, int numAverages, double scale, double offset)
         {
+            double? iq = IqAbus(node); if (iq.HasValue) return iq.Value;
             return offset;
         }
     }

@@ -106,6 +106,7 @@ namespace Stubs.Bench
         public void WriteLatch(string name, double value)
         {
             Latches[name] = (long)Math.Round(value);
+            IqLatchWritten(name);
         }
 
         public string Read()
@@ -259,12 +260,14 @@ namespace Stubs.Bench
         /// <summary>Queries of the parts of the bench that later files add; null when none.</summary>
         private string ExtraQuery(string key, string argument)
         {
+            string iq = IqQuery(key, argument); if (iq != null) return iq;
             return null;
         }
 
         /// <summary>Commands of the parts of the bench that later files add; false when none.</summary>
         private bool ExtraCommand(string key, string argument)
         {
+            if (IqCommand(key, argument)) return true;
             return false;
         }
     }

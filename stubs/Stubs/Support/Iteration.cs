@@ -74,8 +74,15 @@ namespace Agilent.Apa.MfgTools.MfgUtils
 
         public Meas MeasObj { get; set; }
 
-        /// <summary>Setting the next run starts from, and the last one applied.</summary>
-        public double SettingValue { get; set; }
+        /// <summary>
+        /// Setting the next run starts from, and the last one applied: the value of the setting
+        /// object, which iterations built on the same object share.
+        /// </summary>
+        public double SettingValue
+        {
+            get { return mSetting.SettingValue; }
+            set { mSetting.SettingValue = value; }
+        }
 
         /// <summary>Last measured value (the raw measurement, not the error).</summary>
         public double MeasValue { get; set; }
