@@ -42,6 +42,7 @@ static class Program
                 case "--without": bench.Instruments.Remove(value); i++; break;
                 case "--flag": flags[value.Substring(0, value.IndexOf('='))] = value.Substring(value.IndexOf('=') + 1); i++; break;
                 case "--workdir": workdir = value; i++; break;
+                case "--scpi": bench.Dut.Write(value); i++; break;
                 case "--verbosity": LoggingUtils.Threshold = (LogVerbosityEnum)Enum.Parse(typeof(LogVerbosityEnum), value, true); i++; break;
                 default: ids.Add(int.Parse(args[i], CultureInfo.InvariantCulture)); break;
             }

@@ -72,18 +72,18 @@ namespace Stubs.Bench
 
         // External output (BB: ADC_EXT_x): the baseband, or in the EXT correction mode its full-scale
         // magnitude on both channels, at the channel's gain; the offset DAC in opposite senses on
-        // the two lines of a pair; the common-mode DAC coarse or fine.
+        // the two lines of a pair; the common-mode level a tenth as large in fine mode.
         private double ExternalOutput(bool q, bool bar)
         {
             string c = q ? "Q" : "I";
             double signal = Setting("DM:CORR:OPT") == "EXT"
                 ? Math.Sqrt(Math.Pow(IqLatch("ARB_I_DATA") / 32767.0, 2) + Math.Pow(IqLatch("ARB_Q_DATA") / 32767.0, 2))
-                : (Baseband(q) - (IqLatch("SPIT_" + c + "_OFFSET_DAC") - 32768) / 32768.0);
+                : IqLatch("ARB_" + c + "_DATA") / 32767.0 * GainDac(IqLatch("IQ_" + c + "_GAIN_DAC"), q);
             signal *= q ? BbgGain["Q"] * 1.03 : BbgGain["I"];
             double offset = -1.2e-4 * IqLatch("IQ_" + c + "_OFFSET_DAC") * (IqLatch("IQ_" + c + "_OFFSET_POLARITY") != 0 ? -1 : 1);
-            double cm = (IqLatch("IQ_EXT_" + c + "_CM_DAC") - 32768) / (IqLatch("IQ_CM_DAC_FINE_ENABLE") != 0 ? 68000.0 : 6800.0);
+            double cm = ((IqLatch("IQ_EXT_" + c + "_CM_DAC") - 32768) / 6800.0 + (q ? -0.03 : 0.04)) / (IqLatch("IQ_CM_DAC_FINE_ENABLE") != 0 ? 10 : 1);
             if (!bar)
-                return signal + offset + cm + (q ? -0.03 : 0.04);
+                return signal + offset + cm;
             double barDac = q ? IqLatch("IQ_EXT_Q_BAR_CM_DAC") : IqLatch("IQ_EXT_IN_IQ_CAL_DAC");
             return -signal - offset + cm - (barDac - 8192) / 850.0 + (q ? 0.05 : -0.02);
         }
