@@ -19,6 +19,7 @@ using Agilent.CalTest.Common.CommonTypes;
 using Agilent.Apa.Math;
 using Agilent.Etms.MeasurementDrivers;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
+using Agilent.CalTest.Modules.MxgCalibration.Utilities;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {
@@ -329,7 +330,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             IncrementProgress();
 
             // read and log SCPI error queue
-            pass = MxgUtilities.checkInstErrors(mDut) ? false : pass;
+            pass = MxgCalUtils.checkInstErrors(mDut) ? false : pass;
             //*Go Thru IQ VBLO Frequencies*//
             Double tonePowerDj = 0;
             maxFreqValue = mDut.MaxFrequency_MHz * 1.0e6;
@@ -386,7 +387,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 IncrementProgress();
 
                 // read and log SCPI error queue
-                pass = MxgUtilities.checkInstErrors(mDut) ? false : pass;
+                pass = MxgCalUtils.checkInstErrors(mDut) ? false : pass;
             	
                 #region Setup SA
                 // The carrier reference is read with the analyzer tuned 1 MHz below the carrier,
@@ -558,7 +559,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 GraphingService.AddPointToCurve(graphDistPowerProperties, curveDistPower, iqVbloFreq / 1000, totalPowerDb);
 
                 // read and log SCPI error queue
-                pass = MxgUtilities.checkInstErrors(mDut) ? false : pass;
+                pass = MxgCalUtils.checkInstErrors(mDut) ? false : pass;
 
                 IncrementProgress();
             }
@@ -605,7 +606,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 }
             }
             #endregion
-            pass = MxgUtilities.checkInstErrors(mDut) ? false : pass;
+            pass = MxgCalUtils.checkInstErrors(mDut) ? false : pass;
             #endregion
             #region Cleanup
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NonContinuationMessage, "\n");

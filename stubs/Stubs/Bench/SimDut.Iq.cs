@@ -124,6 +124,29 @@ namespace Stubs.Bench
                 mAlcHeld = AlcDetector();
         }
 
+        /// <summary>
+        /// Level, relative to the output level, of the spectral line within window_MHz of
+        /// frequency_MHz while the two-tone ARB waveform plays: the tones at ±1 MHz from the
+        /// carrier and the distortion at ±2 and ±3 MHz, least at the VBLO DAC's best setting,
+        /// which rises with frequency. Null when no line is there.
+        /// </summary>
+        public double? IqLine_dBc(double frequency_MHz, double window_MHz)
+        {
+            if (Setting("RAD:ARB:GPL:TTAB") == null || Setting("RAD:ARB") == "0")
+                return null;
+            double offset = Math.Round(frequency_MHz - Frequency_MHz);
+            if (Math.Abs(frequency_MHz - Frequency_MHz - offset) > window_MHz)
+                return null;
+            double vbloBest = 41000 + 2.0 * Frequency_MHz;
+            switch ((int)Math.Abs(offset))
+            {
+                case 1: return -3;
+                case 2:
+                case 3: return -3 + Math.Min(-20, -88 + 0.004 * Math.Abs(ReadLatch("BB: VBLO_DAC") - vbloBest));
+            }
+            return null;
+        }
+
         /// <summary>I/Q cal queries: the cal type, range and path, and the baseband gains.</summary>
         private string IqQuery(string key, string argument)
         {

@@ -139,10 +139,16 @@ namespace Agilent.CalTest.MeasurementDrivers
             MarkerBandStop = stop;
         }
 
-        /// <summary>The level at the centre frequency: the DUT's output when it falls in the span.</summary>
+        /// <summary>
+        /// The level at the centre frequency: the DUT's output when it falls in the span, or a
+        /// line of its I/Q modulator's spectrum there.
+        /// </summary>
         public double MarkerRead()
         {
             double window = Math.Max(FrequencySpan_MHz / 2, ResolutionBandwidth_MHz);
+            double? iqLine = mBench.Dut.IqLine_dBc(Frequency_MHz, window);
+            if (iqLine.HasValue)
+                return Math.Max(mBench.OutputPower_dBm(mBench.Dut.Frequency_MHz) + iqLine.Value, mBench.Analyzer.NoiseFloor_dBm);
             if (Math.Abs(mBench.Dut.Frequency_MHz - Frequency_MHz) > window)
                 return mBench.Analyzer.NoiseFloor_dBm;
             double level = mBench.OutputPower_dBm(mBench.Dut.Frequency_MHz);
