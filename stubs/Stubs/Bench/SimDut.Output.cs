@@ -12,9 +12,10 @@ namespace Stubs.Bench
         /// <summary>User flatness table: frequency (Hz) and correction (dB).</summary>
         public readonly List<KeyValuePair<double, double>> UserFlatness = new List<KeyValuePair<double, double>>();
 
+        /// <summary>Highest frequency: 20 GHz on a microwave model, 1 GHz with option 501, else 6 GHz.</summary>
         public double MaxFrequency_MHz
         {
-            get { return IsuWave ? 20000 : 6000; }
+            get { return IsuWave ? 20000 : Options.Contains("501") ? 1000 : 6000; }
         }
 
         public double MinFrequency_MHz

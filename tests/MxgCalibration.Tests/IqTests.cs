@@ -1,0 +1,122 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Agilent.TMFramework.ComponentModel;
+using Xunit;
+
+namespace MxgCalibration.Tests
+{
+    public class IqTests
+    {
+        private static Bench IqBench(string calType, bool baseband, string rfHwid)
+        {
+            Bench bench = new Bench();
+            File.WriteAllText(Path.Combine(bench.WorkDir, "Op203Serial.csv"), "IQCalType," + calType + "\n");
+            if (baseband)
+                bench.Sim.Dut.Options.Add("657");
+            bench.Sim.Dut.Hwids["RF"] = rfHwid;
+            return bench;
+        }
+
+        private static bool AllSet(List<double> array)
+        {
+            return array.All(v => v != 0.25);
+        }
+
+        [Theory]
+        [InlineData("1")]
+        [InlineData("2")]
+        public void FullCalConvergesAndCommitsEveryIqArray(string rfHwid)
+        {
+            Bench bench = IqBench("CALIQTYPE_FULL", true, rfHwid);
+            Assert.Equal(PrimaryOutcome.Pass, bench.Run(203));
+            Assert.Equal(1, bench.Count("Gain DAC Cal:              PASS"));
+            Assert.Equal(1, bench.Count("External IQ Output Cal:    PASS"));
+            Assert.Equal(1, bench.Count("IQ Impairment Scaling Cal: PASS"));
+
+            // Quadrature at 3 GHz sits near the DUT's own error of 0.02 + 0.01 sin(1.5) rad.
+            List<double> quad = bench.Sim.Dut.StoredCalArrays["BB: IQ QUAD"];
+            Assert.InRange(quad[9], 32768 + 0.0299 * 327680 - 400, 32768 + 0.0299 * 327680 + 400);
+            foreach (string name in new[] { "BB: IQ QUAD", "BB: IQ GAIN IMB", "BB: IQ I OFFSET", "BB: IQ Q OFFSET",
+                "BB: IQ EXT IN I ATTEN GAIN", "BB: IQ EXT IN FINE DAC ZERO", "BB: IQ GAIN IMB EXT OUT" })
+                Assert.True(AllSet(bench.Sim.Dut.StoredCalArrays[name]), name);
+            Assert.InRange(bench.Array("BB: IQ I GAIN DAC LINEARITY").Max(), 0.96, 1.04);
+            // External output CM sensitivity: 2 x 6800 counts per volt, the fine mode ten times finer.
+            Assert.Equal(13600, bench.Array("BB: IQ IMPAIRMENT SCALING")[9], 6);
+            Assert.Equal(10, bench.Array("BB: IQ EXT OUT FINE OFFSET GAIN")[0], 6);
+            Assert.Equal(rfHwid == "1" ? 850 : 0.25, bench.Array("BB: IQ IMPAIRMENT SCALING")[13], 6);
+            Assert.Equal(rfHwid == "1" ? 1 : 0, bench.Count("CalIqImpairmentScaling -> Begin"));
+        }
+
+        [Fact]
+        public void UserCalWithoutBasebandSkipsOutputsAndScaling()
+        {
+            Bench bench = IqBench("CALIQTYPE_USER", false, "2");
+            Assert.Equal(PrimaryOutcome.Pass, bench.Run(203));
+            Assert.Equal(1, bench.Count("NO BBG Option -> Skip IQ External Ouput Correction"));
+            Assert.True(AllSet(bench.Sim.Dut.StoredCalArrays["BB: IQ I OFFSET"]));
+            Assert.NotEqual(0.25, bench.Array("BB: IQ I OFFSET EXT IN")[0]);
+            Assert.Equal(0.25, bench.Array("BB: IQ GAIN IMB EXT OUT")[0]);
+            Assert.Equal(0.25, bench.Array("BB: IQ IMPAIRMENT SCALING")[9]);
+            Assert.Equal("USER", bench.Sim.Dut.IqCalType);
+        }
+
+        [Fact]
+        public void DcCalAdjustsTheLatchesAtTheCarrier()
+        {
+            Bench bench = IqBench("CALIQTYPE_DC", false, "1");
+            bench.Sim.Dut.Write("OUTP:MOD ON;DM:STAT ON;FREQ 3E9");
+            Assert.Equal(PrimaryOutcome.Pass, bench.Run(203));
+            Assert.Equal(1, bench.Count("DC IQ Cal --> PASSED"));
+            Assert.InRange(bench.Sim.Dut.ReadLatch("BB: QUAD_DAC"), 32768 + 0.0299 * 327680 - 200, 32768 + 0.0299 * 327680 + 200);
+            Assert.Equal(0.25, bench.Array("BB: IQ QUAD")[9]);
+        }
+
+        [Fact]
+        public void DcCalIsSkippedWhileModulationIsOff()
+        {
+            Bench bench = IqBench("CALIQTYPE_DC", false, "1");
+            Assert.Equal(PrimaryOutcome.Pass, bench.Run(203));
+            Assert.Equal(1, bench.Count("Modulation State is OFF."));
+            Assert.Equal(0, bench.Count("DC IQ Cal --> Start"));
+        }
+
+        [Fact]
+        public void RefusesWithoutTheRfoOptimizedPath()
+        {
+            Bench bench = IqBench("CALIQTYPE_FULL", true, "1");
+            bench.Sim.Dut.Write("DM:CORR:OPT EXT");
+            Assert.Equal(PrimaryOutcome.Fail, bench.Run(203));
+            Assert.Contains("Err_Cal_IQ_Failure','Optimized RF Path MUST be set for RFO", bench.Sim.Dut.ReportedErrors[0]);
+            Assert.Equal(0.25, bench.Array("BB: IQ QUAD")[0]);
+        }
+
+        [Fact]
+        public void Bb62BoardGetsShortTablesEnlarged()
+        {
+            Bench bench = IqBench("CALIQTYPE_USER", false, "1");
+            bench.Sim.Dut.Hwids["BB"] = "1";
+            bench.Sim.Dut.CalArrays["BB: IQ IMPAIRMENT SCALING"] = Enumerable.Repeat(7.0, 13).ToList();
+            bench.Sim.Dut.CalArrays["BB: IQ I OFFSET EXT OUT CM"] = new List<double> { 1, 2 };
+            Assert.Equal(PrimaryOutcome.Pass, bench.Run(203));
+            Assert.Equal(new List<double> { 1, 2, 8192 }, bench.Sim.Dut.StoredCalArrays["BB: IQ I OFFSET EXT OUT CM"]);
+            Assert.Equal(new List<double> { 1500, 1500 }, bench.Sim.Dut.StoredCalArrays["BB: IQ IMPAIRMENT SCALING"].Skip(13));
+        }
+
+        [Fact]
+        public void VbloCalWritesTheInterpolatedDacCurve()
+        {
+            // Option 501 ends the frequencies at 1 GHz; the sweep sleeps for real, so fewer is faster.
+            Bench bench = new Bench();
+            bench.Sim.Dut.Options.Add("501");
+            Assert.Equal(PrimaryOutcome.Pass, bench.Run(202));
+            Assert.Equal(4, bench.Count("Optimal VBLO DAC Value:"));
+            List<double> vblo = bench.Array("BB: IQ VBLO");
+            // Best DAC 41000 + 2 per MHz, found on the 1000-count grid (a tie keeps the lower).
+            Assert.Equal(new List<double> { 41000, 42000, 42000, 43000 }, vblo.Skip(2).Take(4));
+            // Below 250 MHz the curve is read 1 GHz higher, toward the unmeasured 1.5 GHz point's 0.
+            Assert.Equal(34400, vblo[1]);
+            Assert.Equal(0, vblo[6]);
+        }
+    }
+}
