@@ -18,7 +18,7 @@ using Agilent.CalTest.Common.CommonTypes;
 using Agilent.CalTest.ModuleCommon;
 using Agilent.CalTest.MeasurementDrivers.SS.Interfaces;
 using Agilent.CalTest.Modules.MxgCalibration;
-using Agilent.CalTest.Modules.MxgCalibration.Common;
+using Agilent.CalTest.Modules.MxgCalibration.Utilities;
 using Agilent.Gondor.Base;
 
 
@@ -73,7 +73,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 		[Description("CalIqChannelFlatnessPM2")]
 		[Browsable(true)]
 		[Category("File Name")]
-		public string RunName
+		public override string RunName
         {
 			get
 			{
@@ -186,7 +186,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 mDut.RFState = false;
                 mDut.RFState = true;
 
-                MxgUtilities.checkInstErrors(mDut);
+                MxgCalUtils.checkInstErrors(mDut);
 
                 mPowerSensor.Reset();
                 CheckPmErrors(mPowerSensor);
@@ -475,7 +475,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // The final result is passing only if neither instrument reports errors, no earlier
             // step failed, and there is no abort.
-            testFailed = ( MxgUtilities.checkInstErrors(mDut) == false && 
+            testFailed = ( MxgCalUtils.checkInstErrors(mDut) == false && 
                            CheckPmErrors(mPowerSensor) == false && 
                            testFailed == true && 
                            true    != base.AbortRequested );
@@ -975,7 +975,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 // These error checks run even for a skipped segment. A power meter or instrument
                 // error here stops the band loop, because the loop condition tests passedFlag.
-                passedFlag = (MxgUtilities.checkInstErrors(mDut) == true) ? false : passedFlag;
+                passedFlag = (MxgCalUtils.checkInstErrors(mDut) == true) ? false : passedFlag;
                 passedFlag = (CheckPmErrors(mPowerSensor) == true) ? false : passedFlag;
 
                 // Clean up and write measured data to fast dac after each segment
@@ -1032,7 +1032,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             queryStr = "MEM:DEL 'WFM1:AUTOGEN_WAVEFORM_CAL1'";
             mDut.WriteDevice(queryStr);
 
-            passedFlag = (MxgUtilities.checkInstErrors(mDut) || base.AbortRequested) ? false : passedFlag;
+            passedFlag = (MxgCalUtils.checkInstErrors(mDut) || base.AbortRequested) ? false : passedFlag;
             if (passedFlag)
             {
                 logMsg = "REFRESHing the calibration arrays from RAM to FW.";

@@ -11,6 +11,7 @@ using Agilent.TMDeveloper.ComponentModel.Common;
 using Agilent.TMFramework.ComponentModel;
 
 using Agilent.CalTest.ModuleCommon;
+using Agilent.CalTest.Modules.MxgCalibration.Utilities;
 
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
@@ -49,97 +50,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         /// </summary>
         protected override void UserSetup()
         {
-            string PmMessage = "";
-            int UserClick = 0;
-
-            // CalibrationBegin runs before the operator prompt, so it runs even when the operator
-            // then aborts.
-            CalibrationBegin();
-
-            // Show a message describing how to connect a PM to the DUT.
-            switch (mControlMode)
-            {
-                case ControlModeType.User:
-                    PmMessage = String.Format("Connection Instructions:\n" +
-                    "  1.  Connect the Power Sensor RF Input\n" +
-                    "      to the MXG RF Output at the desired\n      User calibration reference plane.\n" +
-                    "  2.  Connect the MXG to the communication bus.\n" +
-                    "  3.  Connect the Power Meter to the communication bus.\n" +
-                    "      If using a USB sensor, connect to an MXG USB port.");
-                    break;
-                case ControlModeType.Full:
-                    PmMessage = String.Format("Connection Instructions:\n" +
-                    "  1.  Connect the Power Sensor RF Input\n" +
-                    "      to the MXG RF Output connector.\n" +
-                    "  2.  Connect the MXG to the communication bus.\n" +
-                    "  3.  Connect the Power Meter to the communication bus.\n" +
-                    "      If using a USB sensor, connect to an MXG USB port.");
-                    break;
-                default:
-                    // Any mode other than User or Full has no connection instructions and stops
-                    // the run here.
-                    throw new Exception("Invalid ControlModeType case in " + mRunName);
-            }
-            UserClick = displayMessage(PmMessage);
-
-            // If the Abort button was pressed, set the Abort flag, otherwise continue.
-            if (UserClick == (int)PopUpReturnCode.ABORT)
-            {
-                // After an abort, nothing is connected or reset, so later steps must check the
-                // abort flag.
-                mAbortRequested = true;
-            }
-            else
-            {
-                // Gets the Power sensor submodule once, and check for a successful connection.
-                // If PowerSensor instrument has not been set yet ...
-                if (!mConnectionSuccess)
-                {
-                    try
-                    {
-                        // The sensor submodule is looked up only while no earlier lookup has
-                        // succeeded; a failure leaves mConnectionSuccess false and skips the
-                        // instrument setup.
-                        mPowerSensor = (IPowerSensor)SubmoduleService.GetSubmodule(this, "LF", typeof(IPowerSensor));
-                        mConnectionSuccess = true;
-                    }
-                    catch
-                    {
-                        mConnectionSuccess = false;
-                        return;
-                    }
-                }
-                // Read the model number to verify the connection.
-                string tModel = "";
-                try
-                {
-                    // Reading the model number is the actual connection check, done on every
-                    // setup, even when the submodule was already obtained.
-                    tModel = mPowerSensor.ModelNumber;
-                    mConnectionSuccess = true;
-                }
-                catch
-                {
-                    mConnectionSuccess = false;
-                    return;
-                }
-        
-                // Send the instrument submodules to their default initialization state.
-                mDut.Reset();
-
-                // Initialize the DUT source.
-                mDut.RFState = true;
-                // The RF output is switched on, off and on again with a 200 ms pause before the
-                // first change.
-                System.Threading.Thread.Sleep(200);
-                mDut.RFState = false;
-                mDut.RFState = true;
-                MxgUtilities.checkInstErrors(mDut);
-
-                // Initialize the Power Meter.
-                mPowerSensor.Reset();
-                CheckPmErrors(mPowerSensor);
-            }
+            // The base's setup (IQChannelFlatnessCalPM2) holds the User-mode connection
+            // instructions and runs the setup every other operation runs, once.
+            base.UserSetup();
         }
         /// <summary>
         /// Executes any test specific cleanup.
@@ -660,7 +573,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 }
 
                 // Verify that there are no SCPI errors.
-                RetVal = (MxgUtilities.checkInstErrors(mDut) == false && RetVal);
+                RetVal = (MxgCalUtils.checkInstErrors(mDut) == false && RetVal);
 
                 // Verify that there are no Power Meter errors.
                 RetVal = (CheckPmErrors(mPowerSensor) == false && RetVal);
@@ -727,7 +640,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // The calibration arrays are committed from RAM only if there were no instrument
             // errors, no abort and every segment passed.
-            RetVal = (MxgUtilities.checkInstErrors(mDut) == false && AbortRequested == false && RetVal);
+            RetVal = (MxgCalUtils.checkInstErrors(mDut) == false && AbortRequested == false && RetVal);
             if (RetVal)
             {
                 MsgStr = "REFRESHing the calibration arrays from RAM to FW.";

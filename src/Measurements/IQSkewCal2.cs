@@ -19,6 +19,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
    using Agilent.TMDeveloper.ComponentModel;
    using Agilent.TMDeveloper.ComponentModel.Common;
    using Agilent.TMFramework.ComponentModel;
+   using Agilent.CalTest.Modules.MxgCalibration.Utilities;
 
 
    /// <summary>
@@ -643,7 +644,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.WriteDevice(strCommand);
             mDut.OperationComplete();
             System.Threading.Thread.Sleep(50);
-            bPass = bPass & !MxgUtilities.checkInstErrors(mDut);
+            bPass = bPass & !MxgCalUtils.checkInstErrors(mDut);
             IncrementProgress();
 
             // Gather 21 Tone Data
@@ -705,7 +706,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                                  dblMaxIQMagnitudeImbalance < dblLimitIQMagnitudeImbalance &&
                                  dblMaxIQPhaseImbalance < dblLimitIQPhasedblImbalance &&
                                  dblBaseBandGainimbalance < dblLimitIQMagnitudeFlatness);
-            bPass = bPass & !MxgUtilities.checkInstErrors(mDut);
+            bPass = bPass & !MxgCalUtils.checkInstErrors(mDut);
 
             // This is the same condition as the loop's while clause. An iteration that meets the
             // limits, or is the last allowed one, only measures and does not change the tables.
@@ -1037,7 +1038,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
          IncrementProgress();
 
-         bPass = bPass & (!MxgUtilities.checkInstErrors(mDut) && !AbortRequested);
+         bPass = bPass & (!MxgCalUtils.checkInstErrors(mDut) && !AbortRequested);
 
          #region Cleanup/Exit/Finalization
          if (AbortRequested)
@@ -1380,9 +1381,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Fit
             bPass = bPass & MiscUtils.polynomialCurvefit(processFrequencyIndexHz,
                                                          processPhase,
-                                                         arrayCount,
                                                          polynomialOrder,
-                                                         ref polynomialCoefficents);
+                                                         out polynomialCoefficents);
 
             // A pure delay τ gives a phase of 2π·f·τ, so τ = -slope / (2π). Multiplying by 1e12
             // gives picoseconds, rounded to whole ps. For example, a slope of -6.283e-12 rad/Hz

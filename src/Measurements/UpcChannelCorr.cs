@@ -7,6 +7,7 @@ using Agilent.CalTest.ModuleCommon;
 using Agilent.TMDeveloper.ComponentModel;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
 using Agilent.Apa.MfgTools.MxgUtils;
+using Agilent.CalTest.Modules.MxgCalibration.Utilities;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {
@@ -57,7 +58,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.RFState = false;
             mDut.RFState = true;
 
-            MxgUtilities.checkInstErrors(mDut);
+            MxgCalUtils.checkInstErrors(mDut);
 
             
             mDut.WriteDevice(":FREQ:EXT:TYPE?");

@@ -8,7 +8,7 @@ namespace Agilent.TMFramework.ComponentModel
     public enum PrimaryOutcome
     {
         NotRun = 0, NotAttempted = 0, NotTestedYet = 0,
-        Pass = 1, Passed = 1, Success = 1, Completed = 1, Done = 1,
+        Pass = 1, Passed = 1, Success = 1, Completed = 1,
         Fail = 2, Failed = 2, Failure = 2,
         Abort = 3, Aborted = 3, UserAbort = 3, Cancel = 3, Cancelled = 3,
         Error = 4,
@@ -16,7 +16,9 @@ namespace Agilent.TMFramework.ComponentModel
         Blocked = 6,
         Assumption = 7,
         ConditionalPass = 8, Pass_Marginal = 8,
-        FailOther = 9, FailMasked = 10, Fail_Unknown = 11, Fail_ProductFlaw = 12, Fail_Abort = 13
+        FailOther = 9, FailMasked = 10, Fail_Unknown = 11, Fail_ProductFlaw = 12, Fail_Abort = 13,
+        // Its own value: the module tests it beside Pass in one switch (IQSkewCal2 UserCleanup).
+        Done = 14
     }
 
     public enum TmComponentState
