@@ -38,7 +38,6 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         protected int          mNumRfChainElements = 0;
 
         private List<double>   mMidVernierPower = new List<double>();
-        private string         mPowerSystemPrefix = "RF: ";
 
         // Arrays the run writes straight into the instrument's RAM, by name.
         private Dictionary<string, List<double>> mArrayCache = new Dictionary<string, List<double>>();
@@ -56,19 +55,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
         public virtual string RunName { get; set; }
 
-        /// <summary>
-        /// Reads the RF chain index (kHz, kept in Hz) and the mid-vernier power of the RF or
-        /// microwave path.
-        /// </summary>
+        /// <summary>Reads the RF chain index (kHz, kept in Hz) and the mid-vernier power.</summary>
         protected void GetPowerSystemArraysForRead()
         {
-            mPowerSystemPrefix = MxgUtilities.isRf(mDut) ? "RF: " : "MW: ";
-
-            mRfChainIndex = GetCalArrayForRead(mPowerSystemPrefix + "RF CHAIN INDEX");
+            mRfChainIndex = GetCalArrayForRead("RF: RF CHAIN INDEX");
             mNumRfChainElements = mRfChainIndex.Count;
             MiscUtils.convertFreqArrayToHz(mRfChainIndex, mNumRfChainElements);
 
-            mMidVernierPower = GetCalArrayForRead(mPowerSystemPrefix + "ALC REF DAC MIDV POWER");
+            mMidVernierPower = GetCalArrayForRead("RF: ALC REF DAC MIDV POWER");
         }
 
         /// <summary>
@@ -91,7 +85,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         protected bool GetMidVernierPowerTotal(string attenuatorStep)
         {
             double atten_dB = double.Parse(attenuatorStep.Substring(0, attenuatorStep.Length - 2), CultureInfo.InvariantCulture);
-            List<double> attenFlatness = GetCalArrayForRead(mPowerSystemPrefix + "ATTEN " + attenuatorStep.ToUpper());
+            List<double> attenFlatness = GetCalArrayForRead("RF: ATTEN " + attenuatorStep.ToUpper());
 
             if (attenFlatness.Count < mNumRfChainElements || mMidVernierPower.Count < mNumRfChainElements)
             {

@@ -29,13 +29,13 @@ namespace Stubs.Bench
 
         public double Frequency_MHz
         {
-            get { return SettingValue("FREQ", 1e9) / 1e6; }
+            get { return SettingValue("FREQ", 1e9) / 1e6 + ArbOffset_MHz(); }
         }
 
         /// <summary>The level at the RF output, in dBm.</summary>
         public double OutputLevel_dBm
         {
-            get { return SettingValue("POW", -135); }
+            get { return SettingValue("POW", -135) + FlatnessLevel_dB(); }
         }
 
         public bool Unleveled
@@ -46,6 +46,7 @@ namespace Stubs.Bench
         /// <summary>Voltage of an analog bus node, averaged, scaled and offset.</summary>
         public double ReadAbus(string node, int numAverages, double scale, double offset)
         {
+            double? a = FlatnessAbus(node); if (a.HasValue) return a.Value * scale + offset;
             return offset;
         }
     }

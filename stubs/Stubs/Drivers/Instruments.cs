@@ -44,7 +44,7 @@ namespace Agilent.CalTest.MeasurementDrivers
         public void OperationComplete() { }
         public void ClearStatus() { }
         public void ClearErrorQueue() { }
-        public string GetError() { return "+0,\"No error\""; }
+        public string GetError() { return "+0,No error"; }
 
         public bool ZeroMeter()
         {
