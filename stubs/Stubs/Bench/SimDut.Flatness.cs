@@ -14,6 +14,8 @@ namespace Stubs.Bench
     public partial class SimDut
     {
         public const string AlcModOffsetDac = "RF: ALC_MOD_OFFSET_DAC";
+        /// <summary>A fault of the I/Q channel: level it loses with the ALC held open, in dB.</summary>
+        public double IqChannelLoss_dB;
         /// <summary>Waveform files in the ARB's memory.</summary>
         public readonly HashSet<string> Waveforms = new HashSet<string>();
 
@@ -52,7 +54,7 @@ namespace Stubs.Bench
             double output_MHz = Frequency_MHz;
             string step = Interpolate(CalArray("RF: RF CHAIN INDEX"), CalArray("RF: ALC REF DAC MIDV POWER"), carrier_kHz)
                 - SettingValue("POW", -135) > 2.5 ? "5DB" : "0DB";
-            double level = (ReadLatch(AlcModOffsetDac) - 2048) * 0.01 + IqChannelResponse_dB(output_MHz, step);
+            double level = (ReadLatch(AlcModOffsetDac) - 2048) * 0.01 + IqChannelResponse_dB(output_MHz, step) - IqChannelLoss_dB;
             if (Setting("DM:INT:CHAN:CORR") != "1")
                 return level;
 
