@@ -102,6 +102,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mPMMeasObj = new PowerMeterMeas(mPowerSensor, "Default meas Setup", -99, false, 10);
         }
 
+        protected override void UserCleanup()
+        {
+            CalibrationEnd();
+            base.UserCleanup();
+        }
+
         /// <summary>
         /// Status is always set from CalMeter's return value, overwriting any earlier outcome.
         /// </summary>

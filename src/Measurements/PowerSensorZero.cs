@@ -94,6 +94,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mPMMeasObj = new PowerMeterMeas(mPowerSensor, "Default meas Setup", -99, false, 10);
         }
 
+        protected override void UserCleanup()
+        {
+            CalibrationEnd();
+            base.UserCleanup();
+        }
+
         /// <summary>
         /// The DUT RF state is saved, forced off for the zero, and then restored, so zeroing is
         /// done without the DUT signal on the sensor.

@@ -59,6 +59,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             }
         }
 
+        protected override void UserCleanup()
+        {
+            CalibrationEnd();
+            base.UserCleanup();
+        }
+
         public override PrimaryOutcome UserRun(object[] vars)
         {
             // Save off the current RF State and Amplitude

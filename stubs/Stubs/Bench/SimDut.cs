@@ -259,12 +259,14 @@ namespace Stubs.Bench
         /// <summary>Queries of the parts of the bench that later files add; null when none.</summary>
         private string ExtraQuery(string key, string argument)
         {
+            string power = PowerQuery(key, argument); if (power != null) return power;
             return null;
         }
 
         /// <summary>Commands of the parts of the bench that later files add; false when none.</summary>
         private bool ExtraCommand(string key, string argument)
         {
+            if (PowerCommand(key, argument)) return true;
             return false;
         }
     }

@@ -48,7 +48,7 @@ namespace Agilent.CalTest.MeasurementDrivers
 
         public bool ZeroMeter()
         {
-            Sensor.Zero(mBench.OutputPower_dBm(Frequency_MHz));
+            Sensor.Zero(mBench.OutputPower_dBm(mBench.Dut.Frequency_MHz));
             return true;
         }
 
@@ -60,7 +60,7 @@ namespace Agilent.CalTest.MeasurementDrivers
 
         public double MeasPower()
         {
-            return Sensor.Measure_dBm(mBench.OutputPower_dBm(Frequency_MHz));
+            return Sensor.Measure_dBm(mBench.OutputPower_dBm(mBench.Dut.Frequency_MHz));
         }
     }
 

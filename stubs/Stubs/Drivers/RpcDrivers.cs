@@ -175,7 +175,7 @@ namespace RpcDrivers
         public void BackupCals() { mDut.Backup(); }
 
         public int numUserFlatnessPoints { get { return mDut.UserFlatness.Count; } }
-        public double getFlatnessCalFreq(int index) { return mDut.UserFlatness[index].Key; }
+        public double getFlatnessCalFreq(int index) { return mDut.UserFlatness[index - 1].Key; }
 
         public void FlatnessCalPair(double freq, double corr)
         {

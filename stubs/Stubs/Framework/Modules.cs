@@ -160,13 +160,21 @@ namespace Agilent.CalTest.ModuleCommon
             }
         }
 
-        /// <summary>Creates the operation's measurement in this container.</summary>
+        /// <summary>
+        /// Creates the operation's measurement in this container (a measurement with no container
+        /// constructor is made bare and added).
+        /// </summary>
         public virtual object GetCalTestAlgorithm(int operationID)
         {
             foreach (KeyValuePair<CalTestAlgorithmAttribute, Type> op in OperationTypes())
             {
-                if (op.Key.OperationNumber == operationID)
+                if (op.Key.OperationNumber != operationID)
+                    continue;
+                if (op.Value.GetConstructor(new Type[] { typeof(IContainer) }) != null)
                     return Activator.CreateInstance(op.Value, new object[] { this });
+                IComponent measurement = (IComponent)Activator.CreateInstance(op.Value);
+                Add(measurement);
+                return measurement;
             }
             throw new ArgumentException("No operation " + operationID + " in this module");
         }
