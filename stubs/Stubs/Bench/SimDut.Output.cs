@@ -46,6 +46,7 @@ namespace Stubs.Bench
         /// <summary>Voltage of an analog bus node, averaged, scaled and offset.</summary>
         public double ReadAbus(string node, int numAverages, double scale, double offset)
         {
+            double? synth = SynthAbus_V(node); if (synth.HasValue) return synth.Value * scale + offset;
             return offset;
         }
     }

@@ -259,12 +259,14 @@ namespace Stubs.Bench
         /// <summary>Queries of the parts of the bench that later files add; null when none.</summary>
         private string ExtraQuery(string key, string argument)
         {
+            string a = SynthQuery(key, argument); if (a != null) return a;
             return null;
         }
 
         /// <summary>Commands of the parts of the bench that later files add; false when none.</summary>
         private bool ExtraCommand(string key, string argument)
         {
+            if (SynthCommand(key, argument)) return true;
             return false;
         }
     }

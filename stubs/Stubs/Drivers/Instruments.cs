@@ -139,10 +139,12 @@ namespace Agilent.CalTest.MeasurementDrivers
             MarkerBandStop = stop;
         }
 
-        /// <summary>The level at the centre frequency: the DUT's output when it falls in the span.</summary>
+        /// <summary>The level at the centre frequency: the DUT's output (or its 0.75x sub-harmonic) when it falls in the span.</summary>
         public double MarkerRead()
         {
             double window = Math.Max(FrequencySpan_MHz / 2, ResolutionBandwidth_MHz);
+            if (Math.Abs(mBench.Dut.Frequency_MHz * 0.75 - Frequency_MHz) <= window)
+                return Math.Max(mBench.OutputPower_dBm(mBench.Dut.Frequency_MHz) + mBench.Dut.SubHarmonic_dBc, mBench.Analyzer.NoiseFloor_dBm);
             if (Math.Abs(mBench.Dut.Frequency_MHz - Frequency_MHz) > window)
                 return mBench.Analyzer.NoiseFloor_dBm;
             double level = mBench.OutputPower_dBm(mBench.Dut.Frequency_MHz);
