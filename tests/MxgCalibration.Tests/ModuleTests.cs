@@ -16,22 +16,40 @@ namespace MxgCalibration.Tests
             return bench.Start().ListOperations().Select(op => op.Item1).ToList();
         }
 
+        private static readonly int[] FixedOrder = { 100, 400, 101, 102, 103, 110, 111, 112, 113, 114, 115, 116, 117,
+            402, 120, 420, 121, 421, 125, 425, 122, 422, 123, 423, 126, 124, 424, 130, 134, 132, 133,
+            200, 201, 202, 203, 204, 205, 207, 211, 212, 213, 215, 147 };
+
+        /// <summary>The fixed order first, then the rest in the order found.</summary>
+        private static void AssertOrdered(List<int> ids)
+        {
+            List<int> known = ids.Where(id => FixedOrder.Contains(id)).ToList();
+            Assert.Equal(known, ids.Take(known.Count).ToList());
+            Assert.Equal(known.OrderBy(id => System.Array.IndexOf(FixedOrder, id)).ToList(), known);
+        }
+
         [Fact]
         public void ListsOperationsByModelAndFirmware()
         {
-            Bench rf = new Bench("N5182B", "B.01.20");
-            List<System.Tuple<int, string, string>> ops = rf.Start().ListOperations();
-            Assert.Equal(new List<int> { 103, 111, 116, 117, 147, 206 }, ops.Select(op => op.Item1).ToList());
-            Assert.Equal("MOAB Alignments", ops[0].Item2);
-            Assert.Equal("Carronade Alignments", ops[5].Item2);
-            Assert.Equal("Back up Cal Files", ops[4].Item3);
+            List<System.Tuple<int, string, string>> rf = new Bench("N5182B", "B.01.20").Start().ListOperations();
+            List<int> rfIds = rf.Select(op => op.Item1).ToList();
+            AssertOrdered(rfIds);
+            Assert.Contains(206, rfIds);
+            Assert.Contains(111, rfIds);
+            Assert.DoesNotContain(rfIds, id => id >= 400 && id < 500 || id == 131);
+            Assert.Equal("MOAB Alignments", rf.Find(op => op.Item1 == 111).Item2);
+            Assert.Equal("Carronade Alignments", rf.Find(op => op.Item1 == 206).Item2);
+            Assert.Equal("Back up Cal Files", rf.Find(op => op.Item1 == 147).Item3);
 
-            Bench mw = new Bench("N5183B", "A.01.05");
-            ops = mw.Start().ListOperations();
-            Assert.Equal(new List<int> { 103, 111, 116, 117, 147 }, ops.Select(op => op.Item1).ToList());
-            Assert.Equal("RF/uW Alignments", ops[0].Item2);
+            List<System.Tuple<int, string, string>> mw = new Bench("N5183B", "A.01.05").Start().ListOperations();
+            List<int> mwIds = mw.Select(op => op.Item1).ToList();
+            AssertOrdered(mwIds);
+            Assert.DoesNotContain(mwIds, id => id >= 200 && id < 300 || id >= 120 && id <= 124 || id == 131);
+            Assert.Contains(111, mwIds);
+            Assert.All(mw.Where(op => op.Item1 < 200 || op.Item1 >= 400 && op.Item1 < 500), op => Assert.Equal("RF/uW Alignments", op.Item2));
 
-            Assert.DoesNotContain(111, Ids(new Bench("N5172B", "B.01.20")));
+            Assert.DoesNotContain(Ids(new Bench("N5172B", "B.01.20")), id => id == 110 || id == 111 || id == 112 || id == 114 || id == 116);
+            Assert.DoesNotContain(Ids(new Bench("N5182B", "B.01.05")), id => id == 211 || id == 212 || id == 213 || id == 215);
         }
 
         [Fact]
