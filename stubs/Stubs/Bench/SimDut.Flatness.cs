@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using Agilent.Apa.MfgTools.MfgUtils;
 
 namespace Stubs.Bench
 {
@@ -52,7 +53,7 @@ namespace Stubs.Bench
                 return 0;
             double carrier_kHz = SettingValue("FREQ", 1e9) / 1e3;
             double output_MHz = Frequency_MHz;
-            string step = Interpolate(CalArray("RF: RF CHAIN INDEX"), CalArray("RF: ALC REF DAC MIDV POWER"), carrier_kHz)
+            string step = MiscUtils.getCalArrayElementUsingIndex(carrier_kHz, CalArray("RF: ALC REF DAC MIDV POWER"), CalArray("RF: RF CHAIN INDEX"), 0, true)
                 - SettingValue("POW", -135) > 2.5 ? "5DB" : "0DB";
             double level = (ReadLatch(AlcModOffsetDac) - 2048) * 0.01 + IqChannelResponse_dB(output_MHz, step) - IqChannelLoss_dB;
             if (Setting("DM:INT:CHAN:CORR") != "1")
@@ -66,17 +67,7 @@ namespace Stubs.Bench
             List<double> points = new List<double>();
             for (int i = 0; i < table.Count; i++)
                 points.Add(index[0] + i * index[2]);
-            return level + 20 * Math.Log10(Interpolate(points, table, output_MHz * 1e3));
-        }
-
-        /// <summary>Linear interpolation over a rising index, held at the end values.</summary>
-        private static double Interpolate(List<double> index, List<double> values, double x)
-        {
-            int i = 1;
-            while (i < index.Count - 1 && x > index[i])
-                i++;
-            double t = Math.Max(0, Math.Min(1, (x - index[i - 1]) / (index[i] - index[i - 1])));
-            return values[i - 1] + t * (values[i] - values[i - 1]);
+            return level + 20 * Math.Log10(MiscUtils.getCalArrayElementUsingIndex(output_MHz * 1e3, table, points, 0, true));
         }
 
         /// <summary>The ALC loop integrator while the ALC is held open on the ARB (1 V per dB); else null.</summary>

@@ -259,13 +259,17 @@ namespace Stubs.Bench
         /// <summary>Queries of the parts of the bench that later files add; null when none.</summary>
         private string ExtraQuery(string key, string argument)
         {
-            string a = FlatnessQuery(key, argument); if (a != null) return a;
+            string a = SynthQuery(key, argument); if (a != null) return a;
+            string power = PowerQuery(key, argument); if (power != null) return power;
+            string flatness = FlatnessQuery(key, argument); if (flatness != null) return flatness;
             return null;
         }
 
         /// <summary>Commands of the parts of the bench that later files add; false when none.</summary>
         private bool ExtraCommand(string key, string argument)
         {
+            if (SynthCommand(key, argument)) return true;
+            if (PowerCommand(key, argument)) return true;
             if (FlatnessCommand(key, argument)) return true;
             return false;
         }
