@@ -45,7 +45,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         private const string DC_IQ_WAVEFORM = "WFM1:AUTOGEN_WAVEFORM_CAL1";
         private const int    DC_IQ_SAMPLES  = 60;
 
-        public IQChannelFlatnessBase(System.ComponentModel.IContainer container) : base(container)
+        public IQChannelFlatnessBase(IContainer container) : base(container)
         {
         }
 

@@ -14,7 +14,7 @@ namespace Stubs.Bench
 {
     public partial class SimDut
     {
-        public const string AlcModOffsetDac = "RF: ALC_MOD_OFFSET_DAC";
+        private const string AlcModOffsetDac = "RF: ALC_MOD_OFFSET_DAC";
         /// <summary>A fault of the I/Q channel: level it loses with the ALC held open, in dB.</summary>
         public double IqChannelLoss_dB;
         /// <summary>Waveform files in the ARB's memory.</summary>
@@ -46,7 +46,11 @@ namespace Stubs.Bench
             return 0.4 * Math.Sin(2 * Math.PI * frequency_MHz / 900) + slope * frequency_MHz / 6000;
         }
 
-        /// <summary>Level term of the open ALC (dB): 0 unless the ALC is held open on the ARB.</summary>
+        /// <summary>
+        /// Level term of the open ALC (dB): 0 unless the ALC is held open on the ARB. The
+        /// modulator offset DAC adds 0.01 dB per step from 2048; the 5 dB attenuator step is in use
+        /// when the programmed level is more than 2.5 dB under the mid-vernier power.
+        /// </summary>
         private double FlatnessLevel_dB()
         {
             if (!AlcHeldOpen)
