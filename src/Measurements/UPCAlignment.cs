@@ -7,6 +7,7 @@ using Agilent.TMFramework.ComponentModel;
 using Agilent.CalTest.ModuleCommon;
 using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.CalTest.Common;
+using CommonTypes = Agilent.CalTest.Common.CommonTypes;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {
