@@ -164,6 +164,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 		public override PrimaryOutcome UserRun(object[] vars)
 		{
+			if (mAbortFlag)
+				return Status;
 			SetProgressBarTotalSteps(8601);
 			// Band hold is released before the 7 GHz tune and set again afterwards, which locks
 			// the band to the one that contains 7 GHz.
@@ -368,6 +370,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 					{
 						strFlag = "***FAIL***";
 						Status = PrimaryOutcome.Fail;
+						mPassStatus = false;
 					}
 					else strFlag = "";
 
@@ -472,6 +475,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			// stored table unchanged.
 			if (Status == PrimaryOutcome.Pass)
 				Write2DimCalArray(string.Format("UPC{0}: ATTEN STEP FLATNESS", UPCPrefix), mUPCAttenStepFlatness);
+			CalibrationEnd();
 			base.UserCleanup();
 			mDut.WriteDevice(":FREQ:EXT:SERV:CAL:FLUSH");
 

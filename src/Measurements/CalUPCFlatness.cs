@@ -506,6 +506,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             if (Status == PrimaryOutcome.Pass)
                 Write2DimCalArray(string.Format("UPC{0}: ATTEN STEP FLATNESS", UPCPrefix), mUPCAttenStepFlatness);
             
+            CalibrationEnd();
             base.UserCleanup();
             if (Status == PrimaryOutcome.Pass)
             {

@@ -132,6 +132,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // The step total is an upper bound that covers both calibration loops.
             SetProgressBarTotalSteps(MAX_NUM_CAL_ELEMENTS + 100);
             HookupCheck();
+            if (mAbortFlag)
+                return Status;
             mPMMeasObj.SettlingTolerance_dB = 0.01;
             PauseService.Check(this);            
             // calibrate the internal bypass path for each attenuation step
@@ -152,6 +154,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // This waits 2 s after the override changes before the first measurement. The call may
             // also set mAbortFlag.
             Sleep(2000, out mAbortFlag);
+            if (mAbortFlag)
+            {
+                Status = PrimaryOutcome.Cancel;
+                return Status;
+            }
             CalibrateAttenStep(REFATTENSTEP);
 
             // The date, serial number and channel are stamped only when every point passed, so a
@@ -391,6 +398,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.WriteDevice(":FREQ:EXT:UPC:CORR:OVER OFF");
             mDut.WriteDevice(":FREQ:EXT:ATT:OVER OFF");
             mDut.WriteDevice("FREQ:EXT:MAX:FREQ:OVER OFF");
+            CalibrationEnd();
             base.UserCleanup();
         }
     }

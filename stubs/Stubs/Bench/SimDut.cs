@@ -259,12 +259,14 @@ namespace Stubs.Bench
         /// <summary>Queries of the parts of the bench that later files add; null when none.</summary>
         private string ExtraQuery(string key, string argument)
         {
+            string u = UpcQuery(key, argument); if (u != null) return u;
             return null;
         }
 
         /// <summary>Commands of the parts of the bench that later files add; false when none.</summary>
         private bool ExtraCommand(string key, string argument)
         {
+            if (UpcCommand(key, argument)) return true;
             return false;
         }
     }
