@@ -259,6 +259,7 @@ namespace Stubs.Bench
         /// <summary>Queries of the parts of the bench that later files add; null when none.</summary>
         private string ExtraQuery(string key, string argument)
         {
+            string a = SynthQuery(key, argument); if (a != null) return a;
             string u = UpcQuery(key, argument); if (u != null) return u;
             return null;
         }
@@ -266,6 +267,7 @@ namespace Stubs.Bench
         /// <summary>Commands of the parts of the bench that later files add; false when none.</summary>
         private bool ExtraCommand(string key, string argument)
         {
+            if (SynthCommand(key, argument)) return true;
             if (UpcCommand(key, argument)) return true;
             return false;
         }
