@@ -28,11 +28,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             appliedSetting = MiscUtils.applyResolution(appliedSetting, base.SettingResolution);
             // Example: setting 0.1 gives alc = ceil(409.6) = 410, so the DAC is 410/4096 =
             // 0.10009765625.
-            int alcValue = (int)Math.Ceiling((double)(setting * 4096.0));
+            int alcValue = (int)Math.Ceiling((double)(appliedSetting * 4096.0));
             // The excess over setting is 0.00009765625, so the scale is 65536 - round(32768 *
             // 0.99990234375) = 65536 - 32765 = 32771. At 0.5 the excess is 0 and the scale is
             // 32768.
-            int scalarValue = 0x10000 - ((int)Math.Round((double)(32768.0 * (1.0 - ((((double)alcValue) / 4096.0) - setting)))));
+            int scalarValue = 0x10000 - ((int)Math.Round((double)(32768.0 * (1.0 - ((((double)alcValue) / 4096.0) - appliedSetting)))));
             this.mInstrument.WriteLatch(this.mAmAlcGainLatchName, (double)alcValue);
             this.mInstrument.WriteLatch(this.mAmCalScaleLatchName, (double)scalarValue);
             base.SettingValue = appliedSetting;

@@ -9,7 +9,6 @@ using Agilent.CalTest.Common;
 using Agilent.CalTest.Common.CommonTypes;
 using Agilent.Etms.MeasurementDrivers;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
-using Agilent.Etms.MeasurementDrivers.Agilent8480;
 using Agilent.TMDeveloper.ComponentModel;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -217,6 +216,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 		public override PrimaryOutcome UserRun(object[] vars)
 		{
             bool bPassed = true;
+
+            // UserSetup returned early: the SA did not answer or is not a model this cal takes.
+            if (!mConnectionSuccess)
+            {
+                Status = PrimaryOutcome.Aborted;
+                return Status;
+            }
 
             // The step total matches the progress calls: 4 fixed steps in UserRun plus one per
             // frequency and AM type in each pass. That gives 4 + 2 + 2 = 8 for one frequency and 4

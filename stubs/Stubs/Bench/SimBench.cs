@@ -14,12 +14,12 @@ namespace Stubs.Bench
         /// <summary>Error of the DUT's output level, as the sensor and the analyzer see it.</summary>
         public double LevelOffset_dB;
 
-        /// <summary>The I/O port of a named instrument, or null when it is not on the bench.</summary>
+        /// <summary>The I/O port of a named instrument; one off the bench does not answer on it.</summary>
         public IDirectIO Port(string name)
         {
             if (name == "DUT")
                 return new RpcDrivers.RpcDirectIO(this);
-            return Instruments.Contains(name) ? new BenchPort(this, name) : null;
+            return new BenchPort(this, name);
         }
     }
 
@@ -40,6 +40,15 @@ namespace Stubs.Bench
             BenchPort benchPort = port as BenchPort;
             if (benchPort == null)
                 throw new ArgumentException("No instrument on this port");
+            return benchPort.Bench;
+        }
+
+        /// <summary>The bench, when the instrument on the port is on it; else the query times out.</summary>
+        public static SimBench Answering(IDirectIO port)
+        {
+            BenchPort benchPort = (BenchPort)port;
+            if (!benchPort.Bench.Instruments.Contains(benchPort.Name))
+                throw new TimeoutException(benchPort.Name + " does not answer");
             return benchPort.Bench;
         }
     }

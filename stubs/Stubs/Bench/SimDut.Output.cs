@@ -14,7 +14,7 @@ namespace Stubs.Bench
 
         public double MaxFrequency_MHz
         {
-            get { return IsuWave ? 20000 : 6000; }
+            get { return IsuWave ? 20000 : Options.Contains("503") ? 3000 : 6000; }
         }
 
         public double MinFrequency_MHz
@@ -35,7 +35,7 @@ namespace Stubs.Bench
         /// <summary>The level at the RF output, in dBm.</summary>
         public double OutputLevel_dBm
         {
-            get { return SettingValue("POW", -135); }
+            get { return SettingValue("POW", -135) + AmLevel_dB(); }
         }
 
         public bool Unleveled
@@ -43,9 +43,13 @@ namespace Stubs.Bench
             get { return false; }
         }
 
-        /// <summary>Voltage of an analog bus node, averaged, scaled and offset.</summary>
+        /// <summary>Voltage of an analog bus node (one case a node; others read 0 V), averaged, scaled and offset.</summary>
         public double ReadAbus(string node, int numAverages, double scale, double offset)
         {
+            switch (node)
+            {
+                case "RF: OPAMP_BAND": return OpAmpBandAbus_V() * scale + offset;
+            }
             return offset;
         }
     }

@@ -56,5 +56,7 @@ namespace Stubs.Bench
     {
         public string Model = "N9020A";
         public double NoiseFloor_dBm = -110;
+        /// <summary>Operation status register: sweeping (0x08) and measuring (0x10).</summary>
+        public int OperationStatus = 0x18;
     }
 }

@@ -10,20 +10,27 @@ namespace Agilent.CalTest.MeasurementDrivers
     /// <summary>A power sensor on a meter channel.</summary>
     public class PowerSensorWithEPM : IPowerSensor
     {
-        private readonly SimBench mBench;
+        private readonly IDirectIO mPort;
 
         public PowerSensorWithEPM(IDirectIO directIOPort)
         {
-            mBench = BenchPort.BenchOf(directIOPort);
+            BenchPort.BenchOf(directIOPort);
+            mPort = directIOPort;
             NumAverages = 1;
             TimeOut_ms = 5000;
+        }
+
+        /// <summary>The bench, while the sensor is on it.</summary>
+        private SimBench Bench
+        {
+            get { return BenchPort.Answering(mPort); }
         }
 
         public PwrMtrChannel Channel { get; set; }
 
         private SimSensor Sensor
         {
-            get { return mBench.Sensors[(int)Channel]; }
+            get { return Bench.Sensors[(int)Channel]; }
         }
 
         public int Resolution { get; set; }
@@ -48,7 +55,7 @@ namespace Agilent.CalTest.MeasurementDrivers
 
         public bool ZeroMeter()
         {
-            Sensor.Zero(mBench.OutputPower_dBm(Frequency_MHz));
+            Sensor.Zero(Bench.OutputPower_dBm(Frequency_MHz));
             return true;
         }
 
@@ -60,19 +67,26 @@ namespace Agilent.CalTest.MeasurementDrivers
 
         public double MeasPower()
         {
-            return Sensor.Measure_dBm(mBench.OutputPower_dBm(Frequency_MHz));
+            return Sensor.Measure_dBm(Bench.OutputPower_dBm(Frequency_MHz));
         }
     }
 
     /// <summary>The spectrum analyzer: its settings are kept as set, its marker reads the bench.</summary>
     public class XsaSpectrumAnalyzer : ISpectrumAnalyzer
     {
-        private readonly SimBench mBench;
+        private readonly IDirectIO mPort;
 
         public XsaSpectrumAnalyzer(IDirectIO directIOPort)
         {
-            mBench = BenchPort.BenchOf(directIOPort);
+            BenchPort.BenchOf(directIOPort);
+            mPort = directIOPort;
             Preset();
+        }
+
+        /// <summary>The bench, while the analyzer is on it.</summary>
+        private SimBench Bench
+        {
+            get { return BenchPort.Answering(mPort); }
         }
 
         public double SweepTime_s { get; set; }
@@ -95,8 +109,8 @@ namespace Agilent.CalTest.MeasurementDrivers
         public string MarkerFunction { get; set; }
         public string MarkerType { get; set; }
         public string Alignment { get; private set; }
-        public string ModelNumber { get { return mBench.Analyzer.Model; } }
-        public string OperationalStatusByte { get { return "0"; } }
+        public string ModelNumber { get { return Bench.Analyzer.Model; } }
+        public string OperationalStatusByte { get { return Bench.Analyzer.OperationStatus.ToString(); } }
         public double PreampMinFreq_MHz { get { return 0.1; } }
         public double PreampMaxFreq_Mhz { get { return 3600; } }
         public bool ReferenceFrequencyLocked { get { return true; } }
@@ -143,10 +157,10 @@ namespace Agilent.CalTest.MeasurementDrivers
         public double MarkerRead()
         {
             double window = Math.Max(FrequencySpan_MHz / 2, ResolutionBandwidth_MHz);
-            if (Math.Abs(mBench.Dut.Frequency_MHz - Frequency_MHz) > window)
-                return mBench.Analyzer.NoiseFloor_dBm;
-            double level = mBench.OutputPower_dBm(mBench.Dut.Frequency_MHz);
-            return Math.Max(level, mBench.Analyzer.NoiseFloor_dBm);
+            if (Math.Abs(Bench.Dut.Frequency_MHz - Frequency_MHz) > window)
+                return Bench.Analyzer.NoiseFloor_dBm;
+            double level = Bench.OutputPower_dBm(Bench.Dut.Frequency_MHz);
+            return Math.Max(level, Bench.Analyzer.NoiseFloor_dBm);
         }
     }
 }

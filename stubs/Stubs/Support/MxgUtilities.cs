@@ -235,10 +235,10 @@ namespace Agilent.Apa.MfgTools.MxgUtils
             return new List<double>(SynthBandcrossFreqDefaults_kHz);
         }
 
-        /// <summary>Name of the attenuator correction array for step arrayNum (5 dB per step), e.g. "RF: ATTEN 55DB".</summary>
+        /// <summary>Name of the op-amp band attenuator correction array for step arrayNum (5 dB per step), e.g. "RF: OPAMP ATTEN 55DB".</summary>
         public static string getOpAmpAttenArrayName(IMxgAdjustment dut, int arrayNum)
         {
-            return (isRf(dut) ? "RF" : "MW") + ": ATTEN " + (arrayNum * 5).ToString(CultureInfo.InvariantCulture) + "DB";
+            return (isRf(dut) ? "RF" : "MW") + ": OPAMP ATTEN " + (arrayNum * 5).ToString(CultureInfo.InvariantCulture) + "DB";
         }
 
         /// <summary>
