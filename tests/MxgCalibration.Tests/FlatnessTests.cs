@@ -144,11 +144,16 @@ namespace MxgCalibration.Tests
         [Fact]
         public void Cal251ApproximatesTheChannelPhaseFromTheUpcMagnitudes()
         {
+            // The bypass flatness (millidB) falls 0.15 dB from 50 to 1000 MHz.
             Bench bench = new Bench();
+            bench.Array("UPCC: BYPASS RF CHAIN INDEX").Clear();
+            bench.Array("UPCC: BYPASS RF CHAIN INDEX").AddRange(new double[] { 50000, 1000000, 6000000 });
+            bench.Array("UPCC: BYPASS FLATNESS").Clear();
+            bench.Array("UPCC: BYPASS FLATNESS").AddRange(new double[] { 0, -150, -900 });
             Assert.Equal(PrimaryOutcome.Pass, bench.Run(251));
 
-            // Band 0 runs from 50 to 320 MHz in 10 MHz steps; the bypass flatness falls 0.15 dB
-            // from 50 to 1000 MHz; magnitudes are linear, over the mean of the middle two.
+            // Band 0 runs from 50 to 320 MHz in 10 MHz steps; magnitudes are linear, over the
+            // mean of the middle two.
             Func<double, double> linear = f_MHz => Math.Pow(10, -0.15 * (f_MHz - 50) / 950 / 20);
             List<double> magnitude = bench.Array("UPCC: BYPASS FLATNESS MAGNITUDE 0");
             List<double> phase = bench.Array("UPCC: BYPASS FLATNESS PHASE 0");
