@@ -14,7 +14,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration
     /// </summary>
     [CalTestAlgorithmAttribute(146, "Cal Array Defaults", default(OperationTypeEnum), default(OperationRecoverTypeEnum))]
     [System.ComponentModel.DesignerCategoryAttribute("Code")]
-    public class CalArrayDefault : Agilent.CalTest.Modules.MxgCalibration.MxgAdjustmentBase {
+    public class CalArrayDefault : Agilent.CalTest.Modules.MxgCalibration.Measurements.MxgAdjustmentBase {
         
         protected System.Collections.Generic.List<double> mBbIqGainPowerBoostPower;
         

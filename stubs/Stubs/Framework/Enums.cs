@@ -8,7 +8,8 @@ namespace Agilent.TMFramework.ComponentModel
     public enum PrimaryOutcome
     {
         NotRun = 0, NotAttempted = 0, NotTestedYet = 0,
-        Pass = 1, Passed = 1, Success = 1, Completed = 1, Done = 1,
+        Pass = 1, Passed = 1, Success = 1,
+        Completed = 14, Done = 14,
         Fail = 2, Failed = 2, Failure = 2,
         Abort = 3, Aborted = 3, UserAbort = 3, Cancel = 3, Cancelled = 3,
         Error = 4,
