@@ -84,6 +84,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration
         
         protected override void UserSetup() {
             base.UserSetup();
+            this.CalibrationBegin();
             // The two BB IQ arrays are taken for read-write here so UserRun can overwrite them in
             // place.
             if (!this.mUPCCalDefault)
@@ -255,7 +256,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration
                 }
 
                 lineNumber++;
-                currentLine = reader.ReadLine();
+                currentLine = this.ReadLine(reader);
             }
             
             // Set after the whole list is parsed, so the total counts every array before any is
@@ -740,11 +741,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration
         }
 
         /// <summary>
-        /// Removes every double quote and trims, so quoted CSV fields read like plain ones.
+        /// Removes every double quote and trims, so quoted CSV fields read like plain ones. Null at
+        /// the end of the input, which ends the master list loop.
         /// </summary>
         protected string ReadLine(System.IO.TextReader fileContents)
         {
             string line = fileContents.ReadLine();
+            if (line == null)
+                return null;
             int index = line.IndexOf("\"");
             while (index >= 0)
             {
