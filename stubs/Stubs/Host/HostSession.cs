@@ -42,7 +42,8 @@ namespace Stubs.Host
 
         /// <summary>
         /// Runs one operation: assemble, setup, run, cleanup. The cal arrays it took for
-        /// read-write are written back when the run passed. An exception ends the run with Error.
+        /// read-write are written back when the run passed. An exception ends the run with Error,
+        /// which the measurement's status shows to its cleanup.
         /// </summary>
         public PrimaryOutcome Run(int operationId, out TmrMeasurementModule measurement)
         {
@@ -61,6 +62,7 @@ namespace Stubs.Host
             {
                 LoggingUtils.Output.WriteLine("EXCEPTION in operation " + operationId + ": " + ex);
                 outcome = PrimaryOutcome.Error;
+                measurement.Status = outcome;
             }
             try
             {
