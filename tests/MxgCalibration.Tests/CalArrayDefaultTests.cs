@@ -94,7 +94,7 @@ namespace MxgCalibration.Tests
         [Fact]
         public void DefaultsTheArraysTheMasterListSelectsForTheUpc()
         {
-            Bench bench = UpcBench("5");
+            Bench bench = UpcBench("1");
             Dictionary<string, List<double>> seed = bench.Sim.Dut.CalArrays.ToDictionary(a => a.Key, a => a.Value);
 
             Assert.Equal(PrimaryOutcome.Pass, bench.Run(145));
@@ -117,8 +117,8 @@ namespace MxgCalibration.Tests
         {
             // A type B UPC: the 1.10 attenuator tables claim their arrays on later firmware,
             // and MXG MAX POWER is defaulted only with option 1EA.
-            Bench newFw = UpcBench("2", "B.01.20", "1EA");
-            Bench oldFw = UpcBench("2", "B.01.05");
+            Bench newFw = UpcBench("3", "B.01.20", "1EA");
+            Bench oldFw = UpcBench("3", "B.01.05");
             foreach (Bench bench in new[] { newFw, oldFw })
                 foreach (string name in new[] { "RF CHAIN INDEX", "BYPASS RF CHAIN INDEX", "BYPASS FLATNESS", "ATTEN STEP LATCH", "MAX CAL FREQ", "ATTEN STEP SELECTION", "ATTEN STEP FLATNESS", "QUIESCENT TEMP", "RF FLATNESS CONFIG", "ATTEN FLATNESS CONFIG", "ABSOLUTE POWER CONFIG", "ATTEN STEP BASE", "POWER OFFSET" })
                     if (!bench.Sim.Dut.CalArrays.ContainsKey("UPCB: " + name))
@@ -134,7 +134,7 @@ namespace MxgCalibration.Tests
             Assert.Equal(Enumerable.Repeat(0.0, 2074), oldFw.Array("UPCB: ATTEN STEP FLATNESS"));
             Assert.Equal(new[] { -1.0 }, oldFw.Array("UPCB: MXG MAX POWER"));
             Assert.Equal(new[] { 6600000.0 }, oldFw.Array("UPCB: LO FREQ"));
-            // The internal UPC's lines (HWID 4 and above) and type A's leave their arrays alone.
+            // The internal UPC's lines (HWID below 2) and type A's leave their arrays alone.
             Assert.Equal(new[] { -1.0 }, oldFw.Array("UPC: LO FREQ"));
             Assert.Equal(new[] { -1.0 }, oldFw.Array("UPCA: LO FREQ"));
         }
@@ -142,10 +142,10 @@ namespace MxgCalibration.Tests
         [Fact]
         public void ReadsEveryMasterListLineTrimmedAndUnquoted()
         {
-            Bench bench = UpcBench("4");
+            Bench bench = UpcBench("0");
             bench.Start();
             ListedUpcDefaults op = new ListedUpcDefaults(bench.Module);
-            op.MasterList = "' UPC defaults\n   ' an indented comment\n \n\"UPC__LO_FREQ\", \"UPC\",,,UPC,GreaterOrEqual,,4\n";
+            op.MasterList = "' UPC defaults\n   ' an indented comment\n \n\"UPC__LO_FREQ\", \"UPC\",,,UPC,LessThan,,2\n";
 
             Assert.Equal(PrimaryOutcome.Pass, op.Run());
             Assert.Equal(new[] { 6600000.0 }, bench.Array("UPC: LO FREQ"));
