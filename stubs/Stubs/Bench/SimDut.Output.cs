@@ -35,7 +35,7 @@ namespace Stubs.Bench
         /// <summary>The level at the RF output, in dBm.</summary>
         public double OutputLevel_dBm
         {
-            get { return SettingValue("POW", -135); }
+            get { return SettingValue("POW", -135) + UpcLevel_dB(); }
         }
 
         public bool Unleveled
@@ -46,6 +46,7 @@ namespace Stubs.Bench
         /// <summary>Voltage of an analog bus node, averaged, scaled and offset.</summary>
         public double ReadAbus(string node, int numAverages, double scale, double offset)
         {
+            double? synth = SynthAbus_V(node); if (synth.HasValue) return synth.Value * scale + offset;
             return offset;
         }
     }
