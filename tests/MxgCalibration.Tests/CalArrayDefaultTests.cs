@@ -119,10 +119,6 @@ namespace MxgCalibration.Tests
             // and MXG MAX POWER is defaulted only with option 1EA.
             Bench newFw = UpcBench("3", "B.01.20", "1EA");
             Bench oldFw = UpcBench("3", "B.01.05");
-            foreach (Bench bench in new[] { newFw, oldFw })
-                foreach (string name in new[] { "RF CHAIN INDEX", "BYPASS RF CHAIN INDEX", "BYPASS FLATNESS", "ATTEN STEP LATCH", "MAX CAL FREQ", "ATTEN STEP SELECTION", "ATTEN STEP FLATNESS", "QUIESCENT TEMP", "RF FLATNESS CONFIG", "ATTEN FLATNESS CONFIG", "ABSOLUTE POWER CONFIG", "ATTEN STEP BASE", "POWER OFFSET" })
-                    if (!bench.Sim.Dut.CalArrays.ContainsKey("UPCB: " + name))
-                        bench.Sim.Dut.CalArrays["UPCB: " + name] = bench.Sim.Dut.StoredCalArrays["UPCB: " + name] = new List<double> { -1 };
 
             Assert.Equal(PrimaryOutcome.Pass, newFw.Run(145));
             Assert.Equal(Enumerable.Range(0, 122).Select(i => 2.0 * i), newFw.Array("UPCB: ATTEN STEP LATCH"));
