@@ -121,12 +121,12 @@ namespace MxgCalibration.Tests
             Bench oldFw = UpcBench("3", "B.01.05");
 
             Assert.Equal(PrimaryOutcome.Pass, newFw.Run(145));
-            Assert.Equal(Enumerable.Range(0, 122).Select(i => 2.0 * i), newFw.Array("UPCB: ATTEN STEP LATCH"));
+            Assert.Equal(Enumerable.Repeat(1.0, 40), newFw.Array("UPCB: ATTEN STEP SELECTION"));
             Assert.Equal(Enumerable.Repeat(-500.0, 2074), newFw.Array("UPCB: ATTEN STEP FLATNESS"));
             Assert.Equal(new[] { 18000.0 }, newFw.Array("UPCB: MXG MAX POWER"));
 
             Assert.Equal(PrimaryOutcome.Pass, oldFw.Run(145));
-            Assert.Equal(Enumerable.Range(0, 122).Select(i => 1.0 * i), oldFw.Array("UPCB: ATTEN STEP LATCH"));
+            Assert.Equal(Enumerable.Repeat(0.0, 40), oldFw.Array("UPCB: ATTEN STEP SELECTION"));
             Assert.Equal(Enumerable.Repeat(0.0, 2074), oldFw.Array("UPCB: ATTEN STEP FLATNESS"));
             Assert.Equal(new[] { -1.0 }, oldFw.Array("UPCB: MXG MAX POWER"));
             Assert.Equal(new[] { 6600000.0 }, oldFw.Array("UPCB: LO FREQ"));
