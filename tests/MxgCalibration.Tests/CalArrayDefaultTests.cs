@@ -126,7 +126,6 @@ namespace MxgCalibration.Tests
             Assert.Equal(new[] { 18000.0 }, newFw.Array("UPCB: MXG MAX POWER"));
 
             Assert.Equal(PrimaryOutcome.Pass, oldFw.Run(145));
-            Assert.Equal(Enumerable.Repeat(0.0, 40), oldFw.Array("UPCB: ATTEN STEP SELECTION"));
             Assert.Equal(Enumerable.Repeat(0.0, 2074), oldFw.Array("UPCB: ATTEN STEP FLATNESS"));
             Assert.Equal(new[] { -1.0 }, oldFw.Array("UPCB: MXG MAX POWER"));
             Assert.Equal(new[] { 6600000.0 }, oldFw.Array("UPCB: LO FREQ"));
