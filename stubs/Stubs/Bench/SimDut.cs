@@ -271,6 +271,7 @@ namespace Stubs.Bench
             if (SynthCommand(key, argument)) return true;
             if (PowerCommand(key, argument)) return true;
             if (UpcCommand(key, argument)) return true;
+            if (AmCommand(key, argument)) return true;
             return false;
         }
     }
