@@ -261,6 +261,7 @@ namespace Stubs.Bench
         {
             string a = SynthQuery(key, argument); if (a != null) return a;
             string power = PowerQuery(key, argument); if (power != null) return power;
+            string flat = FlatnessQuery(key, argument); if (flat != null) return flat;
             return null;
         }
 
@@ -269,6 +270,7 @@ namespace Stubs.Bench
         {
             if (SynthCommand(key, argument)) return true;
             if (PowerCommand(key, argument)) return true;
+            if (FlatnessCommand(key, argument)) return true;
             return false;
         }
     }
