@@ -1,6 +1,5 @@
-using System;using System.Collections;using System.ComponentModel;using System.Data;using System.Windows.Forms;using System.Drawing;using System.Globalization;using System.Threading;using System.Diagnostics;
 
-using Agilent.CalTest.FlatnessModules;using Agilent.CalTest.ModuleCommon;using Agilent.CalTest.FlatnessModules.Marc.Generic;using Agilent.CalTest.MeasurementDrivers.Action;using Agilent.CalTest.MeasurementDrivers.PowerSensor;using Agilent.CalTest.MeasurementDrivers.Generic;
+using Agilent.CalTest.ModuleCommon;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements {
    /// <summary>
