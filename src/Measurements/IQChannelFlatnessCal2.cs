@@ -415,7 +415,6 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 List<double> rfPhase = new List<double>();
                 List<double> rfFreq = new List<double>();
                 List<double> correction = new List<double>();
-                MxgUtilities.initArray(rfMag, numPoints, 1);
                 MxgUtilities.initArray(rfPhase, numPoints, 0);
                 MxgUtilities.initArray(rfFreq, numPoints, 0);
                 MxgUtilities.initArray(correction, numPoints, 0);
@@ -471,7 +470,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     if (Math.Abs(freq_Hz - cw_Hz) <= maxOffset_Hz)
                     {
                         SetOffset(freq_Hz - cw_Hz);
-                        correction[idx] = reference_dBm - MeasPowerDbm(freq_Hz) + carry_dB;
+                        double pwr = MeasPowerDbm(freq_Hz);
+                        correction[idx] = reference_dBm - pwr + carry_dB;
+
+                        logMsg = string.Format(CultureInfo.InvariantCulture, "{0,-4}\t, {1,-9:f3}\t,{2,-7:f4}\t,{3,-7:f4}", idx, freq_Hz / 1e6, pwr, correction[idx]);
+                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, logMsg);
                     }
                     else
                     {
