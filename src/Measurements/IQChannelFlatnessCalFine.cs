@@ -1,4 +1,3 @@
-
 using Agilent.CalTest.ModuleCommon;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements {
