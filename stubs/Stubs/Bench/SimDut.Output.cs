@@ -47,7 +47,7 @@ namespace Stubs.Bench
         public double ReadAbus(string node, int numAverages, double scale, double offset)
         {
             double? synth = SynthAbus_V(node); if (synth.HasValue) return synth.Value * scale + offset;
-            double? flat = FlatnessAbus(node); if (flat.HasValue) return flat.Value * scale + offset;
+            double? a = FlatnessAbus(node); if (a.HasValue) return a.Value * scale + offset;
             return offset;
         }
     }

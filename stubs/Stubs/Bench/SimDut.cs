@@ -261,7 +261,7 @@ namespace Stubs.Bench
         {
             string a = SynthQuery(key, argument); if (a != null) return a;
             string power = PowerQuery(key, argument); if (power != null) return power;
-            string flat = FlatnessQuery(key, argument); if (flat != null) return flat;
+            string flatness = FlatnessQuery(key, argument); if (flatness != null) return flatness;
             return null;
         }
 
