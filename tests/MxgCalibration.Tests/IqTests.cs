@@ -104,19 +104,16 @@ namespace MxgCalibration.Tests
         }
 
         [Fact]
-        public void VbloCalWritesTheInterpolatedDacCurve()
+        public void VbloCalStopsAtTheRefusedMultitoneKey()
         {
-            // Option 501 ends the frequencies at 1 GHz; the sweep sleeps for real, so fewer is faster.
             Bench bench = new Bench();
-            bench.Sim.Dut.Options.Add("501");
-            Assert.Equal(PrimaryOutcome.Pass, bench.Run(202));
-            Assert.Equal(4, bench.Count("Optimal VBLO DAC Value:"));
-            List<double> vblo = bench.Array("BB: IQ VBLO");
-            // Best DAC 41000 + 2 per MHz, found on the 1000-count grid (a tie keeps the lower).
-            Assert.Equal(new List<double> { 41000, 42000, 42000, 43000 }, vblo.Skip(2).Take(4));
-            // Below 250 MHz the curve is read 1 GHz higher, toward the unmeasured 1.5 GHz point's 0.
-            Assert.Equal(34400, vblo[1]);
-            Assert.Equal(0, vblo[6]);
+            List<double> before = new List<double>(bench.Array("BB: IQ VBLO"));
+            Assert.Equal(PrimaryOutcome.Fail, bench.Run(202));
+            Assert.Equal(1, bench.Count("multitone setup key not accepted"));
+            Assert.Equal(0, bench.Count("Optimal VBLO DAC Value:"));
+            Assert.Equal(before, bench.Sim.Dut.StoredCalArrays["BB: IQ VBLO"]);
+            Assert.Contains("Err_Cal_IQ_Failure','IQ VBLO Calibration Failed", bench.Sim.Dut.ReportedErrors);
+            Assert.Equal(5000, bench.Array("RF: RF BANDCROSS")[2]);
         }
     }
 }

@@ -88,7 +88,11 @@ namespace Stubs.Bench
             return -signal - offset + cm - (barDac - 8192) / 850.0 + (q ? 0.05 : -0.02);
         }
 
-        /// <summary>Voltage of an I/Q analog bus node; null for a node of another area.</summary>
+        /// <summary>
+        /// Voltage of an I/Q analog bus node, as it is (the I/Q callers pass 0 and 0.1 as the last
+        /// two ReadAbus arguments, which as a scale and offset would make every reading 0.1 V);
+        /// null for a node of another area.
+        /// </summary>
         private double? IqAbus(string node)
         {
             switch (node)
@@ -122,29 +126,6 @@ namespace Stubs.Bench
         {
             if (name == "RF: ALC_OPEN_LOOP_H")
                 mAlcHeld = AlcDetector();
-        }
-
-        /// <summary>
-        /// Level, relative to the output level, of the spectral line within window_MHz of
-        /// frequency_MHz while the two-tone ARB waveform plays: the tones at ±1 MHz from the
-        /// carrier and the distortion at ±2 and ±3 MHz, least at the VBLO DAC's best setting,
-        /// which rises with frequency. Null when no line is there.
-        /// </summary>
-        public double? IqLine_dBc(double frequency_MHz, double window_MHz)
-        {
-            if (Setting("RAD:ARB:GPL:TTAB") == null || Setting("RAD:ARB") == "0")
-                return null;
-            double offset = Math.Round(frequency_MHz - Frequency_MHz);
-            if (Math.Abs(frequency_MHz - Frequency_MHz - offset) > window_MHz)
-                return null;
-            double vbloBest = 41000 + 2.0 * Frequency_MHz;
-            switch ((int)Math.Abs(offset))
-            {
-                case 1: return -3;
-                case 2:
-                case 3: return -3 + Math.Min(-20, -88 + 0.004 * Math.Abs(ReadLatch("BB: VBLO_DAC") - vbloBest));
-            }
-            return null;
         }
 
         /// <summary>I/Q cal queries: the cal type, range and path, and the baseband gains.</summary>

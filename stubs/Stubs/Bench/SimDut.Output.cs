@@ -12,10 +12,9 @@ namespace Stubs.Bench
         /// <summary>User flatness table: frequency (Hz) and correction (dB).</summary>
         public readonly List<KeyValuePair<double, double>> UserFlatness = new List<KeyValuePair<double, double>>();
 
-        /// <summary>Highest frequency: 20 GHz on a microwave model, 1 GHz with option 501, else 6 GHz.</summary>
         public double MaxFrequency_MHz
         {
-            get { return IsuWave ? 20000 : Options.Contains("501") ? 1000 : 6000; }
+            get { return IsuWave ? 20000 : Options.Contains("503") ? 3000 : 6000; }
         }
 
         public double MinFrequency_MHz
@@ -30,13 +29,13 @@ namespace Stubs.Bench
 
         public double Frequency_MHz
         {
-            get { return SettingValue("FREQ", 1e9) / 1e6; }
+            get { return SettingValue("FREQ", 1e9) / 1e6 + ArbOffset_MHz(); }
         }
 
         /// <summary>The level at the RF output, in dBm.</summary>
         public double OutputLevel_dBm
         {
-            get { return SettingValue("POW", -135); }
+            get { return SettingValue("POW", -135) + UpcLevel_dB() + AmLevel_dB() + FlatnessLevel_dB(); }
         }
 
         public bool Unleveled
@@ -44,13 +43,16 @@ namespace Stubs.Bench
             get { return false; }
         }
 
-        /// <summary>
-        /// Voltage of an analog bus node, averaged: each area's file answers its own nodes (one
-        /// line each below); a node no area knows reads the offset.
-        /// </summary>
+        /// <summary>Voltage of an analog bus node (one case a node; others read 0 V), averaged, scaled and offset.</summary>
         public double ReadAbus(string node, int numAverages, double scale, double offset)
         {
+            double? synth = SynthAbus_V(node); if (synth.HasValue) return synth.Value * scale + offset;
+            double? a = FlatnessAbus(node); if (a.HasValue) return a.Value * scale + offset;
             double? iq = IqAbus(node); if (iq.HasValue) return iq.Value;
+            switch (node)
+            {
+                case "RF: OPAMP_BAND": return OpAmpBandAbus_V() * scale + offset;
+            }
             return offset;
         }
     }

@@ -106,7 +106,6 @@ namespace Stubs.Bench
         public void WriteLatch(string name, double value)
         {
             Latches[name] = (long)Math.Round(value);
-            IqLatchWritten(name);
         }
 
         public string Read()
@@ -260,6 +259,10 @@ namespace Stubs.Bench
         /// <summary>Queries of the parts of the bench that later files add; null when none.</summary>
         private string ExtraQuery(string key, string argument)
         {
+            string a = SynthQuery(key, argument); if (a != null) return a;
+            string power = PowerQuery(key, argument); if (power != null) return power;
+            string u = UpcQuery(key, argument); if (u != null) return u;
+            string flatness = FlatnessQuery(key, argument); if (flatness != null) return flatness;
             string iq = IqQuery(key, argument); if (iq != null) return iq;
             return null;
         }
@@ -267,6 +270,11 @@ namespace Stubs.Bench
         /// <summary>Commands of the parts of the bench that later files add; false when none.</summary>
         private bool ExtraCommand(string key, string argument)
         {
+            if (SynthCommand(key, argument)) return true;
+            if (PowerCommand(key, argument)) return true;
+            if (UpcCommand(key, argument)) return true;
+            if (AmCommand(key, argument)) return true;
+            if (FlatnessCommand(key, argument)) return true;
             if (IqCommand(key, argument)) return true;
             return false;
         }
