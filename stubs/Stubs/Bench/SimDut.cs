@@ -106,6 +106,7 @@ namespace Stubs.Bench
         public void WriteLatch(string name, double value)
         {
             Latches[name] = (long)Math.Round(value);
+            IqLatchWritten(name);
         }
 
         public string Read()
