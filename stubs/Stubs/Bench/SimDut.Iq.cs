@@ -1,8 +1,9 @@
 // Simulated instrument: the DUT's I/Q modulator (see SimDut.cs). Its analog bus nodes follow the
 // I/Q latches by simple relations: the baseband ADCs see the ARB data through the gain DACs plus
 // the offset DACs and the external input; the ALC loop integrator sees the RF envelope power of the
-// modulator, whose offsets, quadrature and gain imbalance vary with frequency; the external
-// outputs carry the baseband with their common-mode and offset DACs.
+// modulator, whose offsets, quadrature and gain imbalance vary with frequency, against the level
+// the ALC held when it was opened or the RF switched; the external outputs carry the baseband with
+// their common-mode and offset DACs.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
