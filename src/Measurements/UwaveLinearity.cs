@@ -7,7 +7,6 @@ using Agilent.Etms.MeasurementDrivers.SS.Interfaces;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
 using Agilent.CalTest.Common.CommonTypes;
 using System.ComponentModel;
-using Agilent.CalTest.Modules.MxgCalibration.ModuleInterfaces;
 using Agilent.CalTest.ModuleCommon;
 using Agilent.Etms.Drivers.Interfaces;
 using Agilent.TMDeveloper.ComponentModel.Common;

@@ -8,7 +8,6 @@ using Agilent.SA.Drivers.Interfaces;
 using Agilent.PM.Drivers.Interfaces;
 using Agilent.Apa.MfgTools.MxgUtils;
 using Agilent.CalTest.ModuleCommon.Abstract;
-using Agilent.CalTest.Modules.MxgCalibration.ModuleInterfaces;
 using Agilent.CalTest.Common.CommonTypes;
 using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.Gondor.Base;

@@ -35,7 +35,7 @@ namespace Stubs.Bench
         /// <summary>The level at the RF output, in dBm.</summary>
         public double OutputLevel_dBm
         {
-            get { return SettingValue("POW", -135); }
+            get { return SettingValue("POW", -135) + AlcLevel_dB(); }
         }
 
         public bool Unleveled
@@ -43,10 +43,11 @@ namespace Stubs.Bench
             get { return false; }
         }
 
-        /// <summary>Voltage of an analog bus node, averaged, scaled and offset.</summary>
+        /// <summary>Voltage of an analog bus node, averaged, scaled and offset; each area answers its own nodes.</summary>
         public double ReadAbus(string node, int numAverages, double scale, double offset)
         {
-            return offset;
+            double? volts = AlcAbus(node);
+            return volts.HasValue ? volts.Value * scale + offset : offset;
         }
     }
 }

@@ -265,6 +265,7 @@ namespace Stubs.Bench
         /// <summary>Commands of the parts of the bench that later files add; false when none.</summary>
         private bool ExtraCommand(string key, string argument)
         {
+            if (AlcCommand(key)) return true;
             return false;
         }
     }

@@ -1,0 +1,97 @@
+// Simulated instrument: the DUT's level control (ALC), by simple relations (see SimDut.cs).
+// The firmware owns the ALC reference DAC: a new POW or FREQ drops the latch, and the output
+// is then the programmed POW. Once an operation writes the reference DAC latch itself, the
+// output follows it at about 800 counts per dB; the detector offset, bulk-R and (microwave)
+// log breakpoint DACs bend the low, high and upper-middle parts of that curve, each exactly
+// straight at a frequency-dependent setting. The step attenuator then takes its loss.
+using System;
+
+namespace Stubs.Bench
+{
+    public partial class SimDut
+    {
+        /// <summary>The platform's ALC reference DAC latch.</summary>
+        public string AlcRefDacLatch
+        {
+            get { return IsuWave ? "MW: ALC_LVL_DAC" : "RF: ALC_REF_DAC"; }
+        }
+
+        /// <summary>True while an operation drives the ALC reference DAC latch.</summary>
+        public bool AlcRefDacOverride
+        {
+            get { return Latches.ContainsKey(AlcRefDacLatch); }
+        }
+
+        /// <summary>A new level or frequency hands the reference DAC back to the firmware.</summary>
+        private bool AlcCommand(string key)
+        {
+            if (key == "POW" || key == "FREQ")
+                Latches.Remove(AlcRefDacLatch);
+            return false;
+        }
+
+        /// <summary>
+        /// Level (dBm) the ALC holds at reference DAC x: 1 - 0.5 dB/GHz at mid scale (32768),
+        /// then k dB per count, the slope changed by a relative amount below b1 (detector
+        /// offset), between b2 and b3 (log breakpoint) and above b3 (bulk-R).
+        /// </summary>
+        public double AlcLevel_dBm(double x)
+        {
+            double f = Frequency_MHz / 1000;
+            double k = (1 + 0.005 * f) / 800;
+            double b1 = 19000, b2 = 38000, b3 = 38000, low, high, bkpt = 0;
+            if (IsuWave)
+            {
+                b1 = f < 2 ? 20000 : 25000;
+                b2 = f < 2 ? 30000 : 36000;
+                b3 = f < 2 ? 40000 : 43000;
+                low = -0.0008 * (ReadLatch("MW: DET_OFFSET_DAC") - (2600 - 10 * f));
+                high = -0.00048 * (ReadLatch("MW: ALC_BULK_R_DAC") - (1800 + 20 * f));
+                bkpt = 0.00024 * (ReadLatch("MW: LOG_BREAKPT_DAC") - (2000 + 30 * f));
+            }
+            else
+            {
+                low = -0.008 * (ReadLatch("RF: ALC_DETECTOR_OFFSET_DAC") - (1900 + 20 * f));
+                high = 0.00024 * (ReadLatch("RF: ALC_BULK_R_DAC") - (2200 - 15 * f));
+            }
+            return 1 - 0.5 * f + k * (x - 32768 - low * Math.Max(0, b1 - x)
+                + bkpt * (Math.Min(Math.Max(x, b2), b3) - b2) + high * Math.Max(0, x - b3));
+        }
+
+        /// <summary>Loss of the step attenuator when in the path (not bypassed, setting 0 dB or more).</summary>
+        public double AttenLoss_dB()
+        {
+            double atten = SettingValue("POW:ATT", 0);
+            if (Setting("POW:ATT:BYP") == "1" || atten < 0)
+                return 0;
+            return 1.01 * atten + 0.3 + 0.1 * Frequency_MHz / 1000;
+        }
+
+        /// <summary>The ALC's change of the output from the programmed POW; 0 while the firmware owns it.</summary>
+        private double AlcLevel_dB()
+        {
+            if (!AlcRefDacOverride)
+                return 0;
+            return AlcLevel_dBm(ReadLatch(AlcRefDacLatch)) - AttenLoss_dB() - SettingValue("POW", -135);
+        }
+
+        /// <summary>
+        /// The ALC's analog bus nodes (volts): the loop integrator, 1 V + 80 mV/dB of the level at
+        /// the ALC, and the detector, -10 mV per mW there. Null for other nodes.
+        /// </summary>
+        private double? AlcAbus(string node)
+        {
+            double level = AlcRefDacOverride ? AlcLevel_dBm(ReadLatch(AlcRefDacLatch)) : OutputLevel_dBm;
+            switch (node)
+            {
+                case "RF: ALC_LOOP_INT":
+                case "MW: INT_OUT":
+                    return 1.0 + 0.08 * level;
+                case "RF: ALC_DET":
+                case "MW: DET_LVL":
+                    return -0.01 * Math.Pow(10, level / 10);
+            }
+            return null;
+        }
+    }
+}
