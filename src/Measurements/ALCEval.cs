@@ -746,8 +746,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 
                 ind++;
             }
-            string filename = ConfigurationService.WorkingDirectory + @"//" + RunName + mEvalDac.ToString() + "Flatness.csv";
-            string filename2 = ConfigurationService.WorkingDirectory + @"//" + RunName + mEvalDac.ToString() + "Linearity.csv";
+            string filename = Path.Combine(ConfigurationService.WorkingDirectory, RunName + mEvalDac.ToString() + "Flatness.csv");
+            string filename2 = Path.Combine(ConfigurationService.WorkingDirectory, RunName + mEvalDac.ToString() + "Linearity.csv");
             StreamWriter swr1 = new StreamWriter(filename2);
             StreamWriter swr2 = new StreamWriter(filename);
             string RawN;
@@ -935,7 +935,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 ind++;
             }
 
-            String filename = ConfigurationService.WorkingDirectory + @"//" + RunName + mEvalDac.ToString() + "RawDataMHz.csv";
+            String filename = Path.Combine(ConfigurationService.WorkingDirectory, RunName + mEvalDac.ToString() + "RawDataMHz.csv");
             StreamWriter swr = new StreamWriter(filename);
             
             for (i = 0; i < mPowerCsvTable.Count; i++)
@@ -960,7 +960,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             String RawN = "DetV";
 
             //Overwrite the start off the content
-            FileStream fs = new FileStream(ConfigurationService.WorkingDirectory + @"//" + RunName + "RawDataMHz.csv", FileMode.Create);
+            FileStream fs = new FileStream(Path.Combine(ConfigurationService.WorkingDirectory, RunName + "RawDataMHz.csv"), FileMode.Create);
 
             StreamWriter swr = new StreamWriter(fs);
 
@@ -985,8 +985,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             String RawN = "";
 
             //Overwrite the start off the content
-            FileStream fsSlopes = new FileStream(ConfigurationService.WorkingDirectory + @"//" + RunName + "Slope" + EvalDac.ToString() + freq_mhz.ToString() + "MHz.csv", FileMode.Create);
-            FileStream fsPower = new FileStream(ConfigurationService.WorkingDirectory + @"//" + RunName + "RawData" + EvalDac.ToString() + freq_mhz.ToString() + "MHz.csv", FileMode.Create);
+            FileStream fsSlopes = new FileStream(Path.Combine(ConfigurationService.WorkingDirectory, RunName + "Slope" + EvalDac.ToString() + freq_mhz.ToString() + "MHz.csv"), FileMode.Create);
+            FileStream fsPower = new FileStream(Path.Combine(ConfigurationService.WorkingDirectory, RunName + "RawData" + EvalDac.ToString() + freq_mhz.ToString() + "MHz.csv"), FileMode.Create);
 
             StreamWriter sWriterSlopes = new StreamWriter(fsSlopes);
             StreamWriter sWriterPower = new StreamWriter(fsPower);

@@ -93,7 +93,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             this.mPowerSensor.Reset();
             this.mDut.WriteDevice("OUTput:MODulation:STATe OFF");
             isDigital = this.mDut.IsDigital;
-            this.Status = (PrimaryOutcome)3;
+            this.Status = PrimaryOutcome.Passed;
             // Cannot put Dig ON if source is in Std-By mode or RF is not ON
             if (isDigital == true)
                 this.mDut.DigModState = false;
@@ -355,17 +355,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 #endregion
 
                 #region Create List of T/C DAC
-                // Only the RF branch sizes mMeasuredMIDVPowerDigital, mAttenBypass and
-                // mDigitalDeltaArray, with one zero per chain index. On digital units
-                // mDigitalDeltaArray already holds the array read from the instrument, and these
-                // zeros are appended after it.
+                // Only the RF branch sizes mMeasuredMIDVPowerDigital and mAttenBypass, with one
+                // zero per chain index. On digital units mDigitalDeltaArray already holds the
+                // array read from the instrument, one entry per chain index.
                 mRefAtten = REFATTEN;
                 mFreqIndexCount = mRfChainIndexArray.Count;
                 for (int i = 0; i < mFreqIndexCount; i++)
                 {
                     mMeasuredMIDVPowerDigital.Add(0);
                     mAttenBypass.Add(0);
-                    mDigitalDeltaArray.Add(0);
                 }
                 #endregion
 
