@@ -21,14 +21,14 @@ namespace MxgCalibration.Tests
         {
             Bench rf = new Bench("N5182B", "B.01.20");
             List<System.Tuple<int, string, string>> ops = rf.Start().ListOperations();
-            Assert.Equal(new List<int> { 111, 147, 206 }, ops.Select(op => op.Item1).ToList());
+            Assert.Equal(new List<int> { 111, 120, 121, 147, 902, 901, 206 }, ops.Select(op => op.Item1).ToList());
             Assert.Equal("MOAB Alignments", ops[0].Item2);
-            Assert.Equal("Carronade Alignments", ops[2].Item2);
-            Assert.Equal("Back up Cal Files", ops[1].Item3);
+            Assert.Equal("Carronade Alignments", ops[6].Item2);
+            Assert.Equal("Back up Cal Files", ops[3].Item3);
 
             Bench mw = new Bench("N5183B", "A.01.05");
             ops = mw.Start().ListOperations();
-            Assert.Equal(new List<int> { 111, 147 }, ops.Select(op => op.Item1).ToList());
+            Assert.Equal(new List<int> { 111, 420, 421, 147, 902, 901 }, ops.Select(op => op.Item1).ToList());
             Assert.Equal("RF/uW Alignments", ops[0].Item2);
 
             Assert.DoesNotContain(111, Ids(new Bench("N5172B", "B.01.20")));

@@ -1,0 +1,138 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Agilent.CalTest.ModuleCommon;
+using Agilent.TMFramework.ComponentModel;
+using Xunit;
+
+namespace MxgCalibration.Tests
+{
+    /// <summary>Level control operations: 120, 420, 121, 421, 901, 902.</summary>
+    public class LevelControlTests
+    {
+        [Fact]
+        public void DerivedOperationsReportTheirOwnNumbers()
+        {
+            Bench mw = new Bench("N5183B", "A.01.05");
+            List<int> ids = mw.Start().ListOperations().Select(op => op.Item1).ToList();
+            Assert.Contains(420, ids);
+            Assert.Contains(421, ids);
+            Assert.DoesNotContain(120, ids);
+            foreach (int id in new int[] { 420, 421, 902 })
+                Assert.Equal(id, ((TmrMeasurementModule)mw.Module.GetCalTestAlgorithm(id)).OperationNumber);
+
+            List<int> rf = new Bench().Start().ListOperations().Select(op => op.Item1).ToList();
+            Assert.Contains(120, rf);
+            Assert.Contains(121, rf);
+            Assert.Contains(901, rf);
+            Assert.Contains(902, rf);
+            Assert.DoesNotContain(420, rf);
+        }
+
+        [Fact]
+        public void Linearity120SetsDetectorOffsetAndBulkRPerFrequency()
+        {
+            Bench bench = new Bench();
+            Assert.Equal(PrimaryOutcome.Pass, bench.Run(120));
+            // 6 GHz is the last chain index; the bench's DACs are straightest at 1900 + 20/GHz
+            // (detector offset) and 2200 - 15/GHz (bulk-R).
+            Assert.InRange(bench.Array("RF: ALC DET OFFSET")[19], 2015, 2025);
+            Assert.InRange(bench.Array("RF: ALC BULK_R")[19], 2090, 2130);
+            // Up to 3000 MHz only the 1000 MHz point counts.
+            Assert.InRange(bench.Array("RF: ALC DET OFFSET")[0], 1915, 1925);
+            Assert.Equal(bench.Array("RF: ALC DET OFFSET")[0], bench.Array("RF: ALC DET OFFSET")[12]);
+        }
+
+        [Fact]
+        public void Linearity420AlsoSetsTheLogBreakpoint()
+        {
+            Bench bench = new Bench("N5183B", "A.01.05");
+            Assert.Equal(PrimaryOutcome.Pass, bench.Run(420));
+            // 20 GHz: detector offset 2600 - 10/GHz, bulk-R 1800 + 20/GHz, breakpoint 2000 + 30/GHz.
+            Assert.InRange(bench.Array("MW: ALC DET OFFSET")[19], 2380, 2420);
+            Assert.InRange(bench.Array("MW: ALC BULK_R")[19], 2150, 2250);
+            Assert.InRange(bench.Array("MW: ALC LOG BREAKPT")[19], 2550, 2650);
+            Assert.InRange(bench.Array("MW: ALC LOG BREAKPT")[9], 2000, 2060);
+            Assert.Equal(0, bench.Count("Unalbe to linearize"));
+        }
+
+        [Fact]
+        public void AbsolutePower121MeasuresMidVernierAndAttenuatorSteps()
+        {
+            Bench bench = new Bench();
+            bench.Sim.Dut.Options.Add("651");
+            List<double> selection = new List<double>(bench.Sim.Dut.CalArray("RF: ALC SELECTION"));
+            Assert.Equal(PrimaryOutcome.Pass, bench.Run(121));
+
+            List<double> midV = bench.Array("RF: ALC REF DAC MIDV POWER");
+            Assert.Equal(0, midV[0]);
+            Assert.InRange(midV[8], 0.4, 0.8);
+            Assert.True(midV[19] < midV[8]);
+            for (int i = 1; i < 20; i++)
+            {
+                Assert.InRange(bench.Array("RF: ATTEN 0DB")[i], 0.29, 0.91);
+                Assert.InRange(bench.Array("RF: ATTEN 5DB")[i] - bench.Array("RF: ATTEN 0DB")[i], 0.049, 0.051);
+                // MIDV DIGITAL sits 768 counts (about 0.96 dB) below MIDV ANALOG.
+                Assert.InRange(bench.Array("RF: ALC DIGITAL MIDV DELTA")[i], -0.99, -0.95);
+            }
+            Assert.Equal(20, bench.Array("RF: ALC DIGITAL MIDV DELTA").Count);
+            Assert.Equal(selection, bench.Array("RF: ALC SELECTION"));
+            Assert.All(bench.Array("RF: ATTEN BYPASS"), v => Assert.Equal(0, v));
+        }
+
+        [Fact]
+        public void LowBandAbsolutePower421FindsTheMidVernierRefDac()
+        {
+            Bench bench = new Bench("N5183B", "A.01.05");
+            bench.Sim.LevelOffset_dB = 2;
+            Assert.Equal(PrimaryOutcome.Pass, bench.Run(421));
+
+            List<double> refDac = bench.Array("MW: ALC REF DAC MIDV ANALOG");
+            for (int i = 1; i <= 5; i++)
+            {
+                // 2 dB high at the seed: about 1600 counts lower gives the 0 dBm target.
+                Assert.InRange(refDac[i], 30400, 31000);
+                Assert.InRange(bench.Array("MW: ATTEN 5DB")[i], 0.04, 0.06);
+            }
+            Assert.Equal(32768, refDac[6]);
+            Assert.Equal(0, bench.Array("MW: ATTEN 5DB")[6]);
+        }
+
+        [Fact]
+        public void FailedMicrowavePassStopsTheRun()
+        {
+            Bench bench = new Bench("N5183B", "A.01.05");
+            bench.Sim.LevelOffset_dB = 40;
+            Assert.Equal(PrimaryOutcome.Fail, bench.Run(421));
+            Assert.Equal(1, bench.Count("FillRefPathNomVPowerArray  -> Failed"));
+            Assert.Equal(0, bench.Count("Atten Step(dB)"));
+            Assert.Equal(32768, bench.Array("MW: ALC REF DAC MIDV ANALOG")[1]);
+        }
+
+        [Fact]
+        public void AlcEvalTablesLandInTheWorkingDirectory()
+        {
+            Bench bench = new Bench();
+            bench.Start();
+            string settings = "RunName,Eve\nStartFreqMhz,1000\nStopFreqMhz,2000\nFreqStepMhz,1000\nEvalDacStart,2000\n"
+                + "EvalDacStop,2400\nEvalDacStep,400\nRefDacStart,30000\nRefDacStop,50000\nRefDacStep,2000\n";
+            File.WriteAllText(Path.Combine(bench.WorkDir, "Op901Serial.csv"), settings);
+            File.WriteAllText(Path.Combine(bench.WorkDir, "Op902Serial.csv"), settings);
+            bench.Run(901);
+            bench.Run(902);
+
+            foreach (string kind in new string[] { "Slope", "RawData" })
+                foreach (string freq in new string[] { "1000", "2000" })
+                    Assert.True(File.Exists(Path.Combine(bench.WorkDir, "Eve" + kind + "BULKR" + freq + "MHz.csv")));
+            // 902 overwrote 901's tables: its slope is counts per dB, about 800 below bulk-R's
+            // region and moved by bulk-R above it.
+            string[] rows = File.ReadAllLines(Path.Combine(bench.WorkDir, "EveSlopeBULKR1000MHz.csv"));
+            Assert.Equal("RefDac,BULKR=2000,BULKR=2400", rows[0]);
+            double[] low = rows[2].Split(',').Skip(1).Select(double.Parse).ToArray();
+            double[] high = rows[rows.Length - 1].Split(',').Skip(1).Select(double.Parse).ToArray();
+            Assert.InRange(low[0], 780, 800);
+            Assert.Equal(low[0], low[1], 6);
+            Assert.True(high[1] < high[0] - 10);
+        }
+    }
+}
