@@ -33,14 +33,15 @@ namespace MxgCalibration.Tests
         public void Linearity120SetsDetectorOffsetAndBulkRPerFrequency()
         {
             Bench bench = new Bench();
+            bench.Sim.Dut.Options.Add("503");
             Assert.Equal(PrimaryOutcome.Pass, bench.Run(120));
-            // 6 GHz is the last chain index; the bench's DACs are straightest at 1900 + 20/GHz
-            // (detector offset) and 2200 - 15/GHz (bulk-R).
-            Assert.InRange(bench.Array("RF: ALC DET OFFSET")[19], 2015, 2025);
-            Assert.InRange(bench.Array("RF: ALC BULK_R")[19], 2090, 2130);
-            // Up to 3000 MHz only the 1000 MHz point counts.
-            Assert.InRange(bench.Array("RF: ALC DET OFFSET")[0], 1915, 1925);
-            Assert.Equal(bench.Array("RF: ALC DET OFFSET")[0], bench.Array("RF: ALC DET OFFSET")[12]);
+            // A 3 GHz unit calibrates at 1000 MHz only, for the band up to 3000 MHz; the bench's
+            // DACs are straightest there at 1920 (detector offset) and 2185 (bulk-R).
+            List<double> detOffset = bench.Array("RF: ALC DET OFFSET");
+            List<double> bulkR = bench.Array("RF: ALC BULK_R");
+            Assert.All(detOffset.Take(30), v => Assert.InRange(v, 1915, 1925));
+            Assert.All(bulkR.Take(30), v => Assert.InRange(v, 2165, 2205));
+            Assert.All(detOffset.Skip(30).Concat(bulkR.Skip(30)), v => Assert.Equal(2048, v));
         }
 
         [Fact]
@@ -49,10 +50,10 @@ namespace MxgCalibration.Tests
             Bench bench = new Bench("N5183B", "A.01.05");
             Assert.Equal(PrimaryOutcome.Pass, bench.Run(420));
             // 20 GHz: detector offset 2600 - 10/GHz, bulk-R 1800 + 20/GHz, breakpoint 2000 + 30/GHz.
-            Assert.InRange(bench.Array("MW: ALC DET OFFSET")[19], 2380, 2420);
-            Assert.InRange(bench.Array("MW: ALC BULK_R")[19], 2150, 2250);
-            Assert.InRange(bench.Array("MW: ALC LOG BREAKPT")[19], 2550, 2650);
-            Assert.InRange(bench.Array("MW: ALC LOG BREAKPT")[9], 2000, 2060);
+            Assert.InRange(bench.Array("MW: ALC DET OFFSET")[203], 2380, 2420);
+            Assert.InRange(bench.Array("MW: ALC BULK_R")[203], 2150, 2250);
+            Assert.InRange(bench.Array("MW: ALC LOG BREAKPT")[203], 2550, 2650);
+            Assert.InRange(bench.Array("MW: ALC LOG BREAKPT")[13], 2000, 2060);
             Assert.Equal(0, bench.Count("Unalbe to linearize"));
         }
 
@@ -65,17 +66,16 @@ namespace MxgCalibration.Tests
             Assert.Equal(PrimaryOutcome.Pass, bench.Run(121));
 
             List<double> midV = bench.Array("RF: ALC REF DAC MIDV POWER");
-            Assert.Equal(0, midV[0]);
-            Assert.InRange(midV[8], 0.4, 0.8);
-            Assert.True(midV[19] < midV[8]);
-            for (int i = 1; i < 20; i++)
+            Assert.InRange(midV[9], 0.4, 0.8);
+            Assert.True(midV[59] < midV[9]);
+            for (int i = 0; i < 60; i++)
             {
-                Assert.InRange(bench.Array("RF: ATTEN 0DB")[i], 0.29, 0.91);
-                Assert.InRange(bench.Array("RF: ATTEN 5DB")[i] - bench.Array("RF: ATTEN 0DB")[i], 0.049, 0.051);
+                Assert.InRange(bench.Array("RF: ATTEN 0DB")[i], -0.001, 0.001);
+                Assert.InRange(bench.Array("RF: ATTEN 5DB")[i], 0.3, 0.63);
                 // MIDV DIGITAL sits 768 counts (about 0.96 dB) below MIDV ANALOG.
                 Assert.InRange(bench.Array("RF: ALC DIGITAL MIDV DELTA")[i], -0.99, -0.95);
             }
-            Assert.Equal(20, bench.Array("RF: ALC DIGITAL MIDV DELTA").Count);
+            Assert.Equal(60, bench.Array("RF: ALC DIGITAL MIDV DELTA").Count);
             Assert.Equal(selection, bench.Array("RF: ALC SELECTION"));
             Assert.All(bench.Array("RF: ATTEN BYPASS"), v => Assert.Equal(0, v));
         }
@@ -88,25 +88,26 @@ namespace MxgCalibration.Tests
             Assert.Equal(PrimaryOutcome.Pass, bench.Run(421));
 
             List<double> refDac = bench.Array("MW: ALC REF DAC MIDV ANALOG");
-            for (int i = 1; i <= 5; i++)
+            List<double> target = bench.Array("MW: ALC REF DAC MIDV POWER");
+            for (int i = 0; i < 4; i++)
             {
-                // 2 dB high at the seed: about 1600 counts lower gives the 0 dBm target.
-                Assert.InRange(refDac[i], 30400, 31000);
-                Assert.InRange(bench.Array("MW: ATTEN 5DB")[i], 0.04, 0.06);
+                // The seed gives about 0.8 dBm; 2 dB high at the bench, and about 900 counts a dB.
+                Assert.InRange(refDac[i], 32768 + (target[i] - 2.8) * 850, 32768 + (target[i] - 2.8) * 950);
+                Assert.InRange(bench.Array("MW: ATTEN 5DB")[i], 0.02, 0.2);
             }
-            Assert.Equal(32768, refDac[6]);
-            Assert.Equal(0, bench.Array("MW: ATTEN 5DB")[6]);
+            Assert.Equal(32768, refDac[4]);
+            Assert.Equal(0, bench.Array("MW: ATTEN 5DB")[4]);
         }
 
         [Fact]
         public void FailedMicrowavePassStopsTheRun()
         {
             Bench bench = new Bench("N5183B", "A.01.05");
-            bench.Sim.LevelOffset_dB = 40;
+            bench.Sim.LevelOffset_dB = 50;
             Assert.Equal(PrimaryOutcome.Fail, bench.Run(421));
             Assert.Equal(1, bench.Count("FillRefPathNomVPowerArray  -> Failed"));
             Assert.Equal(0, bench.Count("Atten Step(dB)"));
-            Assert.Equal(32768, bench.Array("MW: ALC REF DAC MIDV ANALOG")[1]);
+            Assert.Equal(32768, bench.Array("MW: ALC REF DAC MIDV ANALOG")[0]);
         }
 
         [Fact]

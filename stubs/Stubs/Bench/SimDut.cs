@@ -106,6 +106,7 @@ namespace Stubs.Bench
         public void WriteLatch(string name, double value)
         {
             Latches[name] = (long)Math.Round(value);
+            if (name == AlcRefDacLatch) mAlcRefDacDriven = true;
         }
 
         public string Read()
@@ -259,6 +260,9 @@ namespace Stubs.Bench
         /// <summary>Queries of the parts of the bench that later files add; null when none.</summary>
         private string ExtraQuery(string key, string argument)
         {
+            string a = SynthQuery(key, argument); if (a != null) return a;
+            string power = PowerQuery(key, argument); if (power != null) return power;
+            string u = UpcQuery(key, argument); if (u != null) return u;
             return null;
         }
 
@@ -266,6 +270,10 @@ namespace Stubs.Bench
         private bool ExtraCommand(string key, string argument)
         {
             if (AlcCommand(key)) return true;
+            if (SynthCommand(key, argument)) return true;
+            if (PowerCommand(key, argument)) return true;
+            if (UpcCommand(key, argument)) return true;
+            if (AmCommand(key, argument)) return true;
             return false;
         }
     }
