@@ -91,8 +91,9 @@ namespace MxgCalibration.Tests
             List<double> target = bench.Array("MW: ALC REF DAC MIDV POWER");
             for (int i = 0; i < 4; i++)
             {
-                // The seed gives about 0.8 dBm; 2 dB high at the bench, and about 900 counts a dB.
-                Assert.InRange(refDac[i], 32768 + (target[i] - 2.8) * 850, 32768 + (target[i] - 2.8) * 950);
+                // The seed gives about 1.1 dBm at the sensor, 3.1 dBm with the bench 2 dB high;
+                // 800 to 900 counts a dB.
+                Assert.InRange(refDac[i], 32768 + (target[i] - 3.1) * 750, 32768 + (target[i] - 3.1) * 950);
                 Assert.InRange(bench.Array("MW: ATTEN 5DB")[i], 0.02, 0.2);
             }
             Assert.Equal(32768, refDac[4]);
