@@ -24,8 +24,8 @@ namespace Stubs.Bench
 
         /// <summary>
         /// Level (dBm) the ALC holds at reference DAC x: 1 - 0.5 dB/GHz at mid scale, then k dB
-        /// per count, the slope changed by a relative amount below b1 (detector offset), between
-        /// b2 and b3 (log breakpoint) and above b3 (bulk-R).
+        /// per count, the slope scaled by exp(a DAC's distance from its best setting) below b1
+        /// (detector offset), between b2 and b3 (log breakpoint) and above b3 (bulk-R).
         /// </summary>
         public double AlcLevel_dBm(double x)
         {
@@ -46,8 +46,8 @@ namespace Stubs.Bench
                 low = -0.008 * (ReadLatch("RF: ALC_DETECTOR_OFFSET_DAC") - (1900 + 20 * f));
                 high = 0.00024 * (ReadLatch("RF: ALC_BULK_R_DAC") - (2200 - 15 * f));
             }
-            return 1 - 0.5 * f + k * (x - AlcRefDacNominal - low * Math.Max(0, b1 - x)
-                + bkpt * (Math.Min(Math.Max(x, b2), b3) - b2) + high * Math.Max(0, x - b3));
+            return 1 - 0.5 * f + k * (x - AlcRefDacNominal - (Math.Exp(low) - 1) * Math.Max(0, b1 - x)
+                + (Math.Exp(bkpt) - 1) * (Math.Min(Math.Max(x, b2), b3) - b2) + (Math.Exp(high) - 1) * Math.Max(0, x - b3));
         }
 
         /// <summary>The ALC's change of the output from the programmed POW; 0 while the firmware owns it.</summary>
