@@ -43,7 +43,9 @@ static class Program
                 case "--tune-slope": bench.Dut.TuneSlope = double.Parse(value, CultureInfo.InvariantCulture); i++; break;
                 case "--user-flatness": foreach (string f in value.Split(',')) bench.Dut.UserFlatness.Add(new KeyValuePair<double, double>(double.Parse(f, CultureInfo.InvariantCulture) * 1e6, 0)); i++; break;
                 case "--scpi": bench.Dut.Write(value); i++; break;
+                case "--iq-channel-loss": bench.Dut.IqChannelLoss_dB = double.Parse(value, CultureInfo.InvariantCulture); i++; break;
                 case "--without": bench.Instruments.Remove(value); i++; break;
+                case "--cal-size": string array = value.Substring(0, value.LastIndexOf('=')); bench.Dut.CalArrays[array] = bench.Dut.CalArray(array).GetRange(0, int.Parse(value.Substring(array.Length + 1), CultureInfo.InvariantCulture)); i++; break;
                 case "--flag": flags[value.Substring(0, value.IndexOf('='))] = value.Substring(value.IndexOf('=') + 1); i++; break;
                 case "--workdir": workdir = value; i++; break;
                 case "--verbosity": LoggingUtils.Threshold = (LogVerbosityEnum)Enum.Parse(typeof(LogVerbosityEnum), value, true); i++; break;
