@@ -79,11 +79,11 @@ namespace Stubs.Bench
             return (exp ? 190 : 150) + 0.01 * frequency_MHz;
         }
 
-        /// <summary>Loss of the attenuator state in the latch: 5 dB a step plus its error.</summary>
+        /// <summary>Loss of the attenuator state in the latch: 5 dB a step plus its error (flat above 200 MHz).</summary>
         private double AttenLoss_dB()
         {
             int step = Array.IndexOf(IsuWave ? MwAttenCodes : RfAttenCodes, (int)ReadLatch(AttenLatch));
-            return step <= 0 ? 0 : step * (5.02 + 0.003 * Frequency_MHz);
+            return step <= 0 ? 0 : step * (5.02 + 0.003 * Math.Min(Frequency_MHz, 200));
         }
 
         /// <summary>ABUS "RF: OPAMP_BAND": DC offset of the op-amp band, trimmed by the cal offset.</summary>

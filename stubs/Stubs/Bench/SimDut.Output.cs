@@ -35,7 +35,7 @@ namespace Stubs.Bench
         /// <summary>The level at the RF output, in dBm.</summary>
         public double OutputLevel_dBm
         {
-            get { return SettingValue("POW", -135) + UpcLevel_dB() + AmLevel_dB() + FlatnessLevel_dB(); }
+            get { return SettingValue("POW", -135) + UpcLevel_dB() + AmLevel_dB() + FlatnessLevel_dB() + AlcLevel_dB(); }
         }
 
         public bool Unleveled
@@ -49,6 +49,7 @@ namespace Stubs.Bench
             double? synth = SynthAbus_V(node); if (synth.HasValue) return synth.Value * scale + offset;
             double? a = FlatnessAbus(node); if (a.HasValue) return a.Value * scale + offset;
             double? iq = IqAbus(node); if (iq.HasValue) return iq.Value;
+            double? alc = AlcAbus(node); if (alc.HasValue) return alc.Value * scale + offset;
             switch (node)
             {
                 case "RF: OPAMP_BAND": return OpAmpBandAbus_V() * scale + offset;

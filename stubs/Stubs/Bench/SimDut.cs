@@ -107,6 +107,7 @@ namespace Stubs.Bench
         {
             Latches[name] = (long)Math.Round(value);
             IqLatchWritten(name);
+            if (name == AlcRefDacLatch) mAlcRefDacDriven = true;
         }
 
         public string Read()
@@ -271,6 +272,7 @@ namespace Stubs.Bench
         /// <summary>Commands of the parts of the bench that later files add; false when none.</summary>
         private bool ExtraCommand(string key, string argument)
         {
+            if (AlcCommand(key)) return true;
             if (SynthCommand(key, argument)) return true;
             if (PowerCommand(key, argument)) return true;
             if (UpcCommand(key, argument)) return true;
