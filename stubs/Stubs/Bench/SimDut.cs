@@ -267,6 +267,7 @@ namespace Stubs.Bench
         private bool ExtraCommand(string key, string argument)
         {
             if (SynthCommand(key, argument)) return true;
+            if (AlcCommand(key)) return true;
             return false;
         }
     }
