@@ -5,6 +5,7 @@ using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.Apa.MfgUtils.MxgUtils;
 using Agilent.Etms.MeasurementDrivers.Standalone;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
+using Agilent.CalTest.ModuleCommon;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {

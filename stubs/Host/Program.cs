@@ -3,7 +3,7 @@
 //   list [bench options]
 //   run ID [ID ...] [bench options]
 // Bench options: --model M --fw REV --options A,B --hwid BOARD=ID --ofrev BOARD=REV
-//   --level-offset DB --tune-slope FACTOR --without NAME --flag NAME=VALUE --workdir DIR --verbosity LEVEL
+//   --level-offset DB --tune-slope FACTOR --off PART --without NAME --flag NAME=VALUE --workdir DIR --verbosity LEVEL
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -21,7 +21,7 @@ static class Program
     {
         if (args.Length == 0 || (args[0] != "list" && args[0] != "run"))
         {
-            Console.Error.WriteLine("usage: list|run [ID ...] [--model M] [--fw REV] [--options A,B] [--hwid BOARD=ID] [--ofrev BOARD=REV] [--level-offset DB] [--tune-slope FACTOR] [--without NAME] [--flag NAME=VALUE] [--workdir DIR] [--verbosity LEVEL]");
+            Console.Error.WriteLine("usage: list|run [ID ...] [--model M] [--fw REV] [--options A,B] [--hwid BOARD=ID] [--ofrev BOARD=REV] [--level-offset DB] [--tune-slope FACTOR] [--off PART] [--without NAME] [--flag NAME=VALUE] [--workdir DIR] [--verbosity LEVEL]");
             return 2;
         }
         SimBench bench = new SimBench();
@@ -40,6 +40,7 @@ static class Program
                 case "--ofrev": bench.Dut.OfRevs[value.Split('=')[0]] = value.Split('=')[1]; i++; break;
                 case "--level-offset": bench.LevelOffset_dB = double.Parse(value, CultureInfo.InvariantCulture); i++; break;
                 case "--tune-slope": bench.Dut.TuneSlope = double.Parse(value, CultureInfo.InvariantCulture); i++; break;
+                case "--off": bench.Dut.Off.Add(value); i++; break;
                 case "--without": bench.Instruments.Remove(value); i++; break;
                 case "--flag": flags[value.Substring(0, value.IndexOf('='))] = value.Substring(value.IndexOf('=') + 1); i++; break;
                 case "--workdir": workdir = value; i++; break;

@@ -35,7 +35,7 @@ namespace Stubs.Bench
         /// <summary>The level at the RF output, in dBm.</summary>
         public double OutputLevel_dBm
         {
-            get { return SettingValue("POW", -135) + AlcLevel_dB(); }
+            get { return SettingValue("POW", -135) + AlcLevel_dB() + AttenLevel_dB(); }
         }
 
         public bool Unleveled
