@@ -103,6 +103,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             int rows = mLevelPowerArray.Count / freqCount;
             double prevFreq_MHz = 0;
             double power;
+            bool rising;
 
             SetProgressBarTotalSteps(freqCount);
 
@@ -134,6 +135,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 mDut.Frequency_MHz = mFreq_MHz;
                 mPowerSensor.Frequency_MHz = mFreq_MHz;
                 FillLevelArray();
+                rising = true;
 
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, String.Format("\nFrequency: {0} MHz\tMidV Ref Dac: {1}\tMidV Power: {2} dBm\nRef Dac\tPower(dBm)", mFreq_MHz, mMidVRefDac[mFreqIndex], mMidVPowerArray[mFreqIndex]));
                 for (int row = 0; row < rows; row++)
@@ -152,10 +154,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         // The power must rise with every level step, or the ALC is not tracking
                         // its reference.
                         if (row > 0 && power <= mLevelPowerArray[(row - 1) * freqCount + mFreqIndex])
-                        {
-                            Status = PrimaryOutcome.Failed;
-                            LoggingUtils.logErrorMessage("CalAlc.UserRun", String.Format("Power {0} dBm at Ref Dac = {1}, {2} MHz does not rise above the level below it --> FAIL", power, mAlcLevels[row], mFreq_MHz));
-                        }
+                            rising = false;
                         mLevelDacArray[row * freqCount + mFreqIndex] = mAlcLevels[row];
                         mLevelPowerArray[row * freqCount + mFreqIndex] = power;
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, String.Format("{0}\t{1:F3}", mAlcLevels[row], power));
@@ -165,6 +164,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         mLevelDacArray[row * freqCount + mFreqIndex] = mLevelDacArray[(row - 1) * freqCount + mFreqIndex];
                         mLevelPowerArray[row * freqCount + mFreqIndex] = mLevelPowerArray[(row - 1) * freqCount + mFreqIndex];
                     }
+                }
+                if (!rising)
+                {
+                    Status = PrimaryOutcome.Failed;
+                    LoggingUtils.logErrorMessage("CalAlc.UserRun", String.Format("Power does not rise with every Ref Dac level at {0} MHz --> FAIL", mFreq_MHz));
                 }
                 prevFreq_MHz = mFreq_MHz;
 
