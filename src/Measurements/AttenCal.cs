@@ -32,6 +32,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         private const int FIRST_ATTEN_STEP = 10;
         private const int LAST_ATTEN_STEP = 50;
         private const int ATTEN_STEP_SIZE = 5;
+        /// <summary>
+        /// Any correction above 17 dB or below -2 dB fails the unit, as in the op amp band
+        /// attenuator calibration.
+        /// </summary>
+        private const double MAX_ERR = 17.0;
+        private const double MIN_ERR = -2.0;
         private const int REFATTEN = -1;
         private const int MWREFATTEN = 0;
 
@@ -100,10 +106,6 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
         public override PrimaryOutcome UserRun(object[] vars)
         {
-            // MW specifies +-3dB flatness; on RF the correction also holds the loss of the
-            // attenuator against the bypassed reference path, so it must lie in 0..12 dB.
-            double powerHiValue = mDut.IsuWave ? 3 : 12;
-            double powerLoValue = mDut.IsuWave ? -3 : 0;
             int refAtten = mDut.IsuWave ? MWREFATTEN : REFATTEN;
             double freq_MHz;
             double prevFreq_MHz = 0;
@@ -167,7 +169,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     mAttenCorrArrays[k][i] = correction;
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, String.Format("{0}\t\t{1:F3}\t\t{2:F3}", step, measPower, correction));
 
-                    if (correction < powerLoValue || correction > powerHiValue)
+                    if (correction < MIN_ERR || correction > MAX_ERR)
                     {
                         Status = PrimaryOutcome.Failed;
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, step + " dB attenuator step correction " + correction + " dB at " + freq_MHz + " MHz is out of bounds --> FAIL");

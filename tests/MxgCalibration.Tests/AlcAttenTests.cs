@@ -8,13 +8,14 @@ namespace MxgCalibration.Tests
     public class AlcAttenTests
     {
         private const int Rows = 40;
-        private const int Freqs = 20;
 
+        /// <summary>One chain index entry's column of a level table (rows as long as the chain index).</summary>
         private static List<double> Column(Bench bench, string name, int index)
         {
+            int freqs = bench.Array(name.Substring(0, 4) + "RF CHAIN INDEX").Count;
             List<double> column = new List<double>();
             for (int row = 0; row < Rows; row++)
-                column.Add(bench.Array(name)[row * Freqs + index]);
+                column.Add(bench.Array(name)[row * freqs + index]);
             return column;
         }
 
@@ -28,8 +29,8 @@ namespace MxgCalibration.Tests
 
         /// <summary>After the absolute power calibration, the ALC table holds rising levels through the mid-vernier point.</summary>
         [Theory]
-        [InlineData("N5182B", "RF", 121, 122, 8)]
-        [InlineData("N5183B", "MW", 421, 422, 4)]
+        [InlineData("N5182B", "RF", 121, 122, 9)]
+        [InlineData("N5183B", "MW", 421, 422, 2)]
         public void AlcStoresALevelTableAtEachChainFrequency(string model, string prefix, int absolute, int alc, int index)
         {
             Bench bench = Linearized(model);
@@ -50,15 +51,16 @@ namespace MxgCalibration.Tests
             Assert.All(steps, d => Assert.True(d == 1820 || d == 910));
             Assert.Equal(prefix == "MW", steps.Contains(910));
             Assert.True(dacs[0] <= 6000 && dacs[last] < 64500 && dacs[last] >= 64500 - 1820);
-            // The level nearest the mid-vernier reference DAC gives the mid-vernier power.
+            // RF: one level is the mid-vernier reference DAC and gives the mid-vernier power that
+            // 121 measured there. MW: the fine section lies around the reference DAC 421 found.
             double midV = bench.Array(prefix + ": ALC REF DAC MIDV ANALOG")[index];
-            int closest = dacs.FindIndex(d => System.Math.Abs(d - midV) < 1);
-            Assert.Equal(bench.Array(prefix + ": ALC REF DAC MIDV POWER")[index], powers[closest], 2);
+            if (prefix == "RF")
+                Assert.Equal(bench.Array("RF: ALC REF DAC MIDV POWER")[index], powers[dacs.IndexOf(midV)], 3);
+            else
+                Assert.InRange(midV, dacs[steps.IndexOf(910)], dacs[steps.LastIndexOf(910) + 1]);
             // Past the grid, rows repeat its last level.
             Assert.Equal(powers[last], powers[Rows - 1]);
-            // The chain entry below 3 MHz is not measured.
-            Assert.All(Column(bench, prefix + ": ALC REF DAC POWER", 0), v => Assert.Equal(0, v));
-            Assert.Contains(prefix == "RF" ? "Frequency: 6000 MHz" : "Frequency: 20000 MHz", bench.Log.ToString());
+            Assert.Equal(bench.Array(prefix + ": RF CHAIN INDEX").Count, bench.Count("\nRef Dac\tPower(dBm)"));
         }
 
         [Fact]
@@ -67,24 +69,24 @@ namespace MxgCalibration.Tests
             Bench bench = new Bench();
             bench.Sim.Dut.Off.Add("tracking");
             Assert.Equal(PrimaryOutcome.Fail, bench.Run(122));
-            Assert.Equal(19, bench.Count("Power does not rise with every Ref Dac level"));
+            Assert.Equal(60, bench.Count("Power does not rise with every Ref Dac level"));
             Assert.All(bench.Array("RF: ALC REF DAC POWER"), v => Assert.Equal(0, v));
         }
 
-        /// <summary>Each step's correction is its loss beyond nominal against the reference path (the bench's attenuator loses 1.01 dB per dB + 0.3 dB + 0.1 dB/GHz; the RF reference path bypasses it, at 1000 MHz, the MW one is its 0 dB step).</summary>
+        /// <summary>Each step's correction is its loss beyond nominal against the reference path (the bench's attenuator loses 5.62 dB a 5 dB step above 200 MHz).</summary>
         [Theory]
-        [InlineData("N5182B", "RF", 123, 8, 0.4)]
-        [InlineData("N5183B", "MW", 423, 19, 0.0)]
-        public void AttenStoresEveryStepsCorrection(string model, string prefix, int id, int index, double insertion_dB)
+        [InlineData("N5182B", "RF", 123, 9)]
+        [InlineData("N5183B", "MW", 423, 203)]
+        public void AttenStoresEveryStepsCorrection(string model, string prefix, int id, int index)
         {
             Bench bench = new Bench(model);
             Assert.Equal(PrimaryOutcome.Pass, bench.Run(id));
             for (int step = 10; step <= 50; step += 5)
             {
-                Assert.Equal(0.01 * step + insertion_dB, bench.Array(prefix + ": ATTEN " + step + "DB")[index], 3);
-                Assert.Equal(0, bench.Array(prefix + ": ATTEN " + step + "DB")[0]);
+                Assert.Equal(0.124 * step, bench.Array(prefix + ": ATTEN " + step + "DB")[index], 3);
             }
             Assert.Equal(0, bench.Array(prefix + ": ATTEN 5DB")[index]);
+            Assert.Equal(bench.Array(prefix + ": RF CHAIN INDEX").Count, bench.Count("Correction(dB)"));
         }
 
         [Fact]
@@ -93,7 +95,7 @@ namespace MxgCalibration.Tests
             Bench bench = new Bench("N5183B");
             bench.Sim.Dut.Off.Add("atten");
             Assert.Equal(PrimaryOutcome.Fail, bench.Run(423));
-            Assert.Equal(19 * 9, bench.Count("is out of bounds --> FAIL"));
+            Assert.Equal(204 * 9, bench.Count("is out of bounds --> FAIL"));
             Assert.All(bench.Array("MW: ATTEN 10DB"), v => Assert.Equal(0, v));
         }
 
@@ -105,8 +107,8 @@ namespace MxgCalibration.Tests
             bench.Array("RF: RF CHAIN INDEX")[13] = bench.Array("RF: RF CHAIN INDEX")[12];
             Assert.Equal(PrimaryOutcome.Pass, bench.Run(122));
             Assert.Equal(PrimaryOutcome.Pass, bench.Run(123));
-            Assert.Equal(1, bench.Count("Frequency: 3000 MHz"));
-            Assert.Equal(1, bench.Count("Freq: 3000.000 MHz"));
+            Assert.Equal(1, bench.Count("Frequency: 1300 MHz"));
+            Assert.Equal(1, bench.Count("Freq: 1300.000 MHz"));
             Assert.Equal(Column(bench, "RF: ALC REF DAC POWER", 12), Column(bench, "RF: ALC REF DAC POWER", 13));
             Assert.Equal(Column(bench, "RF: ALC REF DAC LEVELS", 12), Column(bench, "RF: ALC REF DAC LEVELS", 13));
             Assert.Equal(bench.Array("RF: ATTEN 50DB")[12], bench.Array("RF: ATTEN 50DB")[13]);

@@ -1,39 +1,31 @@
 // Simulated instrument: the DUT's level control (ALC), by simple relations (see SimDut.cs).
-// The firmware owns the ALC reference DAC: a new POW or FREQ drops the latch, and the output
-// is then the programmed POW. Once an operation writes the reference DAC latch itself, the
-// output follows it at about 800 counts per dB; the detector offset, bulk-R and (microwave)
-// log breakpoint DACs bend the low, high and upper-middle parts of that curve, each exactly
-// straight at a frequency-dependent setting. The step attenuator then takes its loss.
+// The firmware owns the ALC reference DAC: after a POW, FREQ or AM command the output is the
+// programmed POW. Once an operation writes the reference DAC latch itself, the output follows
+// it at about 800 counts per dB; the detector offset, bulk-R and (microwave) log breakpoint DACs
+// bend the low, high and upper-middle parts of that curve, each exactly straight at a
+// frequency-dependent setting. The step attenuator (SimDut.Am.cs) then takes its loss. With AM
+// on, the AM path's relation (SimDut.Am.cs) owns the reference DAC instead.
 using System;
 
 namespace Stubs.Bench
 {
     public partial class SimDut
     {
-        /// <summary>The platform's ALC reference DAC latch.</summary>
-        public string AlcRefDacLatch
-        {
-            get { return IsuWave ? "MW: ALC_LVL_DAC" : "RF: ALC_REF_DAC"; }
-        }
+        /// <summary>True while the reference DAC latch is driven by an operation (WriteLatch).</summary>
+        private bool mAlcRefDacDriven;
 
-        /// <summary>True while an operation drives the ALC reference DAC latch.</summary>
-        public bool AlcRefDacOverride
-        {
-            get { return Latches.ContainsKey(AlcRefDacLatch); }
-        }
-
-        /// <summary>A new level or frequency hands the reference DAC back to the firmware.</summary>
+        /// <summary>A new level, frequency or AM setting hands the reference DAC back to the firmware.</summary>
         private bool AlcCommand(string key)
         {
-            if (key == "POW" || key == "FREQ")
-                Latches.Remove(AlcRefDacLatch);
+            if (key == "POW" || key == "FREQ" || key == "AM" || key.StartsWith("AM:"))
+                mAlcRefDacDriven = false;
             return false;
         }
 
         /// <summary>
-        /// Level (dBm) the ALC holds at reference DAC x: 1 - 0.5 dB/GHz at mid scale (32768),
-        /// then k dB per count, the slope changed by a relative amount below b1 (detector
-        /// offset), between b2 and b3 (log breakpoint) and above b3 (bulk-R).
+        /// Level (dBm) the ALC holds at reference DAC x: 1 - 0.5 dB/GHz at mid scale, then k dB
+        /// per count, the slope changed by a relative amount below b1 (detector offset), between
+        /// b2 and b3 (log breakpoint) and above b3 (bulk-R).
         /// </summary>
         public double AlcLevel_dBm(double x)
         {
@@ -54,34 +46,25 @@ namespace Stubs.Bench
                 low = -0.008 * (ReadLatch("RF: ALC_DETECTOR_OFFSET_DAC") - (1900 + 20 * f));
                 high = 0.00024 * (ReadLatch("RF: ALC_BULK_R_DAC") - (2200 - 15 * f));
             }
-            return 1 - 0.5 * f + k * (x - 32768 - low * Math.Max(0, b1 - x)
+            return 1 - 0.5 * f + k * (x - AlcRefDacNominal - low * Math.Max(0, b1 - x)
                 + bkpt * (Math.Min(Math.Max(x, b2), b3) - b2) + high * Math.Max(0, x - b3));
-        }
-
-        /// <summary>Loss of the step attenuator when in the path (not bypassed, setting 0 dB or more).</summary>
-        public double AttenLoss_dB()
-        {
-            double atten = SettingValue("POW:ATT", 0);
-            if (Setting("POW:ATT:BYP") == "1" || atten < 0)
-                return 0;
-            return 1.01 * atten + 0.3 + 0.1 * Frequency_MHz / 1000;
         }
 
         /// <summary>The ALC's change of the output from the programmed POW; 0 while the firmware owns it.</summary>
         private double AlcLevel_dB()
         {
-            if (!AlcRefDacOverride)
+            if (!mAlcRefDacDriven || Setting("AM") == "1")
                 return 0;
             return AlcLevel_dBm(ReadLatch(AlcRefDacLatch)) - AttenLoss_dB() - SettingValue("POW", -135);
         }
 
         /// <summary>
-        /// The ALC's analog bus nodes (volts): the loop integrator, 1 V + 80 mV/dB of the level at
-        /// the ALC, and the detector, -10 mV per mW there. Null for other nodes.
+        /// The ALC's analog bus nodes (volts), from the level at the ALC (before the attenuator):
+        /// the loop integrator, 1 V + 80 mV/dB, and the detector, -10 mV per mW. Null for others.
         /// </summary>
         private double? AlcAbus(string node)
         {
-            double level = AlcRefDacOverride ? AlcLevel_dBm(ReadLatch(AlcRefDacLatch)) : OutputLevel_dBm;
+            double level = OutputLevel_dBm + AttenLoss_dB();
             switch (node)
             {
                 case "RF: ALC_LOOP_INT":

@@ -1,8 +1,8 @@
 // Simulated instrument: the DUT's step attenuator and level tracking as the sensor and analyzer
-// see them (see SimDut.cs). The attenuator's real loss per step against nominal, and the ALC's
-// level at its reference DAC, are in SimDut.Alc.cs; this part can set either off on the bench:
-// an attenuator that never leaves its through state, and an ALC that holds its mid-scale level
-// whatever its reference DAC.
+// see them (see SimDut.cs). The attenuator's real loss per step against nominal is in SimDut.Am.cs
+// and the ALC's level at its reference DAC in SimDut.Alc.cs; this part can set either off on the
+// bench, as an operation that drives the reference DAC sees it: an attenuator that never leaves
+// its 0 dB state, and an ALC that holds its nominal level whatever its reference DAC.
 using System.Collections.Generic;
 
 namespace Stubs.Bench
@@ -16,12 +16,12 @@ namespace Stubs.Bench
         private double AttenLevel_dB()
         {
             double level = 0;
-            if (!AlcRefDacOverride)
+            if (!mAlcRefDacDriven || Setting("AM") == "1")
                 return level;
             if (Off.Contains("atten"))
                 level += AttenLoss_dB();
             if (Off.Contains("tracking"))
-                level += AlcLevel_dBm(32768) - AlcLevel_dBm(ReadLatch(AlcRefDacLatch));
+                level += AlcLevel_dBm(AlcRefDacNominal) - AlcLevel_dBm(ReadLatch(AlcRefDacLatch));
             return level;
         }
     }

@@ -106,6 +106,7 @@ namespace Stubs.Bench
         public void WriteLatch(string name, double value)
         {
             Latches[name] = (long)Math.Round(value);
+            if (name == AlcRefDacLatch) mAlcRefDacDriven = true;
         }
 
         public string Read()
@@ -260,14 +261,19 @@ namespace Stubs.Bench
         private string ExtraQuery(string key, string argument)
         {
             string a = SynthQuery(key, argument); if (a != null) return a;
+            string power = PowerQuery(key, argument); if (power != null) return power;
+            string u = UpcQuery(key, argument); if (u != null) return u;
             return null;
         }
 
         /// <summary>Commands of the parts of the bench that later files add; false when none.</summary>
         private bool ExtraCommand(string key, string argument)
         {
-            if (SynthCommand(key, argument)) return true;
             if (AlcCommand(key)) return true;
+            if (SynthCommand(key, argument)) return true;
+            if (PowerCommand(key, argument)) return true;
+            if (UpcCommand(key, argument)) return true;
+            if (AmCommand(key, argument)) return true;
             return false;
         }
     }
