@@ -80,12 +80,14 @@ namespace MxgCalibration.Tests
         public void AttenStoresEveryStepsCorrection(string model, string prefix, int id, int index)
         {
             Bench bench = new Bench(model);
+            double atten5 = bench.Array(prefix + ": ATTEN 5DB")[index];
             Assert.Equal(PrimaryOutcome.Pass, bench.Run(id));
             for (int step = 10; step <= 50; step += 5)
             {
                 Assert.Equal(0.124 * step, bench.Array(prefix + ": ATTEN " + step + "DB")[index], 3);
             }
-            Assert.Equal(0, bench.Array(prefix + ": ATTEN 5DB")[index]);
+            // The 5 dB step is the absolute power calibration's.
+            Assert.Equal(atten5, bench.Array(prefix + ": ATTEN 5DB")[index]);
             Assert.Equal(bench.Array(prefix + ": RF CHAIN INDEX").Count, bench.Count("Correction(dB)"));
         }
 

@@ -29,13 +29,13 @@ namespace Stubs.Bench
 
         public double Frequency_MHz
         {
-            get { return SettingValue("FREQ", 1e9) / 1e6; }
+            get { return SettingValue("FREQ", 1e9) / 1e6 + ArbOffset_MHz(); }
         }
 
         /// <summary>The level at the RF output, in dBm.</summary>
         public double OutputLevel_dBm
         {
-            get { return SettingValue("POW", -135) + UpcLevel_dB() + AmLevel_dB() + AlcLevel_dB() + AttenLevel_dB(); }
+            get { return SettingValue("POW", -135) + UpcLevel_dB() + AmLevel_dB() + FlatnessLevel_dB() + AlcLevel_dB() + AttenLevel_dB(); }
         }
 
         public bool Unleveled
@@ -47,6 +47,7 @@ namespace Stubs.Bench
         public double ReadAbus(string node, int numAverages, double scale, double offset)
         {
             double? synth = SynthAbus_V(node); if (synth.HasValue) return synth.Value * scale + offset;
+            double? a = FlatnessAbus(node); if (a.HasValue) return a.Value * scale + offset;
             double? alc = AlcAbus(node); if (alc.HasValue) return alc.Value * scale + offset;
             switch (node)
             {

@@ -263,6 +263,7 @@ namespace Stubs.Bench
             string a = SynthQuery(key, argument); if (a != null) return a;
             string power = PowerQuery(key, argument); if (power != null) return power;
             string u = UpcQuery(key, argument); if (u != null) return u;
+            string flatness = FlatnessQuery(key, argument); if (flatness != null) return flatness;
             return null;
         }
 
@@ -274,6 +275,7 @@ namespace Stubs.Bench
             if (PowerCommand(key, argument)) return true;
             if (UpcCommand(key, argument)) return true;
             if (AmCommand(key, argument)) return true;
+            if (FlatnessCommand(key, argument)) return true;
             return false;
         }
     }
