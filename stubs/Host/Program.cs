@@ -41,6 +41,7 @@ static class Program
                 case "--upc": bench.Dut.UpcType = value; i++; break;
                 case "--level-offset": bench.LevelOffset_dB = double.Parse(value, CultureInfo.InvariantCulture); i++; break;
                 case "--tune-slope": bench.Dut.TuneSlope = double.Parse(value, CultureInfo.InvariantCulture); i++; break;
+                case "--off": bench.Dut.Off.Add(value); i++; break;
                 case "--user-flatness": foreach (string f in value.Split(',')) bench.Dut.UserFlatness.Add(new KeyValuePair<double, double>(double.Parse(f, CultureInfo.InvariantCulture) * 1e6, 0)); i++; break;
                 case "--scpi": bench.Dut.Write(value); i++; break;
                 case "--iq-channel-loss": bench.Dut.IqChannelLoss_dB = double.Parse(value, CultureInfo.InvariantCulture); i++; break;
