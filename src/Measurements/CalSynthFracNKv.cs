@@ -211,10 +211,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     double divider = frnFreq / 50000000.0;
                     double rp = kv / divider;                        // impedance required to attain given kv
                     double impedance = 3.262 * rp / 1000;
-                    // Starting from 0 means the first key that differs from the target by less
-                    // than the target's own size replaces the start value. Because every key is
-                    // positive, some key is always chosen when the table is not empty.
-                    double closestDecodeSelector = 0;
+                    // Starting from the largest value means the first key always replaces the
+                    // start value, so some key is chosen whenever the table is not empty, even
+                    // for a target at or below 0.
+                    double closestDecodeSelector = double.MaxValue;
 
                     foreach (double num in possibleDecodesByValue.Keys)
                     {

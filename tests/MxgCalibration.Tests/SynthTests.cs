@@ -48,6 +48,12 @@ namespace MxgCalibration.Tests
             Assert.Equal(9, slope.Count("    FAIL" + System.Environment.NewLine));
             Assert.All(slope.Array("RF: SYNTH FRN LOOP GAIN"), v => Assert.Equal(0, v));
 
+            Bench low = new Bench();
+            low.Sim.Dut.TuneSlope = 10;
+            Assert.Equal(PrimaryOutcome.Fail, low.Run(116));
+            Assert.Equal(9, low.Count("    FAIL" + System.Environment.NewLine));
+            Assert.All(low.Array("RF: SYNTH FRN LOOP GAIN"), v => Assert.Equal(0, v));
+
             Bench unlocked = new Bench();
             unlocked.Sim.Dut.FracnMax_Hz = 900e6;
             Assert.Equal(PrimaryOutcome.Fail, unlocked.Run(116));
