@@ -38,7 +38,9 @@ static class Program
                 case "--options": bench.Dut.Options.AddRange(value.Split(',')); i++; break;
                 case "--hwid": bench.Dut.Hwids[value.Split('=')[0]] = value.Split('=')[1]; i++; break;
                 case "--ofrev": bench.Dut.OfRevs[value.Split('=')[0]] = value.Split('=')[1]; i++; break;
-                case "--upc": bench.Dut.UpcType = value; i++; break;
+                // A, B and C also give the UPC board the HWID the master list gives that type, unless
+                // --hwid UPC= gives one (before or after).
+                case "--upc": bench.Dut.UpcType = value; if ((value == "A" || value == "B" || value == "C") && !bench.Dut.Hwids.ContainsKey("UPC")) bench.Dut.Hwids["UPC"] = value == "A" ? "2" : value == "B" ? "3" : "4"; i++; break;
                 case "--level-offset": bench.LevelOffset_dB = double.Parse(value, CultureInfo.InvariantCulture); i++; break;
                 case "--tune-slope": bench.Dut.TuneSlope = double.Parse(value, CultureInfo.InvariantCulture); i++; break;
                 case "--off": bench.Dut.Off.Add(value); i++; break;

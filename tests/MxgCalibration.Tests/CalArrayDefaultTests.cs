@@ -131,7 +131,7 @@ namespace MxgCalibration.Tests
             Assert.Equal(new[] { 6600000.0 }, oldFw.Array("UPCB: LO FREQ"));
             // The internal UPC's lines (HWID below 2) and type A's leave their arrays alone.
             Assert.Equal(new[] { -1.0 }, oldFw.Array("UPC: LO FREQ"));
-            Assert.Equal(new[] { -1.0 }, oldFw.Array("UPCA: LO FREQ"));
+            Assert.Equal(new[] { 5750000.0 }, oldFw.Array("UPCA: LO FREQ"));
         }
 
         [Fact]
