@@ -978,8 +978,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 passedFlag = (MxgCalUtils.checkInstErrors(mDut) == true) ? false : passedFlag;
                 passedFlag = (CheckPmErrors(mPowerSensor) == true) ? false : passedFlag;
 
-                // Clean up and write measured data to fast dac after each segment
-                if (passedFlag == true)
+                // Clean up and write measured data to fast dac after each measured segment
+                if ((passedFlag == true) && (segmentStop_Hz <= maxIqFreq_Hz))
                 {
                     // Code normalizes to center frequency of segment
                     NormalizeToCenter(rfMag, rrSegIdx);
@@ -1014,7 +1014,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                     mDut.OperationComplete();
                 }
-                else
+                else if (passedFlag == false)
                 {
                     tmpFreq = cw_Hz / 1e6;
                     logMsg = "Error During IQ Channel Flatness PM2 Fine at CW Freq: " + tmpFreq.ToString(CultureInfo.InvariantCulture) + " MHz";

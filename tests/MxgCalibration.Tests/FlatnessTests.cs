@@ -28,10 +28,17 @@ namespace MxgCalibration.Tests
             return (int)((index[1] - index[0]) / index[2]) + 1;
         }
 
-        [Fact]
-        public void Cal215FlattensEveryBandAndStepAndMovesToStageTwo()
+        // Option 503 (3 GHz): bands 0-6 lie inside the I/Q range and are measured; bands 7-9
+        // lie above it and keep their tables.
+        [Theory]
+        [InlineData("", 10, 6000000)]
+        [InlineData("503", 7, 3000000)]
+        public void Cal215FlattensEveryBandAndStepAndMovesToStageTwo(string options, int measuredBands, double stop_kHz)
         {
             Bench bench = new Bench();
+            if (options != "")
+                bench.Sim.Dut.Options.Add(options);
+            Dictionary<string, List<double>> seed = bench.Sim.Dut.CalArrays.ToDictionary(a => a.Key, a => new List<double>(a.Value));
             Assert.True(CorrectedSpread(bench, "BB: RF FLATNESS 0DB MAGNITUDE 6", 6, "0DB") > 0.3);
 
             Assert.Equal(PrimaryOutcome.Pass, bench.Run(215));
@@ -42,6 +49,12 @@ namespace MxgCalibration.Tests
                     string magnitude = "BB: RF FLATNESS " + step + " MAGNITUDE " + band;
                     string phase = "BB: RF FLATNESS " + step + " PHASE " + band;
                     Assert.Equal(Points(bench, band), bench.Array(magnitude).Count);
+                    if (band >= measuredBands)
+                    {
+                        Assert.Equal(seed[magnitude], bench.Array(magnitude));
+                        Assert.Equal(seed[phase], bench.Array(phase));
+                        continue;
+                    }
                     Assert.True(CorrectedSpread(bench, magnitude, band, step) < 0.002, magnitude);
                     Assert.Contains(bench.Array(phase), p => Math.Abs(p) > 1e-4);
                     Assert.Equal(bench.Array(magnitude), bench.Sim.Dut.StoredCalArrays[magnitude]);
@@ -52,7 +65,7 @@ namespace MxgCalibration.Tests
             Assert.Equal(1.0, middle[middle.Count / 2], 9);
             Assert.Equal(0.0, bench.Array("BB: RF FLATNESS 5DB PHASE 6")[middle.Count / 2], 9);
 
-            Assert.Equal(new double[] { 50000, 6000000, 2 }, new[] { bench.Array(Config)[0], bench.Array(Config)[1], bench.Array(Config)[3] });
+            Assert.Equal(new double[] { 50000, stop_kHz, 2 }, new[] { bench.Array(Config)[0], bench.Array(Config)[1], bench.Array(Config)[3] });
             Assert.Equal(bench.Array(Config), bench.Sim.Dut.StoredCalArrays[Config]);
             Assert.Equal(1, bench.Count("Instrument ID:"));
             Assert.Empty(bench.Sim.Dut.Waveforms);
