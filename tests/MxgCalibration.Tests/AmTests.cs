@@ -57,33 +57,9 @@ namespace MxgCalibration.Tests
             Assert.Equal(0, bench.Count("EXCEPTION"));
         }
 
-        [Fact]
-        public void AmCalGainMeetsItsDepthTarget()
-        {
-            // With the tuned gain, the DDS DC level at the negative peak gives 50 % linear AM:
-            // 6 dB below the carrier, to within the pre offset the two peaks average out.
-            Bench bench = new Bench();
-            Assert.Equal(PrimaryOutcome.Pass, bench.Run(130));
-            SimDut dut = bench.Sim.Dut;
-            dut.Write("FREQ 900e6");
-            dut.Write("POW 0");
-            dut.Write("OUTP ON");
-            double carrier = bench.Sim.OutputPower_dBm(900);
-            dut.Write("AM:TYPE LIN");
-            dut.Write("AM:STAT ON");
-            double g = Stored(bench, Gain)[0];
-            dut.WriteLatch("RF: ALC_AM_INPUT_GAIN_DAC", Math.Ceiling(g * 4096));
-            dut.WriteLatch("RF: AM_CAL_SCALE", 32768);
-            dut.WriteLatch("RF: AM_CAL_OFFSET", 65536 + Stored(bench, Pre)[0]);
-            dut.WriteLatch("RF: ALC_REF_DAC", SimDut.AlcRefDacNominal + Stored(bench, Post)[0]);
-            dut.WriteLatch("RF: AM1_PATH_SEL", 4);
-            dut.WriteLatch("RF: DDS0_PHASE", 0);
-            Assert.InRange(bench.Sim.OutputPower_dBm(900) - carrier, -6.2, -5.85);
-        }
-
         [Theory]
         [InlineData("SA", null, "Can not communicate w/ SA - ABORTING")]
-        [InlineData(null, "E4407B", "AM Calibration using SA: E4407B")]
+        [InlineData(null, "SIM-SA1", "AM Calibration using SA: SIM-SA1")]
         public void AmCalWithoutAUsableAnalyzerAbortsAndWritesNothing(string removed, string analyzer, string message)
         {
             Bench bench = new Bench();

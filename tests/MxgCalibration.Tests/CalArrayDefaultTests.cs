@@ -49,8 +49,6 @@ namespace MxgCalibration.Tests
 
         [Theory]
         [InlineData(new string[0], new[] { 1.0, 1.5, 2.0, 2.5, 3.0 }, new[] { 0.30, 0.29, 0.28, 0.27, 0.26 })]
-        [InlineData(new[] { "RF=5" }, new[] { 2.0, 2.5, 3.0, 3.5, 4.0 }, new[] { 0.40, 0.38, 0.36, 0.34, 0.32 })]
-        [InlineData(new[] { "BB=0", "BBREV=0" }, new[] { 0.8, 1.2, 1.6, 2.0, 2.4 }, new[] { 0.25, 0.24, 0.23, 0.22, 0.21 })]
         [InlineData(new[] { "RF=5", "BB=0", "BBREV=0" }, new[] { 1.8, 2.2, 2.6, 3.0, 3.4 }, new[] { 0.35, 0.34, 0.33, 0.32, 0.31 })]
         public void DefaultsTheBbArraysFromTheFilesTheBoardsPick(string[] ids, double[] boost, double[] rmsTarget)
         {

@@ -68,14 +68,6 @@ namespace MxgCalibration.Tests
         }
 
         [Fact]
-        public void CoarseIsNotOfferedBelowFirmware110ButRfIs()
-        {
-            List<int> ids = new Bench("N5182B", "B.01.05").Start().ListOperations().Select(op => op.Item1).ToList();
-            Assert.DoesNotContain(211, ids);
-            Assert.Contains(214, ids);
-        }
-
-        [Fact]
         public void FineNeedsCoarseFirstAndAMissingAnalyzerStopsTheRun()
         {
             Bench early = new Bench();

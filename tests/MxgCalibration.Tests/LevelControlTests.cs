@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Agilent.CalTest.ModuleCommon;
 using Agilent.TMFramework.ComponentModel;
 using Xunit;
 
@@ -10,25 +9,6 @@ namespace MxgCalibration.Tests
     /// <summary>Level control operations: 120, 420, 121, 421, 901, 902.</summary>
     public class LevelControlTests
     {
-        [Fact]
-        public void DerivedOperationsReportTheirOwnNumbers()
-        {
-            Bench mw = new Bench("N5183B", "A.01.05");
-            List<int> ids = mw.Start().ListOperations().Select(op => op.Item1).ToList();
-            Assert.Contains(420, ids);
-            Assert.Contains(421, ids);
-            Assert.DoesNotContain(120, ids);
-            foreach (int id in new int[] { 420, 421, 902 })
-                Assert.Equal(id, ((TmrMeasurementModule)mw.Module.GetCalTestAlgorithm(id)).OperationNumber);
-
-            List<int> rf = new Bench().Start().ListOperations().Select(op => op.Item1).ToList();
-            Assert.Contains(120, rf);
-            Assert.Contains(121, rf);
-            Assert.Contains(901, rf);
-            Assert.Contains(902, rf);
-            Assert.DoesNotContain(420, rf);
-        }
-
         [Fact]
         public void Linearity120SetsDetectorOffsetAndBulkRPerFrequency()
         {

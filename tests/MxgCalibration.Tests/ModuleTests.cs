@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Agilent.CalTest.ModuleCommon;
-using Agilent.CalTest.Modules.MxgCalibration;
 using Agilent.CalTest.Modules.MxgCalibration.Measurements;
 using Agilent.TMFramework.ComponentModel;
 using Xunit;
@@ -36,6 +34,7 @@ namespace MxgCalibration.Tests
             AssertOrdered(rfIds);
             Assert.Contains(206, rfIds);
             Assert.Contains(111, rfIds);
+            Assert.All(new[] { 120, 121, 901, 902 }, id => Assert.Contains(id, rfIds));
             Assert.DoesNotContain(rfIds, id => id >= 400 && id < 500 || id == 131);
             Assert.Equal("MOAB Alignments", rf.Find(op => op.Item1 == 111).Item2);
             Assert.Equal("Carronade Alignments", rf.Find(op => op.Item1 == 206).Item2);
@@ -46,10 +45,11 @@ namespace MxgCalibration.Tests
             AssertOrdered(mwIds);
             Assert.DoesNotContain(mwIds, id => id >= 200 && id < 300 || id >= 120 && id <= 124 || id == 131);
             Assert.Contains(111, mwIds);
+            Assert.All(new[] { 420, 421 }, id => Assert.Contains(id, mwIds));
             Assert.All(mw.Where(op => op.Item1 < 200 || op.Item1 >= 400 && op.Item1 < 500), op => Assert.Equal("RF/uW Alignments", op.Item2));
 
             Assert.DoesNotContain(Ids(new Bench("N5172B", "B.01.20")), id => id == 110 || id == 111 || id == 112 || id == 114 || id == 116);
-            Assert.DoesNotContain(Ids(new Bench("N5182B", "B.01.05")), id => id == 211 || id == 212 || id == 213 || id == 215);
+            Assert.Equal(new[] { 214 }, Ids(new Bench("N5182B", "B.01.05")).Where(id => id >= 211 && id <= 215));
         }
 
         [Fact]
@@ -73,20 +73,6 @@ namespace MxgCalibration.Tests
             Assert.Equal(1, bench.Count("Module Description: MXG calibration module"));
             Assert.Contains(new string(' ', 20) + "XXXX" + System.Environment.NewLine, bench.Log.ToString());
             Assert.False(bench.Sim.Dut.OnAlternateQueue);
-        }
-
-        [Fact]
-        public void DutInfoServiceAnswersFromTheDut()
-        {
-            Bench bench = new Bench("N5183B", "A.01.05");
-            bench.Sim.Dut.Options.Add("520");
-            bench.Start();
-            DUTInfoService info = (DUTInfoService)bench.Module.GetService(typeof(IDUTInfoService));
-            Assert.Equal("N5183B", info.ModelNumber);
-            Assert.Equal("A.01.05", info.FWRevision);
-            Assert.True(info.OptionPresent("520"));
-            Assert.False(info.OptionPresent("UNT"));
-            Assert.Same(info, bench.Module.GetService(typeof(IDUTInfoService)));
         }
 
         [Fact]

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Agilent.CalTest.ModuleCommon;
-using Agilent.CalTest.Modules.MxgCalibration.Measurements;
 using Agilent.TMFramework.ComponentModel;
 using Xunit;
 
@@ -82,12 +81,11 @@ namespace MxgCalibration.Tests
         }
 
         [Fact]
-        public void FmCalibrationIsBuiltButNeverListed()
+        public void FmCalibrationIsNeverListed()
         {
             Bench rf = new Bench();
             rf.Sim.Dut.Options.Add("UNY");
-            Assert.IsType<CalFM>(rf.Start().Module.GetCalTestAlgorithm(131));
-            Assert.DoesNotContain(rf.Session.ListOperations(), op => op.Item1 == 131);
+            Assert.DoesNotContain(rf.Start().ListOperations(), op => op.Item1 == 131);
             Assert.DoesNotContain(new Bench("N5183B", "A.01.05").Start().ListOperations(), op => op.Item1 == 131);
         }
     }

@@ -39,7 +39,7 @@ namespace Agilent.CalTest.MeasurementDrivers
         public string TriggerMode { get; set; }
         public double Frequency_MHz { get; set; }
         public int TimeOut_ms { get; set; }
-        public string ModelNumber { get { return "E9304A"; } }
+        public string ModelNumber { get { return "SIM-PS1"; } }
         public bool IsDualRange { get { return true; } }
 
         public void Reset()

@@ -56,17 +56,6 @@ namespace Agilent.TMDeveloper.ComponentModel
     }
 }
 
-namespace Agilent.TMDeveloper.ComponentModel.Common
-{
-    /// <summary>Button numbers a popup returns (first button is 1).</summary>
-    public enum PopUpReturnCode
-    {
-        NONE = 0,
-        CONTINUE = 1,
-        ABORT = 2
-    }
-}
-
 namespace Agilent.CalTest.ModuleCommon
 {
     public enum OperationTypeEnum

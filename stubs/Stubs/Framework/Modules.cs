@@ -280,12 +280,6 @@ namespace Agilent.CalTest.ModuleCommon
             get { return (IGraphingService)GetService(typeof(IGraphingService)); }
         }
 
-        /// <summary>The names of the arrays taken for read-write, in the order taken.</summary>
-        public IEnumerable<string> ReadWriteArrayNames
-        {
-            get { return mReadWriteArrays.Keys; }
-        }
-
         protected internal virtual void UserAssemble()
         {
         }

@@ -26,11 +26,6 @@ namespace Agilent.CalTest.Common.MfgHistory { internal static class NamespaceMar
 namespace Agilent.CalTest.Common.Resources { internal static class NamespaceMarker { } }
 namespace Agilent.CalTest.Common.Structs { internal static class NamespaceMarker { } }
 namespace Agilent.CalTest.Common.TestResults { internal static class NamespaceMarker { } }
-namespace Agilent.CalTest.FlatnessModules { internal static class NamespaceMarker { } }
-namespace Agilent.CalTest.FlatnessModules.Marc.Generic { internal static class NamespaceMarker { } }
-namespace Agilent.CalTest.MeasurementDrivers.Action { internal static class NamespaceMarker { } }
-namespace Agilent.CalTest.MeasurementDrivers.Generic { internal static class NamespaceMarker { } }
-namespace Agilent.CalTest.MeasurementDrivers.PowerSensor { internal static class NamespaceMarker { } }
 namespace Agilent.CalTest.MeasurementDrivers.SS.Common { internal static class NamespaceMarker { } }
 namespace Agilent.CalTest.MeasurementDrivers.SS.Interfaces { internal static class NamespaceMarker { } }
 namespace Agilent.CalTest.MeasurementDrivers.SS.Interfaces.CF { internal static class NamespaceMarker { } }
@@ -63,6 +58,7 @@ namespace Agilent.SA.Drivers.Interfaces { internal static class NamespaceMarker 
 namespace Agilent.SS.Host { internal static class NamespaceMarker { } }
 namespace Agilent.SS.Host.Compact.Rpc { internal static class NamespaceMarker { } }
 namespace Agilent.SS.Measurement { internal static class NamespaceMarker { } }
+namespace Agilent.TMDeveloper.ComponentModel.Common { internal static class NamespaceMarker { } }
 namespace Agilent.TMFramework { internal static class NamespaceMarker { } }
 namespace Agilent.TMFramework.Common { internal static class NamespaceMarker { } }
 namespace Agilent.TMFramework.DataAccess { internal static class NamespaceMarker { } }

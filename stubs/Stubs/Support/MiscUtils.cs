@@ -235,18 +235,6 @@ namespace Agilent.Apa.MfgTools.MfgUtils
             return FitPolynomial(x, y, count, degree, out coefficients);
         }
 
-        /// <summary>As the other form, over the first count points, into coefficients.</summary>
-        public static bool polynomialCurvefit(double[] x, double[] y, int count, int degree, ref double[] coefficients)
-        {
-            double[] fitted;
-            bool ok = FitPolynomial(x, y, count, degree, out fitted);
-            if (coefficients == null || coefficients.Length < fitted.Length)
-                coefficients = new double[fitted.Length];
-            for (int i = 0; i < fitted.Length; i++)
-                coefficients[i] = fitted[i];
-            return ok;
-        }
-
         /// <summary>Evaluates c[0] + c[1]·x + … + c[degree]·x^degree.</summary>
         public static double evaluatePolynomial(double[] coefficients, double x, int degree)
         {

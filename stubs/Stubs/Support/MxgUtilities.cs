@@ -9,14 +9,6 @@ using Agilent.Etms.MeasurementDrivers.Interfaces;
 
 namespace Agilent.Apa.MfgTools.MxgUtils
 {
-    /// <summary>Outcome of an I/Q calibration step (values match PrimaryOutcome's Pass/Fail/Abort).</summary>
-    public enum CalStatusEnum
-    {
-        CALSTATUS_PASSED = 1,
-        CALSTATUS_FAILED = 2,
-        CALSTATUS_ABORT = 3
-    }
-
     /// <summary>
     /// The I/Q error an IQDeltaMeas forms. Names of the three schemes that mean the same error
     /// share one value.
