@@ -991,9 +991,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             StreamWriter sWriterSlopes = new StreamWriter(fsSlopes);
             StreamWriter sWriterPower = new StreamWriter(fsPower);
 
-            // Loops to Count - 1, so the last column of row 0 is never written. This also needs at
-            // least one row in the table.
-            for (int refindex = 0; refindex < mSlopeCsvTable[0].Count - 1; refindex++)
+            // Index 0 of each row is its curve name, so power readings sit one index above their
+            // ref dac step (slopes start one step in). This needs at least one row in the table.
+            for (int refindex = 0; refindex < mSlopeCsvTable[0].Count; refindex++)
             {
                 if (refindex == 0)
                     RawN = "RefDac";
@@ -1009,12 +1009,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             sWriterSlopes.Close();
 
-            for (int refindex = 0; refindex < mPowerCsvTable[0].Count - 1; refindex++)
+            for (int refindex = 0; refindex < mPowerCsvTable[0].Count; refindex++)
             {
                 if (refindex == 0)
                     RawN = "RefDac";
                 else
-                    RawN = Convert.ToString(RefDacStart + refindex * RefDacStep);
+                    RawN = Convert.ToString(RefDacStart + (refindex - 1) * RefDacStep);
                 for (int i = 0; i < mPowerCsvTable.Count; i++)
                 {
                     RawN = RawN + "," + mPowerCsvTable[i][refindex];

@@ -121,6 +121,24 @@ namespace MxgCalibration.Tests
             File.WriteAllText(Path.Combine(bench.WorkDir, "Op901Serial.csv"), settings);
             File.WriteAllText(Path.Combine(bench.WorkDir, "Op902Serial.csv"), settings);
             bench.Run(901);
+            // 901 reads the ALC loop integrator: each power sits on the row of the ref dac it was
+            // taken at (its slope file holds the same readings from one step in), up to the last
+            // step, rising along the ref dac and by 80 mV a dB of the bench's level error.
+            string power = Path.Combine(bench.WorkDir, "EveRawDataBULKR1000MHz.csv");
+            string[] powerRows = File.ReadAllLines(power);
+            string[] slopeRows = File.ReadAllLines(Path.Combine(bench.WorkDir, "EveSlopeBULKR1000MHz.csv"));
+            Assert.Equal(12, powerRows.Length);
+            Assert.StartsWith("30000,", powerRows[1]);
+            Assert.Equal(powerRows.Skip(2), slopeRows.Skip(1));
+            Assert.StartsWith("50000,", slopeRows[slopeRows.Length - 1]);
+            double[][] cells = powerRows.Skip(1).Select(r => r.Split(',').Skip(1).Select(double.Parse).ToArray()).ToArray();
+            Assert.True(cells[10][0] > cells[0][0] + 1);
+            bench.Sim.LevelOffset_dB = 3;
+            bench.Run(901);
+            bench.Sim.LevelOffset_dB = 0;
+            double[][] offset = File.ReadAllLines(power).Skip(1).Select(r => r.Split(',').Skip(1).Select(double.Parse).ToArray()).ToArray();
+            for (int i = 0; i < 11; i++)
+                Assert.Equal(cells[i][1] + 0.24, offset[i][1], 6);
             bench.Run(902);
 
             foreach (string kind in new string[] { "Slope", "RawData" })

@@ -11,8 +11,8 @@ namespace Stubs.Bench
         public readonly SimDut Dut = new SimDut();
         /// <summary>Instrument names that are on the bench besides the DUT.</summary>
         public readonly HashSet<string> Instruments = new HashSet<string>(new string[] { "LF", "SA" });
-        /// <summary>Error of the DUT's output level, as the sensor and the analyzer see it.</summary>
-        public double LevelOffset_dB;
+        /// <summary>Error of the DUT's output level, as the sensor, the analyzer and the DUT's ALC see it.</summary>
+        public double LevelOffset_dB { get { return Dut.LevelError_dB; } set { Dut.LevelError_dB = value; } }
 
         /// <summary>The I/O port of a named instrument; one off the bench does not answer on it.</summary>
         public IDirectIO Port(string name)

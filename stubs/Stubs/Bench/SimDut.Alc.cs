@@ -58,13 +58,18 @@ namespace Stubs.Bench
             return AlcLevel_dBm(ReadLatch(AlcRefDacLatch)) - AttenLoss_dB() - SettingValue("POW", -135);
         }
 
+        /// <summary>Error of the output level (dB), as the instruments and the ALC's detector see it.</summary>
+        public double LevelError_dB;
+
         /// <summary>
-        /// The ALC's analog bus nodes (volts), from the level at the ALC (before the attenuator):
-        /// the loop integrator, 1 V + 80 mV/dB, and the detector, -10 mV per mW. Null for others.
+        /// The ALC's analog bus nodes (volts), from the level at the ALC (before the attenuator,
+        /// with the level error): the loop integrator, 1 V + 80 mV/dB, the detector, -10 mV per
+        /// mW, and the modulator's drive, 0.5 V + 40 mV/dB, and current, 1 V at 10 dBm in step
+        /// with the RF amplitude. Null for others.
         /// </summary>
         private double? AlcAbus(string node)
         {
-            double level = OutputLevel_dBm + AttenLoss_dB();
+            double level = OutputLevel_dBm + LevelError_dB + AttenLoss_dB();
             switch (node)
             {
                 case "RF: ALC_LOOP_INT":
@@ -73,6 +78,10 @@ namespace Stubs.Bench
                 case "RF: ALC_DET":
                 case "MW: DET_LVL":
                     return -0.01 * Math.Pow(10, level / 10);
+                case "RF: ALC_MOD_DRIVE":
+                    return 0.5 + 0.04 * level;
+                case "RF: ALC_MOD_I":
+                    return Math.Pow(10, (level - 10) / 20);
             }
             return null;
         }

@@ -2,8 +2,8 @@
 // I/Q latches by simple relations: the baseband ADCs see the ARB data through the gain DACs plus
 // the offset DACs and the external input; the ALC loop integrator sees the RF envelope power of the
 // modulator, whose offsets, quadrature and gain imbalance vary with frequency, against the level
-// the ALC held when it was opened or the RF switched; the external outputs carry the baseband with
-// their common-mode and offset DACs.
+// the ALC held when it was opened or the RF switched, while RF: ALC_OPEN_LOOP_H holds it for that
+// work; the external outputs carry the baseband with their common-mode and offset DACs.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -92,7 +92,7 @@ namespace Stubs.Bench
         /// <summary>
         /// Voltage of an I/Q analog bus node, as it is (the I/Q callers pass 0 and 0.1 as the last
         /// two ReadAbus arguments, which as a scale and offset would make every reading 0.1 V);
-        /// null for a node of another area.
+        /// null for a node of another area, and for the loop integrator unless the ALC is held.
         /// </summary>
         private double? IqAbus(string node)
         {
@@ -105,7 +105,7 @@ namespace Stubs.Bench
                 case "BB: ADC_EXT_I_BAR": return ExternalOutput(false, true);
                 case "BB: ADC_EXT_Q_BAR": return ExternalOutput(true, true);
                 case "BB: ACOM_IQ": return 0.5 + 0.1 * Math.Sqrt(ModulatorPower());
-                case "RF: ALC_LOOP_INT": return AlcDetector() - mAlcHeld;
+                case "RF: ALC_LOOP_INT": return ReadLatch("RF: ALC_OPEN_LOOP_H") != 0 ? AlcDetector() - mAlcHeld : (double?)null;
             }
             return null;
         }
