@@ -966,7 +966,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // Rows come from the first list, the frequency column, whose header plus one entry per
             // frequency fixes the count. All four lists grow in step.
-            for (int refindex = 0; refindex < mPowerCsvTable[0].Count - 1; refindex++)
+            for (int refindex = 0; refindex < mPowerCsvTable[0].Count; refindex++)
             {
                 RawN = "";
                 for (int i = 0; i < mPowerCsvTable.Count; i++)
