@@ -206,9 +206,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                                                 + "    Please make sure the power sensor is connected to the Upconverter RF Out\n"
                                                 + "    The Alignment will now abort\n");
                 Status = PrimaryOutcome.UserAbort;
+                mAbortFlag = true;
                 int ret = 0;
                 ret = displayMessage(hookupMsg);
-                // Only a dialog return below 4 aborts. Any other return goes on with the run.
+                // Every dialog return aborts, as the message says. A return below 4 also ends the
+                // check here; any other return ends it after the 9 kHz reading.
                 if (ret < 4)
                 {
                     Status = PrimaryOutcome.UserAbort;
@@ -274,6 +276,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.WriteDevice(":FREQ:EXT:ATT:OVER ON");
             // Two-second wait for the hardware to settle after the overrides change.
             Sleep(2000, out mAbortFlag);
+            if (mAbortFlag)
+            {
+                Status = PrimaryOutcome.UserAbort;
+                return Status;
+            }
             foreach (int step in mAttenSteps2Cal)
             {
                 CalibrateAttenStep(step);

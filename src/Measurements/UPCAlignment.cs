@@ -195,12 +195,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                                                     "    Please make sure the power sensor is connected to the Upconverter RF Out\n"+
                                                     "    The Alignment will now abort\n");
                 Status = PrimaryOutcome.Cancel;
+                mAbortFlag = true;
 
                 int result = 0;
                 result = displayMessage(actionStatement);
 
-                // Any dialog result below 4 aborts. A result of 4 or higher continues with Status
-                // already set to Cancel, so updateQuiescent is skipped at the end.
+                // Every dialog result aborts, as the message says. A result below 4 also ends the
+                // check here; any other result ends it after the 9 kHz reading.
                 if (result < 4)
                 {                    
                     Status = PrimaryOutcome.Cancel;
