@@ -186,7 +186,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         Status = PrimaryOutcome.Unknown;
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, "Power Verify Aborted by user\n");
                         mDut.WriteDevice("DIAG:ERR:REP 'Err_Cal_Power_Verify_Aborted'");
-                        // An early return skips restoring the DUT RF state saved above.
+                        mDut.RFState = instRFState;
                         return Status;
                     }
 

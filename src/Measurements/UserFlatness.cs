@@ -73,12 +73,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             
             mDut.WriteDevice(String.Format("sour:pow?"));
             // This power level is the reference for every correction, so it must be read before
-            // any point is measured. Levels below -20 dBm are raised to -20 on the instrument and
-            // for the calculation.
-            Double curr_amp = Convert.ToDouble(mDut.ReadDevice());
+            // any point is measured. Unless setup was aborted, levels below -20 dBm are raised to
+            // -20 on the instrument and for the calculation.
+            Double curr_amp = Convert.ToDouble(mDut.ReadDevice(), System.Globalization.CultureInfo.InvariantCulture);
+            Double saved_amp = curr_amp;
             // Due to Range bugs on X-Series Minimum limit for the first couple steps is -20dBm
             // Bug0000158464
-            if (curr_amp < -20)
+            if (curr_amp < -20 && !mAbortFlag)
             {
                 curr_amp = -20.00;
                 mDut.Amplitude_dBm = -20.00;
@@ -86,21 +87,26 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             if (!mAbortFlag)
             {
-                // The output is forced on while measuring. The earlier state is restored only on
-                // the normal path: if the hookup check aborts, RF stays on.
+                // The output is forced on while measuring. The earlier state and amplitude are
+                // restored on the normal path and when the hookup check aborts.
                 mDut.WriteDevice("OUTPUT:STATE 1");
                 int flatness_points = mDut.numUserFlatnessPoints;
                 SetProgressBarTotalSteps(flatness_points);
                 
                 HookupCheck();
-                if (Status == PrimaryOutcome.Abort) return Status;
+                if (Status == PrimaryOutcome.Abort)
+                {
+                    mDut.WriteDevice(String.Format("OUTPUT:STATE {0}", rf_state_on ? 1 : 0));
+                    mDut.Amplitude_dBm = saved_amp;
+                    return Status;
+                }
                 
                 // The user flatness points are 1-based, from 1 to numUserFlatnessPoints.
                 for (int index = 1; index <= flatness_points; index++)
                 {
                     bool timeout;
                     double freq = mDut.getFlatnessCalFreq(index);
-                    mDut.WriteDevice("FREQ:CW " + freq.ToString());
+                    mDut.WriteDevice("FREQ:CW " + freq.ToString(System.Globalization.CultureInfo.InvariantCulture));
                     // A 100 ms settle after each frequency change, before the sensor reading.
                     Sleep(100, out timeout);
                     double meas = mPMMeasObj.MakeMeas(freq / 1E6);
@@ -121,8 +127,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 else
                     Status = PrimaryOutcome.Fail;
 
-                // Return to old RF State
+                // Return to old RF State and Amplitude
                 mDut.WriteDevice(String.Format("OUTPUT:STATE {0}", rf_state_on ? 1 : 0));
+                mDut.Amplitude_dBm = saved_amp;
 
                 return Status;
             }

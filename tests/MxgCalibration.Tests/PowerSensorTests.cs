@@ -78,7 +78,7 @@ namespace MxgCalibration.Tests
             Assert.Equal(3, bench.Sim.Dut.UserFlatness.Count);
             Assert.All(bench.Sim.Dut.UserFlatness, p => Assert.Equal(-0.5, p.Value, 2));
             Assert.Equal(5500, bench.Sim.Dut.Frequency_MHz);
-            Assert.Equal(-20, bench.Sim.Dut.OutputLevel_dBm);
+            Assert.Equal(-135, bench.Sim.Dut.OutputLevel_dBm);
             Assert.False(bench.Sim.Dut.RfOn);
             Assert.Equal(1, bench.Count("Test Status for 308 - User Flatness Channel B cal:  Pass"));
             Assert.False(bench.Sim.Dut.OnAlternateQueue);
