@@ -860,7 +860,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                                 if (!segmentRightInterpEdge)
                                 {
-                                    xoverSpan = false;
+                                    xoverSpan = true;
                                 }
                             }
 
