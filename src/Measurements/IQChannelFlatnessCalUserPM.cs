@@ -440,7 +440,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                                 if (!bCrossover)
                                 {
-                                    bCompare = false;
+                                    bCompare = true;
                                 }
                             }
                             mDut.WriteDevice(MsgStr);

@@ -83,15 +83,23 @@ namespace MxgCalibration.Tests
             Assert.All(bench.Sim.Dut.StoredCalArrays["BB: RF FLATNESS 0DB MAGNITUDE 0"], m => Assert.Equal(1, m));
             Assert.Equal(0, bench.Sim.Dut.FlushCount);
             Assert.Contains(bench.Sim.Dut.ReportedErrors, e => e.StartsWith("Err_Cal_IntChanCorr_Failure"));
+        }
 
-            // A 0.5 dB step in band 4's table where the carrier moves from 1000 to 1090 MHz.
-            Bench stepped = new Bench();
-            List<double> table = stepped.Array("BB: RF FLATNESS 0DB MAGNITUDE 4");
+        // A 0.5 dB step in band 4's table where the carrier moves from 1000 to 1090 MHz fails the
+        // crossover check, and nothing is written.
+        [Theory]
+        [InlineData(215, 1, "Err_Cal_IntChanCorr_Failure")]
+        [InlineData(250, 2, "Err_Cal_UserChanCorr_Failure")]
+        public void ChannelCorrectionFailsOnAStepAcrossACarrierChange(int operation, int stage, string error)
+        {
+            Bench bench = new Bench();
+            bench.Array(Config)[3] = stage;
+            List<double> table = bench.Array("BB: RF FLATNESS 0DB MAGNITUDE 4");
             for (int i = 16; i < table.Count; i++)
                 table[i] = Math.Pow(10, 0.5 / 20);
-            Assert.Equal(PrimaryOutcome.Fail, stepped.Run(215));
-            Assert.Equal(0, stepped.Sim.Dut.FlushCount);
-            Assert.Contains(stepped.Sim.Dut.ReportedErrors, e => e.StartsWith("Err_Cal_IntChanCorr_Failure"));
+            Assert.Equal(PrimaryOutcome.Fail, bench.Run(operation));
+            Assert.Equal(0, bench.Sim.Dut.FlushCount);
+            Assert.Contains(bench.Sim.Dut.ReportedErrors, e => e.StartsWith(error));
         }
 
         [Fact]
