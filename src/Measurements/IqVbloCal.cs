@@ -80,7 +80,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         }
 
         private Double mSpeedupFreqMHz;
-        private Double mOpampBand;
+        private Double mOpampBand = Double.NaN;
         private List<Double> minSpeedupFreq;
 
         protected override void UserAssemble()
@@ -184,7 +184,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mSpeedupFreqMHz = minSpeedupFreq[0]/1e3;
             mOpampBand = mDut.ReadCal("RF: RF BANDCROSS", 2);
             // Band-cross entry 2 is read into mOpampBand and then set to 99 for the run.
-            // UserCleanup writes 5000 to it afterwards.
+            // UserCleanup writes the saved value back afterwards.
             mDut.WriteCal("RF: RF BANDCROSS", 2, 99);
             mDut.RefreshCals();
 
@@ -650,9 +650,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.Reset();
             mDut.ClearErrorQueue();
             
-            // The band-cross entry is written before the refresh and flush, so the flushed
-            // calibration holds 5000 rather than the 99 used during the run.
-            mDut.WriteCal("RF: RF BANDCROSS", 2, 5000);
+            // The saved band-cross entry is written back before the refresh and flush, so the
+            // flushed calibration holds it rather than the 99 used during the run. A setup that
+            // ended before saving it left the entry as it was.
+            if (!Double.IsNaN(mOpampBand))
+                mDut.WriteCal("RF: RF BANDCROSS", 2, mOpampBand);
             mDut.RefreshCals();
             
             mDut.FlushCal();

@@ -107,13 +107,20 @@ namespace MxgCalibration.Tests
         public void VbloCalStopsAtTheRefusedMultitoneKey()
         {
             Bench bench = new Bench();
+            bench.Array("RF: RF BANDCROSS")[2] = 4000;
             List<double> before = new List<double>(bench.Array("BB: IQ VBLO"));
             Assert.Equal(PrimaryOutcome.Fail, bench.Run(202));
             Assert.Equal(1, bench.Count("multitone setup key not accepted"));
             Assert.Equal(0, bench.Count("Optimal VBLO DAC Value:"));
             Assert.Equal(before, bench.Sim.Dut.StoredCalArrays["BB: IQ VBLO"]);
             Assert.Contains("Err_Cal_IQ_Failure','IQ VBLO Calibration Failed", bench.Sim.Dut.ReportedErrors);
-            Assert.Equal(5000, bench.Array("RF: RF BANDCROSS")[2]);
+            Assert.Equal(4000, bench.Sim.Dut.StoredCalArrays["RF: RF BANDCROSS"][2]);
+
+            Bench bare = new Bench();
+            bare.Sim.Instruments.Remove("SA");
+            bare.Array("RF: RF BANDCROSS")[2] = 4000;
+            Assert.Equal(PrimaryOutcome.Fail_Unknown, bare.Run(202));
+            Assert.Equal(4000, bare.Sim.Dut.StoredCalArrays["RF: RF BANDCROSS"][2]);
         }
     }
 }
