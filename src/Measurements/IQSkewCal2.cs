@@ -708,9 +708,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                                  dblBaseBandGainimbalance < dblLimitIQMagnitudeFlatness);
             bPass = bPass & !MxgCalUtils.checkInstErrors(mDut);
 
-            // This is the same condition as the loop's while clause. An iteration that meets the
-            // limits, or is the last allowed one, only measures and does not change the tables.
-            if (!bExitCriterionMet && iCount <= iMaxIter && !AbortRequested && bPass)  // This protects the cal arrays from continuing to increment after it ceases to be needed; persuant to the verbosity of the cal logs
+            // This is the loop's while clause as it stands once the count goes up. An iteration
+            // that meets the limits, or is the last allowed one, only measures and does not change
+            // the tables.
+            if (!bExitCriterionMet && iCount < iMaxIter && !AbortRequested && bPass)  // This protects the cal arrays from continuing to increment after it ceases to be needed; persuant to the verbosity of the cal logs
             {
                // Limit Check Before Adjustment: This offsets the absolute value check below
                if (dblIQSkewPs < dblMinIQSkewLimitPs || dblIQSkewPs > dblMaxIQSkewLimitPs)
