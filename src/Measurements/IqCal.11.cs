@@ -71,10 +71,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMajor, "***********************************************************************");
 
             // Cleared on entry and set true only where a group of arrays is stored. Failure of the
-            // attenuator stage sets it false, but a later stage can set it true again.
+            // attenuator stage sets it false, and the later stores, which need resultOK, leave it so.
             calExternIqInputFlag = false;
 
             instErrorsFound = MxgCalUtils.checkInstErrors(mDut);
+            if (instErrorsFound) resultOK = false;
 
             // --------------------------------------------------------------------------------
             // ALC2MOD_OFFSET DAC against the ALC loop integrator
@@ -515,14 +516,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 mDut.WriteLatch("RF: RF_PULSE_MOD_MUX", 1.0);
                 mDut.WriteLatch("RF: ALC_INT_GATE_HOLD_L", 1.0);
 
-                // The return value replaces resultOK instead of combining with it. From here on
-                // only this call and the later steps decide the outcome. The attenuator arrays
-                // were already stored or skipped above.
+                // The return value is combined with resultOK, so a failure in the attenuator stage
+                // above still fails the outcome. The attenuator arrays were already stored or
+                // skipped above.
                 resultOK = CalIqRfOutputSingleFreq(iqAlcModMinimizeOffsetIterationObj, iqQuadMinimizeOffsetIterationObj,
                                              iqGainMinimizeOffsetIterationObj, iqIOffMinimizeOffsetIterationObj,
                                              iqQOffMinimizeOffsetIterationObj, ifFreqIol, ref numSamples, ref sweepMode,
                                              ref numPoints, ref junk, GainFlag, QuadFlag, GainRatioFlag,
-                                             GainFlatnessFlag, GainAlphaFlag, scaleFactor);
+                                             GainFlatnessFlag, GainAlphaFlag, scaleFactor) && resultOK;
 
                 MxgUtilities.IqCirclePoint(mDut, StepAttn: 8, iqFlag: 1, relPwrLinear: 1.0);
 
@@ -609,9 +610,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             separatorString = "\n***** IQ Offset/Gain in Internal/External SUM mode Calibration *****";
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, separatorString);
 
-            // Skipped entirely when an earlier step failed. In that case the latch restore at the
-            // end of this block does not run, and the paths stay as the external-mode sweep left
-            // them.
+            // Skipped entirely when an earlier step failed; the latch restore after this block
+            // still runs.
             if (resultOK && !AbortRequested)
             {
                 mDut.WriteLatch("BB: IQ_EXT_IN_MOD_DISABLE", 0.0);
@@ -652,15 +652,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     separatorString = "IqQOffSum: " + iqQOffMinimizeOffsetIterationObj.SettingValue.ToString();
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, separatorString);
                 }
-
-                // Puts the input latches back after sum mode: external modulation disabled again
-                // and both RMS_ON latches cleared.
-                mDut.WriteLatch("BB: IQ_EXT_IN_MOD_DISABLE", 1.0);
-                mDut.WriteLatch("BB: IQ_EXT_IN_ENABLE", 1.0);
-                mDut.WriteLatch("BB: IQ_EXT_IN_I_RMS_ON", 0.0);
-                mDut.WriteLatch("BB: IQ_EXT_IN_Q_RMS_ON", 0.0);
-                mDut.WriteLatch("BB: IQ_ARB_MOD_DISABLE", 0.0);
             }
+
+            // Puts the input latches back after sum mode, or after the external-mode sweep when sum
+            // mode was skipped: external modulation disabled again and both RMS_ON latches cleared.
+            mDut.WriteLatch("BB: IQ_EXT_IN_MOD_DISABLE", 1.0);
+            mDut.WriteLatch("BB: IQ_EXT_IN_ENABLE", 1.0);
+            mDut.WriteLatch("BB: IQ_EXT_IN_I_RMS_ON", 0.0);
+            mDut.WriteLatch("BB: IQ_EXT_IN_Q_RMS_ON", 0.0);
+            mDut.WriteLatch("BB: IQ_ARB_MOD_DISABLE", 0.0);
 
             IncrementProgress();
             if (AbortRequested)

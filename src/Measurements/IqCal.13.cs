@@ -16,9 +16,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
     {
         /// <summary>
         /// Runs the external CM, main offset and spit offset stages in order. Each later stage
-        /// reads values the earlier ones computed. An abort at any checkpoint sets Aborted and
-        /// returns false immediately. The output-enable latch is written back only on the path that
-        /// reaches cleanup.
+        /// reads values the earlier ones computed. An abort at any checkpoint writes the saved
+        /// output-enable latch back, sets Aborted and returns false.
         /// </summary>
         private bool CalIqImpairmentScaling_BroadcomMod()
         {
@@ -175,6 +174,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             if (AbortRequested)
             {
+                mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", iqExtOutLatchSaveVal);
                 Status = PrimaryOutcome.Aborted;
                 cal_iq_impairment_scaling_pass = false;
                 return cal_iq_impairment_scaling_pass;
@@ -211,7 +211,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 iqExtIBarCmMinimizeOffsetIterationObj.DesiredMeas = 0.0;
                 iqExtIBarCmMinimizeOffsetIterationObj.MeasValue = 0.0;
-                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtIBarCmMinimizeOffsetIterationObj, out iDxIdx, out c1AdrIdx);
+                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtIBarCmMinimizeOffsetIterationObj, out iDxIdx, out c1AdrIdx) && cal_iq_impairment_scaling_pass;
                 extIBarCmDac1DacSetting = iqExtIBarCmMinimizeOffsetIterationObj.SettingValue;
                 extIBarCmDac1AbusMeas = iqExtIBarCmMinimizeOffsetIterationObj.MeasValue;
                 outputString = "extIBarcmDac1: " + extIBarCmDac1DacSetting.ToString();
@@ -221,7 +221,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 iqExtQBarCmMinimizeOffsetIterationObj.DesiredMeas = 0.0;
                 iqExtQBarCmMinimizeOffsetIterationObj.MeasValue = 0.0;
-                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtQBarCmMinimizeOffsetIterationObj, out iDxIdx, out c1AdrIdx);
+                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtQBarCmMinimizeOffsetIterationObj, out iDxIdx, out c1AdrIdx) && cal_iq_impairment_scaling_pass;
                 extQBarCmDac1DacSetting = iqExtQBarCmMinimizeOffsetIterationObj.SettingValue;
                 extQBarCmDac1AbusMeas = iqExtQBarCmMinimizeOffsetIterationObj.MeasValue;
                 outputString = "extQBarcmDac1: " + extQBarCmDac1DacSetting.ToString();
@@ -348,10 +348,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             base.IncrementProgress();
 
             #region Calibrate  IQ Main Signal DAC Offset DAC
-            // Abort checkpoint between stages. It returns before the saved output-enable state is
-            // written back.
+            // Abort checkpoint between stages. It writes the saved output-enable state back before
+            // returning.
             if (AbortRequested)
             {
+                mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", iqExtOutLatchSaveVal);
                 Status = PrimaryOutcome.Aborted;
                 cal_iq_impairment_scaling_pass = false;
                 return cal_iq_impairment_scaling_pass;
@@ -385,7 +386,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 extQOfstDac1DacSetting = iqQOffsetMinimizeOffsetIterationObj.SettingValue;
                 extQOfstDac1AbusMeas = iqQOffsetMinimizeOffsetIterationObj.MakeMeas();
 
-                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqQOffsetMinimizeOffsetIterationObj, out iDxIdx, out qDxIdx);
+                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqQOffsetMinimizeOffsetIterationObj, out iDxIdx, out qDxIdx) && cal_iq_impairment_scaling_pass;
                 extQOfstDac2DacSetting = iqQOffsetMinimizeOffsetIterationObj.SettingValue;
                 extQOfstDac2AbusMeas = iqQOffsetMinimizeOffsetIterationObj.MeasValue;
                 outputString = "qOffsetDac1: " + extQOfstDac1DacSetting.ToString();
@@ -449,6 +450,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             #region Calibrate  IQ Spitfire Offset DAC
             if (AbortRequested)
             {
+                mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", iqExtOutLatchSaveVal);
                 Status = PrimaryOutcome.Aborted;
                 cal_iq_impairment_scaling_pass = false;
                 return cal_iq_impairment_scaling_pass;
@@ -467,8 +469,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 iqSpitQOffsetMinimizeOffsetIterationObj.DesiredMeas = tempVal;
 
                 //Reset applied settings
-                iqIOffsetMinimizeOffsetIterationObj.ApplySetting(spitIOfstDac1DacSetting);
-                iqQOffsetMinimizeOffsetIterationObj.ApplySetting(spitQOfstDac1DacSetting);
+                iqIOffsetMinimizeOffsetIterationObj.ApplySetting(extIOfstDac1DacSetting);
+                iqQOffsetMinimizeOffsetIterationObj.ApplySetting(extQOfstDac1DacSetting);
+                spitIOfstDac1DacSetting = iqSpitIOffsetMinimizeOffsetIterationObj.SettingValue;
+                spitQOfstDac1DacSetting = iqSpitQOffsetMinimizeOffsetIterationObj.SettingValue;
                 outputString = "spitIOffsetDac1: " + spitIOfstDac1DacSetting.ToString();
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Detailed, outputString);
                 outputString = "spitQOffsetDac1: " + spitQOfstDac1DacSetting.ToString() + "\n";
@@ -513,6 +517,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             #region Cal Cleanup
             if (AbortRequested)
             {
+                mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", iqExtOutLatchSaveVal);
                 Status = PrimaryOutcome.Aborted;
                 cal_iq_impairment_scaling_pass = false;
                 return cal_iq_impairment_scaling_pass;
@@ -521,9 +526,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Restore data
             mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", iqExtOutLatchSaveVal);
 
-            // The value returned on a normal finish is the instrument error check made here, after
-            // the latch is restored.
-            cal_iq_impairment_scaling_pass = !MxgCalUtils.checkInstErrors(mDut);
+            // On a normal finish the instrument error check made here, after the latch is
+            // restored, is combined with the stages' result.
+            cal_iq_impairment_scaling_pass = !MxgCalUtils.checkInstErrors(mDut) && cal_iq_impairment_scaling_pass;
 
             // An abort seen after cleanup still leaves every calibration array uncommitted.
             // calImpairmentScaleFlag keeps its previous value.

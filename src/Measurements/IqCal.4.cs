@@ -91,10 +91,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // method.
             mDut.WriteLatch("RF: ALC_OPEN_LOOP_H", 1);  //open loop for the SA to read the correct power and the proper DAC setting for calculating the corrections
 
-            // Returning here skips the DC bias cleanup and the ALC re-enable at the end of the
-            // method, so the latches keep their calibration state.
+            // An abort re-enables the ALC and cleans up the DC bias before returning, as the end of
+            // the method does.
             if (AbortRequested)
             {
+                mDut.WriteLatch("RF: ALC_OPEN_LOOP_H", 0);  //re-enable auto leveling
+                MxgUtilities.iqDcBiasCleanup(mDut, true);
                 f = false;
                 return f;
             }
@@ -118,6 +120,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     //Do not use the flatness correction code if we cannot apply it to all test frequencies
                     if (AbortRequested)
                     {
+                        mDut.WriteLatch("RF: ALC_OPEN_LOOP_H", 0);  //re-enable auto leveling
+                        MxgUtilities.iqDcBiasCleanup(mDut, true);
                         f = false;
                         return f;
                     }
@@ -148,6 +152,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     }
                     if (AbortRequested)
                     {
+                        mDut.WriteLatch("RF: ALC_OPEN_LOOP_H", 0);  //re-enable auto leveling
+                        MxgUtilities.iqDcBiasCleanup(mDut, true);
                         f = false;
                         return f;
                     }

@@ -598,7 +598,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 					base.IncrementProgress();
 				   
 					// Check for E44x1B MUX error
-					MxgCalUtils.checkInstErrors(mDut);
+					return1 = !(MxgCalUtils.checkInstErrors(mDut)) && return1;
 					// Clearing after every point means the check after the loop sees only errors
 					// raised since the last point.
 					mDut.ClearErrorQueue();

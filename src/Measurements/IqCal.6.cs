@@ -88,6 +88,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             //Check for bench errors first....
             bPassed = MxgCalUtils.checkInstErrors(mDut);
+            passed &= !bPassed;
 
             // Measure the Cal test signals as specified here: 16A
             // I/Q External Input Calibration
@@ -448,7 +449,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                                                  iqIOffMinimizeOffsetIterationObj,
                                                  iqQOffMinimizeOffsetIterationObj, freqIndex,
                         ref rfOutStatus1, ref rfOutStatus2, ref rfOutStatus3, ref rfOutStatus4,
-                        fixedPointFlag, crestFactorFlag, skipExternIqInputFlag, IQBenchConfigFlag, atlasFlag, scaleFactor);
+                        fixedPointFlag, crestFactorFlag, skipExternIqInputFlag, IQBenchConfigFlag, atlasFlag, scaleFactor) && passed;
 
                 // Re-adjust the I/Q offset for the shifted location...
                 MxgUtilities.IqCirclePoint(mDut, 8, 1, 1);
@@ -574,13 +575,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     logMessage = "IqQOffSum: " + iqQOffMinimizeOffsetIterationObj.SettingValue.ToString();
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.HIGH, logMessage);
                 }
-                // Switch back to Internal modulation
-                mDut.WriteLatch("BB: IQ_EXT_IN_MOD_DISABLE", 1);
-                mDut.WriteLatch("BB: IQ_EXT_IN_ENABLE", 1);
-                mDut.WriteLatch("BB: IQ_EXT_IN_I_RMS_ON", 0);
-                mDut.WriteLatch("BB: IQ_EXT_IN_Q_RMS_ON", 0);
-                mDut.WriteLatch("BB: IQ_ARB_MOD_DISABLE", 0);
             }
+            // Switch back to Internal modulation
+            mDut.WriteLatch("BB: IQ_EXT_IN_MOD_DISABLE", 1);
+            mDut.WriteLatch("BB: IQ_EXT_IN_ENABLE", 1);
+            mDut.WriteLatch("BB: IQ_EXT_IN_I_RMS_ON", 0);
+            mDut.WriteLatch("BB: IQ_EXT_IN_Q_RMS_ON", 0);
+            mDut.WriteLatch("BB: IQ_ARB_MOD_DISABLE", 0);
 
             IncrementProgress();
 

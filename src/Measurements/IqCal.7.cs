@@ -247,9 +247,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             if (post1_31_fw == true)  
             {
                 // ********** IQ OFFSETS - null out the difference between Ext Q and Q Bar ABUS outputs
-                retVal = MinimizeDiffOffset(iqQQBarMinimizeDiffIterationObj, "BB: ADC_EXT_Q", "BB: ADC_EXT_Q_BAR", secondsWaitMultiplier, out abusReadErrorCount, out qBarDiffOffsetSetting);
+                retVal = MinimizeDiffOffset(iqQQBarMinimizeDiffIterationObj, "BB: ADC_EXT_Q", "BB: ADC_EXT_Q_BAR", secondsWaitMultiplier, out abusReadErrorCount, out qBarDiffOffsetSetting) && retVal;
                 // ********** IQ OFFSETS - null out the difference between Ext I and I Bar ABUS outputs
-                retVal = MinimizeDiffOffset(iqIIBarMinimizeDiffIterationObj, "BB: ADC_EXT_I", "BB: ADC_EXT_I_BAR", secondsWaitMultiplier, out abusReadErrorCount, out iBarDiffOffsetSetting);
+                retVal = MinimizeDiffOffset(iqIIBarMinimizeDiffIterationObj, "BB: ADC_EXT_I", "BB: ADC_EXT_I_BAR", secondsWaitMultiplier, out abusReadErrorCount, out iBarDiffOffsetSetting) && retVal;
                 
                 tempLogMsg = "BB: IQ_Q_OFFSET_DAC value to null out the difference between Ext Q and Q Bar ABUS outputs: " + qBarDiffOffsetSetting.ToString();
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, tempLogMsg);
@@ -288,7 +288,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             //   measurement value to zero.
             iqIOffMinimizeOffsetIterationObj.MeasValue = initMinimizeOffsetMeas;
             retVal = IterationRoutines.minimizeOffset(iqIOffMinimizeOffsetIterationObj, out abusReadErrorCount,
-                    out minimizeOffsetAdjustmentStatus);
+                    out minimizeOffsetAdjustmentStatus) && retVal;
             mCalArrayIOffExtOutCm[1] = iqIOffMinimizeOffsetIterationObj.SettingValue;
 
             // ************************************
@@ -298,7 +298,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             //   measurement value to zero.
             iqQOffMinimizeOffsetIterationObj.MeasValue = initMinimizeOffsetMeas;
             retVal = IterationRoutines.minimizeOffset(iqQOffMinimizeOffsetIterationObj, out abusReadErrorCount,
-                    out minimizeOffsetAdjustmentStatus);
+                    out minimizeOffsetAdjustmentStatus) && retVal;
             mCalArrayQOffExtOutCm[1] = iqQOffMinimizeOffsetIterationObj.SettingValue;
             tempLogMsg = "DAC value to Null out the External I offset in Fine Mode: IOffExtOutCm[1]: " +
                 mCalArrayIOffExtOutCm[1].ToString();
@@ -314,7 +314,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             if (this.AbortRequested)
             {
                 // An abort returns before any calibration array is committed. The hardware latches
-                // keep whatever the steps so far wrote.
+                // keep whatever the steps so far wrote; the correction option goes back to RFO.
+                mDut.WriteDevice("DM:CORR:OPT RFO");
                 this.Status = PrimaryOutcome.Blocked;
                 retVal = false;
                 return retVal;
@@ -335,10 +336,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             if (post1_31_fw == true)
             {
                 //Set the Q Offset back to the value determined in the Minimize Difference step
-                iqQOffsetDacSettingPolarityObj.ApplySetting(qBarDiffOffsetSetting);
+                iqQOffsetDacSettingPolarityObj.ApplySetting(iqQQBarMinimizeDiffIterationObj.SettingValue);
                 
                 //Set the I Offset back to the value determined in the Minimize Difference step
-                iqIOffsetDacSettingPolarityObj.ApplySetting(iBarDiffOffsetSetting);
+                iqIOffsetDacSettingPolarityObj.ApplySetting(iqIIBarMinimizeDiffIterationObj.SettingValue);
             }
 
             // ************************************
@@ -348,7 +349,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             //   measurement value to zero.
             iqIOffMinimizeOffsetIterationObj.MeasValue = initMinimizeOffsetMeas;
             retVal = IterationRoutines.minimizeOffset(iqIOffMinimizeOffsetIterationObj, out abusReadErrorCount,
-                    out minimizeOffsetAdjustmentStatus);
+                    out minimizeOffsetAdjustmentStatus) && retVal;
             mCalArrayIOffExtOutCm[0] = iqIOffMinimizeOffsetIterationObj.SettingValue;
 
             // ************************************
@@ -358,7 +359,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             //   measurement value to zero.
             iqQOffMinimizeOffsetIterationObj.MeasValue = initMinimizeOffsetMeas;
             retVal = IterationRoutines.minimizeOffset(iqQOffMinimizeOffsetIterationObj, out abusReadErrorCount,
-                    out minimizeOffsetAdjustmentStatus);
+                    out minimizeOffsetAdjustmentStatus) && retVal;
             mCalArrayQOffExtOutCm[0] = iqQOffMinimizeOffsetIterationObj.SettingValue;
             tempLogMsg = "DAC value to Null out the External I offset in Coarse Mode: IOffExtOutCm[0]: " +
                 mCalArrayIOffExtOutCm[0].ToString();
@@ -384,7 +385,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             //   measurement value to zero.
             iqGainMinimizeOffsetIterationObj.MeasValue = initMinimizeOffsetMeas;
             retVal = IterationRoutines.minimizeOffset(iqGainMinimizeOffsetIterationObj, 
-                out abusReadErrorCount, out minimizeOffsetAdjustmentStatus);
+                out abusReadErrorCount, out minimizeOffsetAdjustmentStatus) && retVal;
             FeldsparIqGainSetting = iqGainMinimizeOffsetIterationObj.SettingValue;
             mCalArrayGainImbExtOut[0] = iqAttenCalSetting - FeldsparIqGainSetting;
             tempLogMsg = "IQGainImbExtOut: " + mCalArrayGainImbExtOut[0];
@@ -408,6 +409,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Determine if cal should be aborted
             if (this.AbortRequested)
             {
+                mDut.WriteDevice("DM:CORR:OPT RFO");
                 this.Status = PrimaryOutcome.Blocked;
                 retVal = false;
                 return retVal;

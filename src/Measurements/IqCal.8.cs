@@ -429,7 +429,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 iqIOffsetMinimizeOffsetIterationObj.DesiredMeas = maxQMainOffsetMeas;
                 iqIOffsetMinimizeOffsetIterationObj.MeasValue = 0;
-                returnCode = IterationRoutines.minimizeOffset(iqIOffsetMinimizeOffsetIterationObj, out I, out Q);
+                returnCode = IterationRoutines.minimizeOffset(iqIOffsetMinimizeOffsetIterationObj, out I, out Q) && returnCode;
                 iOffsetDac2 = iqIOffsetMinimizeOffsetIterationObj.SettingValue;
                 iOffsetMeas2 = iqIOffsetMinimizeOffsetIterationObj.MeasValue;
 
@@ -448,13 +448,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // Iterate qOffsetDac(full scale) until measured value matches desired value
                 iqQOffsetMinimizeOffsetIterationObj.DesiredMeas = .02;
                 iqQOffsetMinimizeOffsetIterationObj.MeasValue = 0;
-                returnCode = IterationRoutines.minimizeOffset(iqQOffsetMinimizeOffsetIterationObj, out I, out Q);
+                returnCode = IterationRoutines.minimizeOffset(iqQOffsetMinimizeOffsetIterationObj, out I, out Q) && returnCode;
                 qOffsetDac1 = iqQOffsetMinimizeOffsetIterationObj.SettingValue;
                 qOffsetMeas1 = iqQOffsetMinimizeOffsetIterationObj.MakeMeas();
 
                 iqQOffsetMinimizeOffsetIterationObj.DesiredMeas = maxQMainOffsetMeas;
                 iqQOffsetMinimizeOffsetIterationObj.MeasValue = 0;
-                returnCode = IterationRoutines.minimizeOffset(iqQOffsetMinimizeOffsetIterationObj, out I, out Q);
+                returnCode = IterationRoutines.minimizeOffset(iqQOffsetMinimizeOffsetIterationObj, out I, out Q) && returnCode;
                 qOffsetDac2 = iqQOffsetMinimizeOffsetIterationObj.SettingValue;
                 qOffsetMeas2 = iqQOffsetMinimizeOffsetIterationObj.MeasValue;
 
@@ -536,8 +536,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 setting = iqSpitQOffsetMinimizeOffsetIterationObj.MakeMeas();
                 iqSpitQOffsetMinimizeOffsetIterationObj.DesiredMeas = setting;
 
-                iqIOffsetMinimizeOffsetIterationObj.ApplySetting(spitIOffsetDac1);
-                iqQOffsetMinimizeOffsetIterationObj.ApplySetting(spitQOffsetDac1);
+                iqIOffsetMinimizeOffsetIterationObj.ApplySetting(iOffsetDac1);
+                iqQOffsetMinimizeOffsetIterationObj.ApplySetting(qOffsetDac1);
+                spitIOffsetDac1 = iqSpitIOffsetMinimizeOffsetIterationObj.SettingValue;
+                spitQOffsetDac1 = iqSpitQOffsetMinimizeOffsetIterationObj.SettingValue;
 
                 message = "spitIOffsetDac1: " + spitIOffsetDac1.ToString();
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Full, message);
@@ -591,7 +593,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 return returnCode;
             }
 
-            returnCode = (!(MxgCalUtils.checkInstErrors(mDut)));
+            returnCode = (!(MxgCalUtils.checkInstErrors(mDut))) && returnCode;
 
             
             // This check runs after the final error check. A late abort still skips every commit

@@ -130,7 +130,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             nummeas = iqAlcModMinimizeOffsetIterationObj.MeasDelay_ms;
             MxgUtilities.IqCirclePoint(mDut, 1, nummeas, scaleFactor);
 
-            exitStatus = CalIqAlcSetup(iqAlcModMinimizeOffsetIterationObj, alcFailureCounter, adjustAlc);
+            exitStatus = CalIqAlcSetup(iqAlcModMinimizeOffsetIterationObj, ref alcFailureCounter, adjustAlc);
             // Later ALC re-runs happen only when drift exceeds exitcriterion (7), which is already
             // above CalIqAlcSetup's tolerance of 2. So they adjust without being forced.
             adjustAlc = false;
@@ -386,7 +386,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     // while the iteration cap and exitStatus allow it.
                     if (remainder > exitcriterion)
                     {
-                        exitStatus = CalIqAlcSetup(iqAlcModMinimizeOffsetIterationObj, alcFailureCounter, adjustAlc);
+                        exitStatus = CalIqAlcSetup(iqAlcModMinimizeOffsetIterationObj, ref alcFailureCounter, adjustAlc);
                         nocheckAllSignalChains = false;	//execute at least one more loop iteration
                     }
                 } while ((numiterations < exitmaxiterations) && !nocheckAllSignalChains && exitStatus);
@@ -448,7 +448,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         /// This leaves the ALC alone when its measured error is within 2 and adjustAlc is false,
         /// and returns true. Otherwise it re-minimizes, falling back to a coarse sweep if needed.
         /// </summary>
-        private bool CalIqAlcSetup(MinimizeOffsetIteration iqAlcModMinimizeOffsetIterationObj, int alcFailureCounter, bool adjustAlc)
+        private bool CalIqAlcSetup(MinimizeOffsetIteration iqAlcModMinimizeOffsetIterationObj, ref int alcFailureCounter, bool adjustAlc)
         {
             bool exitStatus = false;
             double alctolerance;
@@ -543,6 +543,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double secondVoltage = 0.00;
             double diffVoltage = 0.00;
             int numMeas = 0;
+            int passIterations = 0;
             double averageVoltage = 0.00;
 
             numIterations = 0;
@@ -555,7 +556,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 averageVoltage = (firstVoltage + secondVoltage) / 2;
                 iterationObj.DesiredMeas = averageVoltage;
                 iterationObj.MeasValue = 0.0;
-                nocheckAllSignalChains = IterationRoutines.minimizeOffset(iterationObj, out numIterations, out numMeas);
+                nocheckAllSignalChains = IterationRoutines.minimizeOffset(iterationObj, out passIterations, out numMeas);
                 iqDiffDac = iterationObj.SettingValue;
                 firstVoltage = mDut.ReadAbus(abusNode1, measNumAverages, 0.0, 0.1);
                 secondVoltage = mDut.ReadAbus(abusNode2, measNumAverages, 0.0, 0.1);

@@ -54,7 +54,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Seed one element so index 0 can be assigned after the gain match.
             calArrayIqAttenMaxRange.Add(0);
             // The external correction option stays selected for the whole calibration and is
-            // switched back to RFO at the end.
+            // switched back to RFO at the end or on an abort.
             mDut.WriteDevice("DM:CORR:OPT EXT");
             mDut.WriteDevice("DIAG:BBG:CAL:GAIN RATIO, 0");
             mDut.WriteDevice("DIAG:BBG:CAL:GAIN? I");
@@ -95,8 +95,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // iByteMax is reused to hold the saved enable state for the restore below. This must
             // stay after the four DacSettings are built, because they took iByteMax as 65535.
             iByteMax = Convert.ToInt32(iByte);
-            // Outputs stay disabled during the nulls. The enable state is written back only on the
-            // non-aborted path.
+            // Outputs stay disabled during the nulls. The enable state is written back at the end
+            // or on an abort.
             mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", 0);               // force external enables off 
 
             MxgUtilities.IqCirclePoint(mDut, 8, 100, 1);
@@ -124,16 +124,16 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             MiscUtils.sleep(1000);                        // let level settle
             //; minimize BB: ADC_EXT_I
             iqIOffMinimizeOffsetIterationObj.MeasValue = 0;
-            // ret now takes the result of each iteration in turn. The initial error check only
-            // counts if no iteration runs.
-            ret = IterationRoutines.minimizeOffset(this.iqIOffMinimizeOffsetIterationObj, out numOuterIterations, out numInnerIterations);
+            // Each iteration's result is combined into ret, so the initial error check and every
+            // iteration count.
+            ret = IterationRoutines.minimizeOffset(this.iqIOffMinimizeOffsetIterationObj, out numOuterIterations, out numInnerIterations) && ret;
 
             // Index 1 holds the fine-mode null, index 0 the coarse-mode null, and index 2 the
             // bar-input null.
             mCalArrayIOffExtOutCm[1] = iqIOffMinimizeOffsetIterationObj.SettingValue;
             //; minimize BB: ADC_EXT_Q
             iqQOffMinimizeOffsetIterationObj.MeasValue = 0;
-            ret = IterationRoutines.minimizeOffset(this.iqQOffMinimizeOffsetIterationObj, out numOuterIterations, out numInnerIterations);
+            ret = IterationRoutines.minimizeOffset(this.iqQOffMinimizeOffsetIterationObj, out numOuterIterations, out numInnerIterations) && ret;
 
             mCalArrayQOffExtOutCm[1] = iqQOffMinimizeOffsetIterationObj.SettingValue;
             // writing outputs to debug file
@@ -149,10 +149,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             MiscUtils.sleep(1000);                        // let level settle
             IncrementProgress();
 
-            // An abort here returns before DM:CORR:OPT is set back to RFO and before the enable
-            // latch is restored.
+            // An abort here sets DM:CORR:OPT back to RFO and restores the enable latch before
+            // returning.
             if (this.AbortRequested)
             {
+                mDut.WriteDevice("DM:CORR:OPT RFO");
+                mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", ((double)iByteMax));
                 Status = Agilent.TMFramework.ComponentModel.PrimaryOutcome.Cancelled;
                 ret = false;
                 return ret;
@@ -165,25 +167,25 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // MeasValue is cleared before each pass so the iteration does not start from the
                 // previous reading.
                 iqIOffMinimizeOffsetIterationObj.MeasValue = Convert.ToDouble(0);
-                ret = IterationRoutines.minimizeOffset(this.iqIOffMinimizeOffsetIterationObj, out numOuterIterations, out numInnerIterations);
+                ret = IterationRoutines.minimizeOffset(this.iqIOffMinimizeOffsetIterationObj, out numOuterIterations, out numInnerIterations) && ret;
 
                 //; store result in IOffExtOutCm[0]
                 mCalArrayIOffExtOutCm[0] = iqIOffMinimizeOffsetIterationObj.SettingValue;
 
                 //; minimize BB: ADC_EXT_Q
                 iqQOffMinimizeOffsetIterationObj.MeasValue = Convert.ToDouble(0);
-                ret = IterationRoutines.minimizeOffset(this.iqQOffMinimizeOffsetIterationObj, out numOuterIterations, out numInnerIterations);
+                ret = IterationRoutines.minimizeOffset(this.iqQOffMinimizeOffsetIterationObj, out numOuterIterations, out numInnerIterations) && ret;
 
                 //; store result in QOffExtOutCm[0]
                 mCalArrayQOffExtOutCm[0] = iqQOffMinimizeOffsetIterationObj.SettingValue;
 
                 // Cal Ibar offset                                                     
                 iqIBarOffMinimizeOffsetIterationObj.MeasValue = Convert.ToDouble(0);
-                ret = IterationRoutines.minimizeOffset(this.iqIBarOffMinimizeOffsetIterationObj, out numOuterIterations, out numInnerIterations);
+                ret = IterationRoutines.minimizeOffset(this.iqIBarOffMinimizeOffsetIterationObj, out numOuterIterations, out numInnerIterations) && ret;
                 mCalArrayIOffExtOutCm[2] = iqIBarOffMinimizeOffsetIterationObj.SettingValue;
                 // Cal Qbar offset
                 iqQBarOffMinimizeOffsetIterationObj.MeasValue = Convert.ToDouble(0);
-                ret = IterationRoutines.minimizeOffset(this.iqQBarOffMinimizeOffsetIterationObj, out numOuterIterations, out numInnerIterations);
+                ret = IterationRoutines.minimizeOffset(this.iqQBarOffMinimizeOffsetIterationObj, out numOuterIterations, out numInnerIterations) && ret;
                 mCalArrayQOffExtOutCm[2] = iqQBarOffMinimizeOffsetIterationObj.SettingValue;
 
                 requestString = "DAC value to Null out the External I offset in Coarse Mode: IOffExtOutCm[0]: " + mCalArrayIOffExtOutCm[0].ToString();
@@ -202,7 +204,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 measVal = iqExtIAbusMeasObj.MakeMeas();
                 this.iqGainMinimizeOffsetIterationObj.DesiredMeas = measVal;
                 this.iqGainMinimizeOffsetIterationObj.MeasValue = Convert.ToDouble(0);
-                ret = IterationRoutines.minimizeOffset(this.iqGainMinimizeOffsetIterationObj, out numOuterIterations, out numInnerIterations);
+                ret = IterationRoutines.minimizeOffset(this.iqGainMinimizeOffsetIterationObj, out numOuterIterations, out numInnerIterations) && ret;
                 measVal = iqGainMinimizeOffsetIterationObj.SettingValue;
                 mCalArrayGainImbExtOut[0] = VAL - measVal;
                 requestString = "IQGainImbExtOut: " + mCalArrayGainImbExtOut[0];
@@ -222,9 +224,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, requestString);
                 IncrementProgress();
                 // This is the same early return as the first abort check. The correction option
-                // and enable latch stay as set during calibration.
+                // and enable latch are put back first.
                 if (AbortRequested)
                 {
+                    mDut.WriteDevice("DM:CORR:OPT RFO");
+                    mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", ((double)iByteMax));
                     Status = Agilent.TMFramework.ComponentModel.PrimaryOutcome.Cancelled;
                     ret = false;
                     return ret;

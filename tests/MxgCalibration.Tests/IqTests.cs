@@ -24,11 +24,13 @@ namespace MxgCalibration.Tests
         }
 
         [Theory]
-        [InlineData("1")]
-        [InlineData("2")]
-        public void FullCalConvergesAndCommitsEveryIqArray(string rfHwid)
+        [InlineData("1", "B.01.20")]
+        [InlineData("2", "B.01.20")]
+        [InlineData("2", "B.01.40")]
+        public void FullCalConvergesAndCommitsEveryIqArray(string rfHwid, string fw)
         {
             Bench bench = IqBench("CALIQTYPE_FULL", true, rfHwid);
+            bench.Sim.Dut.FwRev = fw;
             Assert.Equal(PrimaryOutcome.Pass, bench.Run(203));
             Assert.Equal(1, bench.Count("Gain DAC Cal:              PASS"));
             Assert.Equal(1, bench.Count("External IQ Output Cal:    PASS"));
@@ -46,6 +48,14 @@ namespace MxgCalibration.Tests
             Assert.Equal(10, bench.Array("BB: IQ EXT OUT FINE OFFSET GAIN")[0], 6);
             Assert.Equal(rfHwid == "1" ? 850 : 0.25, bench.Array("BB: IQ IMPAIRMENT SCALING")[13], 6);
             Assert.Equal(rfHwid == "1" ? 1 : 0, bench.Count("CalIqImpairmentScaling -> Begin"));
+            // Spitfire offset sensitivity: the spit DAC moves the baseband 1/32768 per count, the main
+            // offset DAC 1e-4 there and -1.2e-4 at the external output, so 2 x 3.2768 / -1.2e-4.
+            Assert.InRange(bench.Array("BB: IQ IMPAIRMENT SCALING")[6], -54613 - 100, -54613 + 100);
+            Assert.InRange(bench.Array("BB: IQ Q SPITFIRE EXT OFST SENS")[0], -54613 - 100, -54613 + 100);
+            // The coarse Q common-mode null keeps the offset DAC setting of the fine one (after
+            // B.01.31 the one that nulls Q against Q bar), so both null one level, fine mode a tenth.
+            List<double> qCm = bench.Sim.Dut.StoredCalArrays["BB: IQ Q OFFSET EXT OUT CM"];
+            Assert.Equal((qCm[1] - 32768) / 6800 - 0.03, 10 * ((qCm[0] - 32768) / 6800 - 0.03), 0.005);
         }
 
         [Fact]
