@@ -163,7 +163,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     
                     // Calculate 3GHz command value
                     double fp = 3e9 + (frnFreq / 16 - armTemp);
-                    Dut.WriteDevice(":DIAG:SYNT:FREQ " + fp);
+                    Dut.WriteDevice(":DIAG:SYNT:FREQ " + fp.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
                     // Get actual fran frequency
                     Dut.WriteDevice(":DIAG:FMWR:TEST? 3101,0,0,''");
@@ -211,10 +211,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     double divider = frnFreq / 50000000.0;
                     double rp = kv / divider;                        // impedance required to attain given kv
                     double impedance = 3.262 * rp / 1000;
-                    // Starting from the largest value means the first key always replaces the
-                    // start value, so some key is chosen whenever the table is not empty, even
-                    // for a target at or below 0.
-                    double closestDecodeSelector = double.MaxValue;
+                    // Starting from the smallest key means some key is chosen whenever the table
+                    // is not empty, even for a target at or below 0, infinite or NaN.
+                    double closestDecodeSelector = valList[0];
 
                     foreach (double num in possibleDecodesByValue.Keys)
                     {
@@ -228,7 +227,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     // table.
                     int changeTo = (int)possibleDecodesByValue[closestDecodeSelector];
                     string summary = String.Format("{0,16} {1,8:f2} {2,8:f4} {3,10:f0} {4,8:f0} {5,8:f0} {6,5:d}", frnFreq, divider, vtune, kv, impedance, closestDecodeSelector, changeTo);
-                    if ((kv < lowlimit) || (kv > uplimit))
+                    if (!((kv >= lowlimit) && (kv <= uplimit)))
                     {
                         summary += "    FAIL";
                         isPassed = false;

@@ -53,6 +53,12 @@ namespace MxgCalibration.Tests
             Assert.Equal(9, low.Count("    FAIL" + System.Environment.NewLine));
             Assert.All(low.Array("RF: SYNTH FRN LOOP GAIN"), v => Assert.Equal(0, v));
 
+            // A tune voltage that does not move gives an infinite Kv.
+            Bench flat = new Bench();
+            flat.Sim.Dut.TuneSlope = 0;
+            Assert.Equal(PrimaryOutcome.Fail, flat.Run(116));
+            Assert.Equal(9, flat.Count("    FAIL" + System.Environment.NewLine));
+
             Bench unlocked = new Bench();
             unlocked.Sim.Dut.FracnMax_Hz = 900e6;
             Assert.Equal(PrimaryOutcome.Fail, unlocked.Run(116));
