@@ -471,9 +471,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 if (AbortRequested) break;
 
-                // A count of 15 is the only sign of non-convergence. Failure is logged, but the
-                // last DAC values are still recorded.
-                if (retryCount == 15)
+                // A count of 15 with the slopes still out of tolerance means non-convergence.
+                // Failure is logged, but the last DAC values are still recorded.
+                if (retryCount == 15 && !InTolerance(alcSlopeResults, tolerance))
                 {
                     Status = PrimaryOutcome.Failure;
                     LoggingUtils.logErrorMessage(String.Format("Linearity.PerformLinearityAdjust"), String.Format("Unalbe to linearize alc after {0} adjustments!!", retryCount));

@@ -305,9 +305,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 {
                     break;
                 }
-                // A count of 15 can still mean the last pass was in tolerance. That case is
-                // reported as a failure too.
-                if (count >= 15)
+                // A count of 15 with the last pass still out of tolerance is reported as a
+                // failure.
+                if (count >= 15 && !InTolerance(alcSlopes, dacTolerance))
                 {
                     this.Status = PrimaryOutcome.Fail;
                     LoggingUtils.logErrorMessage("Linearity.PerformLinearityAdjust", "Unalbe to linearize alc after " + count + " adjustments!!");
