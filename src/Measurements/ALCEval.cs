@@ -395,7 +395,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         public void SetPropertiesFromFile() 
         {
             string[] strArr;
-            StreamReader sr = new StreamReader(mFilename);
+            using StreamReader sr = new StreamReader(mFilename);
             if (sr != null)
             {
 	            // The do/while reads at least one line, so an empty file makes ReadLine return
@@ -444,8 +444,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			            LinDacValue = Convert.ToDouble(strArr[1]);
 		            if(strArr[0] == "DacName")
 		            {
-			            // LIN_DAC is also accepted as a name for MOD_LIN. Any unrecognised name,
-			            // including DETVOLTS, DETVPOWER and MODI, becomes OPENLOOP_LINEARITY.
+			            // LIN_DAC is also accepted as a name for MOD_LIN. Any unrecognised name
+			            // becomes OPENLOOP_LINEARITY.
 			            if(strArr[1] == "BULKR")
 				            EvalDac = EvalDACName.BULKR;
 			            else if(strArr[1] == "DET_OFFSET")
@@ -466,6 +466,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				            EvalDac = EvalDACName.MOD_LIN;
 						else if (strArr[1] == "ALC_LINEARITY")
 							EvalDac = EvalDACName.ALC_LINEARITY;	
+			            else if(strArr[1] == "DETVOLTS")
+				            EvalDac = EvalDACName.DETVOLTS;
+			            else if(strArr[1] == "DETVPOWER")
+				            EvalDac = EvalDACName.DETVPOWER;
+			            else if(strArr[1] == "MODI")
+				            EvalDac = EvalDACName.MODI;
 			            else
 				            EvalDac = EvalDACName.OPENLOOP_LINEARITY;
 		            }
@@ -804,8 +810,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             //last ref dac used for each detector target, reused as the starting point at the next frequency
             List<double> LastUsedRefDac = new List<double>();
             // Sized for 100 detector targets per frequency. The targets come from
-            // EvalDacStart..EvalDacStop in EvalDacStep, and more than 100 would index past this
-            // list.
+            // EvalDacStart..EvalDacStop in EvalDacStep; the first frequency adds an entry for
+            // each target past 100.
             for (int k = 0; k < 100; k++)
             {
                 LastUsedRefDac.Add(0);
@@ -869,6 +875,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                         PowerHeaderCsv.Add(string.Format("Power at {0} Det uVolts", DetVValue));
                         RefDacHeaderCsv.Add(string.Format("Ref Dac at {0} Det uVolts", DetVValue));
+                        if (RefDacIndex == LastUsedRefDac.Count)
+                            LastUsedRefDac.Add(0);
                     }
                     else
                     {
@@ -914,6 +922,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     // Carried to the same target index at the next frequency, so the search there
                     // starts near the previous answer instead of at the mid-voltage cal value.
                     LastUsedRefDac[RefDacIndex] = RefDacValue;
+                    // A target not reached in 15 tries leaves its last step unapplied until here.
+                    RefDac.ApplySetting(RefDacValue);
+                    MiscUtils.sleep(10);
                 
                     Meas = MakeTheMeasurement();
 
