@@ -59,14 +59,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration
             bool newAlgoCreated = false;
             if (!mAlgorithms.ContainsKey(operationID))
             {
-                // A failure to create the algorithm is swallowed, so the final lookup throws
-                // KeyNotFoundException instead.
+                // A failure to create the algorithm is passed on with its own error.
                 try
                 {
                     mAlgorithms.Add(operationID, (TmrMeasurementModule)base.GetCalTestAlgorithm(operationID));
                     newAlgoCreated = true;
                 }
                 catch{
+                    throw;
                 }
             }
             else 
@@ -105,7 +105,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration
                             }
                             else if (pi.PropertyType.IsValueType)
                             {
-                                pi.SetValue(mAlgorithms[operationID], Convert.ToDouble(fields[1]), null);
+                                pi.SetValue(mAlgorithms[operationID], Convert.ChangeType(fields[1], pi.PropertyType), null);
                             }
                             else
                                 pi.SetValue(mAlgorithms[operationID], fields[1], null);
