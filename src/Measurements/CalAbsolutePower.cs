@@ -112,7 +112,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             #endregion
             this.mOpampBand = mDut.ReadCal("RF: RF BANDCROSS", 2);
             // The stored bandcross value is saved in mOpampBand before being overwritten with 99
-            // for the run. UserCleanup writes 5000 back rather than the saved value.
+            // for the run. UserCleanup writes the saved value back.
             this.mDut.WriteCal("RF: RF BANDCROSS", 2, 99);
             this.mDut.RefreshCals();
         }
@@ -169,7 +169,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             #endregion
 
             #region Calculate Total Number of Steps
-            int freqArrayCount = 0;
+            int freqArrayCount = 1;
             for (int i = 0; i < mRfChainIndexArray.Count; i++)
             {
                 // Chain index entries are scaled by 1000 here to compare against mMaxFreq_MHz, so
@@ -182,7 +182,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 // Only entries that differ from their predecessor add a step, matching the fill
                 // loops, which copy repeated frequencies forward instead of measuring them. The
-                // first entry is never counted, so the progress total can run one frequency short.
+                // first entry is counted by the starting value of 1.
                 if (i > 0)
                 {
                     if (mRfChainIndexArray[i] != mRfChainIndexArray[i - 1])
@@ -204,8 +204,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             #endregion
 
             // The ALC selection table is overwritten with default rows before any measurement.
-            // RestoreALCSelection writes the saved copy back at the end, so an early return skips
-            // the restore and leaves the defaults in place.
+            // RestoreALCSelection writes the saved copy back at the end, and UserCleanup again
+            // after an early return.
             DefaultALCSelection();
             
             #region Event
@@ -441,7 +441,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             this.mDut.OperationComplete();
             this.mDut.Reset();
             this.mPowerSensor.Reset();
-            this.mDut.WriteCal("RF: RF BANDCROSS", 2, 5000);
+            if (mALCSelection != null)
+                RestoreALCSelection();
+            this.mDut.WriteCal("RF: RF BANDCROSS", 2, mOpampBand);
             this.mDut.FlushCal();
             // The 2 s pause gives the flushed cal arrays time to be stored before the next module
             // changes the digital modulation state.
@@ -530,9 +532,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         this.mAlcRefDacSettingObj.ApplySetting(this.mAlcRefDacMIDVAnalogArray[i]);
                         MiscUtils.sleep(10);
 
-                        // An unleveled ALC throws out of this point; the catch below logs the
-                        // message and the loop moves on to the next frequency. Status stays
-                        // Failed.
+                        // An unleveled ALC throws out of this point; the catch below fails the
+                        // run, logs the message and the loop moves on to the next frequency.
                         if (mDut.unleveled)
                         {
                             this.Status = PrimaryOutcome.Failed;
@@ -609,6 +610,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     }
                     catch (Exception ex)
                     {
+                        this.Status = PrimaryOutcome.Failed;
+                        this.mPassStatus = false;
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, ex.Message);
                     }
                 }
@@ -763,6 +766,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     }
                     catch (Exception ex)
                     {
+                        this.Status = PrimaryOutcome.Failed;
+                        this.mPassStatus = false;
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, ex.Message);
                     }
                 }
@@ -812,9 +817,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             bool passState = true;
             #endregion
 
-            // The chain index value is passed here without division by 1000, unlike in the loop.
-            // The loop sets the correct frequency before measuring.
-            this.mDut.Frequency_MHz = this.mRfChainIndexArray[0];
+            // The first chain index entry, in MHz; the loop sets each frequency before measuring.
+            this.mDut.Frequency_MHz = this.mRfChainIndexArray[0] / 1000.00;
             this.mDut.SetAtten(attenValue);
 
             attenMsg = attenValue + " dB";
@@ -855,6 +859,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     if (mDut.unleveled)
                     {
                         this.Status = PrimaryOutcome.Failed;
+                        this.mPassStatus = false;
                         tempString = "Ind #:" + i + "Freq: " + freqVal + " MHz --> ALC Unleveled";
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, tempString);                        
                         passState = false;
@@ -881,6 +886,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     if (freqVal > 3.00 && (attenuatorStep[i] < powerLoValue || attenuatorStep[i] > powerHiValue))
                     {
                         this.Status = PrimaryOutcome.Failed;
+                        this.mPassStatus = false;
                         tempString = attenMsg + " attenuator step correction " + attenuatorStep[i] +
                                         " dB at " + freqVal + " MHz is out of bounds --> FAIL";
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, tempString);                        
@@ -919,8 +925,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     }
                 }
             }
-            // This returns the shared mPassStatus, which only the nominal and digital passes
-            // clear, so attenuator failures show only through Status.
+            // This returns the shared mPassStatus, which every pass clears on a failure.
             return this.mPassStatus;
         }
 

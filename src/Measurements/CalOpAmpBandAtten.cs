@@ -108,7 +108,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             base.UserSetup();
 
             // BANDCROSS element 2 is saved and then forced to 12000 for the run. UserCleanup
-            // writes 5000 into it, not the saved value.
+            // writes the saved value back.
             CalibrationBegin();
 
             mOpampBand = ((ISourceAdjustment)mDut).ReadCal("RF: RF BANDCROSS", 2);
@@ -122,11 +122,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         /// </summary>
         protected override void UserCleanup()
         {
-            ((ISourceAdjustment)mDut).WriteCal("RF: RF BANDCROSS", 2, 5000);
+            ((ISourceAdjustment)mDut).WriteCal("RF: RF BANDCROSS", 2, mOpampBand);
             ((ISourceAdjustment)mDut).RefreshCals();
             // Cleanup runs after UserRun has flushed on a pass, so this flush also persists the
-            // BANDCROSS value written just above.
-            mDut.FlushCal();
+            // BANDCROSS value written just above; after a failure or abort nothing is flushed.
+            if (Status == PrimaryOutcome.Pass)
+                mDut.FlushCal();
             ((IInstrument)mDut).Reset();
             mSA.Preset();
             CalibrationEnd();
@@ -257,14 +258,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     SetProgressBarStepsForPercentage(prog + 1, 10);
 
                     // The derive step runs even after a limit failure, so the table is still
-                    // filled. The && keeps an earlier failure.
+                    // filled. The &= keeps an earlier failure.
                     if (MxgUtilities.isRf(mDut))
-                        foundLastFreqIndex = foundLastFreqIndex &&
+                        foundLastFreqIndex &=
                                              calculateAndStoreAttenCalValues(mFreqIndexArray, lastXcalDataPMCorr,
                                                                              attenuationValue,
                                                                              freqIndexCount, outputPowerHz);
                     else
-                        foundLastFreqIndex = foundLastFreqIndex &&
+                        foundLastFreqIndex &=
                                              calculateAndStoreMWAttenCalValues(mFreqIndexArray, lastXcalDataPMCorr,
                                                                              attenuationValue,
                                                                              freqIndexCount, outputPowerHz);

@@ -100,12 +100,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 		protected override void UserCleanup()
 		{
             //restore opamp band
-			mDut.WriteCal("RF: RF BANDCROSS", 2, 5000); //Writes a value without needing to export to a file.
+			mDut.WriteCal("RF: RF BANDCROSS", 2, mOpampBand); //Writes a value without needing to export to a file.
 			mDut.RefreshCals();
 			
-			// Flushed here regardless of outcome, after the band crossing is restored, so the
-			// restored value persists even when the run failed or aborted.
-			mDut.FlushCal();
+			// Flushed again after a pass, which flushed the run's band crossing, so the restored
+			// value persists; after a failure or abort nothing is flushed.
+			if (Status == PrimaryOutcome.Pass)
+				mDut.FlushCal();
             Dut.Reset();
 
 			CalibrationEnd();
@@ -255,7 +256,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			// Copy "RF: OPAMP CHAIN INDEX" calibration array to "RF: OPAMP 16384DAC VOLTS"
 			List<double> opampChainIndexMHz = GetCalArrayForRead("RF: OPAMP CHAIN INDEX");
 			
-			// Convert to gHz
+			// Convert kHz to MHz
             MiscUtils.Scale(opampChainIndexMHz, 0.001);
 			
 			// The scratch arrays that we need for this measurement

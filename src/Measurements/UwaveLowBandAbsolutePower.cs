@@ -139,6 +139,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             // is added in the loop, because the level there is less stable.
                             mDut.SetALCSpeedUp(false);
                         }
+                        else
+                            mDut.SetALCSpeedUp(true);
 
                         refPathDac = mAlcRefDacMIDVAnalogArray[i];
                         // The value is rounded to a whole count before it is written to the latch.
@@ -218,6 +220,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     }
                     catch (Exception e)
                     {
+                        this.Status = PrimaryOutcome.Fail;
+                        this.mPassStatus = false;
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, e.Message);
                     }
                 }
@@ -260,9 +264,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             bool pass = true;
             string rowString = "";//For cal result logging
 
-            // This passes the raw mRfChainIndexArray value, which the loop divides by 1000 before
-            // use.
-            this.mDut.Frequency_MHz = mRfChainIndexArray[0];
+            // The first chain index entry, in MHz, as the loop divides it.
+            this.mDut.Frequency_MHz = mRfChainIndexArray[0] / 1000.0;
 
 
             attenVal = attenValue + " dB";
@@ -306,6 +309,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     if (this.mDut.unleveled == true)//Check for Leveled
                     {
                         this.Status = PrimaryOutcome.Fail;
+                        this.mPassStatus = false;
                         rowString = "Ind #:" + i + "Freq: " + localFrequencyMHz + " MHz --> ALC Unleveled";
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, rowString);
                         pass = false;
@@ -331,6 +335,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     if (((attenuatorStep[i] < lowerLimitAttenDb) || (attenuatorStep[i] > upperLimitAttenDb)) && (localFrequencyMHz > 3.0))
                     {
                         this.Status = PrimaryOutcome.Fail;
+                        this.mPassStatus = false;
                         rowString = attenVal + " attenuator step correction " + attenuatorStep[i] + " dB at " +
                         localFrequencyMHz + " MHz is out of bounds --> FAIL";
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, rowString);

@@ -93,6 +93,7 @@ namespace MxgCalibration.Tests
         public void OpAmpBandPowerTrimsTheOffsetAndStoresThePeakVolts()
         {
             Bench bench = new Bench();
+            bench.Array("RF: RF BANDCROSS")[2] = 4000;
             Assert.Equal(PrimaryOutcome.Pass, bench.Run(125));
 
             Assert.Equal(0.99996965, Stored(bench, Gain)[4]);
@@ -107,7 +108,7 @@ namespace MxgCalibration.Tests
             Assert.Equal(8, volts.Count);
             Assert.All(volts, v => Assert.InRange(v, 0.9, 1.1));
             Assert.True(volts[0] > volts[5]);
-            Assert.Equal(5000, Stored(bench, "RF: RF BANDCROSS")[2]);
+            Assert.Equal(4000, Stored(bench, "RF: RF BANDCROSS")[2]);
         }
 
         [Fact]
@@ -122,6 +123,7 @@ namespace MxgCalibration.Tests
             Assert.Equal(before, bench.Array(Volts));
             Assert.Equal(6, bench.Count("    FAIL" + Environment.NewLine));
             Assert.Equal(5000, bench.Array("RF: RF BANDCROSS")[2]);
+            Assert.Equal(0, bench.Sim.Dut.FlushCount);
         }
 
         [Theory]
@@ -130,6 +132,7 @@ namespace MxgCalibration.Tests
         public void OpAmpBandAttenMeasuresEachStepAndFillsTheSelection(string model, string band, int arrays, int firstSelection, int lastOabScale)
         {
             Bench bench = new Bench(model);
+            bench.Array("RF: RF BANDCROSS")[2] = 4000;
             Assert.Equal(PrimaryOutcome.Pass, bench.Run(126));
 
             List<string> names = bench.Sim.Dut.StoredCalArrays.Keys.Where(k => k.StartsWith(band + ": OPAMP ATTEN ") && k.EndsWith("DB")).ToList();
@@ -150,7 +153,17 @@ namespace MxgCalibration.Tests
             List<double> selection = Stored(bench, Selection);
             Assert.Equal(firstSelection, selection[0]);
             Assert.Equal(255, selection[6]);
-            Assert.Equal(5000, Stored(bench, "RF: RF BANDCROSS")[2]);
+            Assert.Equal(4000, Stored(bench, "RF: RF BANDCROSS")[2]);
+        }
+
+        [Fact]
+        public void OpAmpBandAttenOutOfLimitsFlushesNothing()
+        {
+            Bench bench = new Bench();
+            // 30 dB low, the top steps fall to the analyzer's noise floor.
+            bench.Sim.LevelOffset_dB = -30;
+            Assert.Equal(PrimaryOutcome.Inconclusive, bench.Run(126));
+            Assert.Equal(0, bench.Sim.Dut.FlushCount);
         }
     }
 }

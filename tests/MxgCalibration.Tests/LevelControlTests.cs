@@ -43,6 +43,7 @@ namespace MxgCalibration.Tests
             Bench bench = new Bench();
             bench.Sim.Dut.Options.Add("651");
             List<double> selection = new List<double>(bench.Sim.Dut.CalArray("RF: ALC SELECTION"));
+            bench.Array("RF: RF BANDCROSS")[2] = 4500;
             Assert.Equal(PrimaryOutcome.Pass, bench.Run(121));
 
             List<double> midV = bench.Array("RF: ALC REF DAC MIDV POWER");
@@ -58,6 +59,7 @@ namespace MxgCalibration.Tests
             Assert.Equal(60, bench.Array("RF: ALC DIGITAL MIDV DELTA").Count);
             Assert.Equal(selection, bench.Array("RF: ALC SELECTION"));
             Assert.All(bench.Array("RF: ATTEN BYPASS"), v => Assert.Equal(0, v));
+            Assert.Equal(4500, bench.Sim.Dut.StoredCalArrays["RF: RF BANDCROSS"][2]);
         }
 
         [Fact]
@@ -80,15 +82,24 @@ namespace MxgCalibration.Tests
             Assert.Equal(0, bench.Array("MW: ATTEN 5DB")[4]);
         }
 
-        [Fact]
-        public void FailedMicrowavePassStopsTheRun()
+        [Theory]
+        [InlineData("N5183B", 421, 50, null, 0, "MW: ALC REF DAC MIDV ANALOG", "FillRefPathNomVPowerArray  -> Failed", 0)]
+        // A table shorter than the chain index throws at the points past its end.
+        [InlineData("N5183B", 421, 0, "MW: ALC REF DAC MIDV POWER", 2, "MW: ALC REF DAC MIDV ANALOG", "FillRefPathNomVPowerArray  -> Failed", 0)]
+        [InlineData("N5182B", 121, 0, "RF: ALC REF DAC MIDV ANALOG", 30, "RF: ALC REF DAC MIDV POWER", "FillRefPathNomVPowerArray  -> Failed", 0)]
+        [InlineData("N5182B", 121, 0, "RF: ALC REF DAC MIDV DIGITAL", 30, "RF: ALC DIGITAL MIDV DELTA", "FillRefDacMIDVDigitalPowerArray : MIDV Power Digital -> Failed", 2)]
+        public void FailedPassStopsTheRun(string model, int id, double offset, string shortened, int size, string kept, string message, int attenPasses)
         {
-            Bench bench = new Bench("N5183B", "A.01.05");
-            bench.Sim.LevelOffset_dB = 50;
-            Assert.Equal(PrimaryOutcome.Fail, bench.Run(421));
-            Assert.Equal(1, bench.Count("FillRefPathNomVPowerArray  -> Failed"));
-            Assert.Equal(0, bench.Count("Atten Step(dB)"));
-            Assert.Equal(32768, bench.Array("MW: ALC REF DAC MIDV ANALOG")[0]);
+            Bench bench = new Bench(model, "A.01.05");
+            bench.Sim.Dut.Options.Add("651");
+            bench.Sim.LevelOffset_dB = offset;
+            if (shortened != null)
+                bench.Sim.Dut.CalArrays[shortened] = bench.Array(shortened).GetRange(0, size);
+            List<double> before = new List<double>(bench.Array(kept));
+            Assert.Equal(PrimaryOutcome.Fail, bench.Run(id));
+            Assert.Equal(1, bench.Count(message));
+            Assert.Equal(attenPasses, bench.Count("Atten Step(dB)"));
+            Assert.Equal(before, bench.Array(kept));
         }
 
         [Fact]
