@@ -54,8 +54,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			object[] attributes = GetType().GetCustomAttributes(typeof(CalTestAlgorithmAttribute),true);
 			if(attributes.Length > 0)
 			{
-				CalTestAlgorithmAttribute a = (CalTestAlgorithmAttribute) attributes[0];
-				this.mCalTestAttribute = a;
+				this.mCalTestAttribute = (CalTestAlgorithmAttribute) attributes[0];
 			}
 		}
 
@@ -64,8 +63,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			object[] attributes = GetType().GetCustomAttributes(typeof(CalTestAlgorithmAttribute),true);
 			if(attributes.Length > 0)
 			{
-				CalTestAlgorithmAttribute a = (CalTestAlgorithmAttribute) attributes[0];
-				this.mCalTestAttribute = a;
+				this.mCalTestAttribute = (CalTestAlgorithmAttribute) attributes[0];
 			}
 		}
 
@@ -298,24 +296,24 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         public List<List<double>> Get2DimCalArray(string arrayName, string freqindexArray)
         {
             List<List<double>> dim2Array = new List<List<double>>();
-            List<double> caldata1 = new List<double>();
+            List<double> caldata = new List<double>();
 
             // Row length is the size of the frequency index array. Example: 120 values with 12
             // frequencies gives 10 rows of 12. Values left over after integer division are
             // dropped, and a zero size throws DivideByZeroException.
-            int sizeOfEnd = mDut.GetCalArraySize(freqindexArray);
+            int rowLength = mDut.GetCalArraySize(freqindexArray);
             int sizeOfArray = mDut.GetCalArraySize(arrayName);
-            int sizeOfFreqs = sizeOfArray / sizeOfEnd;
-            for (int i = 0; i < sizeOfFreqs; i++)
+            int rowCount = sizeOfArray / rowLength;
+            for (int i = 0; i < rowCount; i++)
             {
-            	for (int j = 0; j < sizeOfEnd; j++)
+            	for (int j = 0; j < rowLength; j++)
             	{
                     // Reads each value one by one from the instrument, so a large array takes many
                     // driver calls.
-                    caldata1.Add(mDut.ReadCal(arrayName, ((i * sizeOfEnd) + j)));
+                    caldata.Add(mDut.ReadCal(arrayName, ((i * rowLength) + j)));
             	}
-                dim2Array.Add(new List<double>(caldata1)); // Notice that a copy of caldata is created
-                caldata1.Clear(); // This is why there isn't a persistent object in the jagged array (messes up .xml output later)
+                dim2Array.Add(new List<double>(caldata)); // Notice that a copy of caldata is created
+                caldata.Clear(); // This is why there isn't a persistent object in the jagged array (messes up .xml output later)
             }
             return dim2Array;
         }
@@ -326,16 +324,16 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         /// </summary>
         public void Write2DimCalArray(string arrayName, List<List<double>> dim2Array)
         {
-            List<double> caldata1 = new List<double>();
+            List<double> caldata = new List<double>();
             for (int i = 0; i < dim2Array.Count; i++)
             {
                 for (int j = 0; j < dim2Array[i].Count; j++)
                 {
-                    caldata1.Add(dim2Array[i][j]);
+                    caldata.Add(dim2Array[i][j]);
                 }
                 
             }
-            this.WriteCalArray(arrayName, caldata1);
+            this.WriteCalArray(arrayName, caldata);
             // The purpose of the next line is to start the re-using of calsets should you desire to continue and cal
             // another path, like HETCP, too.
             mDut.RefreshCals(); 
