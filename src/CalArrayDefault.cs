@@ -223,8 +223,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration
                                         System.Reflection.MethodInfo method = this.GetType().GetMethod(overRide);
                                         if (method != null)
                                         {
-                                            HwDependencyEvaluatorDelegate createDelegate = ((HwDependencyEvaluatorDelegate)System.Delegate.CreateDelegate(typeof(HwDependencyEvaluatorDelegate), this, method));
-                                            shouldDefaulThisArray = createDelegate(hardwareDependency, hwid, hardwareRev);
+                                            HwDependencyEvaluatorDelegate evaluateHwDependency = ((HwDependencyEvaluatorDelegate)System.Delegate.CreateDelegate(typeof(HwDependencyEvaluatorDelegate), this, method));
+                                            shouldDefaulThisArray = evaluateHwDependency(hardwareDependency, hwid, hardwareRev);
                                         }
                                     }
 
@@ -301,8 +301,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration
         /// </summary>
         protected virtual System.IO.StringReader GetMasterListReader()
         {
-            System.IO.StringReader contents = new System.IO.StringReader(Properties.Resources.CalArrayMasterList);
-            return contents;
+            return new System.IO.StringReader(Properties.Resources.CalArrayMasterList);
         }
 
          private bool IsArrayPartOfTheGroupWeAreDefaulting(string calArrayGroups)
@@ -523,7 +522,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration
             
             bool done = false;
             Dictionary<string, List<double>> arrays = null;
-            DefaultArraysDelegate delegate2Use = (DefaultArraysDelegate)new DefaultArraysDelegate(this.RetrieveDefaultValues);
+            DefaultArraysDelegate delegate2Use = new DefaultArraysDelegate(this.RetrieveDefaultValues);
             string line = null;
             line = this.ReadLine(reader);
             // The loop runs at most once through the parse call; done and break both end it after
@@ -600,8 +599,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration
         /// </summary>
         private void RetrieveDefaultValues( string resourceName, string line, int lineNumber, System.IO.StreamReader fileContents, out Dictionary<string, List<double>> arrays )
         {
-            // Despite its name, this flag is true once the name line has been read.
-            bool firstTime = false; //specify the array names on the first pass
+            // This flag is true once the name line has been read.
+            bool namesRead = false; //specify the array names on the first pass
             bool arrayModificationStarted = false;
             string currentStyle = "StartIndex:StopIndex,value OR StartValue:Step:StopValue OR index,value";
             arrays = new Dictionary<string, List<double>>();
@@ -621,7 +620,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration
 
                     // the first non comment line
                     // the 1st line -- array names
-                    if (!firstTime)
+                    if (!namesRead)
                     {
                         // Example: "?^RF: ALC" selects every instrument array whose trimmed name
                         // matches that pattern.
@@ -629,9 +628,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration
                         {
                             line = line.Remove(0, 1);
                             System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex(line);
-                            foreach (string temp in mDut.CalArrayNames())
+                            foreach (string calArrayName in mDut.CalArrayNames())
                             {
-                                string name = temp.Trim();
+                                string name = calArrayName.Trim();
                                 if (regex.IsMatch(name))
                                     arrays.Add(name, new List<double>());
                             }
@@ -649,7 +648,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration
                             }
                         }
 
-                        firstTime = true;
+                        namesRead = true;
                     }
                     else
                     {
@@ -692,20 +691,20 @@ namespace Agilent.CalTest.Modules.MxgCalibration
                             // values must be listed in order.
                             arrayModificationStarted = true;
                             currentStyle = "index,value";
-                            string[] variablelist_ = line.Split( new char[] { ',' } );
-                            List<string> list_ = new List<string>();
-                            for( int i = 0; i < variablelist_.Length; i++ )
+                            string[] valueFields = line.Split( new char[] { ',' } );
+                            List<string> nonEmptyValueFields = new List<string>();
+                            for( int i = 0; i < valueFields.Length; i++ )
                             {
-                                if( variablelist_[i] != "" )
-                                    list_.Add( variablelist_[i] );
+                                if( valueFields[i] != "" )
+                                    nonEmptyValueFields.Add( valueFields[i] );
                             }
-                            variablelist_ = list_.ToArray();
+                            valueFields = nonEmptyValueFields.ToArray();
 
                             // Example: "3,1.25" appends 1.25. Values use the invariant culture, so
                             // '.' is always the decimal point.
-                            double index = Convert.ToDouble( variablelist_[variablelist_.Length - 1], System.Globalization.CultureInfo.InvariantCulture );
+                            double lastValue = Convert.ToDouble( valueFields[valueFields.Length - 1], System.Globalization.CultureInfo.InvariantCulture );
 
-                            calData.Add( index );
+                            calData.Add( lastValue );
                     }
                      catch
                     {
@@ -801,8 +800,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration
         /// </summary>
         protected virtual byte[] GetResourceBuffer(string resourceName)
         {
-            byte[] b = (byte[])Agilent.CalTest.Modules.MxgCalibration.Properties.Resources.ResourceManager.GetObject(resourceName, System.Globalization.CultureInfo.InvariantCulture);
-            return b;
+            return (byte[])Agilent.CalTest.Modules.MxgCalibration.Properties.Resources.ResourceManager.GetObject(resourceName, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -810,10 +808,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration
         /// </summary>
         /// <param name="resourceName">Use this to determine the xml file to open
         /// to setup a given array.</param>
-        /// <param name="list1">The array to update.</param>
+        /// <param name="calArray">The array to update.</param>
         /// <param name="arrayName">The name of the array in the file.</param>
         /// <returns>Whether the array was successfully setup.</returns>
-        bool updateCalArrayBasedOnResourceFile(string resourceName, List<double> list1, string arrayName)
+        bool updateCalArrayBasedOnResourceFile(string resourceName, List<double> calArray, string arrayName)
         {
             Agilent.Apa.MfgTools.MfgUtils.LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Normal, string.Format("updating the array {0}", arrayName));
             bool result = true;
@@ -855,9 +853,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration
                 }
                 else
                 {
-                    // Writes in place, so list1 must already hold at least as many elements as the
+                    // Writes in place, so calArray must already hold at least as many elements as the
                     // file has data lines, or this throws.
-                    list1[i-1] = Convert.ToDouble(list[1], System.Globalization.CultureInfo.InvariantCulture);
+                    calArray[i-1] = Convert.ToDouble(list[1], System.Globalization.CultureInfo.InvariantCulture);
                 }
                 i++;
             }
@@ -952,8 +950,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration
         {
             RegionSelect(regionName);
             this.mDut.WriteDevice(string.Format(System.Globalization.CultureInfo.InvariantCulture, "diag:region:val? {0}", regionIndex));
-            double val = Convert.ToDouble(this.mDut.ReadDevice(), System.Globalization.CultureInfo.InvariantCulture);
-            return val;
+            return Convert.ToDouble(this.mDut.ReadDevice(), System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>
