@@ -26,12 +26,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Utilities
 
         public static bool writeLogfileFooter(MxgAdjustmentBase measurement, bool passStatus)
         {
-            PrimaryOutcome tempOutcome;
+            PrimaryOutcome outcome;
 
-            if (passStatus) tempOutcome = PrimaryOutcome.Success;
-            else tempOutcome = PrimaryOutcome.Failure;
+            if (passStatus) outcome = PrimaryOutcome.Success;
+            else outcome = PrimaryOutcome.Failure;
 
-            return writeLogfileFooter(measurement, tempOutcome);
+            return writeLogfileFooter(measurement, outcome);
         }
 
         private static void grabSubstring(string inputString, int startIndex, int stopIndex, out string outputString)
@@ -59,9 +59,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Utilities
         /// <returns></returns>
         public static bool checkInstErrors(Agilent.Etms.MeasurementDrivers.Interfaces.IMxgAdjustment dut)
         {
-            string instTemp = "";
+            string instReply = "";
             string instOut = "";
-            string instOutTemp = "+0,No error";
+            string noErrorReply = "+0,No error";
             bool encounteredError = false;
             int instErrCount = 0;
             // Caps the number of error queue reads so that an instrument that never reports "+0,No
@@ -70,23 +70,23 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Utilities
 
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MoreVerbose, "Checking Instrument Errors.");
             dut.WriteDevice("SYST:ERR:COUN?");
-            instTemp = dut.ReadDevice();
+            instReply = dut.ReadDevice();
             // The error count is parsed with the invariant culture so that the instrument's
             // numeric reply does not depend on the host locale.
-            if (Convert.ToInt32(instTemp, System.Globalization.CultureInfo.InvariantCulture) > 0)
+            if (Convert.ToInt32(instReply, System.Globalization.CultureInfo.InvariantCulture) > 0)
                 encounteredError = true;
 
-            instTemp = getInstError(dut);
+            instReply = getInstError(dut);
             // The loop ends at the no-error reply, which must match exactly, including the "+0"
             // sign.
-            while (encounteredError && instTemp != instOutTemp && instErrCount < maxInstErrCount)
+            while (encounteredError && instReply != noErrorReply && instErrCount < maxInstErrCount)
             {
                 instErrCount++;
                 // Formats the line as "Error " plus the count right-aligned in 2 characters; for
                 // example, "Error  3: ...".
-                instOut = String.Format("{0}{1,2:d}{2}{3}", "Error ", instErrCount, ": ", instTemp);
+                instOut = String.Format("{0}{1,2:d}{2}{3}", "Error ", instErrCount, ": ", instReply);
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Default, instOut);
-                instTemp = getInstError(dut);
+                instReply = getInstError(dut);
             }
             if (!encounteredError)
             {
@@ -103,13 +103,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Utilities
         /// <param name="dut"></param>
         public static string getInstError(Agilent.Etms.MeasurementDrivers.Interfaces.IMxgAdjustment dut)
         {
-            string errInfo = "";
-
             // no need for a loop since the errors entry is just 1 item at a time
             dut.WriteDevice("SYST:ERR?");
-            errInfo = dut.ReadDevice();
-
-            return errInfo;
+            return dut.ReadDevice();
         }
 
 
@@ -121,7 +117,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Utilities
         {
             int maxBits = 0;
             int twoPower = 1;
-            int twoPowerTemp = 0;
+            int remainder = 0;
             bool checkBit = false;
 
             // Doubles until the power exceeds the number, while keeping enough bits to cover
@@ -136,7 +132,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Utilities
                 while (twoPower <= decimalNumber || maxBits + 1 < bitNumber);
             }
 
-            twoPowerTemp = decimalNumber;    //a temporary variable to preserve the decimal number integrity.
+            remainder = decimalNumber;    //a temporary variable to preserve the decimal number integrity.
 
 
             // Subtracts powers of two from the top down. The flag is set only when the bit at
@@ -146,9 +142,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Utilities
                 twoPower = twoPower / 2;
                 maxBits--;
 
-                if (twoPowerTemp >= twoPower)
+                if (remainder >= twoPower)
                 {
-                    twoPowerTemp = twoPowerTemp - twoPower;
+                    remainder = remainder - twoPower;
 
                     if (maxBits == bitNumber)
                     {
