@@ -209,20 +209,20 @@ namespace Agilent.CalTest.Modules.MxgCalibration
             if (idut.ModelNumber.Contains("N5183") || idut.ModelNumber.Contains("N5173")) newMfg = true;
             if (idut.ModelNumber.Contains("N517") || idut.ModelNumber.Contains("N5166")) newFPGA = true;
 
-            string[] strs = new string[4];
+            string[] fields = new string[4];
             try
             {
                 // FWRevision is expected as dotted fields, with newFW101 set when
                 // fields[1].fields[2] is at least 1.10. Examples: "A.01.10" gives true, "A.01.09"
                 // gives false, "A.02.00" gives true.
-                strs = idut.FWRevision.Split('.');
-                if ((Convert.ToInt32(strs[1]) > 1) || ((Convert.ToInt32(strs[1]) == 1) &&
-                    (Convert.ToInt32(strs[2]) >= 10))) newFW101 = true;
+                fields = idut.FWRevision.Split('.');
+                if ((Convert.ToInt32(fields[1]) > 1) || ((Convert.ToInt32(fields[1]) == 1) &&
+                    (Convert.ToInt32(fields[2]) >= 10))) newFW101 = true;
             }
             catch
             {
                 // Dev systems don't know their firmware version
-                strs = new string[4]; strs[0] = "B"; strs[1] = "00"; strs[2] = "00"; strs[3] = "000";
+                fields = new string[4]; fields[0] = "B"; fields[1] = "00"; fields[2] = "00"; fields[3] = "000";
             }
 
             // Without newFW every 200-range operation is hidden here, before the 1.10 firmware
