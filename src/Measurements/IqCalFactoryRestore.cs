@@ -61,7 +61,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             string calCmd = "";
 			// Each name keeps its single quotes because it is pasted directly into the command
 			// string as a quoted argument.
-			List<string> mCalArrayNamesUsingAPIs = new List<string> {
+			List<string> calArrayNamesUsingAPIs = new List<string> {
 				"'BB: IQ I GAIN DAC LINEARITY'",
 				"'BB: IQ Q GAIN DAC LINEARITY'",
 				"'BB: IQ QUAD'",
@@ -97,15 +97,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 			// Every listed array is reset before the reload below, so the reload picks up all
 			// factory copies together.
-			numCalArrays = mCalArrayNamesUsingAPIs.Count;
+			numCalArrays = calArrayNamesUsingAPIs.Count;
 			for (i = 0; i < numCalArrays; ++i)
 			{
-				calCmd = "SERV:PROD:CAL:DEFAULT " + mCalArrayNamesUsingAPIs[i];
+				calCmd = "SERV:PROD:CAL:DEFAULT " + calArrayNamesUsingAPIs[i];
 				mDut.WriteDevice(calCmd);
 				// The && order matters: the error check runs every time, so one failure never
 				// skips checking later commands, and allPass stays false once any check fails.
 				allPass = !MxgCalUtils.checkInstErrors(mDut) && allPass;
-                toBeLogged = i.ToString() + ": Overwriting cal array -> " + mCalArrayNamesUsingAPIs[i] +
+                toBeLogged = i.ToString() + ": Overwriting cal array -> " + calArrayNamesUsingAPIs[i] +
                     " with factory version stored on Carronade NVRAM";
 				LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Medium, toBeLogged);
 			}
