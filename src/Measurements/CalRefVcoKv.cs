@@ -191,24 +191,24 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			int i=0;
 			
 			// Setup arrays for Curve Fitting
-			double[] calculatedArray = new double[3];
+			double[] tuneVoltageArray = new double[3];
 			// The target reference frequencies sit at 100 MHz ±100 Hz. Their count must match
-			// calculatedArray, which is sized 3.
+			// tuneVoltageArray, which is sized 3.
 			double[] fitArray = { 99999900, 100000000, 100000100 };
 			
 			double[] coef = new double[2];
-			double detectedFreq = 0;
+			double targetFreq = 0;
 			double tuneVoltage = 0;
 
 			// Used in calculating the reference frequency
-			double nDivVal = 0;
-			double exactRefFreq = 0;
-			double refFreqStepSize = 40;
+			double kv = 0;
+			double exactRefNf = 0;
+			double refNf = 40;
 			const double muxFreq = 2.5e+06;
 
 			// Initial Conditions
-			double tuneVoltageSpecMin = 50;
-			double tuneVoltageSpecMax = 450;
+			double kvSpecMin = 50;
+			double kvSpecMax = 450;
 
     		// Setup MAXWELL measurements
     		const string MUXout = "RF: MUAT_TUNE_VOLT";  // readback of tune voltage to reference synthesizer
@@ -233,25 +233,25 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			for (i = 0; i <= fitArray.GetUpperBound(0) && !AbortRequested; i++)
 			{
 				IncrementProgress();
-				// refFreqStepSize is related to the Mux Out pin partiuclar Ref divider setting
+				// refNf is related to the Mux Out pin partiuclar Ref divider setting
 				// NInteger /2.5e+06 (Mux out pin frequency)
-				refFreqStepSize = fitArray[i]/muxFreq;
+				refNf = fitArray[i]/muxFreq;
 				
 				// Each NF value is the target frequency over the 2.5 MHz mux frequency: 99999900
 				// gives 39.99996, 100000000 gives 40 and 100000100 gives 40.00004. That is a ±100
 				// Hz step around the N of 40 set in UserSetup.
 				Dut.WriteDevice(string.Format(CultureInfo.InvariantCulture,
-					"DIAG:REF:NF {0}",refFreqStepSize));
+					"DIAG:REF:NF {0}",refNf));
 				// Let the reference loop settle at the new NF before measuring. AbusMeas adds its
 				// own 500 ms delay on top of this.
 				MiscUtils.sleep(1000);
                 
-				calculatedArray[i] = meas.MakeMeas();
+				tuneVoltageArray[i] = meas.MakeMeas();
 
 				// Log fit
 				info = string.Format("{0,20:g11} {1,15:g12} {2,15:g11}", 
-					refFreqStepSize, fitArray[i],
-					calculatedArray[i]);
+					refNf, fitArray[i],
+					tuneVoltageArray[i]);
 				LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Brief, info);
 			}
 
@@ -264,19 +264,18 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				// X is the measured tune voltages and Y is the target frequencies, so with degree
 				// 1 the coef[1] read below is used as the slope in Hz/V. The fit's success flag
 				// seeds pass, and the range check below can only clear it further.
-				pass = MiscUtils.polynomialCurvefit(calculatedArray, fitArray, curveDegree, out coef);
-				nDivVal = coef[1];
+				pass = MiscUtils.polynomialCurvefit(tuneVoltageArray, fitArray, curveDegree, out coef);
+				kv = coef[1];
 
-				info = (string.Format ("\n{0,-20}{1,13:g11}\n", "Ref VCO Kv Calc: ",nDivVal));
+				info = (string.Format ("\n{0,-20}{1,13:g11}\n", "Ref VCO Kv Calc: ",kv));
 				LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Brief, info);
                
 				// The result is reported with its limits before the range check, so an
 				// out-of-range Kv is still logged as a result.
-				UpdateIndexedResult("RF: REF MISC", refCalIndex, nDivVal, "Hz/V", tuneVoltageSpecMax, tuneVoltageSpecMin);
+				UpdateIndexedResult("RF: REF MISC", refCalIndex, kv, "Hz/V", kvSpecMax, kvSpecMin);
 				
-				// The 50 to 450 limits apply to the Kv slope in Hz/V, not to a voltage, despite
-				// the variable names.
-				if (nDivVal < tuneVoltageSpecMin || nDivVal > tuneVoltageSpecMax)
+				// The 50 to 450 limits apply to the Kv slope in Hz/V.
+				if (kv < kvSpecMin || kv > kvSpecMax)
 				{
 					info = string.Format("{0}{1,13:g11}", "Ref VCO Kv value out of range: ", coef[1]);
 					LoggingUtils.logErrorMessage(MyClass, info);
@@ -329,19 +328,19 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				for (i = -40; i <=40 && !AbortRequested; i++)
 				{
 					IncrementProgress();
-					detectedFreq = 1e8 + i*100; // Target frequency for the search algorithm
+					targetFreq = 1e8 + i*100; // Target frequency for the search algorithm
 					// Scale the target frequency to an NF value around 40. For example, i = -40
 					// gives 99996000 Hz and an NF of 39.9984. The 81 points span 99.996 to 100.004
 					// MHz, which matches the graph's X axis.
-					exactRefFreq = 40.0*detectedFreq/1e8;
-					cmdString = string.Format ("{0}{1,-12:f10}", "DIAG:REF:NF ", exactRefFreq);
+					exactRefNf = 40.0*targetFreq/1e8;
+					cmdString = string.Format ("{0}{1,-12:f10}", "DIAG:REF:NF ", exactRefNf);
 					mDut.WriteDevice(cmdString);
 					tuneVoltage = meas.MakeMeas();
    					info = string.Format ("{0,15:g11}{1,15:g11}{2,15:g11}",
-   						exactRefFreq, detectedFreq, tuneVoltage);
+   						exactRefNf, targetFreq, tuneVoltage);
 					LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, info);
 						
-					GraphingService.AddPointToCurve(graph, curve, detectedFreq/1e6, tuneVoltage);
+					GraphingService.AddPointToCurve(graph, curve, targetFreq/1e6, tuneVoltage);
 				}
 				LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, "");
 			}
