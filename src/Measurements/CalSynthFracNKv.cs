@@ -149,10 +149,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             Dut.WriteDevice(":DIAG:SYNT:FREQ 3e9");
             Dut.WriteDevice(":DIAG:FMWR:TEST? 3153,0,0,''");
             double divByConstVal = Convert.ToDouble(Dut.ReadDevice(), System.Globalization.CultureInfo.InvariantCulture) * 1000;
-            // armTemp is the offset that the 3 GHz command carries beyond the constant read back
+            // commandOffset is the offset that the 3 GHz command carries beyond the constant read back
             // from the instrument. Subtracting it lets fp below steer the fractional-N loop to
             // frnFreq / 16.
-            double armTemp = 3e9 - divByConstVal;
+            double commandOffset = 3e9 - divByConstVal;
 
             if (AbortRequested == false)
             {
@@ -162,7 +162,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     double frnFreq = freqKHz * 1000;
                     
                     // Calculate 3GHz command value
-                    double fp = 3e9 + (frnFreq / 16 - armTemp);
+                    double fp = 3e9 + (frnFreq / 16 - commandOffset);
                     Dut.WriteDevice(":DIAG:SYNT:FREQ " + fp.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
                     // Get actual fran frequency
@@ -252,9 +252,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LOW, "");
                 // Only the i points that were processed are reported, so an aborted loop reports
                 // no indices beyond those filled.
-                for (int phase = 0; phase < i; phase++)
+                for (int pointIndex = 0; pointIndex < i; pointIndex++)
                 {
-                    UpdateFrequencyIndexedResult("RF: SYNTH FRN LOOP GAIN", mCalArrayFracNFreq_kHz[phase] / 1e3, fracnKvs[phase] / 1e3, "MHz/V", uplimit / 1e6, lowlimit / 1e6);
+                    UpdateFrequencyIndexedResult("RF: SYNTH FRN LOOP GAIN", mCalArrayFracNFreq_kHz[pointIndex] / 1e3, fracnKvs[pointIndex] / 1e3, "MHz/V", uplimit / 1e6, lowlimit / 1e6);
                 }
             }
 
