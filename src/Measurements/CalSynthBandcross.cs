@@ -137,7 +137,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         {
             double refAmpl = 15.0;
             double subRefAmpl = -50.0;
-            double uplimit = -81.0;
+            double crossoverLimit = -81.0;
             double lowlimit = -150;
             double upSpecLim = -50.0;
             Dictionary<double, double> spurSummaryTable = new Dictionary<double, double>();
@@ -256,7 +256,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // value set before the sweep stays.
                 for (int freqCount = 0; freqCount < freqList.Count; freqCount++)
                 {
-                    if (spurSummaryTable[freqList[freqCount]] > uplimit)
+                    if (spurSummaryTable[freqList[freqCount]] > crossoverLimit)
                     {
                         if (freqCount == 0)
                             mCalArraySynthBandcrossFreq[12] = mStartFreq_MHz * 1e3;
