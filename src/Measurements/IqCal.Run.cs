@@ -45,10 +45,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             bool amMod = false;
             bool fmMod = false;
             bool bbOptionPresent = false;
-            string str = "";
-            string str1 = "";
-            string str2 = "";
-            int progressTotal = 0;
+            string response = "";
+            string calTypeResponse = "";
+            string optionString = "";
 
             // Assumption is the starting state. It stays as the outcome when a calibration returns
             // false without an abort.
@@ -58,8 +57,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.WriteDevice(":DM:CORR:OPT?");
             // DC calibration depends on the optimized path being RFO, so every type is refused
             // without it. The DC branch asks the same question again before it starts.
-            str = mDut.ReadDevice();
-            if (!str.Contains("RFO"))
+            response = mDut.ReadDevice();
+            if (!response.Contains("RFO"))
             {
                 mDut.WriteDevice("DIAG:ERR:REP 'Err_Cal_IQ_Failure','Optimized RF Path MUST be set for RFO'");
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NormalVerbosity, "Optimized RF Path MUST be set for RFO for DC IQ cal to work.");
@@ -69,13 +68,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 return Status;
             }
 
-            str2 = mDut.GetOptionString();
+            optionString = mDut.GetOptionString();
             // Any one of these option numbers counts as a baseband option. The flag is passed to
             // every calibration type.
-            digiMod = str2.Contains("657");
-            pulsed = str2.Contains("656");
-            amMod = str2.Contains("655");
-            fmMod = str2.Contains("653");
+            digiMod = optionString.Contains("657");
+            pulsed = optionString.Contains("656");
+            amMod = optionString.Contains("655");
+            fmMod = optionString.Contains("653");
             if (amMod || fmMod || pulsed || digiMod)
             {
                 bbOptionPresent = true;
@@ -86,26 +85,26 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             }
 
             mDut.WriteDevice("CAL:IQ:TYPE?");
-            str1 = mDut.ReadDevice();
+            calTypeResponse = mDut.ReadDevice();
             // The tests check the reply for "DC", then "USER", then "FULL". The first match wins,
             // so a reply holding more than one of them runs only the earlier type.
-            if (str1.Contains("DC"))
+            if (calTypeResponse.Contains("DC"))
             {
                 calIqType = CalIqTypeEnum.CALIQTYPE_DC;
                 mDut.WriteDevice(":OUTPUT:MOD?");
-                str = mDut.ReadDevice();
+                response = mDut.ReadDevice();
                 // DC calibration runs only when modulation output, the digital modulation state
                 // and the RFO path are all active. In every other case it is skipped and counts as
                 // a pass.
-                if (str.Contains("1"))
+                if (response.Contains("1"))
                 {
                     mDut.WriteDevice(":DM:STATE?");
-                    str = mDut.ReadDevice();
-                    if (str.Contains("1"))
+                    response = mDut.ReadDevice();
+                    if (response.Contains("1"))
                     {
                         mDut.WriteDevice(":DM:CORR:OPT?");
-                        str = mDut.ReadDevice();
-                        if (str.Contains("RFO"))
+                        response = mDut.ReadDevice();
+                        if (response.Contains("RFO"))
                         {
                             // These two values are read and never used after this point. The DC
                             // routine takes its frequency from the instrument itself.
@@ -157,7 +156,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     rc = true;
                 }
             }
-            else if (str1.Contains("USER"))
+            else if (calTypeResponse.Contains("USER"))
             {
                 calIqType = CalIqTypeEnum.CALIQTYPE_USER;
                 // Both a power-on preset and a reset are followed by an operation-complete wait
@@ -192,7 +191,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 rc = IqCalUser(bbOptionPresent);
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NormalVerbosity, "User IQ Cal");
             }
-            else if (str1.Contains("FULL"))
+            else if (calTypeResponse.Contains("FULL"))
             {
                 // The index table holds values that the loop divides by 1000 before comparing them
                 // with the MHz limit.
@@ -213,8 +212,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 }
                 // The 19 extra steps are added to the frequency count to give the total for the
                 // progress bar.
-                progressTotal = mTestFreqs + 19;
-                SetProgressBarTotalSteps(progressTotal);
+                SetProgressBarTotalSteps(mTestFreqs + 19);
 
                 calIqType = CalIqTypeEnum.CALIQTYPE_FULL;
 
@@ -266,9 +264,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             if (AbortRequested)
             {
                 Status = PrimaryOutcome.Aborted;
-                str = "An ABORT has been requested.  Do not modify any of the Calibration \n";
-                str += "Arrays not previously completed. ";
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NormalVerbosity, str);
+                response = "An ABORT has been requested.  Do not modify any of the Calibration \n";
+                response += "Arrays not previously completed. ";
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NormalVerbosity, response);
                 mDut.WriteDevice("DIAG:ERR:REP 'Err_Cal_IQ_Failure',' ABORT Requested'");
                 return Status;
             }
@@ -372,24 +370,23 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             CalIqTypeEnum calType;
             bool rfState = false;
             bool cal_ok = false;
-            string postString = "UNU";
-            string str3 = "UNW";
+            string pulseOption = "UNU";
+            string narrowPulseOption = "UNW";
             string pulseState = "";
             string amState = "";
             string fmState = "";
             string pmState = "";
-            string lastStr = "";
-            string preString = "UNT";
-            string ecalString = "*NONE*";
-            string priorState = "";
-            string priorStateAmMod = "";
-            string priorStateFmMod = "";
-            string str1 = "";
-            string sString = "";
-            string tempString = "";
+            string iqSource = "";
+            string analogModOption = "UNT";
+            string radioType = "*NONE*";
+            string priorAtten = "";
+            string priorAttenAuto = "";
+            string priorFreqOffset = "";
+            string message = "";
+            string ratioString = "";
             int digModState = 0;
-            int mux = 0;
-            int rosc = 0;
+            int alcOpenLoop = 0;
+            int alcModOffset = 0;
             int filSel = 0;
             double origAmplitude = 0.0;
             double latchValue;
@@ -407,13 +404,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             calType = CalIqTypeEnum.CALIQTYPE_DC;
 
             mDut.WriteDevice(":DM:SOURCE?");
-            lastStr = mDut.ReadDevice();
+            iqSource = mDut.ReadDevice();
             // External I/Q data is rejected. The error is reported through the primary queue, and
             // the queue is then switched back to alternate.
-            if (lastStr.Contains("EXT"))
+            if (iqSource.Contains("EXT"))
             {
-                str1 = " IQ Source set to External --> Can NOT run DC IQ Cal using External IQ -->> IQ Cal ABORTED.";
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NormalVerbosity, str1);
+                message = " IQ Source set to External --> Can NOT run DC IQ Cal using External IQ -->> IQ Cal ABORTED.";
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NormalVerbosity, message);
                 mDut.WriteDevice("SYST:ERROR:QUEUE PRIMARY");
                 mDut.WriteDevice("DIAG:ERR:REP 'Err_Cal_IQ_Failure','DCIQ Cal not valid when using External IQ Data -->> IQ Cal ABORTED'");
                 Status = PrimaryOutcome.Aborted;
@@ -426,7 +423,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Pulse modulation and the analog modulations are switched off only when the matching
             // options exist. The states read here are restored after calibration, but only when
             // the reply contained "1".
-            if (mDut.OptionPresent(postString) || mDut.OptionPresent(str3))
+            if (mDut.OptionPresent(pulseOption) || mDut.OptionPresent(narrowPulseOption))
             {
                 mDut.WriteDevice(":SOURCE:PULM:STATE?");
                 pulseState = mDut.ReadDevice();
@@ -434,7 +431,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     mDut.WriteDevice(":SOURCE:PULM:STATE 0");
             }
 
-            if (mDut.OptionPresent(preString))
+            if (mDut.OptionPresent(analogModOption))
             {
                 mDut.WriteDevice(":SOURCE:AM:STATE?");
                 amState = mDut.ReadDevice();
@@ -453,27 +450,27 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             }
 
             mDut.WriteDevice(":RAD:CURR:TYPE?");
-            ecalString = mDut.ReadDevice();
-            if (!ecalString.Contains("*NONE*"))
+            radioType = mDut.ReadDevice();
+            if (!radioType.Contains("*NONE*"))
             {
                 mDCBbgState = true;
             }
 
             mDut.WriteDevice(":DM:SOURCE?");
-            lastStr = mDut.ReadDevice();
+            iqSource = mDut.ReadDevice();
 
             // With an active radio, an external source is moved to SUM. The external input latch
             // is then written with digModState, which is always 0 here.
             if (mDCBbgState)
             {
-                if (lastStr.Contains("INT"))
+                if (iqSource.Contains("INT"))
                 {
                 }
-                else if (lastStr.Contains("SUM"))
+                else if (iqSource.Contains("SUM"))
                 {
                     mDut.WriteLatch("BB: IQ_EXT_IN_ENABLE", digModState);
                 }
-                else if (lastStr.Contains("EXT"))
+                else if (iqSource.Contains("EXT"))
                 {
                     mDut.WriteDevice(":DM:SOURCE SUM");
                     mDut.WriteLatch("BB: IQ_EXT_IN_ENABLE", digModState);
@@ -481,29 +478,29 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             }
             else
             {
-                if (lastStr.Contains("INT"))
+                if (iqSource.Contains("INT"))
                 {
-                    str1 = "ARB System not active with Internal Modulation Source.";
-                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NormalVerbosity, str1);
+                    message = "ARB System not active with Internal Modulation Source.";
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NormalVerbosity, message);
                 }
-                else if (lastStr.Contains("SUM"))
+                else if (iqSource.Contains("SUM"))
                 {
-                    str1 = "ARB System not active with Sum Modulation Source.";
-                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NormalVerbosity, str1);
+                    message = "ARB System not active with Sum Modulation Source.";
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NormalVerbosity, message);
                 }
-                else if (lastStr.Contains("EXT"))
+                else if (iqSource.Contains("EXT"))
                 {
                     mDut.WriteLatch("BB: IQ_ARB_MOD_DISABLE", 0);
                     mDut.WriteLatch("BB: IQ_EXT_IN_ENABLE", digModState);
                 }
             }
 
-            // The rosc value is read but never written back. Only mux and filSel are restored
-            // later.
+            // The alcModOffset value is read but never written back. Only alcOpenLoop and filSel
+            // are restored later.
             latchValue = mDut.ReadLatch("RF: ALC_MOD_OFFSET_DAC");
-            rosc = System.Convert.ToInt32(latchValue);
+            alcModOffset = System.Convert.ToInt32(latchValue);
             latchValue = mDut.ReadLatch("RF: ALC_OPEN_LOOP_H");
-            mux = System.Convert.ToInt32(latchValue);
+            alcOpenLoop = System.Convert.ToInt32(latchValue);
 
             // Open-loop ALC and RF off let the DC offsets be calibrated at -120 dBm without the
             // output level loop reacting.
@@ -524,16 +521,16 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             if (mDCBbgState)
             {
                 mDut.WriteDevice(":RADIO:CURR:IQ:MOD:ATTEN:AUTO?");
-                priorStateAmMod = mDut.ReadDevice();
+                priorAttenAuto = mDut.ReadDevice();
 
                 mDut.WriteDevice(":RADIO:CURR:IQ:MOD:ATTEN?");
-                priorState = mDut.ReadDevice();
+                priorAtten = mDut.ReadDevice();
                 // This stops the baseband generator. UserCleanup stops it again when mDCBbgState
                 // is set.
                 mDut.WriteDevice(":DIAG:FMWR:TEST 3203,0,0");
 
                 mDut.WriteDevice(":RADIO:CURR:BAS:FREQ:OFFS?");
-                priorStateFmMod = mDut.ReadDevice();
+                priorFreqOffset = mDut.ReadDevice();
             }
 
             //save the I/Q gain
@@ -560,10 +557,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             IncrementProgress();
 
             mDut.WriteDevice("DIAG:BBG:CAL:GAIN? RATIO");
-            sString = mDut.ReadDevice();
+            ratioString = mDut.ReadDevice();
             // The ratio, quad DAC and offset DACs are captured after calibration and written back
             // after the state restore. This is because the restore steps can disturb them.
-            ratio = System.Convert.ToDouble(sString, CultureInfo.InvariantCulture);
+            ratio = System.Convert.ToDouble(ratioString, CultureInfo.InvariantCulture);
 
             quadDac_o = mDut.ReadLatch("BB: QUAD_DAC");
             spit_I_offset_o = mDut.ReadLatch("BB: SPIT_I_OFFSET_DAC");
@@ -572,25 +569,21 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             //restore the options
             if (pulseState.Contains("1"))
             {
-                tempString = ":SOURCE:PULM:STATE 1";
-                mDut.WriteDevice(tempString);
+                mDut.WriteDevice(":SOURCE:PULM:STATE 1");
             }
             if (amState.Contains("1"))
             {
-                tempString = ":SOURCE:AM:STATE 1";
-                mDut.WriteDevice(tempString);
+                mDut.WriteDevice(":SOURCE:AM:STATE 1");
             }
             if (fmState.Contains("1"))
             {
-                tempString = ":SOURCE:FM:STATE 1";
-                mDut.WriteDevice(tempString);
+                mDut.WriteDevice(":SOURCE:FM:STATE 1");
             }
             if (pmState.Contains("1"))
             {
-                tempString = ":SOURCE:PM:STATE 1";
-                mDut.WriteDevice(tempString);
+                mDut.WriteDevice(":SOURCE:PM:STATE 1");
             }
-            mDut.WriteLatch("RF: ALC_OPEN_LOOP_H", mux);
+            mDut.WriteLatch("RF: ALC_OPEN_LOOP_H", alcOpenLoop);
             mDut.WriteLatch("BB: FILTER_SELECT", filSel);
             mDut.WriteLatch("BB: IQ_EXT_IN_ENABLE", digModState);
 
@@ -598,10 +591,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             if (mDCBbgState)
             {
-                tempString = ":RADIO:CURR:IQ:MOD:ATTEN " + priorState;
-                mDut.WriteDevice(tempString);
-                tempString = ":RADIO:CURR:IQ:MOD:ATTEN:AUTO " + priorStateAmMod;
-                mDut.WriteDevice(tempString);
+                mDut.WriteDevice(":RADIO:CURR:IQ:MOD:ATTEN " + priorAtten);
+                mDut.WriteDevice(":RADIO:CURR:IQ:MOD:ATTEN:AUTO " + priorAttenAuto);
             }
 
             mDut.Amplitude_dBm = origAmplitude;
@@ -611,9 +602,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.WriteLatch("BB: IQ_Q_GAIN_DAC", qGainDac_o);
             // Invariant culture keeps the decimal point as "." in the command string, whatever the
             // locale of the station.
-            sString = System.Convert.ToString(ratio, CultureInfo.InvariantCulture);
-            tempString = "DIAG:BBG:CAL:GAIN RATIO, " + sString;
-            mDut.WriteDevice(tempString);
+            ratioString = System.Convert.ToString(ratio, CultureInfo.InvariantCulture);
+            mDut.WriteDevice("DIAG:BBG:CAL:GAIN RATIO, " + ratioString);
             mDut.WriteLatch("BB: QUAD_DAC", quadDac_o);
             mDut.WriteLatch("BB: SPIT_I_OFFSET_DAC", spit_I_offset_o);
             mDut.WriteLatch("BB: SPIT_Q_OFFSET_DAC", spit_Q_offset_o);

@@ -49,7 +49,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             bool writeArrayFlag;
             // Read once before setup so that both firmware checks further down compare against the
             // same revision string.
-            string fwRev = ((IInstrument)mDut).FWRev;
+            string fwRev = mDut.FWRev;
 
             // Base setup runs first, then CalibrationBegin, so the instrument is in the base
             // class's prepared state before any cal command is sent.
@@ -59,7 +59,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Existing instrument errors are checked and the queue is then cleared, so any error
             // seen later comes from this step.
             MxgCalUtils.checkInstErrors(mDut);
-            ((IInstrument)mDut).ClearErrorQueue();
+            mDut.ClearErrorQueue();
 
             // Checked before any cal state changes, so an abort here leaves the instrument's cal
             // data as it was.
@@ -73,7 +73,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             }
 
 
-            mMinSpeedupFreq = ((ISourceAdjustment)mDut).GetCalArray("RF: ALC SPEEDUP MIN FREQ");
+            mMinSpeedupFreq = mDut.GetCalArray("RF: ALC SPEEDUP MIN FREQ");
             // Scales the first table entry down by 1000, for example 3000000 becomes 3000. An
             // empty table throws ArgumentOutOfRangeException here.
             mSpeedupFreqMHz = (mMinSpeedupFreq[0] / 1000);
@@ -86,13 +86,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             switch (IQCalType)
             {
                 case CalIqTypeEnum.CALIQTYPE_FULL:
-                    ((ISourceAdjustment)mDut).WriteDevice("CAL:IQ:TYPE FULL");
+                    mDut.WriteDevice("CAL:IQ:TYPE FULL");
                     break;
                 case CalIqTypeEnum.CALIQTYPE_USER:
-                    ((ISourceAdjustment)mDut).WriteDevice("CAL:IQ:TYPE USER");
+                    mDut.WriteDevice("CAL:IQ:TYPE USER");
                     break;
                 case CalIqTypeEnum.CALIQTYPE_DC:
-                    ((ISourceAdjustment)mDut).WriteDevice("CAL:IQ:TYPE DC");
+                    mDut.WriteDevice("CAL:IQ:TYPE DC");
                     break;
                 // Nothing is sent, so the instrument keeps whichever cal type it already had. The
                 // query below reads back that type.
@@ -106,10 +106,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             }                
 
-            ((ISourceAdjustment)mDut).WriteDevice("CAL:IQ:TYPE?");
+            mDut.WriteDevice("CAL:IQ:TYPE?");
             // The branch below depends on the type the instrument reports, not on IQCalType. With
             // AUTO, the earlier setting on the instrument decides whether the baseband work runs.
-            response = ((ISourceAdjustment)mDut).ReadDevice();
+            response = mDut.ReadDevice();
             // Contains is a plain substring test, so any reply that includes "DC" skips all the
             // table reading and enlarging below.
             if (!response.Contains("DC"))  // only valid for baseband IQ Cal
@@ -118,14 +118,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // Setup I/Q Path and opamp band for baseband IQ Cal
                 //////////////////////////////////////////////////////////////////////
                 mDut.DigModState = false;
-                ((ISourceAdjustment)mDut).RFState = false;
+                mDut.RFState = false;
 
                 // Set Opamp up from 1.2 setting.
                 // Cal goes over frequency range up to 1.5 GHz at least so leave 
                 // Opamp in ON condition
-                mOpampBand = ((ISourceAdjustment)mDut).ReadCal("RF: RF BANDCROSS", 2);
-                ((ISourceAdjustment)mDut).WriteCal("RF: RF BANDCROSS", 2, 99);
-                ((ISourceAdjustment)mDut).RefreshCals();
+                mOpampBand = mDut.ReadCal("RF: RF BANDCROSS", 2);
+                mDut.WriteCal("RF: RF BANDCROSS", 2, 99);
+                mDut.RefreshCals();
                 // do NOT FlushCal();
 
                 if (this.AbortRequested)
@@ -472,7 +472,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         // The device table size is set before the values are written, so the write
                         // holds the appended entry.
                         mDut.SetCalArraySize("BB: IQ I OFFSET EXT OUT CM", 3);                        
-                        ((ISourceAdjustment)mDut).WriteCalArray("BB: IQ I OFFSET EXT OUT CM", mCalArrayIOffExtOutCm);
+                        mDut.WriteCalArray("BB: IQ I OFFSET EXT OUT CM", mCalArrayIOffExtOutCm);
                         writeArrayFlag = true;
                     }
 
@@ -481,7 +481,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     {
                         mCalArrayQOffExtOutCm.Add(8192);
                         mDut.SetCalArraySize("BB: IQ Q OFFSET EXT OUT CM", 3);
-                        ((ISourceAdjustment)mDut).WriteCalArray("BB: IQ Q OFFSET EXT OUT CM", mCalArrayQOffExtOutCm);
+                        mDut.WriteCalArray("BB: IQ Q OFFSET EXT OUT CM", mCalArrayQOffExtOutCm);
                         writeArrayFlag = true;
                     }
 
@@ -493,7 +493,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         mCalArrayImpairmentScaling.Add(1500);
                         mCalArrayImpairmentScaling.Add(1500);
                         mDut.SetCalArraySize("BB: IQ IMPAIRMENT SCALING", 15);
-                        ((ISourceAdjustment)mDut).WriteCalArray("BB: IQ IMPAIRMENT SCALING", mCalArrayImpairmentScaling);
+                        mDut.WriteCalArray("BB: IQ IMPAIRMENT SCALING", mCalArrayImpairmentScaling);
                         writeArrayFlag = true;
                     }
 
@@ -501,7 +501,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     // unchanged BB62 board stores nothing.
                     if (writeArrayFlag == true)
                     {
-                        ((ISourceAdjustment)mDut).RefreshCals();
+                        mDut.RefreshCals();
                         mDut.FlushCal();
                     }
                 }
@@ -523,7 +523,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     {
                         mCalArrayIOffExtOutZero.Add(0);
                         mDut.SetCalArraySize("BB: IQ I OFFSET ZERO", 1);
-                        ((ISourceAdjustment)mDut).WriteCalArray("BB: IQ I OFFSET ZERO", mCalArrayIOffExtOutZero);
+                        mDut.WriteCalArray("BB: IQ I OFFSET ZERO", mCalArrayIOffExtOutZero);
                         writeArrayFlag = true;
                     }
 
@@ -532,7 +532,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     {
                         mCalArrayQOffExtOutZero.Add(0);
                         mDut.SetCalArraySize("BB: IQ Q OFFSET ZERO", 1);
-                        ((ISourceAdjustment)mDut).WriteCalArray("BB: IQ Q OFFSET ZERO", mCalArrayQOffExtOutZero);
+                        mDut.WriteCalArray("BB: IQ Q OFFSET ZERO", mCalArrayQOffExtOutZero);
                         writeArrayFlag = true;
                     }
                 }
