@@ -20,21 +20,20 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 		/// </summary>
         private bool IqCalUser(bool bbOptionPresent)
         {
-            bool f = true;
+            bool passed = true;
             bool flagFullCalPerformed = false;
             bool bypassFlatnessCal = false;
             double scaleFactor = 1.0;
             double testAmpl = -120.0;
-            double tmpVal = 0.0;
+            double indexFreq = 0.0;
             double minFreq = 5.0e6;
             double maxFreq = 6.0e9;
             double testFreq = 500.0e6;
             double set_dc_bias = 99.99;
-            int maxFreqDiff = 0;
             int hwID = 0;
             string str_freq = "";
-            string tmpStr = "";
-            string tmpStr2 = "";
+            string outcome = "";
+            string summaryLine = "";
             string hwIdStr = "";
 
             //Determine if this unit can cal all test points [MINimum, MAXimum] or only a subset
@@ -60,9 +59,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // both ends of the range are inclusive.
             for (int i = 0; i < mCalArrayFreqIndex.Count; i++)
             {
-                tmpVal = mCalArrayFreqIndex[i] * 1.0e3;
+                indexFreq = mCalArrayFreqIndex[i] * 1.0e3;
 
-                if (tmpVal >= minFreq && tmpVal <= maxFreq)
+                if (indexFreq >= minFreq && indexFreq <= maxFreq)
                 {
                     ++mTestFreqs;
                 }
@@ -70,8 +69,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // The progress bar gets one step per in-range test frequency plus seven more. For
             // example, 40 in-range frequencies give 47 total steps.
-            maxFreqDiff = mTestFreqs + 7;
-            SetProgressBarTotalSteps(maxFreqDiff);
+            SetProgressBarTotalSteps(mTestFreqs + 7);
 
             CalIqTypeEnum calType = CalIqTypeEnum.CALIQTYPE_USER;
             mDut.WriteDevice(":RAD:ARB:BAS:FREQ:OFFS 0");
@@ -97,8 +95,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             {
                 mDut.WriteLatch("RF: ALC_OPEN_LOOP_H", 0);  //re-enable auto leveling
                 MxgUtilities.iqDcBiasCleanup(mDut, true);
-                f = false;
-                return f;
+                passed = false;
+                return passed;
             }
             else
             {
@@ -122,12 +120,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     {
                         mDut.WriteLatch("RF: ALC_OPEN_LOOP_H", 0);  //re-enable auto leveling
                         MxgUtilities.iqDcBiasCleanup(mDut, true);
-                        f = false;
-                        return f;
+                        passed = false;
+                        return passed;
                     }
                     // flagFullCalPerformed is never set in this method, so this test depends only
-                    // on f.
-                    if (f && !flagFullCalPerformed)
+                    // on passed.
+                    if (passed && !flagFullCalPerformed)
                     {
                         DateTime beforeBlockCalTime = DateTime.Now;
                         hwIdStr = mDut.ModuleHwid(MxgBoardNameEnum.RfBoard);
@@ -154,14 +152,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     {
                         mDut.WriteLatch("RF: ALC_OPEN_LOOP_H", 0);  //re-enable auto leveling
                         MxgUtilities.iqDcBiasCleanup(mDut, true);
-                        f = false;
-                        return f;
+                        passed = false;
+                        return passed;
                     }
                     // Perform Short-Circuit i/q output baseband filtering and 
                     // IF/RF flatness calibration and Impairment Scaling on options with vector modulation only. 
                     // BBG accessory adds vector modulation output, but option 403 alone supports vector modulation
                     // from a baseband generator calibrated in a previous step.
-                    if ((f && !flagFullCalPerformed) && bbOptionPresent)
+                    if ((passed && !flagFullCalPerformed) && bbOptionPresent)
                     {
                         DateTime beforeBlockCalTime = DateTime.Now;
                         hwIdStr = mDut.ModuleHwid(MxgBoardNameEnum.RfBoard);
@@ -192,26 +190,26 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     if (calRFOutputFlag && calExternIqInputFlag && calExternIqOutputFlag)
                     {
                         // The overall result needs every step flag true and must not override an
-                        // earlier failure held in f.
-                        f = true && f;    // For this case, f depends upon flag
+                        // earlier failure held in passed.
+                        passed = true && passed;    // For this case, passed depends upon flag
                     }
                     else
                     {
-                        f = false;
+                        passed = false;
                     }
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, "\n--------------------------------");
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, "    User IQ Cal Summary Results");
-                    if (calRFOutputFlag) tmpStr = "PASS"; else tmpStr = "FAIL";
-                    tmpStr2 = "IQ RF Output Cal:          " + tmpStr;
-                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, tmpStr2);
-                    if (calExternIqInputFlag) tmpStr = "PASS"; else tmpStr = "FAIL";
-                    tmpStr2 = "External IQ Input Cal:     " + tmpStr;
-                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, tmpStr2);
-                    if (calExternIqOutputFlag) tmpStr = "PASS"; else tmpStr = "FAIL";
+                    if (calRFOutputFlag) outcome = "PASS"; else outcome = "FAIL";
+                    summaryLine = "IQ RF Output Cal:          " + outcome;
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, summaryLine);
+                    if (calExternIqInputFlag) outcome = "PASS"; else outcome = "FAIL";
+                    summaryLine = "External IQ Input Cal:     " + outcome;
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, summaryLine);
+                    if (calExternIqOutputFlag) outcome = "PASS"; else outcome = "FAIL";
                     if (bbOptionPresent)
                     {
-                        tmpStr2 = "External IQ Output Cal:    " + tmpStr;
-                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, tmpStr2);
+                        summaryLine = "External IQ Output Cal:    " + outcome;
+                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, summaryLine);
                     }
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, "--------------------------------");
                 }
@@ -220,24 +218,24 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 {
                     if (calRFOutputFlag)
                     {
-                        f = true && f;    // For this case, f depends upon flag
+                        passed = true && passed;    // For this case, passed depends upon flag
                     }
                     else
                     {
-                        f = false;
+                        passed = false;
                     }
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, "\n--------------------------------");
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, "    User IQ Cal Summary Results");
-                    if (calRFOutputFlag) tmpStr = "PASS"; else tmpStr = "FAIL";
-                    tmpStr2 = "IQ RF Output Cal:          " + tmpStr;
-                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, tmpStr2);
+                    if (calRFOutputFlag) outcome = "PASS"; else outcome = "FAIL";
+                    summaryLine = "IQ RF Output Cal:          " + outcome;
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, summaryLine);
                 }
                 // This runs on both branches so the unit is returned to auto leveling with its DC
                 // bias cleaned up before the result is returned.
                 mDut.WriteLatch("RF: ALC_OPEN_LOOP_H", 0);  //re-enable auto leveling
                 MxgUtilities.iqDcBiasCleanup(mDut, true);
                 // End of else if not (AbortRequested)
-                return f;
+                return passed;
             }
         }
 
@@ -261,8 +259,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			double testFreq = 500.0e6;
 			double testAmpl = -120.0;
             int hwID = 0;
-            string tmpStr = "";
-            string opt = "";
+            string summaryLine = "";
+            string outcome = "";
             string hwIdStr = "";
 
             //Disable digital output, LF output has difference source, ALWAYS keep LF enabled during IQ cal
@@ -419,24 +417,24 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				}
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, "\n--------------------------------");
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, "    IQ Cal Summary Results");
-                if (calGainDacFlag) opt = "PASS"; else opt = "FAIL";
-                tmpStr = "Gain DAC Cal:              " + opt;
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, tmpStr);
-                if (calRFOutputFlag) opt = "PASS"; else opt = "FAIL";
-                tmpStr = "IQ RF Output Cal:          " + opt;
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, tmpStr);
-                if (calExternIqInputFlag) opt = "PASS"; else opt = "FAIL";
-                tmpStr = "External IQ Input Cal:     " + opt;
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, tmpStr);
-                if (calExternIqOutputFlag) opt = "PASS"; else opt = "FAIL";
+                if (calGainDacFlag) outcome = "PASS"; else outcome = "FAIL";
+                summaryLine = "Gain DAC Cal:              " + outcome;
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, summaryLine);
+                if (calRFOutputFlag) outcome = "PASS"; else outcome = "FAIL";
+                summaryLine = "IQ RF Output Cal:          " + outcome;
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, summaryLine);
+                if (calExternIqInputFlag) outcome = "PASS"; else outcome = "FAIL";
+                summaryLine = "External IQ Input Cal:     " + outcome;
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, summaryLine);
+                if (calExternIqOutputFlag) outcome = "PASS"; else outcome = "FAIL";
                 if (bbOptionPresent)
                 {
-                    tmpStr = "External IQ Output Cal:    " + opt;
-                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, tmpStr);
+                    summaryLine = "External IQ Output Cal:    " + outcome;
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, summaryLine);
                 }
-                if (calImpairmentScaleFlag) opt = "PASS"; else opt = "FAIL";
-                tmpStr = "IQ Impairment Scaling Cal: " + opt;
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, tmpStr);
+                if (calImpairmentScaleFlag) outcome = "PASS"; else outcome = "FAIL";
+                summaryLine = "IQ Impairment Scaling Cal: " + outcome;
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, summaryLine);
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, "--------------------------------");
                 // End of else if not AbortRequested
                 return flag;
@@ -474,7 +472,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             double measIntI = 0; // measured i value
             double measIntQ = 0; // measured q value
-            double maxscale = 0;
+            double measAtCode = 0;
 
             // variables used internally for calculations
 
@@ -483,7 +481,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             int numSamples = 1;
             int dataPoints = 1024;
 
-            string tempString = "";
+            string message = "";
 
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, "***********************************************************************");
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, "*         IQ Gain DAC Correction: CalIqGaainDacCorr() -> Begin        *");
@@ -506,7 +504,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // to the linearity arrays.
             for (int i = 0; i < dataPoints; i++)
             {
-                mDacCode.Add((double)i);
+                mDacCode.Add(i);
             }
 
             mDut.Frequency_MHz = testFreq / 1.0e6;  // CALs only at this frequency
@@ -536,13 +534,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // Dividing by the full-scale ideal gain (1.0 here) normalises the full-scale readings
             // to a gain of 1.
-            double cfLN = (dacMax + dacOffset) / dacDivisor;
+            double idealGain = (dacMax + dacOffset) / dacDivisor;
             // Determine scale factors
             // measIntI, measIntQ has IQ offsets applied, but no IQ gain corrections so 
             // DAC is full-scale and produces the max output possible from the instrument  
  
-            measIntI = iqIGainMeasObj.MakeMeas() / cfLN;
-            measIntQ = iqQGainMeasObj.MakeMeas() / cfLN;
+            measIntI = iqIGainMeasObj.MakeMeas() / idealGain;
+            measIntQ = iqQGainMeasObj.MakeMeas() / idealGain;
 
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LIGHT_VERBOSE, "\niFullScale:   " + measIntI.ToString());
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LIGHT_VERBOSE, "qFullScale:   " + measIntQ.ToString());
@@ -571,28 +569,28 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             {
                 // Ideal gain for this code. For example, code 511 gives (511 + 384) / 1407 ≈
                 // 0.636.
-                cfLN = (j + dacOffset) / dacDivisor;
+                idealGain = (j + dacOffset) / dacDivisor;
 
                 iqIGainDacSettingObj.ApplySetting(j);
                 iqQGainDacSettingObj.ApplySetting(j);
 
-                maxscale = iqIGainMeasObj.MakeMeas();
+                measAtCode = iqIGainMeasObj.MakeMeas();
 
                 //Store linearity in array          
-                mCalArrayIGainDacLinearity[j] = (measIntI * cfLN) / maxscale;
+                mCalArrayIGainDacLinearity[j] = (measIntI * idealGain) / measAtCode;
 
-                maxscale = iqQGainMeasObj.MakeMeas();
+                measAtCode = iqQGainMeasObj.MakeMeas();
 
                 //Store linearity in array          
-                mCalArrayQGainDacLinearity[j] = (measIntQ * cfLN) / maxscale;
+                mCalArrayQGainDacLinearity[j] = (measIntQ * idealGain) / measAtCode;
 
-                tempString = string.Format("   {0,-8:g4}, {1,-14:g7}, {2,-14:g7}, {3,-14:g7}", j, cfLN, mCalArrayIGainDacLinearity[j], mCalArrayQGainDacLinearity[j]);
+                message = string.Format("   {0,-8:g4}, {1,-14:g7}, {2,-14:g7}, {3,-14:g7}", j, idealGain, mCalArrayIGainDacLinearity[j], mCalArrayQGainDacLinearity[j]);
 
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LIGHT_VERBOSE, tempString);
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LIGHT_VERBOSE, message);
 
                 // Update the graph with latest points
-                GraphingService.AddPointToCurve(graphProps, curveProps[0], mDacCode[j], (double)mCalArrayIGainDacLinearity[j]);
-                GraphingService.AddPointToCurve(graphProps, curveProps[1], mDacCode[j], (double)mCalArrayQGainDacLinearity[j]);
+                GraphingService.AddPointToCurve(graphProps, curveProps[0], mDacCode[j], mCalArrayIGainDacLinearity[j]);
+                GraphingService.AddPointToCurve(graphProps, curveProps[1], mDacCode[j], mCalArrayQGainDacLinearity[j]);
 
                 // increment the status bar every 100 points
                 if (j == 100 || j == 200 || j == 300 || j == 400 || j == 500 || j == 600 || j == 700 || j == 800 || j == 900 || j == 1000 || j == 1100 || j == 1200)
@@ -632,10 +630,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, "\n");
             if (AbortRequested)
             {
-                tempString = "An ABORT has been requested during CalIqGainDacCorrecton.\n";
-                tempString += "Do not modify any of the Calibration Arrays. ";
+                message = "An ABORT has been requested during CalIqGainDacCorrecton.\n";
+                message += "Do not modify any of the Calibration Arrays. ";
 
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, tempString);
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, message);
                 Status = PrimaryOutcome.Aborted;
             }
             else if (rtnFlag)
@@ -650,8 +648,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             else
             {
                 Status = PrimaryOutcome.Fail;
-                tempString = "IQ Gain DAC Corrections Calibration --> FAILED";
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, tempString);
+                message = "IQ Gain DAC Corrections Calibration --> FAILED";
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, message);
             }
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD, "\n");
 
