@@ -32,7 +32,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			double refFreqMHz = 0;
 
 			// Initialize variables
-			double settingAarb = 2048;
+			double settingInit = 2048;
 			double settingMin = 0;
 			double settingMax = 4095;
 			double abus = 0.0;
@@ -78,7 +78,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			int singleFreqConvergenceAttempts = 0;
 
 			bool singleCalFreq = false;			// Initialize state of singlefreq calibration to false
-			bool return1 = true;				// Initialize state of return and loop execution flags.
+			bool calOk = true;				// Initialize state of return and loop execution flags.
 			bool abortReturn = false;			// Initialize state of return if abort requested to false
 			bool firstCalIndex = true;
 			bool alcModFirstIteration = true;
@@ -119,24 +119,24 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			MiscUtils.convertFreqArrayToHz(mCalArrayAlcIndex, numCalArrayElements);
 
 			// Construct the AlcModOffsetDacSetting object
-			settingAarb = 2048;
+			settingInit = 2048;
 			settingMin = 0;
 			settingMax = 4095;
 
-			alcModOffsetDacSettingObj = new DacSetting(mDut, "RF: ALC_MOD_OFFSET_DAC", settingAarb, settingMin,
+			alcModOffsetDacSettingObj = new DacSetting(mDut, "RF: ALC_MOD_OFFSET_DAC", settingInit, settingMin,
 				settingMax, toleranceScalingFactor);
 
-			alcModBiasDacSettingObj = new DacSetting(mDut, "RF: ALC_MOD_GAIN_DAC", settingAarb, settingMin,
+			alcModBiasDacSettingObj = new DacSetting(mDut, "RF: ALC_MOD_GAIN_DAC", settingInit, settingMin,
 				settingMax, toleranceScalingFactor);
 
 			// Construct the AlcRefDacSetting object
-			settingAarb = 32768;
+			settingInit = 32768;
 			settingMin = 0;
 			settingMax = 65535;
 
 			// Read the alcRefDac value before calIqRfOutput
-			settingAarb = mDut.ReadLatch("RF: ALC_REF_DAC");
-			alcRefDacSettingObj = new mxgAlcDacSetting(mDut, "RF: ALC_REF_DAC", settingAarb, settingMin,
+			settingInit = mDut.ReadLatch("RF: ALC_REF_DAC");
+			alcRefDacSettingObj = new mxgAlcDacSetting(mDut, "RF: ALC_REF_DAC", settingInit, settingMin,
 				settingMax, toleranceScalingFactor);
 
 			// Construct the AlcLoopIntMeas object
@@ -152,7 +152,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			// maxDbmError still holds its initial 0.25 here and becomes this object's tolerance;
 			// the later out value does not reach this object.
 			iqAlcModMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimizeOffset Iteration - RF: ALC_MOD_OFFSET_DAC",
-				 alcModOffsetDacSettingObj, alcLoopIntAbusMeasObj, settingAarb, abus, oldAbus,
+				 alcModOffsetDacSettingObj, alcLoopIntAbusMeasObj, settingInit, abus, oldAbus,
 				 maxDbmError, deltaDacAlc, convergenceAttemptDC);
 
 			adcInitValue = mDut.ReadLatch("BB: ARB_I_DATA");
@@ -164,12 +164,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			scaleFactor = MiscUtils.clip(scaleFactor, lowerDbmLimit, upperDbmLimit);
 			
 			// Construct the IQQuadDacSetting object
-			settingAarb = 32768;
+			settingInit = 32768;
 			settingMin = 0;
 			settingMax = 65535;
 			toleranceScalingFactor = 1;
 
-			iqQuadDacSettingObj = new DacSetting(mDut, "BB: QUAD_DAC", settingAarb, settingMin,
+			iqQuadDacSettingObj = new DacSetting(mDut, "BB: QUAD_DAC", settingInit, settingMin,
 				settingMax, toleranceScalingFactor);
 
 			// Construct the IQQuadAbusMeas object
@@ -183,17 +183,17 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				adcLowLimit, adcHighLimit, scaleFactor);
 			
 			iqQuadMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimizeOffset Iteration - BB: QUAD_DAC",
-				iqQuadDacSettingObj, iqQuadDeltaMeasObj, settingAarb, abus, oldAbus,
+				iqQuadDacSettingObj, iqQuadDeltaMeasObj, settingInit, abus, oldAbus,
 				toleranceQuad, deltaDacAlc, convergenceAttemptDC);
 						
 			// Construct the IqGainFeldsparSetting object
-			settingAarb = 0;
+			settingInit = 0;
 			settingMin = -0.085;
 			settingMax = 0.085;
 			toleranceScalingFactor = 2.5e-5;
 
 			iqGainFeldsparSettingObj = new ScpiSetting(mDut, "DIAG:BBG:CAL:GAIN RATIO,", "DIAG:BBG:CAL:GAIN? RATIO",
-				settingAarb, settingMin, settingMax, toleranceScalingFactor);
+				settingInit, settingMin, settingMax, toleranceScalingFactor);
 			
 			// Construct the IQGainAbusMeas object
 			measTypeDeltaEnum = MeasTypeDeltaEnum.IQ_GAIN_RATIO;
@@ -205,18 +205,18 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				adcLowLimit, adcHighLimit, scaleFactor);
 
 			iqGainMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimizeOffset Iteration - BB: IQ_I_GAIN_DAC",
-				iqGainFeldsparSettingObj, iqGainDeltaMeasObj, settingAarb, abus, oldAbus,
+				iqGainFeldsparSettingObj, iqGainDeltaMeasObj, settingInit, abus, oldAbus,
 				toleranceGain, deltaDacAlc, convergenceAttemptDC);
 
 			// Construct the IQIOffDacSetting object
-			settingAarb = 32768;
+			settingInit = 32768;
 			settingMin = 0;
 			settingMax = 65535;
 			toleranceScalingFactor = 1;
 
-			iqIOffDacSettingObj = new DacSetting(mDut, "BB: SPIT_I_OFFSET_DAC", settingAarb, settingMin,
+			iqIOffDacSettingObj = new DacSetting(mDut, "BB: SPIT_I_OFFSET_DAC", settingInit, settingMin,
 				settingMax, toleranceScalingFactor);
-			iqQOffDacSettingObj = new DacSetting(mDut, "BB: SPIT_Q_OFFSET_DAC", settingAarb, settingMin,
+			iqQOffDacSettingObj = new DacSetting(mDut, "BB: SPIT_Q_OFFSET_DAC", settingInit, settingMin,
 				settingMax, toleranceScalingFactor);
 
 			// Construct the IQ (I & Q) Offset Abus Meas Objects
@@ -238,12 +238,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 			// IQ I OFFSET calibration
 			iqIOffMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimizeOffset Iteration - BB: SPIT_I_OFFSET_DAC",
-				iqIOffDacSettingObj, iqIOffDeltaMeasObj, settingAarb, abus, oldAbus,
+				iqIOffDacSettingObj, iqIOffDeltaMeasObj, settingInit, abus, oldAbus,
 				toleranceOffs, deltaDacAlc, convergenceAttemptDC);
 
 			// IQ Q OFFSET calibration
 			iqQOffMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimizeOffset Iteration - BB: SPIT_Q_OFFSET_DAC",
-				iqQOffDacSettingObj, iqQOffDeltaMeasObj, settingAarb, abus, oldAbus,
+				iqQOffDacSettingObj, iqQOffDeltaMeasObj, settingInit, abus, oldAbus,
 				toleranceOffs, deltaDacAlc, convergenceAttemptDC);
 
 			mDut.OperationComplete();
@@ -260,7 +260,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				newVoltageIS = alcRefDacSettingObj.SettingUpperLimit;
 
 				// Get Data from measured cal arrays
-				return1 = return1 && CalIqFreqOptimizations(calStartFreq, mCalArrayAlcMidv, mCalArrayAlcIndex,
+				calOk = calOk && CalIqFreqOptimizations(calStartFreq, mCalArrayAlcMidv, mCalArrayAlcIndex,
 					optimizationArrayLength, minAlcMidv, newVoltageIS, out settingTemp, out maxDbmError, out toleranceScalingFactor);
 
 				alcRefDacSettingObj.ApplySetting(settingTemp);
@@ -308,12 +308,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				mDut.OperationComplete();
 
 				// Do calIqRfOutputSingleFreq
-				return1 = CalIqRfOutputSingleFreq(iqAlcModMinimizeOffsetIterationObj,
+				calOk = CalIqRfOutputSingleFreq(iqAlcModMinimizeOffsetIterationObj,
 					iqQuadMinimizeOffsetIterationObj, iqGainMinimizeOffsetIterationObj, iqIOffMinimizeOffsetIterationObj,
 					iqQOffMinimizeOffsetIterationObj, singleFreqConvergenceAttempts, ref quadFailureCounter,
 					ref gainFailureCounter, ref iOffFailureCounter, ref qOffFailureCounter,
           alcModFirstIteration, iqQuadFirstIteration, iqGainFirstIteration, iqIOffFirstIteration,
-          iqQOffFirstIteration, scaleFactor) && return1;
+          iqQOffFirstIteration, scaleFactor) && calOk;
 
 				refFreq = calStartFreq / 1e6;
 				formattedValue = "" + refFreq + " MHz";
@@ -363,9 +363,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				IXYCurveProperties CurveGR = base.GraphingService.GetCurveProperties();
 				CreateIqGainRatioGraph(graphGR, CurveGR);
 
-				// Range-check failures below set return1 false, which ends the sweep after the
+				// Range-check failures below set calOk false, which ends the sweep after the
 				// current point has been stored.
-				for (i=loopIndexBegin; i <= loopIndexEnd && (return1 != false) && abortReturn != true; i++)
+				for (i=loopIndexBegin; i <= loopIndexEnd && (calOk != false) && abortReturn != true; i++)
 				{
 					// Initialize RF parameters
 					mDut.OperationComplete();
@@ -419,16 +419,16 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 					newVoltageIS = alcRefDacSettingObj.SettingUpperLimit;
 
 					// Make sure that the algorithm does not fail if frequency is not within the limits of the cal array.
-					return1 = CalIqFreqOptimizations(refFreq, mCalArrayAlcMidv, mCalArrayAlcIndex,
+					calOk = CalIqFreqOptimizations(refFreq, mCalArrayAlcMidv, mCalArrayAlcIndex,
 						optimizationArrayLength, minAlcMidv, newVoltageIS, out settingTemp, out maxDbmError, out toleranceScalingFactor);
 
-					if (!return1)
+					if (!calOk)
 					{
 						// Cannot find optimal setting in cal array
 						LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NORMAL, "calIqRfOutput -> Optimal ALC Ref DAC setting not found");
 						// This return skips setting Status, committing the tables and logging the
 						// counters, and calRFOutputFlag stays false.
-						return return1;
+						return calOk;
 					}
 					else
 					{
@@ -466,7 +466,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 						{
 							settingTemp = iqAlcModMinimizeOffsetIterationObj.SettingValue;
 							iqAlcModMinimizeOffsetIterationObj.ApplySetting(settingTemp);
-							// The loop ends after any point where return1 goes false, so reaching
+							// The loop ends after any point where calOk goes false, so reaching
 							// a later index means all four values at i - 1 passed their range
 							// checks and were stored in this run. The gain entry at i - 1 holds
 							// the linearity-corrected value, not the raw ratio setting.
@@ -483,7 +483,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 						mDut.WriteLatch("RF: ALC_INT_GATE_HOLD_L", 1);
 
 						// Do calIqRfOutputSingleFreq
-						return1 = return1 && CalIqRfOutputSingleFreq(iqAlcModMinimizeOffsetIterationObj,
+						calOk = calOk && CalIqRfOutputSingleFreq(iqAlcModMinimizeOffsetIterationObj,
 							iqQuadMinimizeOffsetIterationObj, iqGainMinimizeOffsetIterationObj, iqIOffMinimizeOffsetIterationObj,
 							iqQOffMinimizeOffsetIterationObj, singleFreqConvergenceAttempts, ref quadFailureCounter,
 							ref gainFailureCounter, ref iOffFailureCounter, ref qOffFailureCounter,
@@ -491,10 +491,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 							iqQOffFirstIteration, scaleFactor);
 
 						// Next, results of optimization are prepared to be stored in Quad, Gain, IOff, and QOff Cal arrays.
-						if (!return1)
+						if (!calOk)
 						{
 							// Results are still range-checked and stored below after this error;
-							// the loop then stops because return1 is false.
+							// the loop then stops because calOk is false.
 							LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.INFORMATION,
 								"calIqRfOutput -> Error from calIqRfOutputSingleFreq");
 							mDut.ClearErrorQueue();
@@ -516,7 +516,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 					}
 					else
 					{
-						return1 = false;
+						calOk = false;
 						formattedValue = "IQ Quad calibration data out of allowable range.";
 						LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.INFORMATION, formattedValue);	// log cal error
 					}
@@ -556,7 +556,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 					}
 					else
 					{
-						return1 = false;
+						calOk = false;
 						formattedValue = "IQ Gain calibration data out of allowable range.";
 						LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.INFORMATION, formattedValue);	// log cal error
 
@@ -573,7 +573,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 					}
 					else
 					{
-						return1 = false;
+						calOk = false;
 						formattedValue = "IQ I Offset calibration data out of allowable range.";
 						LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.INFORMATION, formattedValue);	// log cal error
 					}
@@ -589,7 +589,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 					}
 					else
 					{
-						return1 = false;
+						calOk = false;
 						formattedValue = "IQ Q Offset calibration data out of allowable range.";
 						LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.INFORMATION, formattedValue);	// log cal error
 					}
@@ -598,7 +598,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 					base.IncrementProgress();
 				   
 					// Check for E44x1B MUX error
-					return1 = !(MxgCalUtils.checkInstErrors(mDut)) && return1;
+					calOk = !(MxgCalUtils.checkInstErrors(mDut)) && calOk;
 					// Clearing after every point means the check after the loop sees only errors
 					// raised since the last point.
 					mDut.ClearErrorQueue();
@@ -625,7 +625,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				// point's values in the arrays but returns below before any commit.
 				if (AbortRequested)
 					{
-						return1 = false;
+						calOk = false;
 						break;
 					}
 
@@ -633,7 +633,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 				// Going by how its result is negated, any error left in the queue fails the run
 				// even when every point passed.
-				return1 = !(MxgCalUtils.checkInstErrors(mDut)) && return1;
+				calOk = !(MxgCalUtils.checkInstErrors(mDut)) && calOk;
 
 				LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.INFORMATION, "\n");	// skip some space for console
 
@@ -645,14 +645,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 					LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.INFORMATION, formattedValue);	// log abort error
 					base.Status = PrimaryOutcome.Aborted;
-					return1 = false;
+					calOk = false;
 
-					return return1;
+					return calOk;
 				}
 
 				// Tables are written to the instrument only when every point passed and no
 				// instrument error remained.
-				if (return1)
+				if (calOk)
 				{
 					calRFOutputFlag = true;
 					base.Status = PrimaryOutcome.Passed;	// set status of return pass/pass flag
@@ -713,7 +713,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.INFORMATION, "*           IQ RF Output Calibration:  CalIqRfOutput() -> Complete        *");
 			LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.INFORMATION, "***************************************************************************");
 
-			return return1;
+			return calOk;
 		}
 		#endregion
 	}
