@@ -27,12 +27,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // passed is combined with &= after each iteration, so a single failed iteration fails
             // the phase.
             bool passed = true;
-            bool bPassed = false;
-            bool fixedPointFlag = true;
-            bool crestFactorFlag = true;
-            bool skipExternIqInputFlag = true;
-            bool IQBenchConfigFlag = true;
-            bool atlasFlag = true;
+            bool errorFound = false;
+            bool adjustAlc = true;
+            bool adjustQuad = true;
+            bool adjustGain = true;
+            bool adjustIOff = true;
+            bool adjustQOff = true;
 
             // DAC settings
             double guessSetting = 2048;
@@ -67,11 +67,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             int measPts = 16; // Number of measurement points for integration
             int measDelay = 35; // Delay before taking measurements
             int averageValueQuad = 1;
-            int freqIndex = 0;
-            int rfOutStatus1 = 0;
-            int rfOutStatus2 = 0;
-            int rfOutStatus3 = 0;
-            int rfOutStatus4 = 0;
+            int alcFailureCounter = 0;
+            int quadFailureCounter = 0;
+            int gainFailureCounter = 0;
+            int iOffFailureCounter = 0;
+            int qOffFailureCounter = 0;
             int iterCount = 0;
             int iterStatus = 0;
             string logMessage = string.Empty;
@@ -87,8 +87,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             calExternIqInputFlag = false;
 
             //Check for bench errors first....
-            bPassed = MxgCalUtils.checkInstErrors(mDut);
-            passed &= !bPassed;
+            errorFound = MxgCalUtils.checkInstErrors(mDut);
+            passed &= !errorFound;
 
             // Measure the Cal test signals as specified here: 16A
             // I/Q External Input Calibration
@@ -447,9 +447,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                                                  iqQuadMinimizeOffsetIterationObj,
                                                  iqGainMinimizeOffsetIterationObj,
                                                  iqIOffMinimizeOffsetIterationObj,
-                                                 iqQOffMinimizeOffsetIterationObj, freqIndex,
-                        ref rfOutStatus1, ref rfOutStatus2, ref rfOutStatus3, ref rfOutStatus4,
-                        fixedPointFlag, crestFactorFlag, skipExternIqInputFlag, IQBenchConfigFlag, atlasFlag, scaleFactor) && passed;
+                                                 iqQOffMinimizeOffsetIterationObj, alcFailureCounter,
+                        ref quadFailureCounter, ref gainFailureCounter, ref iOffFailureCounter, ref qOffFailureCounter,
+                        adjustAlc, adjustQuad, adjustGain, adjustIOff, adjustQOff, scaleFactor) && passed;
 
                 // Re-adjust the I/Q offset for the shifted location...
                 MxgUtilities.IqCirclePoint(mDut, 8, 1, 1);
