@@ -26,7 +26,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         private bool CalIqExternalOutputs()
         {
             bool retVal = false;
-            bool status = false;
+            bool errorFound = false;
             const double abusMinimumThresh = 0.0;
             double iqAttenCalSetting = 1.0;
             double iqAttenMaxRange;
@@ -46,8 +46,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             const int initLutIqUpdateStart = 35;
             int abusReadErrorCount = 0;
             int minimizeOffsetAdjustmentStatus = 0;
-            string errMsg = "";
-            string tempLogMsg = "";
+            string response = "";
+            string logMessage = "";
             string FwRevStr = mDut.FWRev;
             double FeldsparIqGainSetting;
             double ALCRoutValue;
@@ -59,11 +59,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // abort, leaves it false.
             calExternIqOutputFlag = false;
 
-            status = MxgCalUtils.checkInstErrors(mDut);
+            errorFound = MxgCalUtils.checkInstErrors(mDut);
 
             // checkInstErrors returns true when errors are queued. The run starts as passing only
             // if the queue is clear.
-            if (status != true)
+            if (errorFound != true)
             {
                 retVal = true;
             }
@@ -85,10 +85,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // ***********************  IQAtten AND IQAttenCal RANGE SETTINGS  ***********************
             // Read Dominance/Firmware defined Full-Scale external I output (Feldspar Dac Vrms at max power)
             mDut.WriteDevice("DIAG:BBG:CAL:GAIN? I");
-            errMsg = mDut.ReadDevice();
+            response = mDut.ReadDevice();
             // Parsing uses the invariant culture so a '.' decimal separator is read the same on
             // any locale. A reply that is not a number throws.
-            iqAttenCalSetting = System.Convert.ToDouble(errMsg, CultureInfo.InvariantCulture);
+            iqAttenCalSetting = System.Convert.ToDouble(response, CultureInfo.InvariantCulture);
             // Bracket the Full-Scale external setting value from Dominance/Firmware, 
             // above and below the point.
             iqAttenMaxRange = 1.25 * iqAttenCalSetting;
@@ -119,7 +119,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Create Minimize Offset Iteration Object (IQ Gain)
             iqGainMinimizeOffsetIterationObj =
                 new MinimizeOffsetIteration("MinimizeOffset_Iteration - Ext Out Gain", iqGainFeldsparSettingObj,
-                        (Meas)iqExtQAbusMeasObj, iqAttenCalSetting, initMinimizeOffsetMeas,
+                        iqExtQAbusMeasObj, iqAttenCalSetting, initMinimizeOffsetMeas,
                         iqIOffsetMinRange, minimizeOffsetRes, iqIOffsetMaxRange,
                         initLutIqUpdateStart);
 
@@ -171,14 +171,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Create Minimize Offset Iteration Object (I Offset Ext Out CM)
             iqIOffMinimizeOffsetIterationObj = new MinimizeOffsetIteration(
                                                     "MinimizeOffset Iteration - BB: IQ_EXT_I_CM_DAC",
-                                                        iqIOffDacSettingObj, (Meas)iqExtIAbusMeasObj,
+                                                        iqIOffDacSettingObj, iqExtIAbusMeasObj,
                                                         dacSettingCenter, initMinimizeOffsetMeas,
                                                         iqIOffsetMinRange, minimizeOffsetRes,
                                                         iqIOffsetMaxRange, initLutIqUpdateStart);
             // Create Minimize Offset Iteration Object (Q Offset Ext Out CM)
             iqQOffMinimizeOffsetIterationObj = new MinimizeOffsetIteration(
                                                     "MinimizeOffset Iteration - BB: IQ_EXT_Q_CM_DAC",
-                                                        iqQOffDacSettingObj, (Meas)iqExtQAbusMeasObj,
+                                                        iqQOffDacSettingObj, iqExtQAbusMeasObj,
                                                         dacSettingCenter, initMinimizeOffsetMeas,
                                                         iqIOffsetMinRange, minimizeOffsetRes,
                                                         iqIOffsetMaxRange, initLutIqUpdateStart);
@@ -191,28 +191,28 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // Create Minimize Offset Iteration Object (I Bar Offset Ext Out CM)
                 iqIBarOffMinimizeOffsetIterationObj = new MinimizeOffsetIteration(
                                                         "MinimizeOffset Iteration - BB: IQ_EXT_IN_I_CM_DAC (IBAR)",
-                                                            iqIOffDacSettingObj, (Meas)iqExtIBarAbusMeasObj,
+                                                            iqIOffDacSettingObj, iqExtIBarAbusMeasObj,
                                                             dacSettingCenter, initMinimizeOffsetMeas,
                                                             iqIOffsetMinRange, minimizeOffsetRes,
                                                             iqIOffsetMaxRange, initLutIqUpdateStart);
                 // Create Minimize Offset Iteration Object (Q Bar Offset Ext Out CM)
                 iqQBarOffMinimizeOffsetIterationObj = new MinimizeOffsetIteration(
                                                         "MinimizeOffset Iteration - BB: IQ_EXT_Q_CM_DAC (QBAR)",
-                                                            iqQOffDacSettingObj, (Meas)iqExtQBarAbusMeasObj,
+                                                            iqQOffDacSettingObj, iqExtQBarAbusMeasObj,
                                                             dacSettingCenter, initMinimizeOffsetMeas,
                                                             iqIOffsetMinRange, minimizeOffsetRes,
                                                             iqIOffsetMaxRange, initLutIqUpdateStart);
                 // Create Minimize Offset Iteration Object (I Offset Difference w/ IOffset Polarity)
                 iqIIBarMinimizeDiffIterationObj = new MinimizeOffsetIteration(
                                                         "MinimizeOffset Iteration - BB: I_OFFSET_DAC",
-                                                            iqIOffsetDacSettingPolarityObj, (Meas)iqExtIAbusMeasObj,
+                                                            iqIOffsetDacSettingPolarityObj, iqExtIAbusMeasObj,
                                                             dacSettingCenter, initMinimizeOffsetMeas,
                                                             iqIOffsetMinRange, minimizeOffsetRes,
                                                             iqIOffsetMaxRange, initLutIqUpdateStart);
                 // Create Minimize Offset Iteration Object (Q Offset Difference w/ QOffset Polarity)
                 iqQQBarMinimizeDiffIterationObj = new MinimizeOffsetIteration(
                                                         "MinimizeOffset Iteration - BB: Q_OFFSET_DAC",
-                                                            iqQOffsetDacSettingPolarityObj, (Meas)iqExtQAbusMeasObj,
+                                                            iqQOffsetDacSettingPolarityObj, iqExtQAbusMeasObj,
                                                             dacSettingCenter, initMinimizeOffsetMeas,
                                                             iqIOffsetMinRange, minimizeOffsetRes,
                                                             iqIOffsetMaxRange, initLutIqUpdateStart);
@@ -233,8 +233,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 
             // ***********  Determining I CM and Q CM DAC Offset Settings  ***********
-            tempLogMsg = "***** IQ Offset Fine Control mode calibration *****\n\n";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.QUIET, tempLogMsg);
+            logMessage = "***** IQ Offset Fine Control mode calibration *****\n\n";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.QUIET, logMessage);
             // Fine tune DAC enable bit = 1 to put EXTIoff and EXTQoff calibration into fine mode
             mDut.WriteLatch("BB: IQ_CM_DAC_FINE_ENABLE", 1.0);
 
@@ -251,10 +251,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // ********** IQ OFFSETS - null out the difference between Ext I and I Bar ABUS outputs
                 retVal = MinimizeDiffOffset(iqIIBarMinimizeDiffIterationObj, "BB: ADC_EXT_I", "BB: ADC_EXT_I_BAR", secondsWaitMultiplier, out abusReadErrorCount, out iBarDiffOffsetSetting) && retVal;
                 
-                tempLogMsg = "BB: IQ_Q_OFFSET_DAC value to null out the difference between Ext Q and Q Bar ABUS outputs: " + qBarDiffOffsetSetting.ToString();
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, tempLogMsg);
-                tempLogMsg = "BB: IQ_I_OFFSET_DAC value to null out the difference between Ext I and I Bar ABUS outputs: " + iBarDiffOffsetSetting.ToString() + "\n\n";
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, tempLogMsg);
+                logMessage = "BB: IQ_Q_OFFSET_DAC value to null out the difference between Ext Q and Q Bar ABUS outputs: " + qBarDiffOffsetSetting.ToString();
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, logMessage);
+                logMessage = "BB: IQ_I_OFFSET_DAC value to null out the difference between Ext I and I Bar ABUS outputs: " + iBarDiffOffsetSetting.ToString() + "\n\n";
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, logMessage);
 
                 // get current polarity value 
                 double IBarDacPol = mDut.ReadLatch("BB: IQ_I_OFFSET_POLARITY");
@@ -300,12 +300,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             retVal = IterationRoutines.minimizeOffset(iqQOffMinimizeOffsetIterationObj, out abusReadErrorCount,
                     out minimizeOffsetAdjustmentStatus) && retVal;
             mCalArrayQOffExtOutCm[1] = iqQOffMinimizeOffsetIterationObj.SettingValue;
-            tempLogMsg = "DAC value to Null out the External I offset in Fine Mode: IOffExtOutCm[1]: " +
+            logMessage = "DAC value to Null out the External I offset in Fine Mode: IOffExtOutCm[1]: " +
                 mCalArrayIOffExtOutCm[1].ToString();
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, tempLogMsg);
-            tempLogMsg = "DAC value to Null out the External Q offset in Fine Mode: QOffExtOutCm[1]: " +
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, logMessage);
+            logMessage = "DAC value to Null out the External Q offset in Fine Mode: QOffExtOutCm[1]: " +
                 mCalArrayQOffExtOutCm[1].ToString() + "\n\n";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, tempLogMsg);
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, logMessage);
 
 
             IncrementProgress();
@@ -321,8 +321,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 return retVal;
             }
 
-            tempLogMsg = "***** IQ Offset Course Control mode calibration *****\n\n";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.QUIET, tempLogMsg);
+            logMessage = "***** IQ Offset Course Control mode calibration *****\n\n";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.QUIET, logMessage);
             // Fine mode is now off. The coarse results go to index 0 of the CM arrays, and the
             // fine results above went to index 1.
             mDut.WriteLatch("BB: IQ_CM_DAC_FINE_ENABLE", 0.0);
@@ -361,19 +361,19 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             retVal = IterationRoutines.minimizeOffset(iqQOffMinimizeOffsetIterationObj, out abusReadErrorCount,
                     out minimizeOffsetAdjustmentStatus) && retVal;
             mCalArrayQOffExtOutCm[0] = iqQOffMinimizeOffsetIterationObj.SettingValue;
-            tempLogMsg = "DAC value to Null out the External I offset in Coarse Mode: IOffExtOutCm[0]: " +
+            logMessage = "DAC value to Null out the External I offset in Coarse Mode: IOffExtOutCm[0]: " +
                 mCalArrayIOffExtOutCm[0].ToString();
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, tempLogMsg);
-            tempLogMsg = "DAC value to Null out the External Q offset in Coarse Mode: QOffExtOutCm[0]: " +
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, logMessage);
+            logMessage = "DAC value to Null out the External Q offset in Coarse Mode: QOffExtOutCm[0]: " +
                 mCalArrayQOffExtOutCm[0].ToString() + "\n\n";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, tempLogMsg);
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, logMessage);
             
                  
             // *****************************************************
             // ********** Adjust External Full-Scale I/Q Values *******
             // *****************************************************
-            tempLogMsg = "************** IQ Full Scale Voltage Stimulus mode calibration ***************\n\n";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.QUIET, tempLogMsg);
+            logMessage = "************** IQ Full Scale Voltage Stimulus mode calibration ***************\n\n";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.QUIET, logMessage);
             
             // Setup for Walsh Code of 1 (needed for Full-Scale)
             MxgUtilities.IqCirclePoint(mDut, 1, numPts, 1.0);
@@ -388,13 +388,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 out abusReadErrorCount, out minimizeOffsetAdjustmentStatus) && retVal;
             FeldsparIqGainSetting = iqGainMinimizeOffsetIterationObj.SettingValue;
             mCalArrayGainImbExtOut[0] = iqAttenCalSetting - FeldsparIqGainSetting;
-            tempLogMsg = "IQGainImbExtOut: " + mCalArrayGainImbExtOut[0];
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, tempLogMsg);
+            logMessage = "IQGainImbExtOut: " + mCalArrayGainImbExtOut[0];
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, logMessage);
 
             // ******* Determine Ext Output Full Scale for Stimulus ********
             mDut.WriteDevice("DIAG:BBG:CAL:GAIN? RMSG");
-            errMsg = mDut.ReadDevice();
-            double IqScpiRmsGainSetting = System.Convert.ToDouble(errMsg, CultureInfo.InvariantCulture);
+            response = mDut.ReadDevice();
+            double IqScpiRmsGainSetting = System.Convert.ToDouble(response, CultureInfo.InvariantCulture);
             double lowestIqAbusVolt = iqExtIAbusMeasObj.MakeMeas();
 
             // Full-scale stimulus level: sqrt(2) (written as 2*sqrt(2)/2) divided by the ratio of
@@ -402,8 +402,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // against an RMS gain of 0.25 gives a ratio of 2, so the result is 1.414/2 ≈ 0.707. A
             // zero ABUS reading divides by zero and gives Infinity, not an exception.
             calArrayIQAttenMaxRange[0] = 2.0 * Math.Sqrt(2.0) / 2.0 / (lowestIqAbusVolt / IqScpiRmsGainSetting);
-            tempLogMsg = "calArrayIQAttenMaxRange: " + calArrayIQAttenMaxRange[0] + "\n\n";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, tempLogMsg);
+            logMessage = "calArrayIQAttenMaxRange: " + calArrayIQAttenMaxRange[0] + "\n\n";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, logMessage);
             IncrementProgress();
 
             // Determine if cal should be aborted
@@ -419,10 +419,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Turn Off Ramping Power
             mDut.WriteDevice("DM:CORR:OPT RFO");
 
-            status = MxgCalUtils.checkInstErrors(mDut);
+            errorFound = MxgCalUtils.checkInstErrors(mDut);
             // Errors raised during the run turn a passing result into a fail, which also blocks
             // the commit below.
-            if (status != false)
+            if (errorFound != false)
             {
                 retVal = false;
             }
