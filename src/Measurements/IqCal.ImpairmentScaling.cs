@@ -31,8 +31,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             int adcBwFilter = 32;
             int iterationTimeout = 35;
 
-            int I = 0;
-            int Q = 0;
+            int numIterations = 0;
+            int numMeasurements = 0;
             int i = 0;
 
             double setting = 0.0;
@@ -101,8 +101,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             //Instantiate ADC ACQ measutements							
             iqExtIAbusMeasObj = new AbusMeas(mDut, "BB: ADC_EXT_I", setting, channel, avgCount, adcBwFilter);
             iqExtQAbusMeasObj = new AbusMeas(mDut, "BB: ADC_EXT_Q", setting, channel, avgCount, adcBwFilter);
-            iqIntIAbusMeasObj = new AbusMeas((ISourceAdjustment)mDut, "BB: ADC_INT_I", setting, channel, avgCount, adcBwFilter);
-            iqIntQAbusMeasObj = new AbusMeas((ISourceAdjustment)mDut, "BB: ADC_INT_Q", setting, channel, avgCount, adcBwFilter);
+            iqIntIAbusMeasObj = new AbusMeas(mDut, "BB: ADC_INT_I", setting, channel, avgCount, adcBwFilter);
+            iqIntQAbusMeasObj = new AbusMeas(mDut, "BB: ADC_INT_Q", setting, channel, avgCount, adcBwFilter);
 
             // EXT I AND Q CM OFFSET CALIBRATION 
             maxSetting = 32768.0;
@@ -267,7 +267,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // pairing when adding runs.
                 iqExtICmMinimizeOffsetIterationObj.MeasValue = 0;
 
-                returnCode = IterationRoutines.minimizeOffset(iqExtICmMinimizeOffsetIterationObj, out I, out Q);
+                returnCode = IterationRoutines.minimizeOffset(iqExtICmMinimizeOffsetIterationObj, out numIterations, out numMeasurements);
                 extIcmDac1 = iqExtICmMinimizeOffsetIterationObj.SettingValue;
                 extIcmMeas1 = iqExtICmMinimizeOffsetIterationObj.MeasValue;
                 message = "BB: IQ_EXT_I_CM_DAC value to adjust the Coarse Mode Ext I output to 0 VDC: ";
@@ -285,7 +285,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 // Chained with &&, so a failure in any earlier run of this block keeps returnCode
                 // false.
-                returnCode = IterationRoutines.minimizeOffset(iqExtQCmMinimizeOffsetIterationObj, out I, out Q) && returnCode;
+                returnCode = IterationRoutines.minimizeOffset(iqExtQCmMinimizeOffsetIterationObj, out numIterations, out numMeasurements) && returnCode;
                 extQcmDac1 = iqExtQCmMinimizeOffsetIterationObj.SettingValue;
                 extQcmMeas1 = iqExtQCmMinimizeOffsetIterationObj.MeasValue;
                 message = "BB: IQ_EXT_Q_CM_DAC value to adjust the Coarse Mode Ext Q output to 0 VDC: ";
@@ -300,7 +300,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 iqExtICmMinimizeOffsetIterationObj.DesiredMeas = maxExtCmOffsetMeas;
                 iqExtICmMinimizeOffsetIterationObj.MeasValue = 0;
 
-                returnCode = IterationRoutines.minimizeOffset(iqExtICmMinimizeOffsetIterationObj, out I, out Q) && returnCode;
+                returnCode = IterationRoutines.minimizeOffset(iqExtICmMinimizeOffsetIterationObj, out numIterations, out numMeasurements) && returnCode;
                 extIcmDac2 = iqExtICmMinimizeOffsetIterationObj.SettingValue;
                 extIcmMeas2 = iqExtICmMinimizeOffsetIterationObj.MeasValue;
                 message = "BB: IQ_EXT_I_CM_DAC value to adjust the Coarse Mode Ext I output to Full Scale: ";
@@ -315,7 +315,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 iqExtQCmMinimizeOffsetIterationObj.DesiredMeas = maxExtCmOffsetMeas;
                 iqExtQCmMinimizeOffsetIterationObj.MeasValue = 0;
 
-                returnCode = IterationRoutines.minimizeOffset(iqExtQCmMinimizeOffsetIterationObj, out I, out Q) && returnCode;
+                returnCode = IterationRoutines.minimizeOffset(iqExtQCmMinimizeOffsetIterationObj, out numIterations, out numMeasurements) && returnCode;
                 extQcmDac2 = iqExtQCmMinimizeOffsetIterationObj.SettingValue;
                 extQcmMeas2 = iqExtQCmMinimizeOffsetIterationObj.MeasValue;
                 message = "BB: IQ_EXT_Q_CM_DAC value to adjust the Coarse Mode Ext Q output to Full Scale: ";
@@ -352,7 +352,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 iqExtICmMinimizeOffsetIterationObj.DesiredMeas = maxIMainOffsetMeas;
                 iqExtICmMinimizeOffsetIterationObj.MeasValue = 0;
 
-                returnCode = IterationRoutines.minimizeOffset(iqExtICmMinimizeOffsetIterationObj, out I, out Q) && returnCode;
+                returnCode = IterationRoutines.minimizeOffset(iqExtICmMinimizeOffsetIterationObj, out numIterations, out numMeasurements) && returnCode;
                 extICmDac2Fine = iqExtICmMinimizeOffsetIterationObj.SettingValue;
                 extICmMeas2Fine = iqExtICmMinimizeOffsetIterationObj.MeasValue;
                 message = "BB: IQ_EXT_I_CM_DAC value to adjust the Fine Mode Ext I output to Full Scale: ";
@@ -367,7 +367,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 iqExtQCmMinimizeOffsetIterationObj.DesiredMeas = maxIMainOffsetMeas;
                 iqExtQCmMinimizeOffsetIterationObj.MeasValue = 0;
 
-                returnCode = IterationRoutines.minimizeOffset(iqExtQCmMinimizeOffsetIterationObj, out I, out Q) && returnCode;
+                returnCode = IterationRoutines.minimizeOffset(iqExtQCmMinimizeOffsetIterationObj, out numIterations, out numMeasurements) && returnCode;
                 extQCmDac2Fine = iqExtQCmMinimizeOffsetIterationObj.SettingValue;
                 extQCmMeas2Fine = iqExtQCmMinimizeOffsetIterationObj.MeasValue;
                 message = "BB: IQ_EXT_Q_CM_DAC value to adjust the Fine Mode Ext Q output to Full Scale: ";
@@ -421,7 +421,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // Iterate iOffsetDac(full scale) until measured value matches desired value												
                 iqIOffsetMinimizeOffsetIterationObj.DesiredMeas = .02;
                 iqIOffsetMinimizeOffsetIterationObj.MeasValue = 0;
-                returnCode = IterationRoutines.minimizeOffset(iqIOffsetMinimizeOffsetIterationObj, out I, out Q);
+                returnCode = IterationRoutines.minimizeOffset(iqIOffsetMinimizeOffsetIterationObj, out numIterations, out numMeasurements);
                 iOffsetDac1 = iqIOffsetMinimizeOffsetIterationObj.SettingValue;
                 // Takes a fresh reading at the final setting rather than using MeasValue from the
                 // iteration.
@@ -429,7 +429,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 iqIOffsetMinimizeOffsetIterationObj.DesiredMeas = maxQMainOffsetMeas;
                 iqIOffsetMinimizeOffsetIterationObj.MeasValue = 0;
-                returnCode = IterationRoutines.minimizeOffset(iqIOffsetMinimizeOffsetIterationObj, out I, out Q) && returnCode;
+                returnCode = IterationRoutines.minimizeOffset(iqIOffsetMinimizeOffsetIterationObj, out numIterations, out numMeasurements) && returnCode;
                 iOffsetDac2 = iqIOffsetMinimizeOffsetIterationObj.SettingValue;
                 iOffsetMeas2 = iqIOffsetMinimizeOffsetIterationObj.MeasValue;
 
@@ -448,13 +448,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // Iterate qOffsetDac(full scale) until measured value matches desired value
                 iqQOffsetMinimizeOffsetIterationObj.DesiredMeas = .02;
                 iqQOffsetMinimizeOffsetIterationObj.MeasValue = 0;
-                returnCode = IterationRoutines.minimizeOffset(iqQOffsetMinimizeOffsetIterationObj, out I, out Q) && returnCode;
+                returnCode = IterationRoutines.minimizeOffset(iqQOffsetMinimizeOffsetIterationObj, out numIterations, out numMeasurements) && returnCode;
                 qOffsetDac1 = iqQOffsetMinimizeOffsetIterationObj.SettingValue;
                 qOffsetMeas1 = iqQOffsetMinimizeOffsetIterationObj.MakeMeas();
 
                 iqQOffsetMinimizeOffsetIterationObj.DesiredMeas = maxQMainOffsetMeas;
                 iqQOffsetMinimizeOffsetIterationObj.MeasValue = 0;
-                returnCode = IterationRoutines.minimizeOffset(iqQOffsetMinimizeOffsetIterationObj, out I, out Q) && returnCode;
+                returnCode = IterationRoutines.minimizeOffset(iqQOffsetMinimizeOffsetIterationObj, out numIterations, out numMeasurements) && returnCode;
                 qOffsetDac2 = iqQOffsetMinimizeOffsetIterationObj.SettingValue;
                 qOffsetMeas2 = iqQOffsetMinimizeOffsetIterationObj.MeasValue;
 
@@ -549,14 +549,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 // Iterate iOffsetDac(full scale) until measured value = 0
                 iqSpitIOffsetMinimizeOffsetIterationObj.MeasValue = 0;
-                returnCode = IterationRoutines.minimizeOffset(iqSpitIOffsetMinimizeOffsetIterationObj, out I, out Q) && returnCode;
+                returnCode = IterationRoutines.minimizeOffset(iqSpitIOffsetMinimizeOffsetIterationObj, out numIterations, out numMeasurements) && returnCode;
                 spitIOffsetDac2 = iqSpitIOffsetMinimizeOffsetIterationObj.SettingValue;
                 message = "spitIOffsetDac2: " + spitIOffsetDac2.ToString() + "\n";
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Full, message);
 
                 // Iterate qOffsetDac(full scale) until measured value = 0
                 iqSpitQOffsetMinimizeOffsetIterationObj.MeasValue = 0;
-                returnCode = IterationRoutines.minimizeOffset(iqSpitQOffsetMinimizeOffsetIterationObj, out I, out Q) && returnCode;
+                returnCode = IterationRoutines.minimizeOffset(iqSpitQOffsetMinimizeOffsetIterationObj, out numIterations, out numMeasurements) && returnCode;
                 spitQOffsetDac2 = iqSpitQOffsetMinimizeOffsetIterationObj.SettingValue;
                 message = "spitQOffsetDac2: " + spitQOffsetDac2.ToString() + "\n";
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Full, message);
