@@ -22,7 +22,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double alcRefDacMax, out double alcRefDacSetting, out double toleranceMultiplier, out double delayMultiplier)
         {
 
-            bool nocheckAllSignalChains = true;
+            bool frequencyValid = true;
             double smchAlcMidvDac = 0.0;
             double alcOffsetRfoutSetting = 0.0;
             double alcRefDacOffset = 0.0;
@@ -68,7 +68,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, "calIqFreqOptimizations -> Invalid Frequency");
                 // The out parameters are still assigned on this path, with a zero offset and both
                 // multipliers set to 0. Callers need to check the return value before using them.
-                nocheckAllSignalChains = false;
+                frequencyValid = false;
             }
 
             // For example, a mid-value of 2000 at 5 GHz gives 2200, which is then clipped into
@@ -81,7 +81,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             toleranceMultiplier = iqTolMultiplier;
             alcRefDacSetting = alcOffsetRfoutSetting;
 
-            return nocheckAllSignalChains;
+            return frequencyValid;
         }
 
         private bool CalIqRfOutputSingleFreq(MinimizeOffsetIteration iqAlcModMinimizeOffsetIterationObj,
@@ -93,14 +93,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             ref int gainFailureCounter, ref int iOffFailureCounter,
             ref int qOffFailureCounter, bool adjustAlc, bool adjustQuad, bool adjustGain, bool adjustIOff, bool adjustQOff, double scaleFactor)
         {
-            bool nocheckAllSignalChains = false;
+            bool allWithinTolerance = false;
             bool exitStatus = false;
             double iqRfoutFreq = 0.0;
             // This is the hard cap on loop passes. Both the averaging and tolerance schedules are
             // counted against it.
             int exitmaxiterations = 35;
 
-            string Str;
+            string message;
             double remainder = 0.0;
             double loopCount = 0.0;
             double tolerance = 0.0;
@@ -149,8 +149,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 do
                 {
                     numiterations = numiterations + 1;
-                    Str = "Loop Number: " + numiterations.ToString() + " --> Start";
-                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, Str);
+                    message = "Loop Number: " + numiterations.ToString() + " --> Start";
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, message);
 
                     //every 4th iteration 2x meas averaging on everything but ALC
                     iqRfoutFreq = Convert.ToDouble(numiterations, System.Globalization.CultureInfo.InvariantCulture);
@@ -175,17 +175,17 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         numAverages = ((iqQOffMinimizeOffsetIterationObj.MeasObj.MeasNumAverages * 2));
                         iqQOffMinimizeOffsetIterationObj.MeasObj.MeasNumAverages = numAverages;
 
-                        Str = (iqQuadMinimizeOffsetIterationObj.MeasObj.MeasNumAverages).ToString();
-                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "# of Quad Avgs: " + Str);
+                        message = (iqQuadMinimizeOffsetIterationObj.MeasObj.MeasNumAverages).ToString();
+                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "# of Quad Avgs: " + message);
 
-                        Str = (iqGainMinimizeOffsetIterationObj.MeasObj.MeasNumAverages).ToString();
-                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "# of Gain Avgs: " + Str);
+                        message = (iqGainMinimizeOffsetIterationObj.MeasObj.MeasNumAverages).ToString();
+                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "# of Gain Avgs: " + message);
 
-                        Str = (iqIOffMinimizeOffsetIterationObj.MeasObj.MeasNumAverages).ToString();
-                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "# of IOff Avgs: " + Str);
+                        message = (iqIOffMinimizeOffsetIterationObj.MeasObj.MeasNumAverages).ToString();
+                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "# of IOff Avgs: " + message);
 
-                        Str = (iqQOffMinimizeOffsetIterationObj.MeasObj.MeasNumAverages).ToString();
-                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "# of QOff Avgs: " + Str);
+                        message = (iqQOffMinimizeOffsetIterationObj.MeasObj.MeasNumAverages).ToString();
+                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "# of QOff Avgs: " + message);
                     }
 
                     //every 12th iteration double tolerance
@@ -198,8 +198,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     if (remainder == 0)
                     {
                         exitmultiplier = exitmultiplier * 2.0;
-                        Str = exitmultiplier.ToString();
-                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "Tolerance Mult: " + Str);
+                        message = exitmultiplier.ToString();
+                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "Tolerance Mult: " + message);
                     }
 
                     // quad loop
@@ -256,13 +256,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         // only clear it. So the flag ends up true only when all four errors pass
                         // in the same iteration. Keep the quad check first, or a passing pass will
                         // never be recognised.
-                        nocheckAllSignalChains = true;
+                        allWithinTolerance = true;
                         adjustQuad = false;
                     }
                     else
                     {
                         quadCount++;
-                        nocheckAllSignalChains = false;
+                        allWithinTolerance = false;
                         adjustQuad = true;
                     }
 
@@ -278,7 +278,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     else
                     {
                         gainCount = gainCount + 1;
-                        nocheckAllSignalChains = false;
+                        allWithinTolerance = false;
                         adjustGain = true;
                     }
 
@@ -294,7 +294,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     else
                     {
                         iOffCount = iOffCount + 1;
-                        nocheckAllSignalChains = false;
+                        allWithinTolerance = false;
                         adjustIOff = true;
                     }
 
@@ -310,66 +310,66 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     else
                     {
                         qOffCount = qOffCount + 1;
-                        nocheckAllSignalChains = false;
+                        allWithinTolerance = false;
                         adjustQOff = true;
                     }
 
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, "Loop Number: " + numiterations.ToString() + " --> Final Results");
                     iqRfoutFreq = iqQuadMinimizeOffsetIterationObj.MeasValue;
-                    Str = "Quad Delta:        " + iqRfoutFreq.ToString("F7");
+                    message = "Quad Delta:        " + iqRfoutFreq.ToString("F7");
                     remainder = System.Math.Abs(iqQuadMinimizeOffsetIterationObj.MeasValue);
                     tolerance = iqQuadMinimizeOffsetIterationObj.Tolerance * exitmultiplier;
                     // The pass/fail log uses the same scaled tolerance as the exit checks above,
                     // so it matches the decision taken in this iteration.
                     if (remainder < tolerance)
-                        Str = Str + "    --> Passed";
+                        message = message + "    --> Passed";
                     else
-                        Str = Str + "    --> Failed";
-                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, Str);
+                        message = message + "    --> Failed";
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, message);
 
                     iqRfoutFreq = iqGainMinimizeOffsetIterationObj.MeasValue;
-                    Str = "Gain Delta:        " + iqRfoutFreq.ToString("F7");
+                    message = "Gain Delta:        " + iqRfoutFreq.ToString("F7");
                     remainder = System.Math.Abs(iqGainMinimizeOffsetIterationObj.MeasValue);
                     tolerance = iqGainMinimizeOffsetIterationObj.Tolerance * exitmultiplier;
                     if (remainder < tolerance)
-                        Str = Str + "    --> Passed";
+                        message = message + "    --> Passed";
                     else
-                        Str = Str + "    --> Failed";
-                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, Str);
+                        message = message + "    --> Failed";
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, message);
 
                     iqRfoutFreq = iqIOffMinimizeOffsetIterationObj.MeasValue;
-                    Str = "I Offset Delta:    " + iqRfoutFreq.ToString("F7");
+                    message = "I Offset Delta:    " + iqRfoutFreq.ToString("F7");
                     remainder = System.Math.Abs(iqIOffMinimizeOffsetIterationObj.MeasValue);
                     tolerance = iqIOffMinimizeOffsetIterationObj.Tolerance * exitmultiplier;
                     if (remainder < tolerance)
-                        Str = Str + "    --> Passed";
+                        message = message + "    --> Passed";
                     else
-                        Str = Str + "   --> Failed";
-                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, Str);
+                        message = message + "   --> Failed";
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, message);
 
                     iqRfoutFreq = iqQOffMinimizeOffsetIterationObj.MeasValue;
-                    Str = "Q Offset Delta:    " + iqRfoutFreq.ToString("F7");
+                    message = "Q Offset Delta:    " + iqRfoutFreq.ToString("F7");
                     remainder = System.Math.Abs(iqQOffMinimizeOffsetIterationObj.MeasValue);
                     tolerance = iqQOffMinimizeOffsetIterationObj.Tolerance * exitmultiplier;
                     if (remainder < tolerance)
-                        Str = Str + "    --> Passed";
+                        message = message + "    --> Passed";
                     else
-                        Str = Str + "    --> Failed";
-                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, Str);
+                        message = message + "    --> Failed";
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, message);
 
                     remainder = iqQuadMinimizeOffsetIterationObj.SettingValue;
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, "Quad Setting:      " + remainder.ToString());
                     remainder = iqGainMinimizeOffsetIterationObj.SettingValue;
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, "Gain Setting:      " + remainder.ToString());
-                    remainder = (double)mDut.ReadLatch("BB: IQ_I_GAIN_DAC");
+                    remainder = mDut.ReadLatch("BB: IQ_I_GAIN_DAC");
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, "I Gain Setting:    " + remainder.ToString());
-                    remainder = (double)mDut.ReadLatch("BB: IQ_Q_GAIN_DAC");
+                    remainder = mDut.ReadLatch("BB: IQ_Q_GAIN_DAC");
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, "Q Gain Setting:    " + remainder.ToString());
                     remainder = iqIOffMinimizeOffsetIterationObj.SettingValue;
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, "I Offset Setting:  " + remainder.ToString());
                     remainder = iqQOffMinimizeOffsetIterationObj.SettingValue;
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, "Q Offset Setting:  " + remainder.ToString());
-                    if (nocheckAllSignalChains)
+                    if (allWithinTolerance)
                     {
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, "Exit Criterion -->  Passed\n");
                     }
@@ -387,13 +387,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     if (remainder > exitcriterion)
                     {
                         exitStatus = CalIqAlcSetup(iqAlcModMinimizeOffsetIterationObj, ref alcFailureCounter, adjustAlc);
-                        nocheckAllSignalChains = false;	//execute at least one more loop iteration
+                        allWithinTolerance = false;	//execute at least one more loop iteration
                     }
-                } while ((numiterations < exitmaxiterations) && !nocheckAllSignalChains && exitStatus);
+                } while ((numiterations < exitmaxiterations) && !allWithinTolerance && exitStatus);
             }
             // Take 8 measurements of each for characterization.
-            Str = "\nIQ Circle Point Measured Results";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, Str);
+            message = "\nIQ Circle Point Measured Results";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, message);
             // Circle points 0 through 7 are measured with the ALC measurement object after the
             // loop, even when the adjustment failed. That way the log always holds the final
             // state.
@@ -401,8 +401,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             {
                 MxgUtilities.IqCirclePoint(mDut, ii, 0, scaleFactor);
                 remainder = iqAlcModMinimizeOffsetIterationObj.MakeMeas();
-                Str = "IQ Circle Point " + ii.ToString() + ": " + remainder.ToString("F7");
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, Str);
+                message = "IQ Circle Point " + ii.ToString() + ": " + remainder.ToString("F7");
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, message);
             }
 
 
@@ -410,18 +410,18 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // routine succeeded but the tolerances were never met together.
             if (!exitStatus)
             {
-                Str = "CAL ERROR -> The IQ Adjustment failed at the current RF frequency. \n" +
+                message = "CAL ERROR -> The IQ Adjustment failed at the current RF frequency. \n" +
                     "A lower level iteration operation failed.\n" +
                     "Frequency: " + mDut.Frequency_MHz.ToString() + " MHz\n";
-                LoggingUtils.logErrorMessage("calIqRfOutputSingleFreq()", Str);
+                LoggingUtils.logErrorMessage("calIqRfOutputSingleFreq()", message);
             }
-            else if (!nocheckAllSignalChains)
+            else if (!allWithinTolerance)
             {
-                Str = "CAL ERROR ->  The IQ Adjustment failed at the current RF frequency.\n" +
+                message = "CAL ERROR ->  The IQ Adjustment failed at the current RF frequency.\n" +
                     "All operations completed successfully, but the iteration \n" +
                     "tolerance criterion was not satisfied.\n" +
                     "Frequency: " + mDut.Frequency_MHz.ToString() + " MHz\n";
-                LoggingUtils.logErrorMessage("calIqRfOutputSingleFreq()", Str);
+                LoggingUtils.logErrorMessage("calIqRfOutputSingleFreq()", message);
             }
 
             // restore ramando speedup setting
@@ -442,7 +442,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // This returns true only when all errors passed in the same iteration and no
             // lower-level routine failed.
-            return (nocheckAllSignalChains && exitStatus);
+            return (allWithinTolerance && exitStatus);
         }
         /// <summary>
         /// This leaves the ALC alone when its measured error is within 2 and adjustAlc is false,
@@ -480,10 +480,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 if (!exitStatus || System.Math.Abs(alcreturnValue) > alctolerance)
                 {
-                    string Str;
-                    Str = "alcModDacOffsetDac: " + alccenter.ToString() +
+                    string message;
+                    message = "alcModDacOffsetDac: " + alccenter.ToString() +
                         "    alcLoopIntAbus: " + alcLoopIntAbus.ToString();
-                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, Str);
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, message);
 
                     // The coarse sweep starts at 50 and steps by 50, with a 50 ms settle per step.
                     // It stops once the error is within 4 × 2 = 8, or once the setting passes
@@ -493,8 +493,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         iqAlcModMinimizeOffsetIterationObj.ApplySetting(alccenter);
                         MiscUtils.sleep(50);
                         alcLoopIntAbus = iqAlcModMinimizeOffsetIterationObj.MakeMeas();
-                        Str = iqAlcModMinimizeOffsetIterationObj.MeasValue.ToString();
-                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, Str);
+                        message = iqAlcModMinimizeOffsetIterationObj.MeasValue.ToString();
+                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, message);
                         alccenter = alccenter + 50;
                         alcreturnValue = System.Math.Abs(iqAlcModMinimizeOffsetIterationObj.MeasValue);
                     } while ((alccenter < 4095) && (alcreturnValue > (4.0 * alctolerance)));
@@ -513,10 +513,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     // failed and the residual is still above 2.
                     if ((!exitStatus && (alcreturnValue > alctolerance)) || (alccenter > 4095))
                     {
-                        Str = "CAL ERROR -> the ALC Adjustment failed at the current RF frequency.\n" +
+                        message = "CAL ERROR -> the ALC Adjustment failed at the current RF frequency.\n" +
                             "This is usually caused by low RF power in digital modewith the ALC off.\n" +
                             "    Frequency: " + mDut.Frequency_MHz.ToString() + " MHz";
-                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, Str);
+                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, message);
                         exitStatus = false;
                         alcFailureCounter++;
                     }
@@ -535,8 +535,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         /// </summary>
         private bool MinimizeDiffOffset(MinimizeOffsetIteration iterationObj, string abusNode1, string abusNode2, int measNumAverages, out int numIterations, out double iqDiffDac)
         {
-            bool investigateSignal = false;
-            bool nocheckAllSignalChains = false;
+            bool converged = false;
+            bool minimizeOk = false;
             bool finishedFLAG = false;
             double diffTolerance = .001;
             double firstVoltage = 0.00;
@@ -556,7 +556,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 averageVoltage = (firstVoltage + secondVoltage) / 2;
                 iterationObj.DesiredMeas = averageVoltage;
                 iterationObj.MeasValue = 0.0;
-                nocheckAllSignalChains = IterationRoutines.minimizeOffset(iterationObj, out passIterations, out numMeas);
+                minimizeOk = IterationRoutines.minimizeOffset(iterationObj, out passIterations, out numMeas);
                 iqDiffDac = iterationObj.SettingValue;
                 firstVoltage = mDut.ReadAbus(abusNode1, measNumAverages, 0.0, 0.1);
                 secondVoltage = mDut.ReadAbus(abusNode2, measNumAverages, 0.0, 0.1);
@@ -567,7 +567,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 {
                     finishedFLAG = true;
                     iqDiffDac = iterationObj.SettingValue;
-                    investigateSignal = true;
+                    converged = true;
                 }
                 else
                 {
@@ -582,10 +582,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 if (numIterations > 10)
                 {
                     finishedFLAG = true;
-                    investigateSignal = false;
+                    converged = false;
                 }
             }
-            return investigateSignal;
+            return converged;
         }
 
 
