@@ -18,11 +18,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // guarded by it, and each stage boundary returns false on abort.
             bool resultOK = true;
             bool instErrorsFound = false;
-            bool GainFlag = true;
-            bool QuadFlag = true;
-            bool GainRatioFlag = true;
-            bool GainFlatnessFlag = true;
-            bool GainAlphaFlag = true;
+            bool adjustAlc = true;
+            bool adjustQuad = true;
+            bool adjustGain = true;
+            bool adjustIOff = true;
+            bool adjustQOff = true;
             double dacSetting = 2048.0;
             double dacMinSetting = 0.0;
             double dacMaxSetting = 4095.0;
@@ -38,32 +38,32 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double deltaGainFlatGain = 3.0e-7;
             double minGainSetting = -12;
             double maxGainSetting = 12;
-            double savedDacSetting = 0.0;
-            double savedDacSettingVar = 0.0;
+            double iOffBaseSetting = 0.0;
+            double qOffBaseSetting = 0.0;
             double iqOffAdcIntI = 0.0;
             double iqOffAdcIntQ = 0.0;
             double adcIntIValue = 0.0;
             double adcIntQValue = 0.0;
-            double rfOutStateValue = 0.0;
+            double extOutEnableValue = 0.0;
             int useIf = 1;
-            double dacOffsetIMobile = 0.0;
-            double dacOffsetQMobile = 0.0;
+            double iOffSettingSum = 0.0;
+            double qOffSettingSum = 0.0;
             int offsetAbusMode = 1;
             int gainAbusMode = 1;
             int abusScale = 1;
             int abusAverages = 16;
             int maxIterations = 35;
             int quadAbusMode = 1;
-            int ifFreqIol = 0;
-            int numSamples = 0;
-            int sweepMode = 0;
-            int numPoints = 0;
-            int junk = 0;
+            int alcFailureCounter = 0;
+            int quadFailureCounter = 0;
+            int gainFailureCounter = 0;
+            int iOffFailureCounter = 0;
+            int qOffFailureCounter = 0;
             int iterationCount = 0;
             int junkInt = 0;
-            int rfOutState = 1;
-            int indext;
-            string separatorString = "";
+            int extOutEnable = 1;
+            int attenStep;
+            string logMessage = "";
             MeasTypeDeltaEnum measType = MeasTypeDeltaEnum.I;
 
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMajor, "***********************************************************************");
@@ -215,10 +215,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.OperationComplete();
 
             // Save I/Q External Output Status, and turn off to prevent RF Output contamination
-            rfOutStateValue = mDut.ReadLatch("BB: IQ_EXT_OUT_ENABLE");
+            extOutEnableValue = mDut.ReadLatch("BB: IQ_EXT_OUT_ENABLE");
             // Converting the latch reading to an int rounds it to the nearest integer, so it can
             // be written back at the end.
-            rfOutState = Convert.ToInt32(rfOutStateValue);
+            extOutEnable = Convert.ToInt32(extOutEnableValue);
             mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", 0.0);
 
             // Selects the external source for digital modulation before the external input latches
@@ -233,8 +233,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // ----------------------------------------------------------
             // External input DC offset calibration
             // ----------------------------------------------------------
-            separatorString = "\n\n************** IQ External Input Offset Calibration ****************";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, separatorString);
+            logMessage = "\n\n************** IQ External Input Offset Calibration ****************";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, logMessage);
             // The first offset pass runs with both the external and the ARB modulation paths
             // disabled. The second pass below repeats it with the external path enabled.
             mDut.WriteLatch("BB: IQ_EXT_IN_MOD_DISABLE", 1.0);
@@ -251,8 +251,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_I", 0.0);
             mDut.WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_Q", 0.0);
 
-            separatorString = "\n\n*************** IQ External Input Offset Calibration ****************";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, separatorString);
+            logMessage = "\n\n*************** IQ External Input Offset Calibration ****************";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, logMessage);
             mDut.WriteLatch("BB: IQ_EXT_IN_MOD_DISABLE", 0.0);
             mDut.WriteLatch("BB: IQ_ARB_MOD_DISABLE", 1.0);
 
@@ -295,8 +295,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // rounds exact halves to even, so 12301 also gives 8198.
             mCalArrayExtInFineDacZero[0] = Math.Round((dacExtIFineAdjMinimizeOffsetIterationObj.SettingValue + 4096.0) / 2.0);
 
-            separatorString = "IQ External I In Fine DAC Zero: " + mCalArrayExtInFineDacZero[0].ToString() + "\n";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, separatorString);
+            logMessage = "IQ External I In Fine DAC Zero: " + mCalArrayExtInFineDacZero[0].ToString() + "\n";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, logMessage);
 
             dacExtIFineAdjMinimizeOffsetIterationObj.ApplySetting(mCalArrayExtInFineDacZero[0]);
 
@@ -317,8 +317,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // of 8198 gives (8300 - 8198) * 7 = 714 counts.
             mCalArrayExtInFineDacSens[0] = (dacExtIFineAdjMinimizeOffsetIterationObj.SettingValue - mCalArrayExtInFineDacZero[0]) * 7.0;
 
-            separatorString = "IQ External I In Fine DAC Sensitivity: " + mCalArrayExtInFineDacSens[0].ToString() + " DAC counts/Fs\n";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, separatorString);
+            logMessage = "IQ External I In Fine DAC Sensitivity: " + mCalArrayExtInFineDacSens[0].ToString() + " DAC counts/Fs\n";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, logMessage);
 
             // Q-path
             // -----------------------
@@ -335,8 +335,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             mCalArrayExtInFineDacZero[1] = Math.Round((dacExtQFineAdjMinimizeOffsetIterationObj.SettingValue + 4096.0) / 2.0);
 
-            separatorString = "IQ External Q In Fine DAC Zero: " + mCalArrayExtInFineDacZero[1].ToString() + "\n";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, separatorString);
+            logMessage = "IQ External Q In Fine DAC Zero: " + mCalArrayExtInFineDacZero[1].ToString() + "\n";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, logMessage);
 
             dacExtQFineAdjMinimizeOffsetIterationObj.ApplySetting(mCalArrayExtInFineDacZero[1]);
 
@@ -354,8 +354,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             mCalArrayExtInFineDacSens[1] = (dacExtQFineAdjMinimizeOffsetIterationObj.SettingValue - mCalArrayExtInFineDacZero[1]) * 7.0;
 
-            separatorString = "IQ External Q In Fine DAC Sensitivity: " + mCalArrayExtInFineDacSens[1].ToString() + " DAC counts/Fs\n";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, separatorString);
+            logMessage = "IQ External Q In Fine DAC Sensitivity: " + mCalArrayExtInFineDacSens[1].ToString() + " DAC counts/Fs\n";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, logMessage);
 
             // Leaves both fine DACs at their computed zeros for the attenuator sweep that follows.
             mDut.WriteLatch("BB: IQ_EXT_IN_I_FINE_ADJ_DAC", mCalArrayExtInFineDacZero[0]);
@@ -364,33 +364,33 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // ----------------------------------------------------------
             // ADC voltages vs external input attenuator settings
             // ----------------------------------------------------------
-            separatorString = "\n\nADC INT I and Q voltages vs External IQ Input Attenuator Settings";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, separatorString);
+            logMessage = "\n\nADC INT I and Q voltages vs External IQ Input Attenuator Settings";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, logMessage);
 
-            separatorString = "#\tExt Input\tBB: ADC_INT_I\tBB: ADC_INT_Q";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, separatorString);
-            separatorString = " \t Atten   \t    (VDC)    \t     (VDC)";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, separatorString);
+            logMessage = "#\tExt Input\tBB: ADC_INT_I\tBB: ADC_INT_Q";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, logMessage);
+            logMessage = " \t Atten   \t    (VDC)    \t     (VDC)";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, logMessage);
 
             // Covers eight attenuator steps, 0 to 7. Both arrays need at least nine entries
             // because entry 8 is written below. An abort breaks out with the arrays partly filled,
             // and the check after the loop returns before anything is stored.
-            for (indext = 0; indext <= 7; indext++)
+            for (attenStep = 0; attenStep <= 7; attenStep++)
             {
-                mDut.WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_I", indext);
-                mDut.WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_Q", indext);
+                mDut.WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_I", attenStep);
+                mDut.WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_Q", attenStep);
                 // Settling pause after each attenuator change, before the ADCs are read.
                 Agilent.Apa.MfgTools.MfgUtils.MiscUtils.sleep(100);
                 adcIntIValue = adcIntIAbusMeasObj.MakeMeas();
                 adcIntQValue = adcIntQAbusMeasObj.MakeMeas();
 
-                mCalArrayExtInIAttenGain[indext] = adcIntIValue;
-                mCalArrayExtInQAttenGain[indext] = adcIntQValue;
+                mCalArrayExtInIAttenGain[attenStep] = adcIntIValue;
+                mCalArrayExtInQAttenGain[attenStep] = adcIntQValue;
 
-                separatorString = "{0,-8:g4},{1,-9:g7},{2,-14:g7},{3,-14:g7}";
-                separatorString = string.Format(separatorString, indext, indext, mCalArrayExtInIAttenGain[indext], mCalArrayExtInQAttenGain[indext]);
+                logMessage = "{0,-8:g4},{1,-9:g7},{2,-14:g7},{3,-14:g7}";
+                logMessage = string.Format(logMessage, attenStep, attenStep, mCalArrayExtInIAttenGain[attenStep], mCalArrayExtInQAttenGain[attenStep]);
 
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, separatorString);
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, logMessage);
 
                 if (AbortRequested) break;
             }
@@ -418,15 +418,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mCalArrayExtInGainImb[0] = (1.0 - mCalArrayExtInIAttenGain[7] / mCalArrayExtInQAttenGain[7]) /
                 (1.0 + mCalArrayExtInIAttenGain[7] / mCalArrayExtInQAttenGain[7]);
 
-            separatorString = "\nIQ External In Gain Imbalance: " + mCalArrayExtInGainImb[0].ToString() + " Unitless\n";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, separatorString);
+            logMessage = "\nIQ External In Gain Imbalance: " + mCalArrayExtInGainImb[0].ToString() + " Unitless\n";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, logMessage);
 
-            separatorString = "\n\nComputed Ext I and Q Gain Cal Terms vs External IQ Input Attenuator Settings";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, separatorString);
-            separatorString = "#\tExt Input\tExt I Gain\t   Ext Q Gain";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, separatorString);
-            separatorString = "\t  Atten   \t Cal Term\t    Cal Term";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, separatorString);
+            logMessage = "\n\nComputed Ext I and Q Gain Cal Terms vs External IQ Input Attenuator Settings";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, logMessage);
+            logMessage = "#\tExt Input\tExt I Gain\t   Ext Q Gain";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, logMessage);
+            logMessage = "\t  Atten   \t Cal Term\t    Cal Term";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, logMessage);
 
             // Normalises every step to the step-7 reading held in entry 8. The loop must run
             // upward. Entry 8 is divided by itself last, so entries 0 to 7 still see the raw
@@ -434,15 +434,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // unscaled. For example, a step-3 reading of 0.45 against a step-7 reading of 0.90
             // gives 0.5. If the step-7 reading is zero, double division yields infinity or NaN
             // instead of throwing, and those values would be stored.
-            for (indext = 0; indext <= 8; indext++)
+            for (attenStep = 0; attenStep <= 8; attenStep++)
             {
-                mCalArrayExtInIAttenGain[indext] = mCalArrayExtInIAttenGain[indext] / mCalArrayExtInIAttenGain[8];
-                mCalArrayExtInQAttenGain[indext] = mCalArrayExtInQAttenGain[indext] / mCalArrayExtInQAttenGain[8];
+                mCalArrayExtInIAttenGain[attenStep] = mCalArrayExtInIAttenGain[attenStep] / mCalArrayExtInIAttenGain[8];
+                mCalArrayExtInQAttenGain[attenStep] = mCalArrayExtInQAttenGain[attenStep] / mCalArrayExtInQAttenGain[8];
 
-                separatorString = "{0,-8:g4},{1,-9:g7},{2,-14:g7},{3,-14:g7}";
-                separatorString = string.Format(separatorString, indext, indext, mCalArrayExtInIAttenGain[indext], mCalArrayExtInQAttenGain[indext]);
+                logMessage = "{0,-8:g4},{1,-9:g7},{2,-14:g7},{3,-14:g7}";
+                logMessage = string.Format(logMessage, attenStep, attenStep, mCalArrayExtInIAttenGain[attenStep], mCalArrayExtInQAttenGain[attenStep]);
 
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, separatorString);
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, logMessage);
             }
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMinor, "\n");
 
@@ -467,21 +467,21 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 CommitModifiedArrayToDut(true, "BB: IQ EXT IN ATTEN FS CORR");
                 CommitModifiedArrayToDut(true, "BB: IQ EXT IN GAIN IMB");
 
-                separatorString = "\n I/Q External Input Attenuator calibration Arrays Stored\n";
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMajor, separatorString);
+                logMessage = "\n I/Q External Input Attenuator calibration Arrays Stored\n";
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMajor, logMessage);
 
-                separatorString = "\n I/Q External Input Attenuator calibration --> PASSED\n";
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMajor, separatorString);
+                logMessage = "\n I/Q External Input Attenuator calibration --> PASSED\n";
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMajor, logMessage);
             }
             else
             {
                 calExternIqInputFlag = false;
 
-                separatorString = "\n I/Q External Input Attenuator calibration Arrays NOT Stored\n";
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMajor, separatorString);
+                logMessage = "\n I/Q External Input Attenuator calibration Arrays NOT Stored\n";
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMajor, logMessage);
 
-                separatorString = "\n I/Q External Input Attenuator calibration --> FAILED\n";
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMajor, separatorString);
+                logMessage = "\n I/Q External Input Attenuator calibration --> FAILED\n";
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogMajor, logMessage);
             }
 
             mDut.ClearErrorQueue();
@@ -496,8 +496,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // ----------------------------------------------------------
             // External input DC offset calibration
             // ----------------------------------------------------------
-            separatorString = "\n\n************** IQ External Input Offset Calibration ****************";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, separatorString);
+            logMessage = "\n\n************** IQ External Input Offset Calibration ****************";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, logMessage);
 
             if (!AbortRequested)
             {
@@ -521,9 +521,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // skipped above.
                 resultOK = CalIqRfOutputSingleFreq(iqAlcModMinimizeOffsetIterationObj, iqQuadMinimizeOffsetIterationObj,
                                              iqGainMinimizeOffsetIterationObj, iqIOffMinimizeOffsetIterationObj,
-                                             iqQOffMinimizeOffsetIterationObj, ifFreqIol, ref numSamples, ref sweepMode,
-                                             ref numPoints, ref junk, GainFlag, QuadFlag, GainRatioFlag,
-                                             GainFlatnessFlag, GainAlphaFlag, scaleFactor) && resultOK;
+                                             iqQOffMinimizeOffsetIterationObj, alcFailureCounter, ref quadFailureCounter, ref gainFailureCounter,
+                                             ref iOffFailureCounter, ref qOffFailureCounter, adjustAlc, adjustQuad, adjustGain,
+                                             adjustIOff, adjustQOff, scaleFactor) && resultOK;
 
                 MxgUtilities.IqCirclePoint(mDut, StepAttn: 8, iqFlag: 1, relPwrLinear: 1.0);
 
@@ -538,8 +538,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 iqQOffExtInMinimizeOffsetIterationObj.DesiredMeas = iqOffAdcIntQ;
                 // Offset DAC settings left by the RF-output calibration. The external and sum
                 // offsets are stored as differences from these.
-                savedDacSetting = iqIOffMinimizeOffsetIterationObj.SettingValue;
-                savedDacSettingVar = iqQOffMinimizeOffsetIterationObj.SettingValue;
+                iOffBaseSetting = iqIOffMinimizeOffsetIterationObj.SettingValue;
+                qOffBaseSetting = iqQOffMinimizeOffsetIterationObj.SettingValue;
             }
 
             // Switches to the external path alone for the sweep, with ARB disabled.
@@ -548,10 +548,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // The baseband processing applies no compensation for the gain change of the attenuator,
             // so the external attenuator is swept on the I and Q channels.
-            for (indext = 0; indext <= 7; indext++)
+            for (attenStep = 0; attenStep <= 7; attenStep++)
             {
-                mDut.WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_I", indext);
-                mDut.WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_Q", indext);
+                mDut.WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_I", attenStep);
+                mDut.WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_Q", attenStep);
                 iqIOffExtInMinimizeOffsetIterationObj.MeasValue = 0.0;
                 if (!IterationRoutines.minimizeOffset(iqIOffExtInMinimizeOffsetIterationObj, out iterationCount, out junkInt))
                     resultOK = false;
@@ -560,24 +560,24 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     resultOK = false;
                 iqIOffExtInMinimizeOffsetIterationObj.MeasValue = 0.0;
 
-                dacOffsetIMobile += iqIOffMinimizeOffsetIterationObj.SettingValue;
-                dacOffsetQMobile += iqQOffMinimizeOffsetIterationObj.SettingValue;
+                iOffSettingSum += iqIOffMinimizeOffsetIterationObj.SettingValue;
+                qOffSettingSum += iqQOffMinimizeOffsetIterationObj.SettingValue;
                 // This fires once the sums hold steps 0 to 6, so dividing by 7 gives the mean of
                 // seven steps. The step-7 result is added afterwards and is never used. The stored
                 // value is relative to the RF-output offset saved before the loop. A sum of 229614
                 // gives 229614 / 7 = 32802, and minus a saved 32768 it is stored as 34.
-                if (indext == 6)
+                if (attenStep == 6)
                 {
-                    mCalArrayIOffExtIn[0] = Math.Round(dacOffsetIMobile / 7.0) - savedDacSetting;
-                    mCalArrayQOffExtIn[0] = Math.Round(dacOffsetQMobile / 7.0) - savedDacSettingVar;
+                    mCalArrayIOffExtIn[0] = Math.Round(iOffSettingSum / 7.0) - iOffBaseSetting;
+                    mCalArrayQOffExtIn[0] = Math.Round(qOffSettingSum / 7.0) - qOffBaseSetting;
                 }
 
-                separatorString = "IQ_EXT_IN_STEP_ATTEN: " + indext.ToString();
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, separatorString);
-                separatorString = "IqIOffExtIn: " + iqIOffMinimizeOffsetIterationObj.SettingValue.ToString();
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, separatorString);
-                separatorString = "IqQOffExtIn: " + iqQOffMinimizeOffsetIterationObj.SettingValue.ToString();
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, separatorString);
+                logMessage = "IQ_EXT_IN_STEP_ATTEN: " + attenStep.ToString();
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, logMessage);
+                logMessage = "IqIOffExtIn: " + iqIOffMinimizeOffsetIterationObj.SettingValue.ToString();
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, logMessage);
+                logMessage = "IqQOffExtIn: " + iqQOffMinimizeOffsetIterationObj.SettingValue.ToString();
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, logMessage);
 
                 if (AbortRequested) break;
             }
@@ -607,8 +607,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // --------------------------------------------------------------------------------
             // Offsets in the sum of internal and external I/Q
             // --------------------------------------------------------------------------------
-            separatorString = "\n***** IQ Offset/Gain in Internal/External SUM mode Calibration *****";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, separatorString);
+            logMessage = "\n***** IQ Offset/Gain in Internal/External SUM mode Calibration *****";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, logMessage);
 
             // Skipped entirely when an earlier step failed; the latch restore after this block
             // still runs.
@@ -619,13 +619,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 // Clears the external-mode sums. Without this, the sum-mode average would also
                 // include the external-mode steps.
-                dacOffsetIMobile = 0.0;
-                dacOffsetQMobile = 0.0;
+                iOffSettingSum = 0.0;
+                qOffSettingSum = 0.0;
 
-                for (indext = 0; indext <= 7; indext++)
+                for (attenStep = 0; attenStep <= 7; attenStep++)
                 {
-                    mDut.WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_I", indext);
-                    mDut.WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_Q", indext);
+                    mDut.WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_I", attenStep);
+                    mDut.WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_Q", attenStep);
 
                     iqIOffExtInMinimizeOffsetIterationObj.MeasValue = 0.0;
                     if (!IterationRoutines.minimizeOffset(iqIOffExtInMinimizeOffsetIterationObj, out iterationCount, out junkInt))
@@ -635,22 +635,22 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         resultOK = false;
                     iqIOffExtInMinimizeOffsetIterationObj.MeasValue = 0.0;
 
-                    dacOffsetIMobile += iqIOffMinimizeOffsetIterationObj.SettingValue;
-                    dacOffsetQMobile += iqQOffMinimizeOffsetIterationObj.SettingValue;
-                    if (indext == 6)
+                    iOffSettingSum += iqIOffMinimizeOffsetIterationObj.SettingValue;
+                    qOffSettingSum += iqQOffMinimizeOffsetIterationObj.SettingValue;
+                    if (attenStep == 6)
                     {
-                        mCalArrayIOffSum[0] = Math.Round(dacOffsetIMobile / 7.0) - savedDacSetting;
-                        mCalArrayQOffSum[0] = Math.Round(dacOffsetQMobile / 7.0) - savedDacSettingVar;
+                        mCalArrayIOffSum[0] = Math.Round(iOffSettingSum / 7.0) - iOffBaseSetting;
+                        mCalArrayQOffSum[0] = Math.Round(qOffSettingSum / 7.0) - qOffBaseSetting;
                     }
 
-                    separatorString = "IQ_EXT_IN_STEP_ATTEN: " + indext.ToString();
-                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, separatorString);
+                    logMessage = "IQ_EXT_IN_STEP_ATTEN: " + attenStep.ToString();
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, logMessage);
 
-                    separatorString = "IqIOffSum: " + iqIOffMinimizeOffsetIterationObj.SettingValue.ToString();
-                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, separatorString);
+                    logMessage = "IqIOffSum: " + iqIOffMinimizeOffsetIterationObj.SettingValue.ToString();
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, logMessage);
 
-                    separatorString = "IqQOffSum: " + iqQOffMinimizeOffsetIterationObj.SettingValue.ToString();
-                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, separatorString);
+                    logMessage = "IqQOffSum: " + iqQOffMinimizeOffsetIterationObj.SettingValue.ToString();
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LogNormal, logMessage);
                 }
             }
 
@@ -673,7 +673,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // ----------------------------------------------------------
             // Return to the original setting: I/Q external output status
             // ----------------------------------------------------------
-            mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", rfOutState);
+            mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", extOutEnable);
 
             // Instrument errors are checked before storing, so any error raised by the sweeps
             // fails the result and blocks the sum arrays.
