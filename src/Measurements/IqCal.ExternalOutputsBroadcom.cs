@@ -40,7 +40,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Cleared up front, so it stays false on abort or failure. It is set only just before
             // the tables are committed.
             calExternIqOutputFlag = false;
-            string requestString;
+            string logMessage;
             // checkInstErrors returns true when errors are present, so ret starts true only on a
             // clean instrument.
             if (!MxgCalUtils.checkInstErrors(mDut))
@@ -58,39 +58,39 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.WriteDevice("DM:CORR:OPT EXT");
             mDut.WriteDevice("DIAG:BBG:CAL:GAIN RATIO, 0");
             mDut.WriteDevice("DIAG:BBG:CAL:GAIN? I");
-            string IQ_I_COMP_GAIN = mDut.ReadDevice();
+            string response = mDut.ReadDevice();
 
             // Invariant culture makes the decimal point parse the same on every locale. A
             // non-numeric reply throws FormatException.
-            Double VAL = System.Convert.ToDouble(IQ_I_COMP_GAIN, System.Globalization.CultureInfo.InvariantCulture);
+            Double iqAttenCalSetting = System.Convert.ToDouble(response, System.Globalization.CultureInfo.InvariantCulture);
 
-            minAmp = 0.75 * VAL;
-            double maxAmp = 1.25 * VAL;
+            minAmp = 0.75 * iqAttenCalSetting;
+            double maxAmp = 1.25 * iqAttenCalSetting;
             double step = 0.000025;
-            iqGainFeldsparSettingObj = new ScpiSetting(mDut, "DIAG:BBG:CAL:GAIN Q,", "DIAG:BBG:CAL:GAIN? Q", VAL, minAmp, maxAmp, step, ScpiSetting.ScpiTerminatorTypeEnum.CommaTerminator);
-            ((Setting)iqGainFeldsparSettingObj).ApplySetting(VAL);
+            iqGainFeldsparSettingObj = new ScpiSetting(mDut, "DIAG:BBG:CAL:GAIN Q,", "DIAG:BBG:CAL:GAIN? Q", iqAttenCalSetting, minAmp, maxAmp, step, ScpiSetting.ScpiTerminatorTypeEnum.CommaTerminator);
+            iqGainFeldsparSettingObj.ApplySetting(iqAttenCalSetting);
             iqExtIAbusMeasObj = new AbusMeas(mDut, "BB: ADC_EXT_I", iByteMin, 100 /*Sweeps*/, 50/*Dsamp*/, 32/*EOR*/);
             iqExtQAbusMeasObj = new AbusMeas(mDut, "BB: ADC_EXT_Q", iByteMin, 100 /*Sweeps*/, 50/*Dsamp*/, 32/*EOR*/);
             iqExtIBarAbusMeasObj = new AbusMeas(mDut, "BB: ADC_EXT_I_BAR", iByteMin, 100 /*Sweeps*/, 50/*Dsamp*/, 32/*EOR*/);
             iqExtQBarAbusMeasObj = new AbusMeas(mDut, "BB: ADC_EXT_Q_BAR", iByteMin, 100 /*Sweeps*/, 50/*Dsamp*/, 32/*EOR*/);
             // The gain iteration measures the external Q channel against the Q gain setting, with
             // limit 0 and at most 35 iterations.
-            iqGainMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimizeOffset_Iteration - Ext Out Gain", iqGainFeldsparSettingObj, iqExtQAbusMeasObj, VAL/*Default*/, iByteMin/*Offset*/, iqRmsAmplitude, iqGainSetting_ext_particular_E8257D_step, 0/*Limit*/, 35/*Maxitr*/);
+            iqGainMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimizeOffset_Iteration - Ext Out Gain", iqGainFeldsparSettingObj, iqExtQAbusMeasObj, iqAttenCalSetting/*Default*/, iByteMin/*Offset*/, iqRmsAmplitude, iqGainSetting_ext_particular_E8257D_step, 0/*Limit*/, 35/*Maxitr*/);
             forceCmVal = 32768;
             iByteMin = 0.00;
             iByteMax = 65535;
             step = 1.0;
             iqIOffDacSettingObj = new DacSetting(mDut, "BB: IQ_EXT_I_CM_DAC", forceCmVal, iByteMin, iByteMax, step);
-            ((Setting)iqIOffDacSettingObj).ApplySetting(forceCmVal);
+            iqIOffDacSettingObj.ApplySetting(forceCmVal);
             iqQOffDacSettingObj = new DacSetting(mDut, "BB: IQ_EXT_Q_CM_DAC", forceCmVal, iByteMin, iByteMax, step);
-            ((Setting)iqQOffDacSettingObj).ApplySetting(forceCmVal);
+            iqQOffDacSettingObj.ApplySetting(forceCmVal);
             // From here forceCmVal is 8192. The I-bar and Q-bar DACs start there, and all four
             // iteration objects below take 8192 as their default.
             forceCmVal = 8192;
             iqIBarOffDacSettingObj = new DacSetting(mDut, "BB: IQ_EXT_IN_IQ_CAL_DAC", forceCmVal, iByteMin, iByteMax, step);
-            ((Setting)iqIBarOffDacSettingObj).ApplySetting(forceCmVal);
+            iqIBarOffDacSettingObj.ApplySetting(forceCmVal);
             iqQBarOffDacSettingObj = new DacSetting(mDut, "BB: IQ_EXT_Q_BAR_CM_DAC", forceCmVal, iByteMin, iByteMax, step);
-            ((Setting)iqQBarOffDacSettingObj).ApplySetting(forceCmVal);
+            iqQBarOffDacSettingObj.ApplySetting(forceCmVal);
             iByte = mDut.ReadLatch("BB: IQ_EXT_OUT_ENABLE");      // save external out state
             // iByteMax is reused to hold the saved enable state for the restore below. This must
             // stay after the four DacSettings are built, because they took iByteMax as 65535.
@@ -113,10 +113,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             iqQBarOffMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimizeOffset Iteration - BB: IQ_EXT_Q_BAR_CM_DAC", iqQBarOffDacSettingObj, iqExtQBarAbusMeasObj, forceCmVal, iByteMin, iqRmsAmplitude, iqGainSetting_ext_particular_E8257D_step, 3000/*Limit*/, 35/*Maxitr*/);
             iByte = mDut.ReadLatch("BB: IQ_I_GAIN_DAC");
             mDut.WriteLatch("BB: IQ_Q_GAIN_DAC", iByte);
-            ((IInstrument)this.mDut).OperationComplete();
+            this.mDut.OperationComplete();
             // Offset Calibration - fine mode
-            requestString = "************** IQ Offset Fine Control mode calibration ***************\n\n";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NORMAL, requestString);
+            logMessage = "************** IQ Offset Fine Control mode calibration ***************\n\n";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NORMAL, logMessage);
             // Fine mode must be enabled before the fine-mode pass that follows.
             mDut.WriteLatch("BB: IQ_CM_DAC_FINE_ENABLE", 1);  // enable Fine Mode for External Out(s)
             mDut.SetALCSpeedUp(false);
@@ -137,10 +137,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             mCalArrayQOffExtOutCm[1] = iqQOffMinimizeOffsetIterationObj.SettingValue;
             // writing outputs to debug file
-            requestString = "DAC value to Null out the External I offset in Fine Mode: IOffExtOutCm[1]: " + mCalArrayIOffExtOutCm[1].ToString();
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, requestString);
-            requestString = "DAC value to Null out the External Q offset in Fine Mode: QOffExtOutCm[1]: " + mCalArrayQOffExtOutCm[1].ToString() + "\n\n";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, requestString);
+            logMessage = "DAC value to Null out the External I offset in Fine Mode: IOffExtOutCm[1]: " + mCalArrayIOffExtOutCm[1].ToString();
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, logMessage);
+            logMessage = "DAC value to Null out the External Q offset in Fine Mode: QOffExtOutCm[1]: " + mCalArrayQOffExtOutCm[1].ToString() + "\n\n";
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, logMessage);
             // Fine mode is switched off before the coarse pass. The same iteration objects then
             // run again in coarse mode.
             mDut.WriteLatch("BB: IQ_CM_DAC_FINE_ENABLE", 0);                   // switch off Fine Control            
@@ -154,7 +154,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             if (this.AbortRequested)
             {
                 mDut.WriteDevice("DM:CORR:OPT RFO");
-                mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", ((double)iByteMax));
+                mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", iByteMax);
                 Status = Agilent.TMFramework.ComponentModel.PrimaryOutcome.Cancelled;
                 ret = false;
                 return ret;
@@ -162,8 +162,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             else
             {
 
-                requestString = "*************** IQ Offset Course Control mode calibration ***************\n\n";
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NORMAL, requestString);
+                logMessage = "*************** IQ Offset Course Control mode calibration ***************\n\n";
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NORMAL, logMessage);
                 // MeasValue is cleared before each pass so the iteration does not start from the
                 // previous reading.
                 iqIOffMinimizeOffsetIterationObj.MeasValue = Convert.ToDouble(0);
@@ -188,16 +188,16 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 ret = IterationRoutines.minimizeOffset(this.iqQBarOffMinimizeOffsetIterationObj, out numOuterIterations, out numInnerIterations) && ret;
                 mCalArrayQOffExtOutCm[2] = iqQBarOffMinimizeOffsetIterationObj.SettingValue;
 
-                requestString = "DAC value to Null out the External I offset in Coarse Mode: IOffExtOutCm[0]: " + mCalArrayIOffExtOutCm[0].ToString();
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, requestString);
-                requestString = "DAC value to Null out the External Q offset in Coarse Mode: QOffExtOutCm[0]: " + mCalArrayQOffExtOutCm[0].ToString();
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, requestString);
-                requestString = "DAC value to Null out the External I Bar offset in Coarse Mode: IOffExtOutCm[2]: " + mCalArrayIOffExtOutCm[2].ToString();
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, requestString);
-                requestString = "DAC value to Null out the External Q Bar offset in Coarse Mode: QOffExtOutCm[2]: " + mCalArrayQOffExtOutCm[2].ToString() + "\n\n";
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, requestString);
-                requestString = "************** IQ Full Scale Voltage Stimulus mode calibration ***************\n\n";
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NORMAL, requestString);
+                logMessage = "DAC value to Null out the External I offset in Coarse Mode: IOffExtOutCm[0]: " + mCalArrayIOffExtOutCm[0].ToString();
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, logMessage);
+                logMessage = "DAC value to Null out the External Q offset in Coarse Mode: QOffExtOutCm[0]: " + mCalArrayQOffExtOutCm[0].ToString();
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, logMessage);
+                logMessage = "DAC value to Null out the External I Bar offset in Coarse Mode: IOffExtOutCm[2]: " + mCalArrayIOffExtOutCm[2].ToString();
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, logMessage);
+                logMessage = "DAC value to Null out the External Q Bar offset in Coarse Mode: QOffExtOutCm[2]: " + mCalArrayQOffExtOutCm[2].ToString() + "\n\n";
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, logMessage);
+                logMessage = "************** IQ Full Scale Voltage Stimulus mode calibration ***************\n\n";
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NORMAL, logMessage);
                 // saturate the BSAR                                              
                 MxgUtilities.IqCirclePoint(mDut, 1, 100, 1);
                 //; Determine target output level by measuring at SG mode of external output                 
@@ -206,29 +206,29 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 this.iqGainMinimizeOffsetIterationObj.MeasValue = Convert.ToDouble(0);
                 ret = IterationRoutines.minimizeOffset(this.iqGainMinimizeOffsetIterationObj, out numOuterIterations, out numInnerIterations) && ret;
                 measVal = iqGainMinimizeOffsetIterationObj.SettingValue;
-                mCalArrayGainImbExtOut[0] = VAL - measVal;
-                requestString = "IQGainImbExtOut: " + mCalArrayGainImbExtOut[0];
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, requestString);
+                mCalArrayGainImbExtOut[0] = iqAttenCalSetting - measVal;
+                logMessage = "IQGainImbExtOut: " + mCalArrayGainImbExtOut[0];
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, logMessage);
 
 
                 mDut.WriteDevice("DIAG:BBG:CAL:GAIN? RMSG");
-                IQ_I_COMP_GAIN = mDut.ReadDevice();
-                double rmsGain = System.Convert.ToDouble(IQ_I_COMP_GAIN, System.Globalization.CultureInfo.InvariantCulture);
+                response = mDut.ReadDevice();
+                double rmsGain = System.Convert.ToDouble(response, System.Globalization.CultureInfo.InvariantCulture);
 
                 measVal = iqExtIAbusMeasObj.MakeMeas();
                 // √2 divided by the measured-to-RMS-gain ratio. For example, with measVal 0.5 and
                 // rmsGain 1.0 this gives 1.414 / 0.5 = 2.828. A zero measVal yields double
                 // infinity, not an exception.
                 calArrayIqAttenMaxRange[0] = (2 * Math.Sqrt(2) / 2) / (measVal / rmsGain);
-                requestString = "calArrayIQAttenMaxRange: " + calArrayIqAttenMaxRange[0] + "\n\n";
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, requestString);
+                logMessage = "calArrayIQAttenMaxRange: " + calArrayIqAttenMaxRange[0] + "\n\n";
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, logMessage);
                 IncrementProgress();
                 // This is the same early return as the first abort check. The correction option
                 // and enable latch are put back first.
                 if (AbortRequested)
                 {
                     mDut.WriteDevice("DM:CORR:OPT RFO");
-                    mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", ((double)iByteMax));
+                    mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", iByteMax);
                     Status = Agilent.TMFramework.ComponentModel.PrimaryOutcome.Cancelled;
                     ret = false;
                     return ret;
@@ -236,7 +236,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 mDut.WriteDevice("DM:CORR:OPT RFO");
                 // Restore the external output enable state that was saved before the calibration
                 // forced it off.
-                mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", ((double)iByteMax));
+                mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", iByteMax);
                 // Set Function complete Status
                 if (MxgCalUtils.checkInstErrors(mDut))
                 {
