@@ -23,18 +23,18 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         {
             #region Initialize Variable  
 
-            int subflowMSG1                         = 15;
-            int subflowMSG2                         = 5;
-            int subflowMSG3                         = 32;
-            int extOfstCmMinimizeOfstIterationGroup = 35;
-            int iDxIdx                              = 0;
-            int qDxIdx                              = 0;
-            int c1AdrIdx                            = 0;
-            double settingValue                     = 0.0;
-            double extGctDacMaxVal                  = 65535.0;
-            double extOfstOfstDacMinVal             = 0.0;
+            int channel                             = 15;
+            int avgCount                            = 5;
+            int adcBwFilter                         = 32;
+            int iterationTimeout                    = 35;
+            int numIterations                       = 0;
+            int numOffsetMeasurements               = 0;
+            int numCmMeasurements                   = 0;
+            double minSetting                       = 0.0;
+            double maxSetting                       = 65535.0;
+            double settingStep                      = 0.0;
 
-            double dacMinVal                = 0.0;
+            double startSetting             = 0.0;
             double iOfstIntMeas             = 0.0;
             double qOfstIntMeas             = 0.0;
             double minToler                 = 0.0;
@@ -89,80 +89,80 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // The current output-enable state is saved so cleanup can write it back.
             // Convert.ToInt32 rounds a double to the nearest integer, taking ties to even.
-            double IQEXTOUTENABLE = mDut.ReadLatch("BB: IQ_EXT_OUT_ENABLE");
-            int iqExtOutLatchSaveVal = Convert.ToInt32(IQEXTOUTENABLE);
+            double extOutEnableValue = mDut.ReadLatch("BB: IQ_EXT_OUT_ENABLE");
+            int iqExtOutLatchSaveVal = Convert.ToInt32(extOutEnableValue);
 
             // Disable EXT_IQ
             mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", 0);
 
             //Create AbusMeas objects 
-            iqExtIAbusMeasObj    = new AbusMeas(mDut, "BB: ADC_EXT_I", minToler, subflowMSG1, subflowMSG2, subflowMSG3);
-            iqExtQAbusMeasObj    = new AbusMeas(mDut, "BB: ADC_EXT_Q", minToler, subflowMSG1, subflowMSG2, subflowMSG3);
-            iqExtIBarAbusMeasObj = new AbusMeas(mDut, "BB: ADC_EXT_I_BAR", minToler, subflowMSG1, subflowMSG2, subflowMSG3);
-            iqExtQBarAbusMeasObj = new AbusMeas(mDut, "BB: ADC_EXT_Q_BAR", minToler, subflowMSG1, subflowMSG2, subflowMSG3);
-            iqIntIAbusMeasObj    = new AbusMeas(mDut, "BB: ADC_INT_I", minToler, subflowMSG1, subflowMSG2, subflowMSG3);
-            iqIntQAbusMeasObj    = new AbusMeas(mDut, "BB: ADC_INT_Q", minToler, subflowMSG1, subflowMSG2, subflowMSG3);
+            iqExtIAbusMeasObj    = new AbusMeas(mDut, "BB: ADC_EXT_I", minToler, channel, avgCount, adcBwFilter);
+            iqExtQAbusMeasObj    = new AbusMeas(mDut, "BB: ADC_EXT_Q", minToler, channel, avgCount, adcBwFilter);
+            iqExtIBarAbusMeasObj = new AbusMeas(mDut, "BB: ADC_EXT_I_BAR", minToler, channel, avgCount, adcBwFilter);
+            iqExtQBarAbusMeasObj = new AbusMeas(mDut, "BB: ADC_EXT_Q_BAR", minToler, channel, avgCount, adcBwFilter);
+            iqIntIAbusMeasObj    = new AbusMeas(mDut, "BB: ADC_INT_I", minToler, channel, avgCount, adcBwFilter);
+            iqIntQAbusMeasObj    = new AbusMeas(mDut, "BB: ADC_INT_Q", minToler, channel, avgCount, adcBwFilter);
 
             //Create DacSetting objects
-            dacMinVal  = 32768.0;
-            settingValue = 0.0;
-            extGctDacMaxVal   = 65535.0;
-            extOfstOfstDacMinVal    = 1.0;
-            iqExtICmDacSettingObj  = new DacSetting(mDut, "BB: IQ_EXT_I_CM_DAC",     dacMinVal, settingValue, extGctDacMaxVal, extOfstOfstDacMinVal);
-            iqExtQCmDacSettingObj  = new DacSetting(mDut, "BB: IQ_EXT_Q_CM_DAC",     dacMinVal, settingValue, extGctDacMaxVal, extOfstOfstDacMinVal);
+            startSetting  = 32768.0;
+            minSetting = 0.0;
+            maxSetting   = 65535.0;
+            settingStep    = 1.0;
+            iqExtICmDacSettingObj  = new DacSetting(mDut, "BB: IQ_EXT_I_CM_DAC",     startSetting, minSetting, maxSetting, settingStep);
+            iqExtQCmDacSettingObj  = new DacSetting(mDut, "BB: IQ_EXT_Q_CM_DAC",     startSetting, minSetting, maxSetting, settingStep);
 
-            dacMinVal                = 8192.0;
-            extOfstOfstDacMinVal     = 1.0;
-            iqExtIBarCmDacSettingObj = new DacSetting(mDut, "BB: IQ_EXT_IN_IQ_CAL_DAC", dacMinVal, settingValue, extGctDacMaxVal, extOfstOfstDacMinVal);
-            iqExtQBarCmDacSettingObj = new DacSetting(mDut, "BB: IQ_EXT_Q_BAR_CM_DAC",  dacMinVal, settingValue, extGctDacMaxVal, extOfstOfstDacMinVal);
+            startSetting             = 8192.0;
+            settingStep              = 1.0;
+            iqExtIBarCmDacSettingObj = new DacSetting(mDut, "BB: IQ_EXT_IN_IQ_CAL_DAC", startSetting, minSetting, maxSetting, settingStep);
+            iqExtQBarCmDacSettingObj = new DacSetting(mDut, "BB: IQ_EXT_Q_BAR_CM_DAC",  startSetting, minSetting, maxSetting, settingStep);
 
-            iqExtICmDacSettingObj.ApplySetting(dacMinVal);
-            iqExtQCmDacSettingObj.ApplySetting(dacMinVal);
-            iqExtIBarCmDacSettingObj.ApplySetting(dacMinVal);
-            iqExtQBarCmDacSettingObj.ApplySetting(dacMinVal);
+            iqExtICmDacSettingObj.ApplySetting(startSetting);
+            iqExtQCmDacSettingObj.ApplySetting(startSetting);
+            iqExtIBarCmDacSettingObj.ApplySetting(startSetting);
+            iqExtQBarCmDacSettingObj.ApplySetting(startSetting);
 
             //Create MinOfst Iterations
             tolerLim = 68000.0;
-            // dacMinVal is still 8192 here, so all four CM iterations receive 8192. tolerLim
+            // startSetting is still 8192 here, so all four CM iterations receive 8192. tolerLim
             // differs between the I/Q pair and the bar pair.
-            iqExtICmMinimizeOffsetIterationObj    = new MinimizeOffsetIteration("MinimizeOffset Iteration - BB: IQ_EXT_I_CM_DAC", iqExtICmDacSettingObj, iqExtIAbusMeasObj, dacMinVal, minimizeObj, minToler, iterationToler, tolerLim, extOfstCmMinimizeOfstIterationGroup);
-            iqExtQCmMinimizeOffsetIterationObj    = new MinimizeOffsetIteration("MinimizeOffset Iteration - BB: IQ_EXT_Q_CM_DAC", iqExtQCmDacSettingObj, iqExtQAbusMeasObj, dacMinVal, minimizeObj, minToler, iterationToler, tolerLim, extOfstCmMinimizeOfstIterationGroup);
+            iqExtICmMinimizeOffsetIterationObj    = new MinimizeOffsetIteration("MinimizeOffset Iteration - BB: IQ_EXT_I_CM_DAC", iqExtICmDacSettingObj, iqExtIAbusMeasObj, startSetting, minimizeObj, minToler, iterationToler, tolerLim, iterationTimeout);
+            iqExtQCmMinimizeOffsetIterationObj    = new MinimizeOffsetIteration("MinimizeOffset Iteration - BB: IQ_EXT_Q_CM_DAC", iqExtQCmDacSettingObj, iqExtQAbusMeasObj, startSetting, minimizeObj, minToler, iterationToler, tolerLim, iterationTimeout);
             tolerLim = -850.0;
-            iqExtIBarCmMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimizeOffset Iteration - BB: IQ_EXT_IN_IQ_CAL_DAC", iqExtIBarCmDacSettingObj, iqExtIBarAbusMeasObj, dacMinVal, minimizeObj, minToler, iterationToler, tolerLim, extOfstCmMinimizeOfstIterationGroup);
-            iqExtQBarCmMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimizeOffset Iteration - BB: IQ_EXT_QBAR_CM_DAC", iqExtQBarCmDacSettingObj, iqExtQBarAbusMeasObj, dacMinVal, minimizeObj, minToler, iterationToler, tolerLim, extOfstCmMinimizeOfstIterationGroup);
+            iqExtIBarCmMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimizeOffset Iteration - BB: IQ_EXT_IN_IQ_CAL_DAC", iqExtIBarCmDacSettingObj, iqExtIBarAbusMeasObj, startSetting, minimizeObj, minToler, iterationToler, tolerLim, iterationTimeout);
+            iqExtQBarCmMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimizeOffset Iteration - BB: IQ_EXT_QBAR_CM_DAC", iqExtQBarCmDacSettingObj, iqExtQBarAbusMeasObj, startSetting, minimizeObj, minToler, iterationToler, tolerLim, iterationTimeout);
 
-            dacMinVal     = 0.0;
-            settingValue  = -1023.0;
-            extGctDacMaxVal    = 1023.0;
-            extOfstOfstDacMinVal     = 1.0;
-            iqIOffsetDacSettingObj = new DacSetting(mDut, "BB: IQ_I_OFFSET_DAC", dacMinVal, settingValue, extGctDacMaxVal, extOfstOfstDacMinVal);
-            iqIOffsetDacSettingObj.ApplySetting(dacMinVal);
+            startSetting     = 0.0;
+            minSetting  = -1023.0;
+            maxSetting    = 1023.0;
+            settingStep     = 1.0;
+            iqIOffsetDacSettingObj = new DacSetting(mDut, "BB: IQ_I_OFFSET_DAC", startSetting, minSetting, maxSetting, settingStep);
+            iqIOffsetDacSettingObj.ApplySetting(startSetting);
 
-            iqQOffsetDacSettingObj = new DacSetting(mDut, "BB: IQ_Q_OFFSET_DAC", dacMinVal, settingValue, extGctDacMaxVal, extOfstOfstDacMinVal);
-            iqQOffsetDacSettingObj.ApplySetting(dacMinVal);
+            iqQOffsetDacSettingObj = new DacSetting(mDut, "BB: IQ_Q_OFFSET_DAC", startSetting, minSetting, maxSetting, settingStep);
+            iqQOffsetDacSettingObj.ApplySetting(startSetting);
 
             tolerLim   = 6200.0;
-            iqIOffsetMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimizeOffset Iteration - BB: IQ_I_OFFSET_DAC", iqIOffsetDacSettingObj, iqExtIAbusMeasObj, dacMinVal, minimizeObj, minToler, iterationToler, tolerLim, extOfstCmMinimizeOfstIterationGroup);
-            iqQOffsetMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimizeOffset Iteration - BB: IQ_Q_OFFSET_DAC", iqQOffsetDacSettingObj, iqExtQAbusMeasObj, dacMinVal, minimizeObj, minToler, iterationToler, tolerLim, extOfstCmMinimizeOfstIterationGroup);
+            iqIOffsetMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimizeOffset Iteration - BB: IQ_I_OFFSET_DAC", iqIOffsetDacSettingObj, iqExtIAbusMeasObj, startSetting, minimizeObj, minToler, iterationToler, tolerLim, iterationTimeout);
+            iqQOffsetMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimizeOffset Iteration - BB: IQ_Q_OFFSET_DAC", iqQOffsetDacSettingObj, iqExtQAbusMeasObj, startSetting, minimizeObj, minToler, iterationToler, tolerLim, iterationTimeout);
 
-            dacMinVal      = 32768.0;
-            settingValue   = 0.0;
-            extGctDacMaxVal     = 65535.0;
-            extOfstOfstDacMinVal      = 1.0;
-            iqSpitIOffsetDacSettingObj = new DacSetting(mDut, "BB: SPIT_I_OFFSET_DAC", dacMinVal, settingValue, extGctDacMaxVal, extOfstOfstDacMinVal);
-            iqSpitIOffsetDacSettingObj.ApplySetting(dacMinVal);
+            startSetting      = 32768.0;
+            minSetting   = 0.0;
+            maxSetting     = 65535.0;
+            settingStep      = 1.0;
+            iqSpitIOffsetDacSettingObj = new DacSetting(mDut, "BB: SPIT_I_OFFSET_DAC", startSetting, minSetting, maxSetting, settingStep);
+            iqSpitIOffsetDacSettingObj.ApplySetting(startSetting);
 
-            iqSpitQOffsetDacSettingObj = new DacSetting(mDut, "BB: SPIT_Q_OFFSET_DAC", dacMinVal, settingValue, extGctDacMaxVal, extOfstOfstDacMinVal);
-            iqSpitQOffsetDacSettingObj.ApplySetting(dacMinVal);
+            iqSpitQOffsetDacSettingObj = new DacSetting(mDut, "BB: SPIT_Q_OFFSET_DAC", startSetting, minSetting, maxSetting, settingStep);
+            iqSpitQOffsetDacSettingObj.ApplySetting(startSetting);
 
             tolerLim = 62100.0;
             // The spit DACs are iterated against the internal ADCs. Their resulting sensitivities
             // are still scaled by external readings later.
-            iqSpitIOffsetMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimzeOffset Iteration - BB: SPIT_I_OFFSET_DAC", iqSpitIOffsetDacSettingObj, iqIntIAbusMeasObj, dacMinVal, minimizeObj, minToler, iterationToler, tolerLim, extOfstCmMinimizeOfstIterationGroup);
-            iqSpitQOffsetMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimzeOffset Iteration - BB: SPIT_Q_OFFSET_DAC", iqSpitQOffsetDacSettingObj, iqIntQAbusMeasObj, dacMinVal, minimizeObj, minToler, iterationToler, tolerLim, extOfstCmMinimizeOfstIterationGroup);
+            iqSpitIOffsetMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimzeOffset Iteration - BB: SPIT_I_OFFSET_DAC", iqSpitIOffsetDacSettingObj, iqIntIAbusMeasObj, startSetting, minimizeObj, minToler, iterationToler, tolerLim, iterationTimeout);
+            iqSpitQOffsetMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimzeOffset Iteration - BB: SPIT_Q_OFFSET_DAC", iqSpitQOffsetDacSettingObj, iqIntQAbusMeasObj, startSetting, minimizeObj, minToler, iterationToler, tolerLim, iterationTimeout);
 
             // Initialize IQ Cm Cal sequence to Guarantee valid Result
-            MxgUtilities.IqCirclePoint(mDut, 8, subflowMSG1, 1.0);
+            MxgUtilities.IqCirclePoint(mDut, 8, channel, 1.0);
             // Coarse mode for all two-point CM measurements. Fine mode is enabled only for the
             // later fine pass.
             mDut.WriteLatch("BB: IQ_CM_DAC_FINE_ENABLE", 0);
@@ -190,7 +190,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // 2.5, and the bar pair uses 0 and 5.0.
                 iqExtICmMinimizeOffsetIterationObj.DesiredMeas = 0.0;
                 iqExtICmMinimizeOffsetIterationObj.MeasValue = 0.0;
-                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtICmMinimizeOffsetIterationObj, out iDxIdx, out c1AdrIdx);
+                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtICmMinimizeOffsetIterationObj, out numIterations, out numCmMeasurements);
                 extICmDac1DacSetting = iqExtICmMinimizeOffsetIterationObj.SettingValue;
                 extICmDac1AbusMeas = iqExtICmMinimizeOffsetIterationObj.MeasValue;
                 outputString = "extIcmDac1: " + extICmDac1DacSetting.ToString();
@@ -200,7 +200,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 iqExtQCmMinimizeOffsetIterationObj.DesiredMeas = 0.0;
                 iqExtQCmMinimizeOffsetIterationObj.MeasValue = 0.0;
-                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtQCmMinimizeOffsetIterationObj, out iDxIdx, out c1AdrIdx) && cal_iq_impairment_scaling_pass;
+                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtQCmMinimizeOffsetIterationObj, out numIterations, out numCmMeasurements) && cal_iq_impairment_scaling_pass;
                 extQCmDac1DacSetting = iqExtQCmMinimizeOffsetIterationObj.SettingValue;
                 extQCmDac1AbusMeas = iqExtQCmMinimizeOffsetIterationObj.MeasValue;
                 outputString = "extQcmDac1: " + extQCmDac1DacSetting.ToString();
@@ -211,7 +211,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 iqExtIBarCmMinimizeOffsetIterationObj.DesiredMeas = 0.0;
                 iqExtIBarCmMinimizeOffsetIterationObj.MeasValue = 0.0;
-                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtIBarCmMinimizeOffsetIterationObj, out iDxIdx, out c1AdrIdx) && cal_iq_impairment_scaling_pass;
+                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtIBarCmMinimizeOffsetIterationObj, out numIterations, out numCmMeasurements) && cal_iq_impairment_scaling_pass;
                 extIBarCmDac1DacSetting = iqExtIBarCmMinimizeOffsetIterationObj.SettingValue;
                 extIBarCmDac1AbusMeas = iqExtIBarCmMinimizeOffsetIterationObj.MeasValue;
                 outputString = "extIBarcmDac1: " + extIBarCmDac1DacSetting.ToString();
@@ -221,7 +221,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 iqExtQBarCmMinimizeOffsetIterationObj.DesiredMeas = 0.0;
                 iqExtQBarCmMinimizeOffsetIterationObj.MeasValue = 0.0;
-                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtQBarCmMinimizeOffsetIterationObj, out iDxIdx, out c1AdrIdx) && cal_iq_impairment_scaling_pass;
+                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtQBarCmMinimizeOffsetIterationObj, out numIterations, out numCmMeasurements) && cal_iq_impairment_scaling_pass;
                 extQBarCmDac1DacSetting = iqExtQBarCmMinimizeOffsetIterationObj.SettingValue;
                 extQBarCmDac1AbusMeas = iqExtQBarCmMinimizeOffsetIterationObj.MeasValue;
                 outputString = "extQBarcmDac1: " + extQBarCmDac1DacSetting.ToString();
@@ -234,7 +234,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // wherever the first run left their DACs.
                 iqExtICmMinimizeOffsetIterationObj.DesiredMeas = 2.5;
                 iqExtICmMinimizeOffsetIterationObj.MeasValue = 0.0;
-                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtICmMinimizeOffsetIterationObj, out iDxIdx, out c1AdrIdx) && cal_iq_impairment_scaling_pass;
+                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtICmMinimizeOffsetIterationObj, out numIterations, out numCmMeasurements) && cal_iq_impairment_scaling_pass;
                 extICmDac2DacSetting = iqExtICmMinimizeOffsetIterationObj.SettingValue;
                 extICmDac2AbusMeas = iqExtICmMinimizeOffsetIterationObj.MeasValue;
                 outputString = "extIcmDac2: " + extICmDac2DacSetting.ToString();
@@ -244,7 +244,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 iqExtQCmMinimizeOffsetIterationObj.DesiredMeas = 2.5;
                 iqExtQCmMinimizeOffsetIterationObj.MeasValue = 0.0;
-                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtQCmMinimizeOffsetIterationObj, out iDxIdx, out c1AdrIdx) && cal_iq_impairment_scaling_pass;
+                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtQCmMinimizeOffsetIterationObj, out numIterations, out numCmMeasurements) && cal_iq_impairment_scaling_pass;
                 extQCmDac2DacSetting = iqExtQCmMinimizeOffsetIterationObj.SettingValue;
                 extQCmDac2AbusMeas = iqExtQCmMinimizeOffsetIterationObj.MeasValue;
                 outputString = "extQcmDac2: " + extQCmDac2DacSetting.ToString();
@@ -254,7 +254,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 iqExtIBarCmMinimizeOffsetIterationObj.DesiredMeas = 5.0;
                 iqExtIBarCmMinimizeOffsetIterationObj.MeasValue = 0.0;
-                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtIBarCmMinimizeOffsetIterationObj, out iDxIdx, out c1AdrIdx) && cal_iq_impairment_scaling_pass;
+                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtIBarCmMinimizeOffsetIterationObj, out numIterations, out numCmMeasurements) && cal_iq_impairment_scaling_pass;
                 extIBarCmDac2DacSetting = iqExtIBarCmMinimizeOffsetIterationObj.SettingValue;
                 extIBarCmDac2AbusMeas = iqExtIBarCmMinimizeOffsetIterationObj.MeasValue;
                 outputString = "extIBarcmDac2: " + extIBarCmDac2DacSetting.ToString();
@@ -264,7 +264,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 iqExtQBarCmMinimizeOffsetIterationObj.DesiredMeas = 5.0;
                 iqExtQBarCmMinimizeOffsetIterationObj.MeasValue = 0.0;
-                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtQBarCmMinimizeOffsetIterationObj, out iDxIdx, out c1AdrIdx) && cal_iq_impairment_scaling_pass;
+                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtQBarCmMinimizeOffsetIterationObj, out numIterations, out numCmMeasurements) && cal_iq_impairment_scaling_pass;
                 extQBarCmDac2DacSetting = iqExtQBarCmMinimizeOffsetIterationObj.SettingValue;
                 extQBarCmDac2AbusMeas = iqExtQBarCmMinimizeOffsetIterationObj.MeasValue;
                 outputString = "extQBarcmDac2: " + extQBarCmDac2DacSetting.ToString();
@@ -309,7 +309,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 iqExtICmMinimizeOffsetIterationObj.DesiredMeas = 0.05;
                 iqExtICmMinimizeOffsetIterationObj.MeasValue = 0.0;
-                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtICmMinimizeOffsetIterationObj, out iDxIdx, out c1AdrIdx) && cal_iq_impairment_scaling_pass;
+                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtICmMinimizeOffsetIterationObj, out numIterations, out numCmMeasurements) && cal_iq_impairment_scaling_pass;
                 extICmDac2DacSetting = iqExtICmMinimizeOffsetIterationObj.SettingValue;
                 extICmDac2AbusMeas = iqExtICmMinimizeOffsetIterationObj.MeasValue;
                 outputString = "extICmDac2Fine: " + extICmDac2DacSetting.ToString();
@@ -319,7 +319,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 iqExtQCmMinimizeOffsetIterationObj.DesiredMeas = 0.05;
                 iqExtQCmMinimizeOffsetIterationObj.MeasValue = 0.0;
-                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtQCmMinimizeOffsetIterationObj, out iDxIdx, out c1AdrIdx) && cal_iq_impairment_scaling_pass;
+                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqExtQCmMinimizeOffsetIterationObj, out numIterations, out numCmMeasurements) && cal_iq_impairment_scaling_pass;
                 extQCmDac2DacSetting = iqExtQCmMinimizeOffsetIterationObj.SettingValue;
                 extQCmDac2AbusMeas = iqExtQCmMinimizeOffsetIterationObj.MeasValue;
                 outputString = "extQCmDac2Fine: " + extQCmDac2DacSetting.ToString();
@@ -369,7 +369,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 extIOfstDac1DacSetting = iqIOffsetMinimizeOffsetIterationObj.SettingValue;
                 extIOfstDac1AbusMeas = iqIOffsetMinimizeOffsetIterationObj.MakeMeas();
 
-                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqIOffsetMinimizeOffsetIterationObj, out iDxIdx, out qDxIdx);
+                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqIOffsetMinimizeOffsetIterationObj, out numIterations, out numOffsetMeasurements);
                 extIOfstDac2DacSetting = iqIOffsetMinimizeOffsetIterationObj.SettingValue;
                 extIOfstDac2AbusMeas = iqIOffsetMinimizeOffsetIterationObj.MeasValue;
                 outputString = "iOffsetDac1: " + extIOfstDac1DacSetting.ToString();
@@ -386,7 +386,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 extQOfstDac1DacSetting = iqQOffsetMinimizeOffsetIterationObj.SettingValue;
                 extQOfstDac1AbusMeas = iqQOffsetMinimizeOffsetIterationObj.MakeMeas();
 
-                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqQOffsetMinimizeOffsetIterationObj, out iDxIdx, out qDxIdx) && cal_iq_impairment_scaling_pass;
+                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqQOffsetMinimizeOffsetIterationObj, out numIterations, out numOffsetMeasurements) && cal_iq_impairment_scaling_pass;
                 extQOfstDac2DacSetting = iqQOffsetMinimizeOffsetIterationObj.SettingValue;
                 extQOfstDac2AbusMeas = iqQOffsetMinimizeOffsetIterationObj.MeasValue;
                 outputString = "qOffsetDac1: " + extQOfstDac1DacSetting.ToString();
@@ -411,7 +411,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Detailed, outputString);
 
                 // Setup IQ to get best possible SNR
-                MxgUtilities.IqCirclePoint(mDut, 1, subflowMSG1, 1.0);
+                MxgUtilities.IqCirclePoint(mDut, 1, channel, 1.0);
 
                 // Measured with the main offset DACs still at their second-point settings.
                 iOfstIntMeas = iqIOffsetMinimizeOffsetIterationObj.MakeMeas();
@@ -440,7 +440,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 outputString = "qOffsetDacFSSens: " + mCalArrayImpairmentScaling[1].ToString();
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Detailed, outputString);
 
-                MxgUtilities.IqCirclePoint(mDut, 8, subflowMSG1, 1.0);
+                MxgUtilities.IqCirclePoint(mDut, 8, channel, 1.0);
 
             }
             #endregion
@@ -479,13 +479,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Detailed, outputString);
 
                 iqSpitIOffsetMinimizeOffsetIterationObj.MeasValue = 0.0;
-                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqSpitIOffsetMinimizeOffsetIterationObj, out iDxIdx, out qDxIdx) && cal_iq_impairment_scaling_pass;
+                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqSpitIOffsetMinimizeOffsetIterationObj, out numIterations, out numOffsetMeasurements) && cal_iq_impairment_scaling_pass;
                 spitIOfstDac2DacSetting = iqSpitIOffsetMinimizeOffsetIterationObj.SettingValue;
                 outputString = "spitIOffsetDac2: " + spitIOfstDac2DacSetting.ToString() + "\n";
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Detailed, outputString);
 
                 iqSpitQOffsetMinimizeOffsetIterationObj.MeasValue = 0.0;
-                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqSpitQOffsetMinimizeOffsetIterationObj, out iDxIdx, out qDxIdx) && cal_iq_impairment_scaling_pass;
+                cal_iq_impairment_scaling_pass = IterationRoutines.minimizeOffset(iqSpitQOffsetMinimizeOffsetIterationObj, out numIterations, out numOffsetMeasurements) && cal_iq_impairment_scaling_pass;
                 spitQOfstDac2DacSetting = iqSpitQOffsetMinimizeOffsetIterationObj.SettingValue;
                 outputString = "spitQOffsetDac2: " + spitQOfstDac2DacSetting.ToString()+ "\n";
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Detailed, outputString);
@@ -508,7 +508,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 iqSpitIOffsetMinimizeOffsetIterationObj.ApplySetting(spitIOfstDac1DacSetting);
                 iqSpitQOffsetMinimizeOffsetIterationObj.ApplySetting(spitQOfstDac1DacSetting);
 
-                MxgUtilities.IqCirclePoint(mDut, 1, subflowMSG1, 1.0);
+                MxgUtilities.IqCirclePoint(mDut, 1, channel, 1.0);
             }
             #endregion
 
