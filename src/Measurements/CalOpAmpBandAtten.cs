@@ -111,10 +111,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // writes the saved value back.
             CalibrationBegin();
 
-            mOpampBand = ((ISourceAdjustment)mDut).ReadCal("RF: RF BANDCROSS", 2);
+            mOpampBand = mDut.ReadCal("RF: RF BANDCROSS", 2);
 
-            ((ISourceAdjustment)mDut).WriteCal("RF: RF BANDCROSS", 2, 12000);
-            ((ISourceAdjustment)mDut).RefreshCals();
+            mDut.WriteCal("RF: RF BANDCROSS", 2, 12000);
+            mDut.RefreshCals();
         }
 
         /// <summary>
@@ -122,13 +122,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         /// </summary>
         protected override void UserCleanup()
         {
-            ((ISourceAdjustment)mDut).WriteCal("RF: RF BANDCROSS", 2, mOpampBand);
-            ((ISourceAdjustment)mDut).RefreshCals();
+            mDut.WriteCal("RF: RF BANDCROSS", 2, mOpampBand);
+            mDut.RefreshCals();
             // Cleanup runs after UserRun has flushed on a pass, so this flush also persists the
             // BANDCROSS value written just above; after a failure or abort nothing is flushed.
             if (Status == PrimaryOutcome.Pass)
                 mDut.FlushCal();
-            ((IInstrument)mDut).Reset();
+            mDut.Reset();
             mSA.Preset();
             CalibrationEnd();
             base.UserCleanup();
@@ -287,7 +287,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // Flush before refresh, so firmware reloads the values just persisted.
                 mDut.FlushCal();
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Always, "REFRESHing the calibration arrays from RAM to FW.");
-                ((ISourceAdjustment)mDut).RefreshCals();
+                mDut.RefreshCals();
             }
             else
                 Status = PrimaryOutcome.Inconclusive;

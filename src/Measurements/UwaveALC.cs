@@ -91,17 +91,17 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // 3640 counts (4 fine steps) beyond each side, and levels stay below 64500.
             for (; level < Convert.ToInt32(loSectionStop - 3640); level += 1820)
             {
-                 mAlcLevels.Add((double)level);
+                 mAlcLevels.Add(level);
             }
 
             for (; level < Convert.ToInt32(hiSectionStart + 3640); level += 910)
             {
-                mAlcLevels.Add((double)level);
+                mAlcLevels.Add(level);
             }
 
             for (; level < MaxLevel; level += 1820)
             {
-                mAlcLevels.Add((double)level);
+                mAlcLevels.Add(level);
             }
         }
 	}
