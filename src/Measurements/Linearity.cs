@@ -300,8 +300,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         {
             // One progress step is taken before the frequency loop and one per frequency, hence
             // the count plus one.
-            int stepCount = mCalFreqs.Count + 1;
-            SetProgressBarTotalSteps(stepCount);
+            SetProgressBarTotalSteps(mCalFreqs.Count + 1);
 
             // The loop must be closed before adjusting, because the slopes are measured with the
             // ALC regulating the output.
@@ -342,8 +341,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             List<double> alcSlopeResults_last = new List<double>();
 
             double tolerance;
-            const double toleranceCoarse = .004;
-            const double toleranceFine = .008;
+            const double toleranceStrict = .004;
+            const double toleranceRelaxed = .008;
 
             double bulkRConfigVal;
             double bulkROld = 0;
@@ -357,9 +356,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             slopeUp = 3E-7;
             slopeDown = -5E-6;
 
-            //****Power Level Limit Minimum And Maximum***********
-            const double powerLimitMin = .001;
-            const double powerLimitMax = .0015;
+            //****Slope Limit Minimum And Maximum***********
+            const double slopeLimitMin = .001;
+            const double slopeLimitMax = .0015;
 
             //****variable to store loop count
             int retryCount;
@@ -424,9 +423,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     // After 6 passes the tolerance is relaxed from 0.4% to 0.8%, so a unit that
                     // oscillates near the target can still converge.
                     if (retryCount > 6)
-                        tolerance = toleranceFine;
+                        tolerance = toleranceRelaxed;
                     else
-                        tolerance = toleranceCoarse;
+                        tolerance = toleranceStrict;
 
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Default, String.Format("BulkR: {0}\tDet Offset: {1}", bulkROld, detOfsOld));
 
@@ -482,7 +481,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 // The mid-range slope must lie between 0.001 and 0.0015 power units per DAC count,
                 // or the unit fails.
-                if ((alcSlopeResults[1] < powerLimitMin) || (alcSlopeResults[1] > powerLimitMax))
+                if ((alcSlopeResults[1] < slopeLimitMin) || (alcSlopeResults[1] > slopeLimitMax))
                 {
                     Status = PrimaryOutcome.Failure;
                     LoggingUtils.logErrorMessage(String.Format("Linearity.PerformLinearityAdjust"), String.Format("The ALC Slope ({0}/Dac Count) is out of tolerance  ***** FAIL", alcSlopeResults[1]));
@@ -584,7 +583,6 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             List<double> pwrLevels = new List<double>(new double[refDacValues.Count]);
             List<double> Slopes = new List<double>();
 
-            string statusMsg;
             double intAbusLevel;
 
             for (int i = 0; i < refDacValues.Count; i++)
@@ -613,8 +611,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     else
                     {
                         Status = PrimaryOutcome.Failure;
-                        statusMsg = String.Format("Error: Unit Went unleveled at Ref Dac = {0}, this unit has insufficent power", refDacValues[i]);
-                        LoggingUtils.logErrorMessage(String.Format("Linearity.MeasurePowerAtDACSetiings"), statusMsg);
+                        LoggingUtils.logErrorMessage(String.Format("Linearity.MeasurePowerAtDACSetiings"), String.Format("Error: Unit Went unleveled at Ref Dac = {0}, this unit has insufficent power", refDacValues[i]));
                     }
                 }
 
@@ -654,16 +651,16 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         /// <returns>List of ref dac values</returns>
         public virtual List<double> GetRefDacValues()
         {
-            List<double> temp = new List<double>(new double[] { 11500, 19000, 27000, 38000, 49000 });
+            List<double> refDacValues = new List<double>(new double[] { 11500, 19000, 27000, 38000, 49000 });
             // Above 3000 MHz the top setting drops to 47000, and to 45000 below 3900 MHz.
             if (mFrequency_Mhz > 3000)
             {
-                temp[4] = 47000;
+                refDacValues[4] = 47000;
                 if (mFrequency_Mhz < 3900)
-                    temp[4] = 45000;
+                    refDacValues[4] = 45000;
 
             }
-            return temp;
+            return refDacValues;
         }
     }
 }
