@@ -394,7 +394,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         }
         public void SetPropertiesFromFile() 
         {
-            string[] strArr;
+            string[] fields;
             using StreamReader sr = new StreamReader(mFilename);
             if (sr != null)
             {
@@ -402,75 +402,74 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 	            // null and Split throw.
 	            do
 	            {
-		            string str = sr.ReadLine() ;
-		            strArr = str.Split(new Char[]{','}) ;
-		            if(strArr[0] == "StepFreqMHz")
-			            FreqStepMhz = Convert.ToDouble(strArr[1]);
-		            if(strArr[0] == "StartFreqMHz")
-			            StartFreqMhz = Convert.ToDouble(strArr[1]);
-		            if(strArr[0] == "StopFreqMHz")
-			            StopFreqMhz = Convert.ToDouble(strArr[1]);
-		            if(strArr[0] == "RefDacStart")
-			            RefDacStart = Convert.ToDouble(strArr[1]);
-		            if(strArr[0] == "RefDacStop")
-			            RefDacStop = Convert.ToDouble(strArr[1]);
-		            if(strArr[0] == "RefDacStep")
-			            RefDacStep = Convert.ToDouble(strArr[1]);
-		            if(strArr[0] == "FileName")
-			            RunName = strArr[1];
-		            if(strArr[0] == "EvalStart")
-			            EvalDacStart = Convert.ToDouble(strArr[1]);
-		            if(strArr[0] == "EvalStop")
-			            EvalDacStop = Convert.ToDouble(strArr[1]);
-		            if(strArr[0] == "EvalStep")
-			            EvalDacStep = Convert.ToDouble(strArr[1]);
-		            if(strArr[0] == "BULKR")
-			            BulkrValue = Convert.ToDouble(strArr[1]);
-		            if(strArr[0] == "DetOffsValue")
-			            DetOffsValue = Convert.ToDouble(strArr[1]);
-		            if(strArr[0] == "LogBkptValue")
-			            LogBkptValue  = Convert.ToDouble(strArr[1]);
-		            if(strArr[0] == "ModOffValue")
-			            ModOffValue = Convert.ToDouble(strArr[1]);
-		            if(strArr[0] == "ModBiasValue")
-			            ModBiasValue = Convert.ToDouble(strArr[1]);
-		            if(strArr[0] == "PredisHighValue")
-			            PredisHighValue = Convert.ToDouble(strArr[1]);
-		            if(strArr[0] == "PredisLow1Value")
-			            PredisLow1Value = Convert.ToDouble(strArr[1]);
-		            if(strArr[0] == "PredisLow2Value")
-			            PredisLow2Value = Convert.ToDouble(strArr[1]);
-		            if(strArr[0] == "LinDacValue")
-			            LinDacValue = Convert.ToDouble(strArr[1]);
-		            if(strArr[0] == "DacName")
+		            fields = sr.ReadLine().Split(new Char[]{','}) ;
+		            if(fields[0] == "StepFreqMHz")
+			            FreqStepMhz = Convert.ToDouble(fields[1]);
+		            if(fields[0] == "StartFreqMHz")
+			            StartFreqMhz = Convert.ToDouble(fields[1]);
+		            if(fields[0] == "StopFreqMHz")
+			            StopFreqMhz = Convert.ToDouble(fields[1]);
+		            if(fields[0] == "RefDacStart")
+			            RefDacStart = Convert.ToDouble(fields[1]);
+		            if(fields[0] == "RefDacStop")
+			            RefDacStop = Convert.ToDouble(fields[1]);
+		            if(fields[0] == "RefDacStep")
+			            RefDacStep = Convert.ToDouble(fields[1]);
+		            if(fields[0] == "FileName")
+			            RunName = fields[1];
+		            if(fields[0] == "EvalStart")
+			            EvalDacStart = Convert.ToDouble(fields[1]);
+		            if(fields[0] == "EvalStop")
+			            EvalDacStop = Convert.ToDouble(fields[1]);
+		            if(fields[0] == "EvalStep")
+			            EvalDacStep = Convert.ToDouble(fields[1]);
+		            if(fields[0] == "BULKR")
+			            BulkrValue = Convert.ToDouble(fields[1]);
+		            if(fields[0] == "DetOffsValue")
+			            DetOffsValue = Convert.ToDouble(fields[1]);
+		            if(fields[0] == "LogBkptValue")
+			            LogBkptValue  = Convert.ToDouble(fields[1]);
+		            if(fields[0] == "ModOffValue")
+			            ModOffValue = Convert.ToDouble(fields[1]);
+		            if(fields[0] == "ModBiasValue")
+			            ModBiasValue = Convert.ToDouble(fields[1]);
+		            if(fields[0] == "PredisHighValue")
+			            PredisHighValue = Convert.ToDouble(fields[1]);
+		            if(fields[0] == "PredisLow1Value")
+			            PredisLow1Value = Convert.ToDouble(fields[1]);
+		            if(fields[0] == "PredisLow2Value")
+			            PredisLow2Value = Convert.ToDouble(fields[1]);
+		            if(fields[0] == "LinDacValue")
+			            LinDacValue = Convert.ToDouble(fields[1]);
+		            if(fields[0] == "DacName")
 		            {
 			            // LIN_DAC is also accepted as a name for MOD_LIN. Any unrecognised name
 			            // becomes OPENLOOP_LINEARITY.
-			            if(strArr[1] == "BULKR")
+			            if(fields[1] == "BULKR")
 				            EvalDac = EvalDACName.BULKR;
-			            else if(strArr[1] == "DET_OFFSET")
+			            else if(fields[1] == "DET_OFFSET")
 				            EvalDac = EvalDACName.DET_OFFSET;
-			            else if(strArr[1] == "LOG_BKPT")
+			            else if(fields[1] == "LOG_BKPT")
 				            EvalDac = EvalDACName.LOG_BKPT;
-			            else if(strArr[1] == "MOD_OFFSET")
+			            else if(fields[1] == "MOD_OFFSET")
 				            EvalDac = EvalDACName.MOD_OFFSET;
-			            else if(strArr[1] == "MOD_BIAS")
+			            else if(fields[1] == "MOD_BIAS")
 				            EvalDac = EvalDACName.MOD_BIAS;
-			            else if(strArr[1] == "PREDIST_HIGH")
+			            else if(fields[1] == "PREDIST_HIGH")
 				            EvalDac = EvalDACName.PREDIST_HIGH;
-			            else if(strArr[1] == "PREDIST_LOW1")
+			            else if(fields[1] == "PREDIST_LOW1")
 				            EvalDac = EvalDACName.PREDIST_LOW1;
-			            else if(strArr[1] == "PREDIST_LOW2")
+			            else if(fields[1] == "PREDIST_LOW2")
 				            EvalDac = EvalDACName.PREDIST_LOW2;
-			            else if(strArr[1] == "LIN_DAC" || strArr[1] == "MOD_LIN")
+			            else if(fields[1] == "LIN_DAC" || fields[1] == "MOD_LIN")
 				            EvalDac = EvalDACName.MOD_LIN;
-						else if (strArr[1] == "ALC_LINEARITY")
+						else if (fields[1] == "ALC_LINEARITY")
 							EvalDac = EvalDACName.ALC_LINEARITY;	
-			            else if(strArr[1] == "DETVOLTS")
+			            else if(fields[1] == "DETVOLTS")
 				            EvalDac = EvalDACName.DETVOLTS;
-			            else if(strArr[1] == "DETVPOWER")
+			            else if(fields[1] == "DETVPOWER")
 				            EvalDac = EvalDACName.DETVPOWER;
-			            else if(strArr[1] == "MODI")
+			            else if(fields[1] == "MODI")
 				            EvalDac = EvalDACName.MODI;
 			            else
 				            EvalDac = EvalDACName.OPENLOOP_LINEARITY;
@@ -553,14 +552,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                     if (mEvalDac == EvalDACName.DETVOLTS)
                     {
-                        // The cal tables are indexed in kHz, hence Freq_Mhz * 1e3. ind picks the
+                        // The cal tables are indexed in kHz, hence Freq_Mhz * 1e3. chainIndex picks the
                         // lower-bound entry for this frequency.
-                        int ind = MiscUtils.findIndexLowerBound(mRFChainIndex, Freq_Mhz * 1e3);
-                        double VRefCenter = mDigMidVRefDac[ind];
+                        int chainIndex = MiscUtils.findIndexLowerBound(mRFChainIndex, Freq_Mhz * 1e3);
+                        double VRefCenter = mDigMidVRefDac[chainIndex];
                         // m0dbAtten is only loaded in UserSetup when EvalDac is DETVOLTS, and this
-                        // branch runs only in that mode. With m0dbAtten[ind] = 2.0 the offset is
+                        // branch runs only in that mode. With m0dbAtten[chainIndex] = 2.0 the offset is
                         // 800 * 1.0 = 800 counts each side of VRefCenter.
-                        double DetVDelta = 800.0 * (m0dbAtten[ind] / 2.0);
+                        double DetVDelta = 800.0 * (m0dbAtten[chainIndex] / 2.0);
                         DetVCsvFreq.Add(Freq_Mhz.ToString());
 	                    //Region in the middle
 	                    RefDac.ApplySetting(VRefCenter);
@@ -689,10 +688,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             List<String> FreqCsv = new List<String>();
             List<String> RefDacCsv = new List<String>();
 
-            List<String> DetVCsvRefDac;
+            List<String> PowerCsv;
             double PlotValue;
             
-            int ind = 0;
+            int freqIndex = 0;
 
             mDut.Amplitude_dBm = 10.0;
 
@@ -700,12 +699,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             RefDacCsv.Add("Ref Dac");
 
             int refindex, k1, i = 0;
-            int Ind = 0;
+            int chainIndex = 0;
             for (double Freq_Mhz = StartFreqMhz; Freq_Mhz <= StopFreqMhz; Freq_Mhz += FreqStepMhz)
             {
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.detail, string.Format("** Freq= {0} MHz ***\n", Freq_Mhz));
 
-                Ind = MiscUtils.findIndexLowerBound(mRFChainIndex, Freq_Mhz * 1e3);
+                chainIndex = MiscUtils.findIndexLowerBound(mRFChainIndex, Freq_Mhz * 1e3);
                 FreqCsv.Add(Freq_Mhz.ToString());
                 mDut.Frequency_MHz = Freq_Mhz;
                 mDut.Amplitude_dBm = 10.0;
@@ -713,9 +712,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 
                 ModICsv = new List<String>();
-                DetVCsvRefDac = new List<String>();
+                PowerCsv = new List<String>();
                 ModDriveCsv = new List<String>();
-                DetVCsvRefDac.Add("Power at " + Freq_Mhz + " MHz");
+                PowerCsv.Add("Power at " + Freq_Mhz + " MHz");
                 ModICsv.Add("Mod I at " + Freq_Mhz + " MHz");
                 ModDriveCsv.Add("Mod Drive at " + Freq_Mhz + " MHz");
                 refindex = 0;
@@ -736,7 +735,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     double modDrive = MiscUtils.pround(mModDriveAbus.MakeMeas(), -4);
 
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.detail, string.Format(" Freq = {0}\t RefDac= {1}\tModIV = {2:f5}\tMod Drive = {3:f5}\t Power = {4}", Freq_Mhz, RefDacValue, ModI, modDrive, PlotValue));
-                    DetVCsvRefDac.Add(PlotValue.ToString());
+                    PowerCsv.Add(PlotValue.ToString());
                     ModICsv.Add(ModI.ToString());
                     ModDriveCsv.Add((modDrive).ToString());
 
@@ -746,62 +745,62 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 }
                 if (Freq_Mhz == StartFreqMhz)
                     mPowerCsvTable.Add(RefDacCsv);
-                mPowerCsvTable.Add(DetVCsvRefDac);
+                mPowerCsvTable.Add(PowerCsv);
                 mPowerCsvTable.Add(ModICsv);
                 mPowerCsvTable.Add(ModDriveCsv);
                 
-                ind++;
+                freqIndex++;
             }
-            string filename = Path.Combine(ConfigurationService.WorkingDirectory, RunName + mEvalDac.ToString() + "Flatness.csv");
-            string filename2 = Path.Combine(ConfigurationService.WorkingDirectory, RunName + mEvalDac.ToString() + "Linearity.csv");
-            StreamWriter swr1 = new StreamWriter(filename2);
-            StreamWriter swr2 = new StreamWriter(filename);
-            string RawN;
+            string flatnessFile = Path.Combine(ConfigurationService.WorkingDirectory, RunName + mEvalDac.ToString() + "Flatness.csv");
+            string linearityFile = Path.Combine(ConfigurationService.WorkingDirectory, RunName + mEvalDac.ToString() + "Linearity.csv");
+            StreamWriter linearityWriter = new StreamWriter(linearityFile);
+            StreamWriter flatnessWriter = new StreamWriter(flatnessFile);
+            string line;
 
             // Linearity file: one line per ref dac index, with columns taken across every stored
             // row. Row 0 of each is its label.
             for (i = 0; i < RefDacCsv.Count; i++)
             {
-                RawN = "";
+                line = "";
                 for (k1 = 0; k1 < mPowerCsvTable.Count; k1++)
                 {
-                    RawN = RawN + mPowerCsvTable[k1][i] + ",";
+                    line = line + mPowerCsvTable[k1][i] + ",";
                 }
 
-                swr1.WriteLine(RawN);
+                linearityWriter.WriteLine(line);
             }
 
 
-            swr1.Close();
+            linearityWriter.Close();
 
-            RawN = FreqCsv[0];
+            line = FreqCsv[0];
 
             // Index 0 of RefDacCsv is its "Ref Dac" label, so data columns start at 1.
             for (i = 1; i < RefDacCsv.Count; i++)
             {
-                RawN += String.Format(",RefDac= {0} Power, RefDac = {0} ModI, RefDac = {0} Mod Drive", RefDacCsv[i]);
+                line += String.Format(",RefDac= {0} Power, RefDac = {0} ModI, RefDac = {0} Mod Drive", RefDacCsv[i]);
             }
 
-            swr2.WriteLine(RawN);
+            flatnessWriter.WriteLine(line);
 
             // Flatness file: one line per frequency, with FreqCsv[0] being the header. The 3 *
             // refindex offsets follow the row layout built above.
             for (refindex = 0; refindex < FreqCsv.Count - 1; refindex++)
             {
-                RawN = FreqCsv[refindex + 1];
+                line = FreqCsv[refindex + 1];
                 for (i = 1; i < RefDacCsv.Count; i++)
                 {
-                    RawN = RawN + "," + mPowerCsvTable[(3 * refindex) + 1][i];
-                    RawN = RawN + "," + mPowerCsvTable[(3 * refindex) + 2][i];
-                    RawN = RawN + "," + mPowerCsvTable[(3 * refindex) + 3][i];
+                    line = line + "," + mPowerCsvTable[(3 * refindex) + 1][i];
+                    line = line + "," + mPowerCsvTable[(3 * refindex) + 2][i];
+                    line = line + "," + mPowerCsvTable[(3 * refindex) + 3][i];
 
 
 
                 }
-                swr2.WriteLine(RawN);
+                flatnessWriter.WriteLine(line);
             }
             
-            swr2.Close();
+            flatnessWriter.Close();
 
         }
 
@@ -834,19 +833,19 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             
             double Slope0 = -10.0;// initial slope estimate
 
-            int ind = 0;
+            int freqIndex = 0;
 
             mDut.Amplitude_dBm = 10.0;
 
             MeasuredPowerCsvFreq.Add("Freq(MHz)");
 
             int RefDacIndex, i = 0;
-            int Ind = 0;
+            int chainIndex = 0;
             for (double Freq_Mhz = StartFreqMhz; Freq_Mhz <= StopFreqMhz; Freq_Mhz += FreqStepMhz)
             {
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.detail, string.Format("** Freq= {0} MHz ***\n", Freq_Mhz));
 
-                Ind = MiscUtils.findIndexLowerBound(mRFChainIndex, Freq_Mhz * 1e3);
+                chainIndex = MiscUtils.findIndexLowerBound(mRFChainIndex, Freq_Mhz * 1e3);
                 RefDacCsvString = new List<String>();
                 mDut.Frequency_MHz = Freq_Mhz;
                 MeasFreq(Freq_Mhz);
@@ -867,11 +866,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 
                     ///Creating table with Power Value only once
-                    if (ind == 0)
+                    if (freqIndex == 0)
                     {
                         // Only the first frequency seeds every target from the mid-voltage cal
                         // value. Later frequencies reuse LastUsedRefDac.
-                        RefDacValue = mDigMidVRefDac[Ind];
+                        RefDacValue = mDigMidVRefDac[chainIndex];
 
                         PowerHeaderCsv.Add(string.Format("Power at {0} Det uVolts", DetVValue));
                         RefDacHeaderCsv.Add(string.Format("Ref Dac at {0} Det uVolts", DetVValue));
@@ -934,7 +933,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     RefDacIndex++;
                 }
                 // Always store reference dac first and then power value.
-                if (ind == 0)
+                if (freqIndex == 0)
                 {
                     mPowerCsvTable.Add(PowerHeaderCsv);
                     RawDataCsv.Add(RefDacHeaderCsv);
@@ -943,7 +942,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 RawDataCsv.Add(RefDacCsvString);
 
                 MeasuredPowerCsv = new List<string>();
-                ind++;
+                freqIndex++;
             }
 
             String filename = Path.Combine(ConfigurationService.WorkingDirectory, RunName + mEvalDac.ToString() + "RawDataMHz.csv");
@@ -953,13 +952,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             {
                 // Rows pair by index with MeasuredPowerCsvFreq. Each cell alternates power and ref
                 // dac for the same target.
-                String str = MeasuredPowerCsvFreq[i];
+                String line = MeasuredPowerCsvFreq[i];
                 for (int j = 0; j < mPowerCsvTable[i].Count; j++)
                 {
-                    str = str + "," + mPowerCsvTable[i][j];
-                    str = str + "," + RawDataCsv[i][j];
+                    line = line + "," + mPowerCsvTable[i][j];
+                    line = line + "," + RawDataCsv[i][j];
                 }
-                swr.WriteLine(str);
+                swr.WriteLine(line);
             }
 
             swr.Close();
@@ -968,7 +967,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
         private void storeDetVTable()
         {
-            String RawN = "DetV";
+            String line = "DetV";
 
             //Overwrite the start off the content
             FileStream fs = new FileStream(Path.Combine(ConfigurationService.WorkingDirectory, RunName + "RawDataMHz.csv"), FileMode.Create);
@@ -979,13 +978,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // frequency fixes the count. All four lists grow in step.
             for (int refindex = 0; refindex < mPowerCsvTable[0].Count; refindex++)
             {
-                RawN = "";
+                line = "";
                 for (int i = 0; i < mPowerCsvTable.Count; i++)
                 {
-                    RawN = RawN + "," + mPowerCsvTable[i][refindex];
+                    line = line + "," + mPowerCsvTable[i][refindex];
                 }
 
-                swr.WriteLine(RawN);
+                swr.WriteLine(line);
             }
 
             swr.Flush();
@@ -993,7 +992,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         }
         private void storeTable(double freq_mhz)
         {
-            String RawN = "";
+            String line = "";
 
             //Overwrite the start off the content
             FileStream fsSlopes = new FileStream(Path.Combine(ConfigurationService.WorkingDirectory, RunName + "Slope" + EvalDac.ToString() + freq_mhz.ToString() + "MHz.csv"), FileMode.Create);
@@ -1007,15 +1006,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             for (int refindex = 0; refindex < mSlopeCsvTable[0].Count; refindex++)
             {
                 if (refindex == 0)
-                    RawN = "RefDac";
+                    line = "RefDac";
                 else
-                    RawN = Convert.ToString(RefDacStart + refindex * RefDacStep);
+                    line = Convert.ToString(RefDacStart + refindex * RefDacStep);
                 for (int i = 0; i < mSlopeCsvTable.Count; i++)
                 {
-                    RawN = RawN + "," + mSlopeCsvTable[i][refindex];
+                    line = line + "," + mSlopeCsvTable[i][refindex];
                 }
 
-                sWriterSlopes.WriteLine(RawN);
+                sWriterSlopes.WriteLine(line);
             }
 
             sWriterSlopes.Close();
@@ -1023,15 +1022,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             for (int refindex = 0; refindex < mPowerCsvTable[0].Count; refindex++)
             {
                 if (refindex == 0)
-                    RawN = "RefDac";
+                    line = "RefDac";
                 else
-                    RawN = Convert.ToString(RefDacStart + (refindex - 1) * RefDacStep);
+                    line = Convert.ToString(RefDacStart + (refindex - 1) * RefDacStep);
                 for (int i = 0; i < mPowerCsvTable.Count; i++)
                 {
-                    RawN = RawN + "," + mPowerCsvTable[i][refindex];
+                    line = line + "," + mPowerCsvTable[i][refindex];
                 }
 
-                sWriterPower.WriteLine(RawN);
+                sWriterPower.WriteLine(line);
             }
 
             sWriterPower.Close();
