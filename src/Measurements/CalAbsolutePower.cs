@@ -136,8 +136,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             bool passStatus = true;
             bool isDigital = false;
             string msg = "";
-            double tempVal = 0;
-            int calIndex = 0;
+            double freq_MHz = 0;
 
             #region Initialization
             this.mDut.Amplitude_dBm = 10.00;
@@ -175,9 +174,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // Chain index entries are scaled by 1000 here to compare against mMaxFreq_MHz, so
                 // the array holds the frequency in units one thousandth of a MHz; the same scaling
                 // recurs in every fill loop.
-                tempVal = mRfChainIndexArray[i] / 1000;  //turn to MHz
+                freq_MHz = mRfChainIndexArray[i] / 1000;  //turn to MHz
 
-                if (tempVal > this.mMaxFreq_MHz)
+                if (freq_MHz > this.mMaxFreq_MHz)
                 { continue; }
 
                 // Only entries that differ from their predecessor add a step, matching the fill
@@ -199,8 +198,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Total progress steps equal distinct frequencies times measurement passes: 3 for RF,
             // 2 for MW, plus 1 when the digital pass runs. For example, 40 distinct frequencies on
             // a digital RF unit give 40 * 4 = 160 steps.
-            calIndex = freqArrayCount * this.mNumAttenStepsToCal;
-            base.SetProgressBarTotalSteps(calIndex);
+            base.SetProgressBarTotalSteps(freqArrayCount * this.mNumAttenStepsToCal);
             #endregion
 
             // The ALC selection table is overwritten with default rows before any measurement.
@@ -297,9 +295,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     // -0.350.
                     mDigitalDeltaArray[i] = mMeasuredMIDVPowerDigital[i] - mMeasuredMIDVPowerAnalog[i];                    
                     UpdateFrequencyIndexedResult("RF: ALC DIGITAL MIDV DELTA", mRfChainIndexArray[i], mDigitalDeltaArray[i], "DBM");
-                    tempVal = mRfChainIndexArray[i] / 1000.00;  //MHz
+                    freq_MHz = mRfChainIndexArray[i] / 1000.00;  //MHz
                     msg = i.ToString() + "\t" +
-                           tempVal.ToString("F2") + " MHz\t" +
+                           freq_MHz.ToString("F2") + " MHz\t" +
                            mMeasuredMIDVPowerAnalog[i].ToString("F3") + " dBm\t\t" +
                            mMeasuredMIDVPowerDigital[i].ToString("F3") + " dBm\t\t" +
                            mDigitalDeltaArray[i].ToString("F3") + "dB";
@@ -320,15 +318,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 this.mDut.WriteCalArray("MW: ALC SELECTION", mALCSelection);
             else
                 this.mDut.WriteCalArray("RF: ALC SELECTION", mALCSelection);
-            string tempString =
-                  "Writing the calibration array to RAM: RF: ALC SELECTION";
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, tempString);
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal,
+                  "Writing the calibration array to RAM: RF: ALC SELECTION");
         }            
 
         #region Get Calibration Arrays
         protected void GetCalArrays()
         {
-            string tempString = "";
             if (Agilent.Apa.MfgTools.MxgUtils.MxgUtilities.isRf(mDut))
             {
                 #region Read Calibration Arrays
@@ -377,9 +373,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 #region Write Cal Arrays
                 // Set default bypass attenuator state to false
                 this.mDut.WriteCalArray("RF: ATTEN BYPASS", mAttenBypass);
-                tempString =
-                    "Writing the calibration array to RAM: RF: ATTEN BYPASS";
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, tempString);
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal,
+                    "Writing the calibration array to RAM: RF: ATTEN BYPASS");
                 #endregion
             }
             else  // isMW
@@ -416,18 +411,18 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         {
             // Every row of the selection table becomes the same reference-DAC midpoint list, one
             // row per row of the saved table.
-            List<List<double>> mCalArray = new List<List<double>>();
+            List<List<double>> defaultSelection = new List<List<double>>();
 
             for (int i = 0; i < mALCSelection.Count; i++)
             {
-                mCalArray.Add(this.mAlcRefDacMIDVAnalogArray);                
+                defaultSelection.Add(this.mAlcRefDacMIDVAnalogArray);                
             }
 
 
             if (this.mDut.IsuWave)
-                this.mDut.WriteCalArray("MW: ALC SELECTION", mCalArray);
+                this.mDut.WriteCalArray("MW: ALC SELECTION", defaultSelection);
             else
-                this.mDut.WriteCalArray("RF: ALC SELECTION", mCalArray);
+                this.mDut.WriteCalArray("RF: ALC SELECTION", defaultSelection);
             // The cal tables are refreshed so the instrument uses the default selection for the
             // measurements that follow.
             this.mDut.RefreshCals();
@@ -469,7 +464,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double dacMidVAnalogVal = 0;
             double nepMeas = 0;
 
-            int refDacIndex = 0;
+            int refDacValue = 0;
             string updateStep = "Bypass";
             string msg = "";
             bool passState = true;
@@ -511,7 +506,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 }
                 // Points below 3 MHz or above the instrument maximum are skipped and keep the
                 // values read from the instrument.
-                if (tempFreq_MHz <= this.mMaxFreq_MHz && tempFreq_MHz >= 3.0)
+                if (tempFreq_MHz <= this.mMaxFreq_MHz && tempFreq_MHz >= MINRFCALFREQMHZ)
                 {
                     try
                     {
@@ -525,8 +520,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         dacMidVAnalogVal = this.mAlcRefDacMIDVAnalogArray[i];
                         // The reference DAC is written as a raw latch first and then applied
                         // through the DacSetting object, which is clamped to the range 0 to 65535.
-                        refDacIndex = Convert.ToInt32(dacMidVAnalogVal);
-                        this.mDut.WriteLatch("RF: ALC_REF_DAC", refDacIndex);
+                        refDacValue = Convert.ToInt32(dacMidVAnalogVal);
+                        this.mDut.WriteLatch("RF: ALC_REF_DAC", refDacValue);
                         MxgUtilities.SetTCDac(this.mDut, i, attenValue);
                         MxgUtilities.attenControl(this.mDut, attenValue);
                         this.mAlcRefDacSettingObj.ApplySetting(this.mAlcRefDacMIDVAnalogArray[i]);
@@ -688,7 +683,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     this.mMeasuredMIDVPowerDigital[i] = this.mMeasuredMIDVPowerDigital[i - 1];
                     continue;
                 }
-                if (tempFreq_MHz <= this.mMaxFreq_MHz && tempFreq_MHz >= 3.0)
+                if (tempFreq_MHz <= this.mMaxFreq_MHz && tempFreq_MHz >= MINRFCALFREQMHZ)
                 {
                     try
                     {
@@ -786,17 +781,17 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         /// <returns></returns>
         private double RefDacSanity(int i)
         {
-            double tempDegVal;
+            double estimatedPower;
             // The estimate is previous power plus the DAC difference divided by 800. For example,
             // a difference of 400 DAC counts adds 0.5 dB. It always uses the analog arrays, even
             // in the digital pass.
             double diffPrevDacVal = this.mAlcRefDacMIDVAnalogArray[i] - this.mAlcRefDacMIDVAnalogArray[i - 1];
             if (diffPrevDacVal == 0)
-                tempDegVal = this.mMeasuredMIDVPowerAnalog[i - 1];
+                estimatedPower = this.mMeasuredMIDVPowerAnalog[i - 1];
             else
-                tempDegVal = this.mMeasuredMIDVPowerAnalog[i - 1] + (diffPrevDacVal / 800.00);  //approx outvar as func of refdac
+                estimatedPower = this.mMeasuredMIDVPowerAnalog[i - 1] + (diffPrevDacVal / 800.00);  //approx outvar as func of refdac
 
-            return tempDegVal;
+            return estimatedPower;
         }
 
         public virtual bool FillAttenFlatCorrArray(List<double> attenuatorStep, int attenValue, string arrayName, bool enableDigitalMode, IXYCurveProperties curve, IXYGraphProperties graph)
@@ -808,7 +803,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // dB, so a negative step fails on RF.
             double powerHiValue = this.mDut.IsuWave ? 3 : 12;  //MW specifies +-3dB Flatness                                      
             double powerLoValue = this.mDut.IsuWave ? -3 : 0; ;  //MW specifies +-3dB Flatness
-            double tempVal = 0;
+            double measPower = 0;
             double calcTempVal = 0;
             string tempString = "";
 
@@ -846,7 +841,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     attenuatorStep[i] = attenuatorStep[i - 1];
                     continue;
                 }
-                if (freqVal <= this.mMaxFreq_MHz && freqVal >= 3.0)
+                if (freqVal <= this.mMaxFreq_MHz && freqVal >= MINRFCALFREQMHZ)
                 {
                     #region Configure Instruments for Measurement
                     this.mDut.Frequency_MHz = freqVal;
@@ -873,17 +868,17 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         MiscUtils.sleep(100);
 
                     #region Execute meas
-                    tempVal = this.mPMMeasObj.MakeMeas(freqVal);
+                    measPower = this.mPMMeasObj.MakeMeas(freqVal);
                     // The correction is reference power minus (measured power + attenuation). For
                     // example, a 2.000 dBm reference and a -3.100 dBm reading at 5 dB give 2.000 -
                     // 1.900 = 0.100 dB.
-                    calcTempVal = tempVal + attenValue;
+                    calcTempVal = measPower + attenValue;
 
                     // read power meter
                     attenuatorStep[i] = MiscUtils.pround(this.mMeasuredMIDVPowerAnalog[i] - calcTempVal, -3);
 
                     // Points at exactly 3 MHz are measured but exempt from the limit check.
-                    if (freqVal > 3.00 && (attenuatorStep[i] < powerLoValue || attenuatorStep[i] > powerHiValue))
+                    if (freqVal > MINRFCALFREQMHZ && (attenuatorStep[i] < powerLoValue || attenuatorStep[i] > powerHiValue))
                     {
                         this.Status = PrimaryOutcome.Failed;
                         this.mPassStatus = false;
@@ -898,7 +893,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         tempString = i.ToString() + "\t" +
                                      calcTempVal.ToString("F3") + " MHz\t" +
                                      attenValue.ToString()+" dB\t\t"+
-                                     tempVal.ToString("F3") + " dBm\t" +
+                                     measPower.ToString("F3") + " dBm\t" +
                                      this.mMeasuredMIDVPowerAnalog[i].ToString("F3") + " dBm\t" +
                                      attenuatorStep[i].ToString("F3") + "dB\t\t" +
                                      this.mAlcRefDacMIDVAnalogArray[i].ToString();

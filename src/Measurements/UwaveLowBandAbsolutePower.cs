@@ -105,7 +105,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             rowString = "\nIdx\tFreq(MHz)\tRef Dac\tPower At Nom Vernier";
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, rowString);
-            double refPathDacUnrounded;
+            double refPathDacRounded;
             int rollOverCountAtThisBand;
 
             //Add Graph
@@ -126,7 +126,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 {
                     mMeasuredMIDVPowerAnalog[i] = mMeasuredMIDVPowerAnalog[i - 1];
                 }
-                else if (localFrequencyMHz <= MAXLOWBANDCALFREQMHZ && localFrequencyMHz >= 3.0)
+                else if (localFrequencyMHz <= MAXLOWBANDCALFREQMHZ && localFrequencyMHz >= MINRFCALFREQMHZ)
                 {
                     try
                     {
@@ -144,8 +144,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                         refPathDac = mAlcRefDacMIDVAnalogArray[i];
                         // The value is rounded to a whole count before it is written to the latch.
-                        refPathDacUnrounded = Convert.ToInt32(refPathDac);
-                        this.mDut.WriteLatch("RF: ALC_REF_DAC", refPathDacUnrounded);
+                        refPathDacRounded = Convert.ToInt32(refPathDac);
+                        this.mDut.WriteLatch("RF: ALC_REF_DAC", refPathDacRounded);
 
                         MxgUtilities.attenControl(this.mDut, attenValue);
 
@@ -295,7 +295,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 {
                     attenuatorStep[i] = attenuatorStep[i - 1];
                 }
-                else if (localFrequencyMHz <= MAXLOWBANDCALFREQMHZ && localFrequencyMHz >= 3.0)
+                else if (localFrequencyMHz <= MAXLOWBANDCALFREQMHZ && localFrequencyMHz >= MINRFCALFREQMHZ)
                 {
 
                     this.mDut.Frequency_MHz = localFrequencyMHz;
@@ -332,7 +332,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     //check for out of limit
                     // Note this is not typically implemented for points below 3 MHz because of the uWave Roll over feature (only used for US12 and MN76 so no problem)
                     // The lower limit specification will be taken care of by the Gain flatness spec calculation (EvalFlatness)
-                    if (((attenuatorStep[i] < lowerLimitAttenDb) || (attenuatorStep[i] > upperLimitAttenDb)) && (localFrequencyMHz > 3.0))
+                    if (((attenuatorStep[i] < lowerLimitAttenDb) || (attenuatorStep[i] > upperLimitAttenDb)) && (localFrequencyMHz > MINRFCALFREQMHZ))
                     {
                         this.Status = PrimaryOutcome.Fail;
                         this.mPassStatus = false;
