@@ -143,12 +143,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         public override PrimaryOutcome UserRun(object[] vars)
         {
             // #Local Variables
-            double outputPowerHz = 0.0;
+            double maxFrequencyHz = 0.0;
             int freqIndexCount = 0;
             int arraySize = 0;
             int numAttenSteps;
             int[] attenuationValue;
-            bool foundLastFreqIndex = true;
+            bool calPassed = true;
             List<double> lastXcalDataPMCorr = new List<double>();
 
             // Setting the default status to inconclusive for the near future
@@ -156,7 +156,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // BANDCROSS element 2 scaled by 1000 sets the upper frequency limit passed to the
             // derive step. For example, 12000 becomes 1.2e7.
-            outputPowerHz = GetCalArrayForRead("RF: RF BANDCROSS")[2] * 1000;
+            maxFrequencyHz = GetCalArrayForRead("RF: RF BANDCROSS")[2] * 1000;
 
             // The selection table size determines how many AC index rows are filled: size / number
             // of frequency points.
@@ -200,8 +200,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // setupSaForAdjustment as shown always returns true, so this branch is reached only if
             // that method changes.
-            foundLastFreqIndex = setupSaForAdjustment(SpecAnalyzer_MeasObj);
-            if (!foundLastFreqIndex)
+            calPassed = setupSaForAdjustment(SpecAnalyzer_MeasObj);
+            if (!calPassed)
             {
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ErrorsOnly, "Connection to Spectrum Analyzer failed");
                 Status = PrimaryOutcome.Inconclusive;
@@ -243,7 +243,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 CreateGraphs(mFreqIndexArray, attenuationValue, graphs, curves);
                 // Writes the critical corrections into the unit cal arrays. The derive step below
                 // reads them back from the unit, so this call must run first.
-                foundLastFreqIndex = calCriticalAttenuations(attenuationValue, numAttenSteps, mFreqIndexArray, mLowXcalData, mFreqIndexArray.Count, outputPowerHz, SpecAnalyzer_MeasObj, graphs, curves);
+                calPassed = calCriticalAttenuations(attenuationValue, numAttenSteps, mFreqIndexArray, mLowXcalData, mFreqIndexArray.Count, maxFrequencyHz, SpecAnalyzer_MeasObj, graphs, curves);
 
                 if (!AbortRequested)
                 {
@@ -260,15 +260,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     // The derive step runs even after a limit failure, so the table is still
                     // filled. The &= keeps an earlier failure.
                     if (MxgUtilities.isRf(mDut))
-                        foundLastFreqIndex &=
+                        calPassed &=
                                              calculateAndStoreAttenCalValues(mFreqIndexArray, lastXcalDataPMCorr,
                                                                              attenuationValue,
-                                                                             freqIndexCount, outputPowerHz);
+                                                                             freqIndexCount, maxFrequencyHz);
                     else
-                        foundLastFreqIndex &=
+                        calPassed &=
                                              calculateAndStoreMWAttenCalValues(mFreqIndexArray, lastXcalDataPMCorr,
                                                                              attenuationValue,
-                                                                             freqIndexCount, outputPowerHz);
+                                                                             freqIndexCount, maxFrequencyHz);
                 }
             }
 
@@ -279,7 +279,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Always, "A user abort occurred during the calibration.");
                 Status = PrimaryOutcome.Aborted;
             }
-            else if (foundLastFreqIndex)
+            else if (calPassed)
             {
                 Status = PrimaryOutcome.Pass;
 
@@ -429,7 +429,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             int arrayIndex = 0;
             // Steps below 55 dB are measured directly. At 55 dB the low crosscal is taken, and
             // steps above 55 dB are measured at reduced drive with that offset added back.
-            const int lowXCalStepSize = 55;
+            const int lowXCalStep = 55;
 
             int attenSetpoint = 0;
             int skipAttenArrayValues = 0;
@@ -439,7 +439,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             List<double> voltageArray;
 
-            bool foundLastFreqIndex = true;
+            bool calPassed = true;
 
             double PreampMinFreq = mSA.PreampMinFreq_MHz;
             double PreampMaxFreq = mSA.PreampMaxFreq_Mhz;
@@ -495,17 +495,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 //Convert the analog current code available from the 16384 DAC to a power in dBm in order to estimate
                 //the applied ACIndex50Ohm output power during the analog scaling
-                double powerdBm = 10 * System.Math.Log10((currRatio * currRatio / 2 / 50) * 1000);
-
-                saSetPower = powerdBm;
+                saSetPower = 10 * System.Math.Log10((currRatio * currRatio / 2 / 50) * 1000);
 
                 // Reference power for this frequency. Every step's expected level is this value
                 // minus the step, and the low crosscal offset is also subtracted above 55 dB.
-                double tmpSetMeasPower64Bit = saSetPower;
+                double refSetPower = saSetPower;
 
                 // The analyzer input attenuation follows the expected power. For example, 10 dBm
                 // gives floor(14) + 10 = 24 dB.
-                mSA.Attenuation_dB = (int)(System.Math.Floor(tmpSetMeasPower64Bit + 4) + 10);
+                mSA.Attenuation_dB = (int)(System.Math.Floor(refSetPower + 4) + 10);
 
                 mDut.Frequency_MHz = freq / 1e6;
                 mSA.Frequency_MHz = freq / 1e6;
@@ -575,13 +573,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     // For steps below 55 dB the correction is the loss beyond nominal. For
                     // example, reference 10 dBm, step 20 dB and reading -10.3 dBm give 10 - 20 +
                     // 10.3 = 0.3 dB.
-                    if (attenSetpoint < lowXCalStepSize)
+                    if (attenSetpoint < lowXCalStep)
                     {
                         // The analyzer settings are restored on every step because the 55 dB
                         // branch changes them and they carry over to later steps.
-                        mSA.Attenuation_dB = (int)(System.Math.Floor(tmpSetMeasPower64Bit + 4) + 10);
+                        mSA.Attenuation_dB = (int)(System.Math.Floor(refSetPower + 4) + 10);
 
-                        saSetPower = tmpSetMeasPower64Bit - attenSetpoint;
+                        saSetPower = refSetPower - attenSetpoint;
 
                         mSA.ReferenceLevel_dBm = saSetPower + 2;
 
@@ -600,7 +598,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         // At 55 dB the drive is lowered and the analyzer is made more sensitive.
                         // The power change from this is measured at the same attenuator state
                         // (HighXcal - LowXcal) and added back to every step from 55 dB up.
-                        if (attenSetpoint == lowXCalStepSize)
+                        if (attenSetpoint == lowXCalStep)
                         {
                             mSA.ResolutionBandwidth_MHz = 300e-6;
                             mSA.PreampOnState = false;
@@ -627,8 +625,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             // 10 MHz the scale is left as is, so the measured offset is about 0.
                             if (freqMHz >= 10)
                             {
-                                double temp = mDut.ReadLatch("RF: OAB_SCALE");
-                                mDut.WriteLatch("RF: OAB_SCALE", Math.Round(temp/ Math.Sqrt(10d)));
+                                mDut.WriteLatch("RF: OAB_SCALE", Math.Round(mDut.ReadLatch("RF: OAB_SCALE")/ Math.Sqrt(10d)));
                             }
 
                             // Set the SA back to 0 to get a better low measurement (because 55dB isn't enough for the low measurement)
@@ -654,7 +651,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                         // Expected level is the reference minus the step minus the crosscal
                         // offset. For example, 10 - 70 - 10 = -70 dBm.
-                        saSetPower = tmpSetMeasPower64Bit - attenSetpoint - lowXcalData[arrayIndex];
+                        saSetPower = refSetPower - attenSetpoint - lowXcalData[arrayIndex];
                         mSA.ReferenceLevel_dBm = saSetPower + REFERENCE_AMPLITUDE;
                         mSA.ResolutionBandwidth_MHz = 10e-6;
 
@@ -698,7 +695,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     tempDiff = Math.Abs(saMeasPower - lastSaMeasPower);
                     if (tempDiff < 0.15)
                     {
-                        double remove = SpecAnalyzer_MeasObj.MakeMeas();
+                        SpecAnalyzer_MeasObj.MakeMeas();
                     }
                     lastSaMeasPower = saMeasPower;
 
@@ -711,13 +708,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                                                  "********** FAIL: The attenuator correction was over the limit.  This DUT will FAIL",
                                                  "This Atten has too much or too little loss, something is wrong with it!");
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Always, logEntry);
-                        foundLastFreqIndex = false;
+                        calPassed = false;
                     }
 
                     // At 55 dB, saMeasPower is the low crosscal reading itself. Its later
                     // re-measure must agree within 0.1 dB, otherwise this frequency is repeated
                     // once.
-                    if (attenSetpoint == lowXCalStepSize)
+                    if (attenSetpoint == lowXCalStep)
                     {
                         if (Math.Abs(LowXcal - saMeasPower) > 0.1)
                         {
@@ -748,7 +745,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 {
                     logEntry = "The Low XCal failed twice! This Test will FAIL\n";
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Always, logEntry);
-                    foundLastFreqIndex = false;
+                    calPassed = false;
 
                     arrayIndex++;
                 }
@@ -777,7 +774,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         tempDiff = Math.Abs(currentAtten - lastAtten);
                         if (tempDiff > 2)
                         {
-                            foundLastFreqIndex = false;
+                            calPassed = false;
                             logEntry = string.Format("{0}{1}{2}\n{3}", "For atten step= ", attenuationValue[attenStep],
                                 "dB,  Last Freq's correction differs by > 2 dB This test will now FAIL",
                                 "Adjacent cal freq's atten correction should not vary this much, something is wrong with this atten!");
@@ -799,7 +796,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     freq = freqIndexArray[arrayIndex];
             } while (Math.Abs(freq - freqSaved) > 1e-3 && arrayIndex < numberOfArrayElements);
 
-            return foundLastFreqIndex;
+            return calPassed;
         }
 
         /// <summary>
@@ -823,12 +820,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         /// <returns></returns>
         private double getAtten(int arrayNum, int index)
         {
-            double returnValue = 0;
-
-            returnValue =
-                mDut.ReadCal(MxgUtilities.getOpAmpAttenArrayName(mDut, arrayNum), index);
-
-            return returnValue;
+            return mDut.ReadCal(MxgUtilities.getOpAmpAttenArrayName(mDut, arrayNum), index);
         }
 
         /// <summary>
@@ -839,101 +831,101 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         private int getAttenLatch(int attenStep)
         {
             int returnValue;
-            int numInvalidAtten;
+            int mwLatch;
             switch (attenStep)
             {
                 case -1:
-                    returnValue = 254; numInvalidAtten = 0;
+                    returnValue = 254; mwLatch = 0;
                     break;
                 case 0:
-                    returnValue = 255; numInvalidAtten = 0;
+                    returnValue = 255; mwLatch = 0;
                     break;
                 case 1:
-                    returnValue = 253; numInvalidAtten = 1;
+                    returnValue = 253; mwLatch = 1;
                     break;
                 case 2:
-                    returnValue = 125; numInvalidAtten = 2;
+                    returnValue = 125; mwLatch = 2;
                     break;
                 case 3:
-                    returnValue = 249; numInvalidAtten = 3;
+                    returnValue = 249; mwLatch = 3;
                     break;
                 case 4:
-                    returnValue = 121; numInvalidAtten = 8;
+                    returnValue = 121; mwLatch = 8;
                     break;
                 case 5:
-                    returnValue = 185; numInvalidAtten = 9;
+                    returnValue = 185; mwLatch = 9;
                     break;
                 case 6:
-                    returnValue = 57; numInvalidAtten = 10;
+                    returnValue = 57; mwLatch = 10;
                     break;
                 case 7:
-                    returnValue = 233; numInvalidAtten = 11;
+                    returnValue = 233; mwLatch = 11;
                     break;
                 case 8:
-                    returnValue = 105; numInvalidAtten = 16;
+                    returnValue = 105; mwLatch = 16;
                     break;
                 case 9:
-                    returnValue = 169; numInvalidAtten = 17;
+                    returnValue = 169; mwLatch = 17;
                     break;
                 case 10:
-                    returnValue = 41; numInvalidAtten = 18;
+                    returnValue = 41; mwLatch = 18;
                     break;
                 case 11:
-                    returnValue = 217; numInvalidAtten = 19;
+                    returnValue = 217; mwLatch = 19;
                     break;
                 case 12:
-                    returnValue = 89; numInvalidAtten = 24;
+                    returnValue = 89; mwLatch = 24;
                     break;
                 case 13:
-                    returnValue = 153; numInvalidAtten = 25;
+                    returnValue = 153; mwLatch = 25;
                     break;
                 case 14:
-                    returnValue = 25; numInvalidAtten = 26;
+                    returnValue = 25; mwLatch = 26;
                     break;
                 case 15:
-                    returnValue = 201; numInvalidAtten = 27;
+                    returnValue = 201; mwLatch = 27;
                     break;
                 case 16:
-                    returnValue = 73; numInvalidAtten = 20;
+                    returnValue = 73; mwLatch = 20;
                     break;
                 case 17:
-                    returnValue = 137; numInvalidAtten = 21;
+                    returnValue = 137; mwLatch = 21;
                     break;
                 case 18:
-                    returnValue = 9; numInvalidAtten = 22;
+                    returnValue = 9; mwLatch = 22;
                     break;
                 case 19:
-                    returnValue = 209; numInvalidAtten = 23;
+                    returnValue = 209; mwLatch = 23;
                     break;
                 case 20:
-                    returnValue = 81; numInvalidAtten = 28;
+                    returnValue = 81; mwLatch = 28;
                     break;
                 case 21:
-                    returnValue = 145; numInvalidAtten = 29;
+                    returnValue = 145; mwLatch = 29;
                     break;
                 case 22:
-                    returnValue = 17; numInvalidAtten = 30;
+                    returnValue = 17; mwLatch = 30;
                     break;
                 case 23:
-                    returnValue = 193; numInvalidAtten = 31;
+                    returnValue = 193; mwLatch = 31;
                     break;
                 case 24:
-                    returnValue = 65; numInvalidAtten = 31;
+                    returnValue = 65; mwLatch = 31;
                     break;
                 case 25:
-                    returnValue = 129; numInvalidAtten = 31;
+                    returnValue = 129; mwLatch = 31;
                     break;
                 case 26:
-                    returnValue = 1; numInvalidAtten = 31;
+                    returnValue = 1; mwLatch = 31;
                     break;
                 default:
-                    returnValue = 255; numInvalidAtten = 0;
+                    returnValue = 255; mwLatch = 0;
                     break;
             }
 
             // RF units use the first code column; MW units use the second. Any step outside -1..26
             // falls to the default.
-            return (MxgUtilities.isRf(mDut)) ? returnValue : numInvalidAtten;
+            return (MxgUtilities.isRf(mDut)) ? returnValue : mwLatch;
         }
 
 
@@ -975,7 +967,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             const double MAX_ERR = 17.0;
             const double MIN_ERR = -2.0;
-            bool foundLastFreqIndex = true;
+            bool calPassed = true;
 
             List<double> opampAcIndexDb;
             List<double> voltageArray;
@@ -1012,42 +1004,42 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 // Check value to see if if passes test.
                 if (((atten95Corr + delta60) > MAX_ERR) || ((atten95Corr + delta60) < MIN_ERR))
-                    foundLastFreqIndex = false; // Set for false if test doesn't pass
+                    calPassed = false; // Set for false if test doesn't pass
 
                 writeAtten(21, (atten95Corr + delta65), freqNum);
                 UpdateFrequencyIndexedResult(MxgUtilities.getOpAmpAttenArrayName(mDut, 21), freqIndexArray[freqNum] / 1e6, (atten95Corr + delta65), "dB", MAX_ERR, MIN_ERR);
                 if (((atten95Corr + delta65) > MAX_ERR) || ((atten95Corr + delta65) < MIN_ERR))
-                    foundLastFreqIndex = false;
+                    calPassed = false;
 
                 writeAtten(22, (atten95Corr + delta70), freqNum);
                 UpdateFrequencyIndexedResult(MxgUtilities.getOpAmpAttenArrayName(mDut, 22), freqIndexArray[freqNum] / 1e6, (atten95Corr + delta70), "dB", MAX_ERR, MIN_ERR);
                 if (((atten95Corr + delta70) > MAX_ERR) || ((atten95Corr + delta70) < MIN_ERR))
-                    foundLastFreqIndex = false;
+                    calPassed = false;
 
                 writeAtten(23, (atten95Corr + delta75), freqNum);
                 UpdateFrequencyIndexedResult(MxgUtilities.getOpAmpAttenArrayName(mDut, 23), freqIndexArray[freqNum] / 1e6, (atten95Corr + delta75), "dB", MAX_ERR, MIN_ERR);
                 if (((atten95Corr + delta75) > MAX_ERR) || ((atten95Corr + delta75) < MIN_ERR))
-                    foundLastFreqIndex = false;
+                    calPassed = false;
 
                 writeAtten(24, (atten95Corr + delta80), freqNum);
                 UpdateFrequencyIndexedResult(MxgUtilities.getOpAmpAttenArrayName(mDut, 24), freqIndexArray[freqNum] / 1e6, (atten95Corr + delta80), "dB", MAX_ERR, MIN_ERR);
                 if (((atten95Corr + delta80) > MAX_ERR) || ((atten95Corr + delta80) < MIN_ERR))
-                    foundLastFreqIndex = false;
+                    calPassed = false;
 
                 writeAtten(25, (atten95Corr + delta85), freqNum);
                 UpdateFrequencyIndexedResult(MxgUtilities.getOpAmpAttenArrayName(mDut, 25), freqIndexArray[freqNum] / 1e6, (atten95Corr + delta85), "dB", MAX_ERR, MIN_ERR);
                 if (((atten95Corr + delta85) > MAX_ERR) || ((atten95Corr + delta85) < MIN_ERR))
-                    foundLastFreqIndex = false;
+                    calPassed = false;
 
                 writeAtten(26, (atten95Corr + delta90), freqNum);
                 UpdateFrequencyIndexedResult(MxgUtilities.getOpAmpAttenArrayName(mDut, 26), freqIndexArray[freqNum] / 1e6, (atten95Corr + delta90), "dB", MAX_ERR, MIN_ERR);
                 if (((atten95Corr + delta90) > MAX_ERR) || ((atten95Corr + delta90) < MIN_ERR))
-                    foundLastFreqIndex = false;
+                    calPassed = false;
 
                 freqNum++; //increment index to next freq
 
                 if (AbortRequested)
-                    return foundLastFreqIndex;
+                    return calPassed;
 
                 lastFreq = freq;
                 if (freqNum < numberOfArrayElements)
@@ -1077,7 +1069,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             {
                 logEntry = "Error Unable to get the \"RF: OPAMP CHAIN INDEX\" array from the unit";
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ErrorsOnly, logEntry);
-                return foundLastFreqIndex;
+                return calPassed;
             }
 
             // Inclusive stop. For example, start -20 with 9 rows gives -20 to -12.
@@ -1192,7 +1184,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         }
                     }
                     if (AbortRequested)
-                        return foundLastFreqIndex;
+                        return calPassed;
 
                     // The step is converted to the unit's latch code before being stored.
                     attenLatch = getAttenLatch(bestAtten);
@@ -1205,7 +1197,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 IncrementProgress();
             }
 
-            return foundLastFreqIndex;
+            return calPassed;
         }
 
         private bool calculateAndStoreMWAttenCalValues(List<double> freqIndexArray, List<double> xcalDataPMCorr,
@@ -1224,15 +1216,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             double freq = 0.0;
             double lastFreq = 0.0;
-            double a55AttenToA5Ratio = 0.0;
-            double b55AttenToA5Ratio = 0.0;
-            double h55AttenToA5Ratio = 0.0;
+            double dMinusC = 0.0;
+            double dMinusB = 0.0;
+            double hMinusE = 0.0;
 
             string logEntry = "";
 
             const double MAX_ERR = 17.0;
             const double MIN_ERR = -2.0;
-            bool foundLastFreqIndex = true;
+            bool calPassed = true;
 
             List<double> opampAcIndexDb;
 
@@ -1247,51 +1239,51 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 eAtten = getAtten(9, freqNum);
                 hAtten = getAtten(17, freqNum);
 
-                // Names aside, these are measured differences: d - c, d - b, and h - e.
-                a55AttenToA5Ratio = dAtten - cAtten;
-                b55AttenToA5Ratio = dAtten - bAtten;
-                h55AttenToA5Ratio = hAtten - eAtten;
+                // These are measured differences: d - c, d - b, and h - e.
+                dMinusC = dAtten - cAtten;
+                dMinusB = dAtten - bAtten;
+                hMinusE = hAtten - eAtten;
 
                 // Even arrays 11 to 23 are built from odd measured arrays plus the differences
                 // above, for example 11 = array 9 + (array 7 - array 5).
-                writeAtten(11, (eAtten + a55AttenToA5Ratio), freqNum);
-                UpdateFrequencyIndexedResult(MxgUtilities.getOpAmpAttenArrayName(mDut, 11), freqIndexArray[freqNum] / 1e6, (eAtten + a55AttenToA5Ratio), "dB", MAX_ERR, MIN_ERR);
-                if ((eAtten + a55AttenToA5Ratio) > MAX_ERR || (eAtten + a55AttenToA5Ratio) < MIN_ERR)
-                    foundLastFreqIndex = false;
+                writeAtten(11, (eAtten + dMinusC), freqNum);
+                UpdateFrequencyIndexedResult(MxgUtilities.getOpAmpAttenArrayName(mDut, 11), freqIndexArray[freqNum] / 1e6, (eAtten + dMinusC), "dB", MAX_ERR, MIN_ERR);
+                if ((eAtten + dMinusC) > MAX_ERR || (eAtten + dMinusC) < MIN_ERR)
+                    calPassed = false;
 
-                writeAtten(13, (eAtten + b55AttenToA5Ratio), freqNum);
-                UpdateFrequencyIndexedResult(MxgUtilities.getOpAmpAttenArrayName(mDut, 13), freqIndexArray[freqNum] / 1e6, (eAtten + b55AttenToA5Ratio), "dB", MAX_ERR, MIN_ERR);
-                if ((eAtten + b55AttenToA5Ratio) > MAX_ERR || (eAtten + b55AttenToA5Ratio) < MIN_ERR)
-                    foundLastFreqIndex = false;
+                writeAtten(13, (eAtten + dMinusB), freqNum);
+                UpdateFrequencyIndexedResult(MxgUtilities.getOpAmpAttenArrayName(mDut, 13), freqIndexArray[freqNum] / 1e6, (eAtten + dMinusB), "dB", MAX_ERR, MIN_ERR);
+                if ((eAtten + dMinusB) > MAX_ERR || (eAtten + dMinusB) < MIN_ERR)
+                    calPassed = false;
 
-                writeAtten(15, (eAtten + b55AttenToA5Ratio + a55AttenToA5Ratio), freqNum);       //15: OAB_ATTEN_15 cal index 15
-                UpdateFrequencyIndexedResult(MxgUtilities.getOpAmpAttenArrayName(mDut, 15), freqIndexArray[freqNum] / 1e6, (eAtten + b55AttenToA5Ratio + a55AttenToA5Ratio), "dB", MAX_ERR, MIN_ERR);
+                writeAtten(15, (eAtten + dMinusB + dMinusC), freqNum);       //15: OAB_ATTEN_15 cal index 15
+                UpdateFrequencyIndexedResult(MxgUtilities.getOpAmpAttenArrayName(mDut, 15), freqIndexArray[freqNum] / 1e6, (eAtten + dMinusB + dMinusC), "dB", MAX_ERR, MIN_ERR);
                 // Check value to see if if passes test.
-                if ((eAtten + b55AttenToA5Ratio + a55AttenToA5Ratio) > MAX_ERR || (eAtten + b55AttenToA5Ratio + a55AttenToA5Ratio) < MIN_ERR)
-                    foundLastFreqIndex = false; // Set for false if test doesn't pass
+                if ((eAtten + dMinusB + dMinusC) > MAX_ERR || (eAtten + dMinusB + dMinusC) < MIN_ERR)
+                    calPassed = false; // Set for false if test doesn't pass
 
-                writeAtten(19, hAtten + a55AttenToA5Ratio, freqNum);             //19: OAB_ATTEN_19 cal 
-                UpdateFrequencyIndexedResult(MxgUtilities.getOpAmpAttenArrayName(mDut, 19), freqIndexArray[freqNum] / 1e6, hAtten + a55AttenToA5Ratio, "dB", MAX_ERR, MIN_ERR);
+                writeAtten(19, hAtten + dMinusC, freqNum);             //19: OAB_ATTEN_19 cal 
+                UpdateFrequencyIndexedResult(MxgUtilities.getOpAmpAttenArrayName(mDut, 19), freqIndexArray[freqNum] / 1e6, hAtten + dMinusC, "dB", MAX_ERR, MIN_ERR);
                 // Check value to see if if passes test.
-                if ((hAtten + a55AttenToA5Ratio) > MAX_ERR || (hAtten + a55AttenToA5Ratio) < MIN_ERR)
-                    foundLastFreqIndex = false; // Set for false if test doesn't pass
+                if ((hAtten + dMinusC) > MAX_ERR || (hAtten + dMinusC) < MIN_ERR)
+                    calPassed = false; // Set for false if test doesn't pass
 
-                writeAtten(21, (hAtten + b55AttenToA5Ratio), freqNum);
-                UpdateFrequencyIndexedResult(MxgUtilities.getOpAmpAttenArrayName(mDut, 21), freqIndexArray[freqNum] / 1e6, (hAtten + b55AttenToA5Ratio), "dB", MAX_ERR, MIN_ERR);
+                writeAtten(21, (hAtten + dMinusB), freqNum);
+                UpdateFrequencyIndexedResult(MxgUtilities.getOpAmpAttenArrayName(mDut, 21), freqIndexArray[freqNum] / 1e6, (hAtten + dMinusB), "dB", MAX_ERR, MIN_ERR);
                 // Check value to see if if passes test.
-                if ((hAtten + b55AttenToA5Ratio) > MAX_ERR || (hAtten + b55AttenToA5Ratio) < MIN_ERR)
-                    foundLastFreqIndex = false; // Set for false if test doesn't pass
+                if ((hAtten + dMinusB) > MAX_ERR || (hAtten + dMinusB) < MIN_ERR)
+                    calPassed = false; // Set for false if test doesn't pass
 
-                writeAtten(23, (hAtten + b55AttenToA5Ratio + a55AttenToA5Ratio), freqNum);
-                UpdateFrequencyIndexedResult(MxgUtilities.getOpAmpAttenArrayName(mDut, 23), freqIndexArray[freqNum] / 1e6, (hAtten + b55AttenToA5Ratio + a55AttenToA5Ratio), "dB", MAX_ERR, MIN_ERR);
+                writeAtten(23, (hAtten + dMinusB + dMinusC), freqNum);
+                UpdateFrequencyIndexedResult(MxgUtilities.getOpAmpAttenArrayName(mDut, 23), freqIndexArray[freqNum] / 1e6, (hAtten + dMinusB + dMinusC), "dB", MAX_ERR, MIN_ERR);
                 // Check value to see if if passes test.
-                if ((hAtten + b55AttenToA5Ratio + a55AttenToA5Ratio) > MAX_ERR || (hAtten + b55AttenToA5Ratio + a55AttenToA5Ratio) < MIN_ERR)
-                    foundLastFreqIndex = false; // Set for false if test doesn't pass
+                if ((hAtten + dMinusB + dMinusC) > MAX_ERR || (hAtten + dMinusB + dMinusC) < MIN_ERR)
+                    calPassed = false; // Set for false if test doesn't pass
 
                 freqNum++;
 
                 if (AbortRequested)
-                    return foundLastFreqIndex;
+                    return calPassed;
 
                 lastFreq = freq;
                 if (freqNum < numberOfArrayElements)
@@ -1317,7 +1309,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             {
                 logEntry = "Error Unable to get the \"RF: OPAMP CHAIN INDEX\" array from the unit";
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ErrorsOnly, logEntry);
-                return foundLastFreqIndex;
+                return calPassed;
             }
 
             opampAcIndexStop = opampAcIndexStart + opampAcIndexStop - 1;
@@ -1350,7 +1342,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     attenLatch = getAttenLatch(attenStep);
 
                     if (AbortRequested)
-                        return foundLastFreqIndex;
+                        return calPassed;
 
                     mDut.WriteCal("RF: OPAMP ATTEN SELECTION", rowNum * opampFreqIndexCount + freqIdx, attenLatch);
                 }
@@ -1359,7 +1351,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 IncrementProgress();
             }
 
-            return foundLastFreqIndex;
+            return calPassed;
         }
 
         private void CreateGraphs(List<double> opampChainIndexHz, int[] attenValues, IXYGraphProperties[] graphs, IXYCurveProperties[] curves)
