@@ -180,7 +180,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			//continual readjustment using the mod sensitivity results
 
             string setting = "RF: AM_CAL_OFFSET";
-            string calArrayName = "RF: OPAMP_BAND";
+            string abusName = "RF: OPAMP_BAND";
             double currentValue = 0.0;
             double errorValue = 0.0;
             double tinyStep = 0.00001;                       // Since this is a small cal, use small step size
@@ -194,9 +194,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // The offset DAC is searched from -32768 to 32768, while results outside ±250 are
             // flagged by the software limits below.
-            SignedDacSetting setting1 = new SignedDacSetting(Dut, setting, 0, -32768, 32768, 1, 16);
-            AbusMeas meas1 = new AbusMeas(Dut, calArrayName, 0, 0, 20, 256);
-            MinimizeOffsetIteration algorithm1 = new MinimizeOffsetIteration("", setting1, meas1, currentValue, errorValue, 0d, tinyStep, 0d, maxIterationsAllowed);
+            SignedDacSetting offsetDac = new SignedDacSetting(Dut, setting, 0, -32768, 32768, 1, 16);
+            AbusMeas offsetMeas = new AbusMeas(Dut, abusName, 0, 0, 20, 256);
+            MinimizeOffsetIteration offsetIteration = new MinimizeOffsetIteration("", offsetDac, offsetMeas, currentValue, errorValue, 0d, tinyStep, 0d, maxIterationsAllowed);
 
             // Start RF board
             Dut.Frequency_MHz = 1;
@@ -205,17 +205,17 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             Dut.WriteLatch("RF: AM_CAL_OFFSET", 0);
 
             // Search for lowest measurement error on AM Offset DAC
-            ret = IterationRoutines.minimizeOffset(algorithm1, out minUseResultValue, out exitStatus);
+            ret = IterationRoutines.minimizeOffset(offsetIteration, out minUseResultValue, out exitStatus);
 
             // Handle results
             if (ret)
             {
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, "Op-amp offset cal result is " + setting1.SettingValue + " (RF: AM_CAL_OFFSET)");
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, "Op-amp offset cal result is " + offsetDac.SettingValue + " (RF: AM_CAL_OFFSET)");
                 // Index 4 of the pre-ALC-gain offset array receives the new offset, matching the
                 // chain point patched in UserRun.
-                UpdateIndexedResult("RF: ALC AM MOD OFFSET PRE ALC GAIN", 4, setting1.SettingValue, "", upperSoftwareLimit, lowerSoftwareLimit);
+                UpdateIndexedResult("RF: ALC AM MOD OFFSET PRE ALC GAIN", 4, offsetDac.SettingValue, "", upperSoftwareLimit, lowerSoftwareLimit);
                 List<double> newOffset = GetCalArrayForReadWrite("RF: ALC AM MOD OFFSET PRE ALC GAIN");
-                newOffset[4] = setting1.SettingValue;
+                newOffset[4] = offsetDac.SettingValue;
                 CommitModifiedArrayToDut(ret, "RF: ALC AM MOD OFFSET PRE ALC GAIN");
                 Dut.RefreshCals();
             }
@@ -273,7 +273,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			double prevFreq = 0.0;
 			
 			// Peak voltage corresponding to the minimum power
-			double mPowerFloor = Math.Sqrt(Math.Pow(10d,minPower_dBm/10d)/1000d*50d)*Math.Sqrt(2d);
+			double powerFloor = Math.Sqrt(Math.Pow(10d,minPower_dBm/10d)/1000d*50d)*Math.Sqrt(2d);
 	
 
 			// enable RF
@@ -288,10 +288,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // copies of that final value at the end of the array are excluded from the progress
             // count. For example, with [10, 20, 30, 30, 30] MHz this gives 2 + 1 = 3 measured
             // points.
-            int numChainPointsToSkip = opampChainIndexMHz.IndexOf(opampChainIndexMHz[opampChainIndexMHz.Count - 1]) + 1;
+            int numChainPointsToMeasure = opampChainIndexMHz.IndexOf(opampChainIndexMHz[opampChainIndexMHz.Count - 1]) + 1;
 
             // set progress bar with steps per chain point
-            this.SetProgressBarStepsForPercentage(numChainPointsToSkip + 2, 90);
+            this.SetProgressBarStepsForPercentage(numChainPointsToMeasure + 2, 90);
 
 			// Create the power Meter
            powMeas = new PowerMeterMeas(mPowerSensor, "Default meas Setup", -99, zeroing, averages);
@@ -375,7 +375,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				                             opampChainIndexNewVolts[count],
 				                             "V",
 				                             double.PositiveInfinity,
-				                             mPowerFloor);
+				                             powerFloor);
 			}
 
             base.IncrementProgress();
