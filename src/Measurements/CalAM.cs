@@ -382,7 +382,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             string dispStr;
             string funcName = "CalAM.PerformOffsetAdjustment";
-            string transientStr;
+            string postIterationName;
             string preIterationName;
             string AlcGainDacBb_Addr = "RF: ALC_AM_INPUT_GAIN_DAC";
             string AmCalScale_Addr = "RF: AM_CAL_SCALE";
@@ -461,7 +461,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MED, string.Format("\nCalibrating Linear AM Offsets at {0} MHz\n", frequency_MHz[freqIndex]));
                             Dut.WriteDevice("AM:TYPE LIN");
                             Dut.WriteDevice($"AM:DEPT {amCalDepth[freqIndex, ampType_i]}");
-                            transientStr = $"MinimizeOffset Iteraton - AM Offset Post ({frequency_MHz[freqIndex],4:g4} MHz,Lin,";
+                            postIterationName = $"MinimizeOffset Iteraton - AM Offset Post ({frequency_MHz[freqIndex],4:g4} MHz,Lin,";
                             preIterationName = $"MinimizeOffset Iteraton - AM Offset Pre ({frequency_MHz[freqIndex],4:g4} MHz,Lin,";
                         }
                         else
@@ -469,7 +469,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MED, string.Format("\nCalibrating Exponential AM Offsets at {0} MHz\n", frequency_MHz[freqIndex]));
                             Dut.WriteDevice("AM:TYPE EXP");
                             Dut.WriteDevice($"AM:EXP {-amCalDepth[freqIndex, ampType_i]} dB");
-                            transientStr = $"MinimizeOffset Iteraton - AM Offset Post ({frequency_MHz[freqIndex],4:g4} MHz,Exp,";
+                            postIterationName = $"MinimizeOffset Iteraton - AM Offset Post ({frequency_MHz[freqIndex],4:g4} MHz,Exp,";
                             preIterationName = $"MinimizeOffset Iteraton - AM Offset Pre ({frequency_MHz[freqIndex],4:g4} MHz,Exp,";
                         }
 
@@ -478,7 +478,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.HIGH, dispStr);
                         Dut.WriteDevice("AM:STAT ON");
                         Dut.WriteDevice("AM:SOUR INT");
-                        transientStr = transientStr + "Int)";
+                        postIterationName = postIterationName + "Int)";
                         preIterationName = preIterationName + "Int)";
 
                         Dut.WriteLatch("RF: AM1_PATH_SEL", 0);
@@ -495,7 +495,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 
                         // set iteration for Post
-                        offsetIterPost.IterationName = transientStr;
+                        offsetIterPost.IterationName = postIterationName;
                         offsetIterPost.DesiredMeas = initialMeas_dBm;
                         offsetIterPost.SettingValue = initialRefDac;
 
@@ -635,7 +635,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             string dispStr = "";
             string funcName = "CalAM.performGainAdjustment";
-            string transientStr = "";
+            string iterationName = "";
             double maxFreq_MHz = MxgUtilities.getMaxFreq(Dut) / 1000000.0;
             double measPower_dBm = 0;
             double cwPower_dBm = 0;
@@ -645,7 +645,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double newGainCorrection = 1;
             double sweepTime_s = 1000 / 1000000.0;
             double initialMeas_dBm = 0.0;
-            double initialOffsetGain = 0;
+            double referenceMeas_dBm = 0;
 
 
             int numFrequencies = 2;
@@ -686,19 +686,19 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MED, string.Format("\nCalibrating Linear AM Gain at {0} MHz\n", frequency_MHz[i]));
                             Dut.WriteDevice("AM:TYPE LIN");
                             Dut.WriteDevice($"AM:DEPT {AmPkCalDepth[i, j]}");
-                            transientStr = $"MinimizeOffset Iteraton - AM Gain({frequency_MHz[i],4:g4} MHz,Lin,";
+                            iterationName = $"MinimizeOffset Iteraton - AM Gain({frequency_MHz[i],4:g4} MHz,Lin,";
                         }
                         else
                         {
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MED, string.Format("\nCalibrating Exponential AM Gain at {0} MHz\n", frequency_MHz[i]));
                             Dut.WriteDevice("AM:TYPE EXP");
                             Dut.WriteDevice($"AM:EXP {-AmPkCalDepth[i, j]} dB");
-                            transientStr = $"MinimizeOffset Iteraton - AM Gain({frequency_MHz[i],4:g4} MHz,Exp,";
+                            iterationName = $"MinimizeOffset Iteraton - AM Gain({frequency_MHz[i],4:g4} MHz,Exp,";
                         }
 
                         Dut.WriteDevice("AM:STAT ON");
                         Dut.WriteLatch("RF: AM_CAL_SCALE", 32768);
-                        transientStr = transientStr + "Int)";
+                        iterationName = iterationName + "Int)";
 
                         Dut.WriteLatch("RF: AM1_PATH_SEL", 0);
                         Dut.WriteLatch("RF: AM1_PATH_SCALE", 32768);
@@ -707,26 +707,26 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         // Re-Initialize iteration variables 
 
                         setting.ApplySetting(gainArray[(int)(2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1))]);
-                        initialOffsetGain = saMeasObj.MakeMeas();
+                        referenceMeas_dBm = saMeasObj.MakeMeas();
 
                         if (j == 0)
                         {
                             // The linear target is the reference reading plus 20*log10(1 -
                             // depth/100). At depth 50 that is 20*log10(0.5), about -6.02 dB, which
                             // is the negative modulation peak.
-                            initialMeas_dBm = initialOffsetGain + (20 * Math.Log10(1 - (AmPkCalDepth[i, j] / 100)));
+                            initialMeas_dBm = referenceMeas_dBm + (20 * Math.Log10(1 - (AmPkCalDepth[i, j] / 100)));
                         }
                         else
                         {
                             // In exponential mode the depth entry is -10, so the target sits 10 dB
                             // below the reference reading.
-                            initialMeas_dBm = initialOffsetGain + AmPkCalDepth[i, j];
+                            initialMeas_dBm = referenceMeas_dBm + AmPkCalDepth[i, j];
                         }
 
 
                         SetAmState(-1, saMeasObj);
                         saMeasObj.MakeMeas();
-                        offsetIter.IterationName = transientStr;
+                        offsetIter.IterationName = iterationName;
                         offsetIter.DesiredMeas = initialMeas_dBm;
 
                         if (!IterationRoutines.minimizeOffset(offsetIter, out resultLCOR, out k))
@@ -744,11 +744,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         {
                             // The positive-peak target uses 1 + depth/100. At depth 50 that is
                             // 20*log10(1.5), about +3.52 dB above the reference reading.
-                            initialMeas_dBm = initialOffsetGain + (20 * Math.Log10(1 + (AmPkCalDepth[i, 0] / 100)));
+                            initialMeas_dBm = referenceMeas_dBm + (20 * Math.Log10(1 + (AmPkCalDepth[i, 0] / 100)));
 
                             SetAmState(1, saMeasObj);
                             saMeasObj.MakeMeas();
-                            offsetIter.IterationName = transientStr;
+                            offsetIter.IterationName = iterationName;
                             offsetIter.DesiredMeas = initialMeas_dBm;
                             if (!IterationRoutines.minimizeOffset(offsetIter, out resultLCOR, out k))
                             {
@@ -843,7 +843,6 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
         private double GetPowerSetting(double frequency_MHz)
         {
-            double powerSetting = 0;
             string cmdString;
             string ChainIndex_Addr = "RF: RF CHAIN INDEX";
             string esgMidvPowerAddr;
@@ -852,7 +851,6 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             string band = "RF";
             string MWband = "MW";
             string actualBand = band;
-            int MAX_NUM_CAL_ELEMENTS = this.MAX_NUM_CAL_ELEMENTS; // = 500
             if (mIsMw)
             {
                 actualBand = MWband;
@@ -896,9 +894,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 mHaveArrays = true;
             }
                 // The index is the frequency in units of 10 kHz, so 900 MHz gives 90000.
-                powerSetting = MiscUtils.getCalArrayElementUsingIndex((int)(frequency_MHz * 100), mMidVArray, mFreqChainIndex, MAX_NUM_CAL_ELEMENTS, true);
-
-                return powerSetting;
+                return MiscUtils.getCalArrayElementUsingIndex((int)(frequency_MHz * 100), mMidVArray, mFreqChainIndex, MAX_NUM_CAL_ELEMENTS, true);
         }
 
         private void SetAmState(int state, SpecAnalyzerMeas sa)
@@ -991,13 +987,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             int result = 0;
             int result2 = 0;
             int i = 0;
-            bool m_bGoodStatus = false;
+            bool bDone = false;
             bool bPxaOk = false;
 
             string dispStr = "";
 
             // CHECK THAT SA IS READY FOR COMMANDS
-            while (!m_bGoodStatus)
+            while (!bDone)
             {
 
                 statusReg = mSpecAnalyzer.OperationalStatusByte;
@@ -1014,7 +1010,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 if (result > 0 || result2 > 0)
                 {
-                    m_bGoodStatus = true;
+                    bDone = true;
                     bPxaOk = true;
                 }
                 else
@@ -1024,7 +1020,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     // Polls every 1.5 s and gives up after 101 tries, about 150 s in all.
                     if (i > 100)
                     {
-                        m_bGoodStatus = true;
+                        bDone = true;
                         bPxaOk = false;
                     }
                 }
