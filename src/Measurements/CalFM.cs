@@ -169,7 +169,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         {
             bool result = true;
 
-            string calLabel = "RF: FRACN_VCO_TUNE";
+            string vtuneAbus = "RF: FRACN_VCO_TUNE";
             string fmcmd = ":DIAG:FMWR:TEST 3106,0,{0:e},''";
             double dev = 1e6;
 
@@ -241,7 +241,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 
             // do it
-            result = CalMod(frontPanelFreqs, vcoFreqs, mFracNFmCalArray, calLabel, fmcmd, 
+            result = CalMod(frontPanelFreqs, vcoFreqs, mFracNFmCalArray, vtuneAbus, fmcmd, 
                             dev > 2.5e6 ? dev : dev * 16, 
                             graph, curve);
 
@@ -281,7 +281,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         {
             bool result = true;
 
-            string calLabel = "RF: INT_SUM2";
+            string vtuneAbus = "RF: INT_SUM2";
             string fmcmd = ":DIAG:FMWR:TEST 3107,0,{0:e},''";
             double dev = 1e7;
 
@@ -328,7 +328,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 String.Format("{0,15}   {1,10}   {2,10}   {3,15}", "Sum Freq (MHz)", "Vtune CW", "Vtune FM", "Cal Value"));
 
             // do it
-            result = CalMod(vcoFreqs, vcoFreqs, mSumFmCalArray, calLabel, fmcmd, dev, 
+            result = CalMod(vcoFreqs, vcoFreqs, mSumFmCalArray, vtuneAbus, fmcmd, dev, 
                             graph, curve);
 
             // update result

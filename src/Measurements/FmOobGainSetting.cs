@@ -79,7 +79,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         public override void ApplySetting(double setting)
         {
             // Initialize Local Variables
-            double tempSetting = 0;
+            double appliedSetting = 0;
             // Both flatness-correction latches are read before being zeroed so the exact prior
             // values can be written back once the gain has been applied.
             double scale = mInstrument.ReadLatch("RF: FM_CAL_SCALE");
@@ -90,10 +90,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mInstrument.WriteLatch("RF: FM_CAL_OFFSET", 0);
 
             // Ensure the Setting Value abides by our rules
-            tempSetting = MiscUtils.clip(setting, SettingLowerLimit, SettingUpperLimit);
+            appliedSetting = MiscUtils.clip(setting, SettingLowerLimit, SettingUpperLimit);
             // Clipping runs before resolution, so a value just inside a limit can still be rounded
             // past it, depending on how applyResolution rounds.
-            tempSetting = MiscUtils.applyResolution(tempSetting, SettingResolution);
+            appliedSetting = MiscUtils.applyResolution(appliedSetting, SettingResolution);
 
             // Each loop gets its own diagnostic test number, 3106 for FracN and 3107 for Sum; any
             // other loop value writes no gain at all.
@@ -103,11 +103,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     // The invariant culture keeps the decimal separator a period in the exponent
                     // format, whatever the host locale is.
                     mInstrument.WriteDevice(String.Format(
-                        CultureInfo.InvariantCulture, ":DIAG:FMWR:TEST 3106,0,{0:e},''", tempSetting));
+                        CultureInfo.InvariantCulture, ":DIAG:FMWR:TEST 3106,0,{0:e},''", appliedSetting));
                     break;
                 case VcoLoop.Sum:
                     mInstrument.WriteDevice(String.Format(
-                        CultureInfo.InvariantCulture, ":DIAG:FMWR:TEST 3107,0,{0:e},''", tempSetting));
+                        CultureInfo.InvariantCulture, ":DIAG:FMWR:TEST 3107,0,{0:e},''", appliedSetting));
                     break;
             }
             
@@ -124,7 +124,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             MiscUtils.sleep(100);
 
             // Save Arranged Setting Value
-            SettingValue = tempSetting;
+            SettingValue = appliedSetting;
         }
         #endregion
     }
