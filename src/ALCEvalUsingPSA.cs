@@ -127,9 +127,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration
 
         protected override double MakeTheMeasurement()
         {
-            double dMeas;
-            dMeas = mSAMeas.MakeMeas();
-            return dMeas;
+            return mSAMeas.MakeMeas();
         }
 
         /// <summary>
