@@ -24,7 +24,7 @@ using Agilent.Gondor.Base;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {
-    [CalTestAlgorithmAttribute(215, "I/Q Int Channel Correction Cal PM", (OperationTypeEnum)0, (OperationRecoverTypeEnum)0)]
+    [CalTestAlgorithmAttribute(215, "I/Q Int Channel Correction Cal PM", OperationTypeEnum.Measurement, OperationRecoverTypeEnum.None)]
     [DesignerCategory("Code")]
     public class IQChannelFlatnessCalPM2 : IQChannelFlatnessBase
     {
@@ -163,12 +163,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     }
                 }
 
-                string s = "";
+                string modelNumber = "";
                 try
                 {
                     // Reading the model number confirms the sensor actually answers, not just that
                     // it was found. UserRun refuses to run without this.
-                    s = mPowerSensor.ModelNumber;
+                    modelNumber = mPowerSensor.ModelNumber;
                     mConnectionSuccess = true;
                 }
                 catch
@@ -202,7 +202,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 		/// <returns>PrimaryOutcome</returns>
 		public override PrimaryOutcome UserRun(object[] vars)
 		{
-			bool testFailed = true;
+			bool testPassed = true;
 
             string logMsg = "";
             string queryStr = "";
@@ -400,11 +400,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mPowerMeterMeas.SettlingTolerance_dB = 0.1;
             mPowerMeterMeas.SettlingDelay_mS     = 10;
 
-            // In this method testFailed is true while the run is still passing, despite its name.
+            // testPassed stays true while the run is still passing.
             // Any detected error sets it to false.
-            testFailed = (CheckPmErrors(mPowerSensor) == true ) ? false : testFailed;
+            testPassed = (CheckPmErrors(mPowerSensor) == true ) ? false : testPassed;
 
-            testFailed = (GetMidVernierPowerTotal(mAttenuatorSteps[0]) == false) ? false : testFailed;
+            testPassed = (GetMidVernierPowerTotal(mAttenuatorSteps[0]) == false) ? false : testPassed;
 
 
 
@@ -454,16 +454,16 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // Each attenuator step reloads its own mid-vernier power table before measuring. A
                 // failure skips the remaining work but still runs through every step's log
                 // sections.
-                if (testFailed && !base.AbortRequested)
+                if (testPassed && !base.AbortRequested)
                 {
-                    testFailed = (GetMidVernierPowerTotal(stepLoop) == false) ? false : testFailed;
+                    testPassed = (GetMidVernierPowerTotal(stepLoop) == false) ? false : testPassed;
                 }
                 IncrementProgress();
 
-                if (testFailed && !base.AbortRequested)
+                if (testPassed && !base.AbortRequested)
                 {
-                    testFailed = (MeasRfFlatnessFinePM(stepLoop, mAlcModOffsetMinimizeOffsetIterationObj, 
-					                                   mRfChainIndex, mMidVernierPowerTotal, mNumRfChainElements) == false) ? false : testFailed;
+                    testPassed = (MeasRfFlatnessFinePM(stepLoop, mAlcModOffsetMinimizeOffsetIterationObj, 
+					                                   mRfChainIndex, mMidVernierPowerTotal, mNumRfChainElements) == false) ? false : testPassed;
                 }
 
                 LogSectionDelimeter(logMsg, "End");
@@ -475,9 +475,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // The final result is passing only if neither instrument reports errors, no earlier
             // step failed, and there is no abort.
-            testFailed = ( MxgCalUtils.checkInstErrors(mDut) == false && 
+            testPassed = ( MxgCalUtils.checkInstErrors(mDut) == false && 
                            CheckPmErrors(mPowerSensor) == false && 
-                           testFailed == true && 
+                           testPassed == true && 
                            true    != base.AbortRequested );
 
 
@@ -485,7 +485,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			{
 				base.Status = PrimaryOutcome.Aborted;
 			}
-			else if (!testFailed)
+			else if (!testPassed)
 			{
 				base.Status = PrimaryOutcome.Fail;
 			}
@@ -517,7 +517,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				}
 
 				// The config and per-segment arrays are only committed after the whole run passes.
-				CommitPreviouslyWrittenArraysByClearingArrayCache(testFailed);
+				CommitPreviouslyWrittenArraysByClearingArrayCache(testPassed);
 
 				base.Status = PrimaryOutcome.Pass;
 			}
@@ -597,8 +597,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             string logMsg    = "";
             string queryStr  = "";
             string arrayName = "";
-            string arrayName2 = "";
-            string arrayName3 = "";
+            string magName = "";
+            string phaseName = "";
 
             const int numBands = 10;
             int formatLength = 3;
@@ -645,7 +645,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             List<double> bandsStartFrequencyArray = GetCalArrayForRead("BB: RF FLATNESS BANDS FREQ KHZ");
             // The band start table is stored in kHz and converted to Hz, so that it can be
             // compared against the rfIndex values, which are also converted to Hz.
-            MiscUtils.convertFreqArrayToHz(bandsStartFrequencyArray, 10);
+            MiscUtils.convertFreqArrayToHz(bandsStartFrequencyArray, numBands);
 
 
             // Create the waveform
@@ -696,8 +696,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 LogSectionDelimeter( logMsg, logMsg );
 
                 arrayName = GenerateRfFlatnessIndexArrayName(flatnessLoop);
-                arrayName2 = GenerateRfFlatnessMagnitudeArrayName(flatnessLoop, attenuatorStep);
-                arrayName3 = GenerateRfFlatnessPhaseArrayName(flatnessLoop, attenuatorStep);
+                magName = GenerateRfFlatnessMagnitudeArrayName(flatnessLoop, attenuatorStep);
+                phaseName = GenerateRfFlatnessPhaseArrayName(flatnessLoop, attenuatorStep);
 
                 rfIndex = GetCalArrayForRead(arrayName);
                 MiscUtils.convertFreqArrayToHz(rfIndex, formatLength);
@@ -710,7 +710,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 MxgUtilities.initArray(rfPhase, NUM_RF_FLATNESS_COLS, 0);
                 MxgUtilities.initArray(rfFreq, NUM_RF_FLATNESS_COLS, 0);
 
-                rfMag = GetCalArrayForRead(arrayName2);
+                rfMag = GetCalArrayForRead(magName);
 
                 // Measure segment flatness
 
@@ -1002,15 +1002,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     // Each segment's magnitude and phase are written immediately, so a later
                     // failure leaves the earlier segments already written to RAM. RefreshCals
                     // below only runs if every segment passed.
-                    GetCalArrayForReadWriteLocal(arrayName2);
+                    GetCalArrayForReadWriteLocal(magName);
                     MxgUtilities.initList(writeArray, rrSegIdx, 0);
                     writeArray = rfMag.GetRange(0, rrSegIdx);
-                    mDut.WriteCalArray(arrayName2, writeArray);
+                    mDut.WriteCalArray(magName, writeArray);
 
-                    GetCalArrayForReadWriteLocal(arrayName3);
+                    GetCalArrayForReadWriteLocal(phaseName);
                     MxgUtilities.initList(writeArray, rrSegIdx, 0);
                     writeArray = rfPhase.GetRange(0, rrSegIdx);
-                    mDut.WriteCalArray(arrayName3, writeArray);
+                    mDut.WriteCalArray(phaseName, writeArray);
 
                     mDut.OperationComplete();
                 }
