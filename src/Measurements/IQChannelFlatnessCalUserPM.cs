@@ -70,17 +70,17 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // exception either retries or is rethrown.
             double calPwr = -999;
             double corFreq = 0;
-            double sFreq = 0;
+            double offset_Hz = 0;
 
             // Calculate frequency offset
-            sFreq = mCalFreqOffset_MHz * 1e6;
+            offset_Hz = mCalFreqOffset_MHz * 1e6;
 
             try
             {
                 // The sensor frequency is the requested frequency plus the cal offset, clipped to
                 // the sensor range shifted by the same offset. For example, a 10 MHz offset with a
                 // 1 to 6000 MHz range keeps 2 GHz as 2010 MHz and moves 7 GHz to 6010 MHz.
-                corFreq = MiscUtils.clip(freq + sFreq, mMinSensorFreq_Hz + sFreq, mMaxSensorFreq_Hz + sFreq);
+                corFreq = MiscUtils.clip(freq + offset_Hz, mMinSensorFreq_Hz + offset_Hz, mMaxSensorFreq_Hz + offset_Hz);
                 calPwr = mPowerMeterMeas.MakeMeas(corFreq / 1e6);
             }
             catch (Exception ex)
@@ -92,7 +92,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     // failure marks the outcome as a product flaw and rethrows.
                     mPowerSensor.ClearStatus();
                     mPowerSensor.ClearErrorQueue();
-                    corFreq = MiscUtils.clip(freq + sFreq, mMinSensorFreq_Hz + sFreq, mMaxSensorFreq_Hz + sFreq);
+                    corFreq = MiscUtils.clip(freq + offset_Hz, mMinSensorFreq_Hz + offset_Hz, mMaxSensorFreq_Hz + offset_Hz);
                     calPwr = mPowerMeterMeas.MakeMeas(corFreq / 1e6);
                 }
                 catch (Exception ex2)
@@ -126,51 +126,51 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             bool bAdj_corFreq = false;
             bool bCrossover = false;
 
-            bool bCurrentAlcMargAction = false;
+            bool bBackFillPending = false;
             bool bFirstPrb = false;
             bool bChanCorrUsed = false;
             bool bSegSweepDone = false;
 
             string SectMsg = "MeasRfFlatnessFinePM";
             string MsgStr = "";
-            string MsgIndex = "";
+            string IndexArrayName = "";
             string MagFineArrayName = "";
             string PhaFineArrayName = "";
 
-            int IndIndex = 3;
+            int indexLength = 3;
             int i, j;
             int lastPrbIndex = 0;
             int firstPrbIndex = 0;
 
             double RefFreqHz;
-            double tMeasPwr = 0;
-            double tRefPower_dBm = 0;
+            double refPwr_dBm = 0;
+            double measPwr_dBm = 0;
 
             double newCorFreq = 1e9;
             double corFreq_High_Hz = 0;
-            double corFreqTempHz = 0;
+            double corFreqXover_Hz = 0;
             double corFreqLo_PredHz;
             double corFreq_Low_Hz = 0;
 
             double sMaxCalFreq_Hz, sMinCalFreq_Hz;
             double calFreqOffset_Hz = 0;
-            double corFreq_Hz_temp;
-            double calFreqOffsetRef_Hz = -20;
+            double logFreq_MHz;
+            double alc_dBm = -20;
             double calFreqOffsetShape_Hz;
             double calFreqOffsetCor_Hz;
-            double calFreqOffsetFreqMax = 0;
-            double calFreqPortShiftMax;
-            double calEqPwrRatio = 0;
-            double Prev_alcPw = 0;
-            double calFreqOffset_dB = 0;
+            double lastCorFreq = 0;
+            double maxOffset_Hz;
+            double xoverCorr_dB = 0;
+            double fineCorr_dB = 0;
+            double coarse_dB = 0;
             double minMag = 0;
             double maxMag = 0;
 
             List<double> correctedIndex = new List<double>();
             List<double> iqMagFineRaw = new List<double>();
             List<double> iqPhaFineRaw = new List<double>();
-            List<double> iqMagFineFinal = new List<double>();
-            List<double> IqFreqOffset = new List<double>();
+            List<double> writeArray = new List<double>();
+            List<double> IqFreqPoints = new List<double>();
 
             LogSectionDelimeter(SectMsg, "Begin");
 
@@ -178,15 +178,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // offset back in MeasPowerDbm lands on the configured limits.
             sMinCalFreq_Hz = (mMinCalFreq_MHz - mCalFreqOffset_MHz) * 1e6;
             sMaxCalFreq_Hz = (mMaxCalFreq_MHz - mCalFreqOffset_MHz) * 1e6;
-            calFreqPortShiftMax = 80.0e6;
+            maxOffset_Hz = 80.0e6;
 
             // The index array has three entries: start frequency, stop frequency and step, all in
             // Hz after conversion.
-            MxgUtilities.initArray(correctedIndex, IndIndex, 0);
+            MxgUtilities.initArray(correctedIndex, indexLength, 0);
             MxgUtilities.initArray(iqMagFineRaw, NUM_RF_FLATNESS_COLS, 0);
             MxgUtilities.initArray(iqPhaFineRaw, NUM_RF_FLATNESS_COLS, 0);
-            MxgUtilities.initArray(iqMagFineFinal, NUM_RF_FLATNESS_COLS, 0);
-            MxgUtilities.initArray(IqFreqOffset, NUM_RF_FLATNESS_COLS, 0);
+            MxgUtilities.initArray(writeArray, NUM_RF_FLATNESS_COLS, 0);
+            MxgUtilities.initArray(IqFreqPoints, NUM_RF_FLATNESS_COLS, 0);
             List<double> defaultFreqPointsFreqList = GetCalArrayForRead("BB: RF FLATNESS BANDS FREQ KHZ");
             // The band edges are stored in kHz; each entry is bounds for one of the ten segments,
             // read by segment index i.
@@ -211,9 +211,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Initialize for Cal
             mDut.AlcOpen = true;
             mDut.RFState = true;
-            // This starting amplitude comes from calFreqOffsetRef_Hz, which holds -20 here; it is
+            // This starting amplitude comes from alc_dBm, which holds -20 here; it is
             // later reused for the interpolated power level.
-            mDut.Amplitude_dBm = calFreqOffsetRef_Hz;
+            mDut.Amplitude_dBm = alc_dBm;
 
             // Search Mode Control AUTO vs MANUAL
             mDut.PowerSearchMode(true);
@@ -239,24 +239,24 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 LogSectionDelimeter(MsgStr, MsgStr);
 
                 // Get the array names for the index and the flatness arrays.
-                MsgIndex = GenerateRfFlatnessIndexArrayName(i);
+                IndexArrayName = GenerateRfFlatnessIndexArrayName(i);
                 MagFineArrayName = GenerateRfFlatnessMagnitudeArrayName(i, attenuatorStep);
                 PhaFineArrayName = GenerateRfFlatnessPhaseArrayName(i, attenuatorStep);
 
                 // Read the segment index array.
-                correctedIndex = GetCalArrayForRead(MsgIndex);
-                MiscUtils.convertFreqArrayToHz(correctedIndex, IndIndex);
+                correctedIndex = GetCalArrayForRead(IndexArrayName);
+                MiscUtils.convertFreqArrayToHz(correctedIndex, indexLength);
 
                 // Re-initialize the segment data arrays to their default values.
                 iqMagFineRaw.Clear();
                 iqPhaFineRaw.Clear();
-                IqFreqOffset.Clear();
+                IqFreqPoints.Clear();
 
                 // In User mode the magnitude defaults to 1, which is linear 0 dB. Full mode
                 // replaces it with the stored array and refines it.
                 MxgUtilities.initArray(iqMagFineRaw, NUM_RF_FLATNESS_COLS, 1);
                 MxgUtilities.initArray(iqPhaFineRaw, NUM_RF_FLATNESS_COLS, 0);
-                MxgUtilities.initArray(IqFreqOffset, NUM_RF_FLATNESS_COLS, 0);
+                MxgUtilities.initArray(IqFreqPoints, NUM_RF_FLATNESS_COLS, 0);
 
                 // Get the flatness magnitude data.
                 if (mControlMode == ControlModeType.Full)
@@ -280,7 +280,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         // Segment 0 starts 80 MHz above its index start, the maximum baseband
                         // offset. Later segments start at the previous band edge or the index
                         // start, whichever is higher.
-                        corFreqLo_PredHz = correctedIndex[0] + calFreqPortShiftMax;
+                        corFreqLo_PredHz = correctedIndex[0] + maxOffset_Hz;
                     }
                     else
                     {
@@ -307,20 +307,20 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     bSegInit = true;
                     bCompare = false;
 
-                    Prev_alcPw = 0;
+                    fineCorr_dB = 0;
 
                     lastPrbIndex = 0;
                     firstPrbIndex = 0;
-                    bCurrentAlcMargAction = false;
+                    bBackFillPending = false;
                     bFirstPrb = false;
                     RefFreqHz = correctedIndex[0];
 
                     // Sweeps from reference frequency to top of segment cal arrays.
                     for (RefFreqHz = correctedIndex[0]; RefFreqHz <= correctedIndex[1] && !AbortRequested; RefFreqHz += correctedIndex[2])
                     {
-                        // IqFreqOffset and the magnitude arrays are filled by point count, not by
+                        // IqFreqPoints and the magnitude arrays are filled by point count, not by
                         // frequency. lastPrbIndex must stay below NUM_RF_FLATNESS_COLS.
-                        IqFreqOffset[lastPrbIndex] = RefFreqHz;
+                        IqFreqPoints[lastPrbIndex] = RefFreqHz;
 
                         // A point outside the CW range is reached by clipping the carrier to the
                         // nearest segment edge and making up the rest with the baseband offset.
@@ -330,35 +330,35 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                             if (newCorFreq == corFreq_Low_Hz && newCorFreq == corFreq_High_Hz && newCorFreq == sMaxCalFreq_Hz)
                             {
-                                corFreqTempHz = corFreq_High_Hz;
+                                corFreqXover_Hz = corFreq_High_Hz;
                                 bLastPrb = true;
                                 bCrossover = true;
                             }
                             else if (newCorFreq == corFreq_Low_Hz && newCorFreq == corFreq_High_Hz && newCorFreq == sMinCalFreq_Hz)
                             {
-                                corFreqTempHz = 0;
+                                corFreqXover_Hz = 0;
                                 bLastPrb = true;
                                 bCrossover = true;
                             }
                             else if (newCorFreq == corFreq_High_Hz)
                             {
-                                corFreqTempHz = corFreq_High_Hz;
+                                corFreqXover_Hz = corFreq_High_Hz;
                                 bCrossover = true;
                             }
                             else if (newCorFreq == corFreq_Low_Hz)
                             {
-                                corFreqTempHz = 0;
+                                corFreqXover_Hz = 0;
                                 bLastPrb = true;
                             }
                             // bAdj_corFreq is true when the needed offset is beyond ±80 MHz, so
                             // the point cannot be measured and gets no new measurement this pass.
-                            bAdj_corFreq = !((RefFreqHz - newCorFreq) == (MiscUtils.clip((RefFreqHz - newCorFreq), -calFreqPortShiftMax, calFreqPortShiftMax)));
+                            bAdj_corFreq = !((RefFreqHz - newCorFreq) == (MiscUtils.clip((RefFreqHz - newCorFreq), -maxOffset_Hz, maxOffset_Hz)));
 
                             if (bAdj_corFreq)
                             {
                                 firstPrbIndex = lastPrbIndex;
                             }
-                            calFreqOffset_Hz = MiscUtils.clip((RefFreqHz - newCorFreq), -calFreqPortShiftMax, calFreqPortShiftMax);
+                            calFreqOffset_Hz = MiscUtils.clip((RefFreqHz - newCorFreq), -maxOffset_Hz, maxOffset_Hz);
                         }
                         else
                         {
@@ -369,11 +369,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             // stays within 80 MHz. For example, with a carrier at 1000 MHz and a 1
                             // MHz step, a point at 1081 MHz moves the carrier to 1160 MHz and then
                             // back to 1080 MHz.
-                            if (RefFreqHz > (newCorFreq + calFreqPortShiftMax))
+                            if (RefFreqHz > (newCorFreq + maxOffset_Hz))
                             {
-                                corFreqTempHz = newCorFreq + calFreqPortShiftMax;
-                                newCorFreq = MiscUtils.clip(newCorFreq + 2 * calFreqPortShiftMax, corFreq_Low_Hz, corFreq_High_Hz);
-                                while (Math.Abs(newCorFreq - (RefFreqHz - correctedIndex[2])) > calFreqPortShiftMax)
+                                corFreqXover_Hz = newCorFreq + maxOffset_Hz;
+                                newCorFreq = MiscUtils.clip(newCorFreq + 2 * maxOffset_Hz, corFreq_Low_Hz, corFreq_High_Hz);
+                                while (Math.Abs(newCorFreq - (RefFreqHz - correctedIndex[2])) > maxOffset_Hz)
                                 {
                                     newCorFreq -= correctedIndex[2];
                                 }
@@ -385,35 +385,35 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                                 MsgStr = string.Format("Segment Fine Correction Max: {0,-7:f4}", maxMag);
                                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSITY_TWO, MsgStr);
                             }
-                            bAdj_corFreq = !((RefFreqHz - newCorFreq) == (MiscUtils.clip((RefFreqHz - newCorFreq), -calFreqPortShiftMax, calFreqPortShiftMax)));
-                            calFreqOffset_Hz = MiscUtils.clip((RefFreqHz - newCorFreq), -calFreqPortShiftMax, calFreqPortShiftMax);
+                            bAdj_corFreq = !((RefFreqHz - newCorFreq) == (MiscUtils.clip((RefFreqHz - newCorFreq), -maxOffset_Hz, maxOffset_Hz)));
+                            calFreqOffset_Hz = MiscUtils.clip((RefFreqHz - newCorFreq), -maxOffset_Hz, maxOffset_Hz);
                         }
 
                         // These flags mark edges where points could not be reached, so their
                         // values are extrapolated below from measured neighbours.
-                        if (bLastPrb && bAdj_corFreq && calFreqOffset_Hz == (-calFreqPortShiftMax))
+                        if (bLastPrb && bAdj_corFreq && calFreqOffset_Hz == (-maxOffset_Hz))
                         {
-                            bCurrentAlcMargAction = true;
+                            bBackFillPending = true;
                         }
-                        if (bCrossover && bAdj_corFreq && calFreqOffset_Hz == calFreqPortShiftMax)
+                        if (bCrossover && bAdj_corFreq && calFreqOffset_Hz == maxOffset_Hz)
                         {
                             bFirstPrb = true;
                         }
 
-                        // calFreqOffsetFreqMax holds the last carrier frequency set, so the
+                        // lastCorFreq holds the last carrier frequency set, so the
                         // retune, power setting and reference measurement happen only when the
                         // carrier moves.
-                        if (newCorFreq != calFreqOffsetFreqMax)
+                        if (newCorFreq != lastCorFreq)
                         {
                             // The amplitude is interpolated from the power table at the new
                             // carrier frequency.
-                            calFreqOffsetRef_Hz = MxgUtilities.interpolateArray(newCorFreq, rfChainIndex, midVernierPower, numRfChainElements);
+                            alc_dBm = MxgUtilities.interpolateArray(newCorFreq, rfChainIndex, midVernierPower, numRfChainElements);
                             mDut.Frequency_MHz = newCorFreq / 1.0e6;
-                            mDut.Amplitude_dBm = calFreqOffsetRef_Hz;
-                            calFreqOffsetFreqMax = newCorFreq;
+                            mDut.Amplitude_dBm = alc_dBm;
+                            lastCorFreq = newCorFreq;
                             bSegInit = true;
-                            corFreq_Hz_temp = newCorFreq / 1.0e6;
-                            MsgStr = "\nSegment CW Frequency: " + corFreq_Hz_temp.ToString(CultureInfo.InvariantCulture) + " MHz";
+                            logFreq_MHz = newCorFreq / 1.0e6;
+                            MsgStr = "\nSegment CW Frequency: " + logFreq_MHz.ToString(CultureInfo.InvariantCulture) + " MHz";
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSITY_TWO, MsgStr);
                         }
 
@@ -422,21 +422,21 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             // Compute a predictable pre-compensated reference for segment sweep.
                             if (bLastPrb)
                             {
-                                calFreqOffsetShape_Hz = MiscUtils.clip(newCorFreq + calFreqPortShiftMax, corFreq_Low_Hz, corFreq_High_Hz);
+                                calFreqOffsetShape_Hz = MiscUtils.clip(newCorFreq + maxOffset_Hz, corFreq_Low_Hz, corFreq_High_Hz);
                                 calFreqOffsetCor_Hz = calFreqOffsetShape_Hz - newCorFreq;
                                 MsgStr = ":RAD:ARB:BAS:FREQ:OFFS:NLIM " + calFreqOffsetCor_Hz.ToString(CultureInfo.InvariantCulture);
                                 // In the last part of a segment the reference is taken at carrier
                                 // +80 MHz. Otherwise it is taken one step below the current point
-                                // and carries the previous relative power in calEqPwrRatio,
+                                // and carries the previous relative power in xoverCorr_dB,
                                 // chaining the corrections across carrier changes.
-                                calEqPwrRatio = 0;
+                                xoverCorr_dB = 0;
                             }
                             else
                             {
                                 calFreqOffsetShape_Hz = MiscUtils.clip(RefFreqHz - correctedIndex[2], corFreq_Low_Hz, corFreq_High_Hz);
                                 calFreqOffsetCor_Hz = calFreqOffsetShape_Hz - newCorFreq;
                                 MsgStr = string.Format(":RAD:ARB:BAS:FREQ:OFFS:NLIM " + calFreqOffsetCor_Hz.ToString(CultureInfo.InvariantCulture));
-                                calEqPwrRatio = Prev_alcPw;
+                                xoverCorr_dB = fineCorr_dB;
 
                                 if (!bCrossover)
                                 {
@@ -458,11 +458,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             maxMag = -100000;
 
                             // Gets the Predictable Segment Reference Power.
-                            tMeasPwr = MeasPowerDbm(calFreqOffsetShape_Hz);
-                            corFreq_Hz_temp = calFreqOffsetShape_Hz / 1.0e6;
-                            MsgStr = "Segment Reference Frequency: " + corFreq_Hz_temp.ToString(CultureInfo.InvariantCulture) + " MHz";
+                            refPwr_dBm = MeasPowerDbm(calFreqOffsetShape_Hz);
+                            logFreq_MHz = calFreqOffsetShape_Hz / 1.0e6;
+                            MsgStr = "Segment Reference Frequency: " + logFreq_MHz.ToString(CultureInfo.InvariantCulture) + " MHz";
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSITY_TWO, MsgStr);
-                            MsgStr = string.Format("Segment Reference Power: {0,-7:f4}", tMeasPwr) + " dBm";
+                            MsgStr = string.Format("Segment Reference Power: {0,-7:f4}", refPwr_dBm) + " dBm";
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSITY_TWO, MsgStr);
                             MsgStr = "Index\t   Freq\\tMeas Power\t  Coarse  \t   Fine   \tCoarse +\tCrossover";
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSITY_TWO, MsgStr);
@@ -480,13 +480,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             mDut.OperationComplete();
                             MiscUtils.sleep(50);
 
-                            tRefPower_dBm = MeasPowerDbm(RefFreqHz);
+                            measPwr_dBm = MeasPowerDbm(RefFreqHz);
 
                             if (bCompare)
                             {
                                 // At a crossover, the two sides of a carrier change must agree
                                 // within 0.4 dB, or the calibration fails.
-                                if (Math.Abs(Prev_alcPw - (tMeasPwr - tRefPower_dBm + calEqPwrRatio)) > 0.4)
+                                if (Math.Abs(fineCorr_dB - (refPwr_dBm - measPwr_dBm + xoverCorr_dB)) > 0.4)
                                 {
                                     MsgStr = "Segment Crossover Correction magnitude violation.";
                                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSITY_TWO, MsgStr);
@@ -497,30 +497,30 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             // The correction is the reference power minus the point's power, plus
                             // the carried ratio. For example, a -10 dBm reference and -10.3 dBm at
                             // the point with no carried ratio give +0.3 dB.
-                            Prev_alcPw = tMeasPwr - tRefPower_dBm + calEqPwrRatio;
+                            fineCorr_dB = refPwr_dBm - measPwr_dBm + xoverCorr_dB;
 
-                            if (Prev_alcPw < minMag)
+                            if (fineCorr_dB < minMag)
                             {
-                                minMag = Prev_alcPw;
+                                minMag = fineCorr_dB;
                             }
-                            if (Prev_alcPw > maxMag)
+                            if (fineCorr_dB > maxMag)
                             {
-                                maxMag = Prev_alcPw;
+                                maxMag = fineCorr_dB;
                             }
 
                             if (mControlMode == ControlModeType.Full)
                             {
-                                calFreqOffset_dB = MiscUtils.linearToDb(iqMagFineRaw[lastPrbIndex], false);
+                                coarse_dB = MiscUtils.linearToDb(iqMagFineRaw[lastPrbIndex], false);
                             }
                             else
                             {
-                                calFreqOffset_dB = 0;
+                                coarse_dB = 0;
                             }
                             // The point at the crossover edge frequency keeps its old value and is
                             // not overwritten.
-                            if (RefFreqHz != corFreqTempHz)
+                            if (RefFreqHz != corFreqXover_Hz)
                             {
-                                iqMagFineRaw[lastPrbIndex] = MiscUtils.dbToLinear(calFreqOffset_dB + Prev_alcPw, false);
+                                iqMagFineRaw[lastPrbIndex] = MiscUtils.dbToLinear(coarse_dB + fineCorr_dB, false);
                             }
                         }
 
@@ -540,7 +540,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             bFirstPrb = false;
                         }
 
-                        if (bCurrentAlcMargAction && !bAdj_corFreq && firstPrbIndex == (lastPrbIndex - 2))
+                        if (bBackFillPending && !bAdj_corFreq && firstPrbIndex == (lastPrbIndex - 2))
                         {
                             // Leading points that could not be measured are filled backwards from
                             // the first two good points, down to index 0.
@@ -555,11 +555,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                                     iqMagFineRaw[j] = iqMagFineRaw[j + 1];
                                 }
                             }
-                            bCurrentAlcMargAction = false;
+                            bBackFillPending = false;
                         }
 
                         MsgStr = string.Format("{0,-4:g4}\t, {1,-7:f4}\t,{2,-7:f4}\t,{3,-7:f4}\t,{4,-7:f4}\t,{5,-7:f4}\t,{6,-7:f4}",
-                                                lastPrbIndex, RefFreqHz / 1.0e6, tRefPower_dBm, calFreqOffset_dB, Prev_alcPw, calFreqOffset_dB + Prev_alcPw, calEqPwrRatio);
+                                                lastPrbIndex, RefFreqHz / 1.0e6, measPwr_dBm, coarse_dB, fineCorr_dB, coarse_dB + fineCorr_dB, xoverCorr_dB);
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSITY_ONE, MsgStr);
 
                         lastPrbIndex++;
@@ -586,15 +586,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         NormalizeToCenter(iqMagFineRaw, lastPrbIndex);
 
                         // Derives the phase values from the magnitude data.
-                        PhaseApproximation(IqFreqOffset, iqMagFineRaw, lastPrbIndex, iqPhaFineRaw);
+                        PhaseApproximation(IqFreqPoints, iqMagFineRaw, lastPrbIndex, iqPhaFineRaw);
                         OffsetToCenter(iqPhaFineRaw, lastPrbIndex);
 
-                        double corFreq_MHz = 0;
+                        double plotIndex = 0;
                         for (int index = 0; index < lastPrbIndex; index++)
                         {
-                            corFreq_MHz = index;
-                            GraphingService.AddPointToCurve(graphProperties1, curveProperties1[i], corFreq_MHz, iqMagFineRaw[index]);
-                            GraphingService.AddPointToCurve(graphProperties2, curveProperties2[i], corFreq_MHz, iqPhaFineRaw[index]);
+                            plotIndex = index;
+                            GraphingService.AddPointToCurve(graphProperties1, curveProperties1[i], plotIndex, iqMagFineRaw[index]);
+                            GraphingService.AddPointToCurve(graphProperties2, curveProperties2[i], plotIndex, iqPhaFineRaw[index]);
                         }
                     }
                     else
@@ -605,27 +605,27 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     GetCalArrayForReadWriteLocal(MagFineArrayName);
 
                     // Collects the new magnitude values.
-                    MxgUtilities.initList(iqMagFineFinal, lastPrbIndex, 0);
+                    MxgUtilities.initList(writeArray, lastPrbIndex, 0);
                     // GetRange replaces the list set up by initList, so the written array has
                     // exactly lastPrbIndex entries.
-                    iqMagFineFinal = iqMagFineRaw.GetRange(0, lastPrbIndex);
+                    writeArray = iqMagFineRaw.GetRange(0, lastPrbIndex);
 
                     // Save the new data array into the instrument.
-                    mDut.WriteCalArray(MagFineArrayName, iqMagFineFinal);
+                    mDut.WriteCalArray(MagFineArrayName, writeArray);
 
                     GetCalArrayForReadWriteLocal(PhaFineArrayName);
 
                     // Collects the new phase values.
-                    MxgUtilities.initList(iqMagFineFinal, lastPrbIndex, 0);
-                    iqMagFineFinal = iqPhaFineRaw.GetRange(0, lastPrbIndex);
+                    MxgUtilities.initList(writeArray, lastPrbIndex, 0);
+                    writeArray = iqPhaFineRaw.GetRange(0, lastPrbIndex);
 
                     // Save the new data array into the instrument.
-                    mDut.WriteCalArray(PhaFineArrayName, iqMagFineFinal);
+                    mDut.WriteCalArray(PhaFineArrayName, writeArray);
                 }
                 else
                 {
-                    corFreq_Hz_temp = newCorFreq / 1.0e6;
-                    MsgStr = "Error During Fine RF Flatness Alignment Procedure at CW Freq: " + corFreq_Hz_temp.ToString(CultureInfo.InvariantCulture) + " MHz";
+                    logFreq_MHz = newCorFreq / 1.0e6;
+                    MsgStr = "Error During Fine RF Flatness Alignment Procedure at CW Freq: " + logFreq_MHz.ToString(CultureInfo.InvariantCulture) + " MHz";
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSITY_MINUS_TWO, MsgStr);
                 }
                 //increment the progress bar
@@ -635,7 +635,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Return Device to a default state after RF Path calibration.
             mDut.Reset();
             // The DC waveform made for the calibration is deleted after the device reset.
-            MsgStr = (string)"MEM:DEL 'WFM1:AUTOGEN_WAVEFORM_CAL1'";
+            MsgStr = "MEM:DEL 'WFM1:AUTOGEN_WAVEFORM_CAL1'";
             mDut.WriteDevice(MsgStr);
 
             // The calibration arrays are committed from RAM only if there were no instrument
