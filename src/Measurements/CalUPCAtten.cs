@@ -144,7 +144,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				mPowerOffset[i] = 0.0;
 			}
 
-			string s = string.Format("   Connection Instructions:\n" +
+			string instruction = string.Format("   Connection Instructions:\n" +
 									"     1. Connect the {0} RF Output to the Spectrum Analyzer RF in\n" +
 									"     2. Connect the MXG RF Out the the {0} RF In\n" +
 									"     3. Connect the MXG and Spectrum Analyzer to LAN.\n" +
@@ -152,7 +152,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 									"     5. Connect the MXG 10 MHz out to the {0} 10 MHz in", type);
 
 			int userSelection = 0;
-			userSelection = displayMessage(s);
+			userSelection = displayMessage(instruction);
 
 			// A result of 2 from the dialog aborts the run.
 			if (userSelection == 2)
@@ -188,13 +188,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			MeasurePathLoss();
 
 			//calibrate each step in the list of steps to calibrate
-			foreach(int A in mAttenSteps2Cal)
+			foreach(int step in mAttenSteps2Cal)
 			{
-				CalibrateAttenStep(A);
+				CalibrateAttenStep(step);
 
 				// The cross-cal runs right after step 60 is measured, because it needs mSAHighMeas
 				// filled by that step.
-				if (A == SAXCALATTENSTEP)
+				if (step == SAXCALATTENSTEP)
 				        doSAXCal();
 			}
 
@@ -213,14 +213,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         {
 			// Captures row 41 as measured, because the loop that follows replaces rows 41 to 79
 			// with derived values.
-			List<double> stepForty = new List<double> { };
+			List<double> stepFortyOne = new List<double> { };
 			Agilent.Apa.MfgTools.MfgUtils.LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Diagnostic, "************* Calculated values *************");
 
 			if (UPCRev == 1)
 			{
 				for (int i = 0; i < mUPCRfChainIndexArray.Count; i++)
 				{
-					stepForty.Add(mUPCAttenStepFlatness[41][i]);
+					stepFortyOne.Add(mUPCAttenStepFlatness[41][i]);
 				}
 			}
 
@@ -243,7 +243,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 						// On revision 1 this uses the step-41 values saved before the loop above
 						// overwrote row 41. Moving this loop ahead of that one, or dropping the
 						// copy, changes every result from 80 to 119.
-						mUPCAttenStepFlatness[j][i] = stepForty[i] - mUPCAttenStepFlatness[0][i] + mUPCAttenStepFlatness[40][i] + (mUPCAttenStepFlatness[j - 40][i] - mUPCAttenStepFlatness[40][i]);
+						mUPCAttenStepFlatness[j][i] = stepFortyOne[i] - mUPCAttenStepFlatness[0][i] + mUPCAttenStepFlatness[40][i] + (mUPCAttenStepFlatness[j - 40][i] - mUPCAttenStepFlatness[40][i]);
 						LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Diagnostic, string.Format("step: {0}\tFreq: {1}\tCorr: {2}", j, mUPCRfChainIndexArray[i] / 1000, mUPCAttenStepFlatness[j][i]));
 					}
 
@@ -316,8 +316,6 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 		private void updateQuiescent()
 		{
-			double myTemp = 0.0;
-
 			//set config value from the current date and time
 			uint configVal;
 			uint minute = Convert.ToUInt32(DateTime.Now.Minute);
@@ -328,7 +326,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 			// Packs the timestamp into bit fields: year from bit 20, month from 16, day from 11,
 			// hour from 6, minute in the low 6 bits.
-			configVal = (uint)((year << 20) + (month << 16) + (day << 11) + (hour << 6) + minute);
+			configVal = (year << 20) + (month << 16) + (day << 11) + (hour << 6) + minute;
 			mUPCAttenFlatnessConfig[0] = Convert.ToDouble(configVal);
 		}
 
@@ -436,23 +434,23 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			double lowestStep = mUPCAttenStepBase[0];
 			for (int i = 0; i < mUPCAttenStepSelection.Count; i++)
 			{
-				double mubi;
+				double settingAtten;
 				double corr_max, delta;
 				int indx = 0;
 				// Setting i corresponds to base minus i.
-				mubi = lowestStep - (i);
+				settingAtten = lowestStep - (i);
 
 				for (int j = 0; j < mUPCAttenStepFlatness.Count; j++)
 				{
 					corr_max = mMaxCorrection[j] / 1000;
-					double delta_test = mMaxCorrection[indx] / 1000;
-					delta = mubi + delta_test;
-					double temp = mubi + corr_max;
+					double corr_best = mMaxCorrection[indx] / 1000;
+					delta = settingAtten + corr_best;
+					double delta_new = settingAtten + corr_max;
 
 					// A step replaces the current choice only when it comes strictly closer to
 					// -15, so ties go to the lowest index. Without a better step the choice stays
 					// at index 0.
-					if (Math.Abs(temp - (-15)) < Math.Abs(delta - (-15)))
+					if (Math.Abs(delta_new - (-15)) < Math.Abs(delta - (-15)))
 					{
 						indx = j;
 					}
