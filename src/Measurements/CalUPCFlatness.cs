@@ -97,12 +97,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.WriteDevice("FREQ:EXT:MAX:FREQ 7.3 GHZ");
 
             mDut.WriteDevice(":FREQ:EXT:TYPE?");
-            string MXGType = mDut.ReadDevice();
+            string UPCChipType = mDut.ReadDevice();
             // Type A is chosen by an exact id or an "SM" substring, type B by an exact id, and
             // anything else is treated as type C.
-            if (MXGType == "UC5120" || MXGType.Contains("SM"))
+            if (UPCChipType == "UC5120" || UPCChipType.Contains("SM"))
                 mUPC = UPCType.A;
-            else if (MXGType == "N5182BX07")
+            else if (UPCChipType == "N5182BX07")
                 mUPC = UPCType.B;
             else
                 mUPC = UPCType.C;
@@ -123,11 +123,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mPowerSensor.ReadingsPerSecond = 5;
             // -1 together with auto averaging lets the sensor choose the average count.
             mPowerSensor.NumAverages = -1;
-            int settlingTime_ms = 150;
-            bool doAveraging = false;
-            // -99 and the 150 ms settling time go to the measurement object. Its own averaging is
-            // off, since the sensor averages.
-            mPMMeasObj = new Agilent.CalTest.Common.CommonTypes.PowerMeterMeas(mPowerSensor, "Default meas Setup", -99, doAveraging, settlingTime_ms);
+            int readings = 150;
+            bool zeroRequired = false;
+            // -99 and a limit of 150 readings go to the measurement object. The sensor is not
+            // zeroed first.
+            mPMMeasObj = new Agilent.CalTest.Common.CommonTypes.PowerMeterMeas(mPowerSensor, "Default meas Setup", -99, zeroRequired, readings);
 
             UPCPrefix = GetUPCType();
             // Only type B reads a hardware revision from the mainboard. Other types always use
@@ -164,14 +164,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             }
             
             //Get sensor configuration from user
-            string str;  // like: "Please Connect the Power sensor to the MXG RF Output"
-            str = string.Format(
+            string instruction;  // like: "Please Connect the Power sensor to the MXG RF Output"
+            instruction = string.Format(
                 "   Connection Instructions:\n"
               + "     1. Connect the Power sensor to the {0} RF Output\n"
               + "     2. Connect the MXG RF Out the the {0} RF In\n"
-              + "     3. Connect the MXG and Power meter to LAN ... or If using a USB sensor to the MXG USB port.\n", MXGType);
+              + "     3. Connect the MXG and Power meter to LAN ... or If using a USB sensor to the MXG USB port.\n", UPCChipType);
             int displayRetVal = 0;
-            displayRetVal = displayMessage(str);
+            displayRetVal = displayMessage(instruction);
             // A return of 2 from the connection dialog is treated as a user abort.
             if (displayRetVal == 2)
             {
@@ -346,7 +346,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
         private void updateQuiescent()
         {
-            uint temp;
+            uint configVal;
             uint Minutes = (uint)DateTime.Now.Minute; 
             uint Hours = (uint)DateTime.Now.Hour;
             uint Day = (uint)DateTime.Now.Day;
@@ -357,10 +357,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // day in bits 11-15, hour in bits 6-10, minutes in bits 0-5. For example, 14:30 on 7
             // March 2024 gives (2024<<20)+(3<<16)+(7<<11)+(14<<6)+30 = 2122514334, which a double
             // holds exactly.
-            temp = (Year << 20) + (Month << 16) + (Day << 11) + (Hours << 6) + Minutes;
+            configVal = (Year << 20) + (Month << 16) + (Day << 11) + (Hours << 6) + Minutes;
             // The packed timestamp goes into element 0 of ABSOLUTE POWER CONFIG. That array is
             // read-write and is the only place this module stores the time.
-            mAbsPowerConfig[0] = Convert.ToDouble(temp);
+            mAbsPowerConfig[0] = Convert.ToDouble(configVal);
         }
 
         /// <summary>
@@ -429,8 +429,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         /// <param name="step">Atten step setting</param>
         private void SetAttenStep(int step)
         {
-            double mAttenLatchValue = mUPCAttenStepLatch[step];
-            mDut.WriteDevice(string.Format("FREQ:EXT:ATT:SECT {0}", mAttenLatchValue));
+            double latchValue = mUPCAttenStepLatch[step];
+            mDut.WriteDevice(string.Format("FREQ:EXT:ATT:SECT {0}", latchValue));
         }
         /// <summary>
         /// Bypass Path Calibration, no CAL correction just UPC Bypassed
@@ -441,7 +441,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double lastChainIndex = -999;
             string extraMessage = "";
             mDut.Frequency_MHz = .009;
-            int lastIndex = 0;
+            int firstHighFreqIndex = 0;
             mDut.WriteDevice(string.Format("sour:pow {0} dBm", 0));
             mDut.WriteDevice(":FREQ:EXT:BAND:HOLD:STAT ON");
             for (int i = 0; i < mBypassRFChainIndexArray.Count; i++)
@@ -461,7 +461,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         // Remembers the first index at or above 50 MHz. The loop at the end copies
                         // its value into all lower indices.
                         if (mBypassRFChainIndexArray[i] >= 50000 && lastChainIndex < 50000)
-                            lastIndex = i;
+                            firstHighFreqIndex = i;
                         mDut.WriteDevice("FREQ:CW " + (mBypassRFChainIndexArray[i] * 1000).ToString());
                         lastChainIndex = mBypassRFChainIndexArray[i];
                         meas_pow_dBm = mPMMeasObj.MakeMeas(mBypassRFChainIndexArray[i] / 1000);
@@ -489,8 +489,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
            
             if (highFreqRangeSensor)
             {
-                for (int i = 0; i < lastIndex ; i++)
-                    mUPCBypassFlatness[i] = mUPCBypassFlatness[lastIndex];
+                for (int i = 0; i < firstHighFreqIndex ; i++)
+                    mUPCBypassFlatness[i] = mUPCBypassFlatness[firstHighFreqIndex];
             }
             }
 
