@@ -92,7 +92,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         {
             // One step per baseband channel (10), up to maxAttens steps for each of the three
             // attenuator channels, and one step per channel in the power offset loop (3).
-            SetProgressBarTotalSteps((Int32)(10 + (3 * maxAttens) + 3));
+            SetProgressBarTotalSteps(10 + (3 * maxAttens) + 3);
 
             //This function will generate the gain and leveling correction values, convert them to magnitude and phase arrays and store them in the cal arrays.
 
@@ -106,7 +106,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // The stored count is replaced, not appended to, so running the step again leaves a
             // single value.
             maxAttenFlatnessEP.Clear();
-            maxAttenFlatnessEP.Add((Double)maxAttens);
+            maxAttenFlatnessEP.Add(maxAttens);
 
             
             //Read in all of the base band corrections
