@@ -241,7 +241,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
          int iNumPairs = 3;
          double dblSQRT2 = Math.Sqrt(2);
          double dblIQSkewPsTotal = 0;
-         double dblFreqSpacingHz = 2190000000d;
+         double dblCarrierFreqHz = 2190000000d;
          double dblTargetAmplitudedBm = -10d;
 
          double dblToneFreqSpacingHz = 8e+6;  // got an error at 3.8 MHz
@@ -275,7 +275,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
          double dblSATimeoutSec = 10;
          double dblSASweepTime_s = .02;
          double dblSAMin_dbm = 0d;  // This range has to cover the variation of ALC position
-         double dblSAStartFreq_MHz = 0;
+         double dblSASpan_MHz = 0;
          // This is derived from the initial -10 dBm target, so it is -5 dBm. It is not recomputed
          // when the target is reassigned later.
          double dblSAReferenceLevel_dBm = dblTargetAmplitudedBm + 5d;  // This covers the tones noise pedestale 
@@ -310,7 +310,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
          // Spec values for Criterion to see if done
          double dblLimitIQSkew = 3d;
          double dblLimitIQMagnitudeImbalance = 1.005;
-         double dblLimitIQPhasedblImbalance = 0.0035;
+         double dblLimitIQPhaseImbalance = 0.0035;
          double dblLimitIQMagnitudeFlatness = 1.010;
 
          // Widening factor for the extended criterion
@@ -436,8 +436,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // Start and stop are set to the same frequency so the internal calibration runs at the
             // single carrier used here.
-            strCommand = "CAL:IQ:START " + dblFreqSpacingHz.ToString(System.Globalization.CultureInfo.InvariantCulture); mDut.WriteDevice(strCommand);
-            strCommand = "CAL:IQ:STOP " + dblFreqSpacingHz.ToString(System.Globalization.CultureInfo.InvariantCulture); mDut.WriteDevice(strCommand);
+            strCommand = "CAL:IQ:START " + dblCarrierFreqHz.ToString(System.Globalization.CultureInfo.InvariantCulture); mDut.WriteDevice(strCommand);
+            strCommand = "CAL:IQ:STOP " + dblCarrierFreqHz.ToString(System.Globalization.CultureInfo.InvariantCulture); mDut.WriteDevice(strCommand);
             strCommand = "CAL:IQ:USER"; mDut.WriteDevice(strCommand);
 
             // wait for Cal to complete
@@ -467,10 +467,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
          strCommand = String.Format(":RAD:ARB:BAS:FREQ:OFFS:NLIM 0.0");
          mDut.WriteDevice(strCommand);
 
-         mDut.Frequency_MHz = dblFreqSpacingHz / 1.0e+6d;
+         mDut.Frequency_MHz = dblCarrierFreqHz / 1.0e+6d;
          // The target amplitude is taken from the mid-vernier power table at the carrier
          // frequency. The tone limits are checked against this value, so any tone above it fails.
-         dblTargetAmplitudedBm = MxgUtilities.interpolateArray(dblFreqSpacingHz, mRfChainIndex, mMidVernierPowerTotal, mNumRfChainElements);
+         dblTargetAmplitudedBm = MxgUtilities.interpolateArray(dblCarrierFreqHz, mRfChainIndex, mMidVernierPowerTotal, mNumRfChainElements);
          mDut.Amplitude_dBm = dblTargetAmplitudedBm;
 
          mDut.RFState = true;
@@ -484,8 +484,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                "Off",   //  "Low Noise Path" = Off
                "Normal"); // "SA Band Control Override" -- Let normal band cycling take place.
 
-         mSA.Frequency_MHz = dblFreqSpacingHz / 1.0e+6d;
-         mSA.FrequencySpan_MHz = dblSAStartFreq_MHz;
+         mSA.Frequency_MHz = dblCarrierFreqHz / 1.0e+6d;
+         mSA.FrequencySpan_MHz = dblSASpan_MHz;
          mSA.ReferenceLevel_dBm = dblSAReferenceLevel_dBm;
 
          mSA.InternalReferenceState = true;
@@ -518,7 +518,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
          // Now for SA amplitude flatness
          if (bPass && !AbortRequested)
          {
-            bPass = bPass & MeasureSaAmplitudeFlatness(dblFreqSpacingHz, dblToneFreqSpacingHz, mSAMeas,
+            bPass = bPass & MeasureSaAmplitudeFlatness(dblCarrierFreqHz, dblToneFreqSpacingHz, mSAMeas,
                                                        frequencyIndexHz, saFlatnessCorrection, NUMBER_OF_TONES);
 
             // This is only a guess that the "center" tone of 9 tones is then also 19
@@ -527,7 +527,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             {
                for (int ii = 0; ii < NUMBER_OF_TONES && !AbortRequested; ii++)
                {
-                  if (frequencyIndexHz[ii] == dblFreqSpacingHz)
+                  if (frequencyIndexHz[ii] == dblCarrierFreqHz)
                   {
                      // Half the difference of its neighbors, since the tone is not selectable
                      saFlatnessCorrection[ii] = (saFlatnessCorrection[ii - 1] + saFlatnessCorrection[ii + 1]) / 2.0d;
@@ -538,7 +538,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
          }
 
 
-         mDut.Frequency_MHz = dblFreqSpacingHz / 1.0e+6d;
+         mDut.Frequency_MHz = dblCarrierFreqHz / 1.0e+6d;
 
          // Establish correct CW baseline and update cal arrays at the center frequency
          mDut.AlcOpen = true;
@@ -551,7 +551,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
          do
          {
-            mDut.Frequency_MHz = dblFreqSpacingHz / 1.0e+6d;
+            mDut.Frequency_MHz = dblCarrierFreqHz / 1.0e+6d;
             mDut.Amplitude_dBm = dblTargetAmplitudedBm;
             mDut.RFState = true;
 
@@ -591,7 +591,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             IncrementProgress();
 
             // Gather 21 Tone Data  Difference between Pedestal and max theorhetically should equal 6 dB
-            bPass = bPass & MeasureToneMagnitudes(dblFreqSpacingHz, dblToneFreqSpacingHz, mSAMeas,
+            bPass = bPass & MeasureToneMagnitudes(dblCarrierFreqHz, dblToneFreqSpacingHz, mSAMeas,
                                        frequencyIndexHz, iMagnitude, NUMBER_OF_TONES);
 
             // Apply Full Amplitude flatness correction
@@ -619,7 +619,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             IncrementProgress();
 
             // Gather 21 Tone Data
-            bPass = bPass & MeasureToneMagnitudes(dblFreqSpacingHz, dblToneFreqSpacingHz, mSAMeas,
+            bPass = bPass & MeasureToneMagnitudes(dblCarrierFreqHz, dblToneFreqSpacingHz, mSAMeas,
                                                       frequencyIndexHz, qMagnitude, NUMBER_OF_TONES);
 
             // Apply Full Amplitude flatness correction
@@ -648,7 +648,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             IncrementProgress();
 
             // Gather 21 Tone Data
-            bPass = bPass & MeasureToneMagnitudes(dblFreqSpacingHz, dblToneFreqSpacingHz, mSAMeas,
+            bPass = bPass & MeasureToneMagnitudes(dblCarrierFreqHz, dblToneFreqSpacingHz, mSAMeas,
                                                     frequencyIndexHz, iqMagnitude, NUMBER_OF_TONES);
 
             // Apply Full Amplitude flatness correction
@@ -704,7 +704,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // All four limits must hold at once. Skew is compared in ps and phase in radians.
             bExitCriterionMet = (System.Math.Abs(dblIQSkewPs) < dblLimitIQSkew &&
                                  dblMaxIQMagnitudeImbalance < dblLimitIQMagnitudeImbalance &&
-                                 dblMaxIQPhaseImbalance < dblLimitIQPhasedblImbalance &&
+                                 dblMaxIQPhaseImbalance < dblLimitIQPhaseImbalance &&
                                  dblBaseBandGainimbalance < dblLimitIQMagnitudeFlatness);
             bPass = bPass & !MxgCalUtils.checkInstErrors(mDut);
 
@@ -781,7 +781,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                   // size.
                   for (dblOffsetFreq = cal_AsymIqflatCalIndex[0]; dblOffsetFreq <= cal_AsymIqflatCalIndex[1]; dblOffsetFreq += cal_AsymIqflatCalIndex[2])
                   {
-                     dblPolyOut = MiscUtils.evaluatePolynomial(arrayPolynomial, System.Math.Abs(dblOffsetFreq + dblFreqSpacingHz), iPolynomialCurveFitOrder);
+                     dblPolyOut = MiscUtils.evaluatePolynomial(arrayPolynomial, System.Math.Abs(dblOffsetFreq + dblCarrierFreqHz), iPolynomialCurveFitOrder);
 
                      dblPolyAmp = 1.0d / dblPolyOut;
 
@@ -816,7 +816,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                      // The fit was made against absolute RF frequency, so the baseband offset is
                      // shifted by the carrier before the polynomial is evaluated.
-                     dblPolyOut = MiscUtils.evaluatePolynomial(arrayPolynomial, dblOffsetFreq + dblFreqSpacingHz, iPolynomialCurveFitOrder);
+                     dblPolyOut = MiscUtils.evaluatePolynomial(arrayPolynomial, dblOffsetFreq + dblCarrierFreqHz, iPolynomialCurveFitOrder);
 
                      dblPolyAmp = 1.0d / dblPolyOut;
 
@@ -843,7 +843,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                for (dblOffsetFreq = cal_AsymIqflatCalIndex[0]; dblOffsetFreq <= cal_AsymIqflatCalIndex[1]; dblOffsetFreq += cal_AsymIqflatCalIndex[2])
                {
 
-                  dblPolyOut = MiscUtils.evaluatePolynomial(arrayPolynomial, dblOffsetFreq + dblFreqSpacingHz, iPolynomialCurveFitOrder);
+                  dblPolyOut = MiscUtils.evaluatePolynomial(arrayPolynomial, dblOffsetFreq + dblCarrierFreqHz, iPolynomialCurveFitOrder);
 
                   dblPolyAmp = Math.Sqrt(dblPolyOut);
 
@@ -871,7 +871,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                iIter = 0;
                for (dblOffsetFreq = cal_AsymIqflatCalIndex[0]; dblOffsetFreq <= cal_AsymIqflatCalIndex[1]; dblOffsetFreq += cal_AsymIqflatCalIndex[2])
                {
-                  dblPolyOut = MiscUtils.evaluatePolynomial(arrayPolynomial, dblOffsetFreq + dblFreqSpacingHz, iPolynomialCurveFitOrder) / 2.0d;
+                  dblPolyOut = MiscUtils.evaluatePolynomial(arrayPolynomial, dblOffsetFreq + dblCarrierFreqHz, iPolynomialCurveFitOrder) / 2.0d;
 
                   // Scale by the polynomial correction of the slob
                   cal_IFlatPhase[iIter] = cal_IFlatPhase[iIter] + dblPolyOut;
@@ -970,7 +970,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
          {
             bool bLimitIQSkew = false;
             bool bLimitIQMagnitudeImbalance = false;
-            bool bLimitIQPhasedblImbalance = false;
+            bool bLimitIQPhaseImbalance = false;
             bool bLimitIQMagnitudeFlatness = false;
 
             // The widened skew limit is 3 × 3 = 9 ps, and the widened phase limit is 3 × 0.0035 =
@@ -979,13 +979,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Only the excess over 1 is widened. For example, 3 × (1.005 - 1) + 1 = 1.015.
             bLimitIQMagnitudeImbalance = dblMaxIQMagnitudeImbalance < (dblExtendedLimitFactor * (dblLimitIQMagnitudeImbalance - 1)) + 1.0d;
 
-            bLimitIQPhasedblImbalance = dblMaxIQPhaseImbalance < dblExtendedLimitFactor * dblLimitIQPhasedblImbalance;
+            bLimitIQPhaseImbalance = dblMaxIQPhaseImbalance < dblExtendedLimitFactor * dblLimitIQPhaseImbalance;
 
             // Flatness gets an extra 1.5 factor: 1.5 × 3 × 0.010 + 1 = 1.045.
             bLimitIQMagnitudeFlatness = dblBaseBandGainimbalance < (1.5d * dblExtendedLimitFactor * (dblLimitIQMagnitudeFlatness - 1)) + 1.0d;
 
             bExitCriterionMet = (bLimitIQSkew && bLimitIQMagnitudeImbalance &&
-                                 bLimitIQPhasedblImbalance && bLimitIQMagnitudeFlatness);
+                                 bLimitIQPhaseImbalance && bLimitIQMagnitudeFlatness);
 
             if (!bExitCriterionMet)
             {
@@ -995,7 +995,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                strMessage = "\nExtended IQ Magnitude Imbalance criterion met for Adjustment:  " + bLimitIQMagnitudeImbalance.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\n";
                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose2, strMessage);
 
-               strMessage = "\nExtended IQ Phase Imbalance criterion met for Adjustment:  " + bLimitIQPhasedblImbalance.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\n";
+               strMessage = "\nExtended IQ Phase Imbalance criterion met for Adjustment:  " + bLimitIQPhaseImbalance.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\n";
                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose2, strMessage);
 
                strMessage = "\nExtended IQ Magnitude Flatness criterion met for Adjustment:  " + bLimitIQMagnitudeFlatness.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\n";
@@ -1305,7 +1305,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
          int arrayCount = 0;
          int polynomialOrder = 1;
-         double d_M_PI = 3.141592653589793;
+         double d_M_PI = Math.PI;
          double offset = 0.0d;
 
          double[] polynomialCoefficents = new double[2];
