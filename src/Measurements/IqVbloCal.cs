@@ -199,11 +199,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             Boolean stableTrace = false;
             String cmdString="";
             String msgString = "";
-            int stepSize = 14;
+            int numCalFreqs = 14;
             int vbloDacIncr = 1000;
             int numElements = 0;
-            int maxPowerDac = 40000;
-            int optVbloDAC = 55000;
+            int optVbloDac = 40000;
+            int maxOptVbloDac = 55000;
 
             UInt32 idForChecksum = 2;
             UInt32 checkSum = 0x0;
@@ -217,7 +217,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double totalPowerDb = 0.0;
             double tonePowerDb = 0.0;
             double distortionPowerDb = 0.0;
-            double vbloFreqBaseband = 0.0;
+            double vbloDacSetting = 0.0;
             double vbloFreqOffset = 1.0e9;
             double vbloFilterCrossFreq = 2.5e8;
             double iqVbloFreq = 2.14e9;
@@ -225,10 +225,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double outputLevel_dBm = -9;
             double toneOffset = 1.0e6;
             double maxFreqValue = 6.0e9;
-            int attenType = -1;
-            int attnMechMode = 601;
+            int saAtten_dB = -1;
+            int sweepNumPoints = 601;
             double refLevel = outputLevel_dBm + 1;
-            double sweepDwellTime = 5000;
+            double rbwHz = 5000;
             double sweepTime = 0.05;
 
             List<Int32> vbloTonesOffsetsMultiplier = new List<Int32>(new Int32[] { -3, -2, 2, 3 });
@@ -263,7 +263,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             #region Prepare to Run
 
             // 14 * 2 + 5 = 33 progress steps.
-            SetProgressBarTotalSteps(stepSize*2 + 5);
+            SetProgressBarTotalSteps(numCalFreqs*2 + 5);
             mCalArrayFreqIndex = mDut.GetCalArray("BB: RF FREQ INDEX");
             Int32 numElem = mCalArrayFreqIndex.Count;
             // Every VBLO entry is cleared up to the length of the frequency index array. The VBLO
@@ -294,13 +294,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mSA.Frequency_MHz = iqVbloFreq / 1e6;
             mSA.FrequencySpan_MHz = freqSpan;
             mSA.ReferenceLevel_dBm = refLevel;
-            mSA.ResolutionBandwidth_MHz = sweepDwellTime / 1.0e6;
+            mSA.ResolutionBandwidth_MHz = rbwHz / 1.0e6;
 
             mSA.SweepTime_s = sweepTime;
-            mSA.SweepNumPoints = attnMechMode;
+            mSA.SweepNumPoints = sweepNumPoints;
             mSA.MarkerType = "Normal";
             mSA.MarkerFunction = "Band";
-            mSA.Attenuation_dB = attenType;
+            mSA.Attenuation_dB = saAtten_dB;
             mSA.OperationComplete();
             Thread.Sleep(100);
             mSA.TakeSweep();
@@ -332,7 +332,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // read and log SCPI error queue
             pass = MxgCalUtils.checkInstErrors(mDut) ? false : pass;
             //*Go Thru IQ VBLO Frequencies*//
-            Double tonePowerDj = 0;
+            Double distTonePowerDb = 0;
             maxFreqValue = mDut.MaxFrequency_MHz * 1.0e6;
             #region Create Graph
             IXYGraphProperties graphProperties = GraphingService.GetGraphProperties();
@@ -421,15 +421,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 totalPowerDb = 9.0e9;                        // Initialize to an exorbitant power value.
                 // If no setting is ever accepted, 0 is what gets logged, graphed and stored for
                 // this frequency.
-                maxPowerDac = 0;
+                optVbloDac = 0;
                 #region Move thru Linear DAC Settings
                 for (int vbloSettingCount = 0; (vbloSettingCount < vbloNumDacSteps) && (pass != false) && (!AbortRequested); vbloSettingCount++)
                 {
-                    vbloFreqBaseband = vbloDacMin + vbloSettingCount * vbloDacIncr;
+                    vbloDacSetting = vbloDacMin + vbloSettingCount * vbloDacIncr;
 
-                    mDut.WriteLatch("BB: VBLO_DAC", vbloFreqBaseband);
+                    mDut.WriteLatch("BB: VBLO_DAC", vbloDacSetting);
 
-                    msgString = "\nVBLO DAC Value: " + vbloFreqBaseband.ToString();
+                    msgString = "\nVBLO DAC Value: " + vbloDacSetting.ToString();
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NonContinuationMessage, msgString);
 		
                     distortionPowerDb = 0.0;
@@ -449,21 +449,21 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                         while (!stableTrace)
                         {
-                            tonePowerDj = mSA.MarkerRead();
+                            distTonePowerDb = mSA.MarkerRead();
 
-                            if (tonePowerDj != 1.0)
+                            if (distTonePowerDb != 1.0)
                                 stableTrace = true;
 
                             Thread.Sleep(100);
                         }
                         // Each tone is taken relative to the carrier reading, so the sum below is
                         // in dB below the carrier.
-                        tonePowerDj = tonePowerDj - tonePowerDb;
-                        msgString = "Tone " + i.ToString() + "x Value: " + tonePowerDj.ToString();
+                        distTonePowerDb = distTonePowerDb - tonePowerDb;
+                        msgString = "Tone " + i.ToString() + "x Value: " + distTonePowerDb.ToString();
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NonContinuationMessage, msgString);						
                         // Tones are summed as linear power, not in dB. Example: two tones at -80
                         // dB give 1e-8 each, 2e-8 in total, and 10*log10 gives about -77 dB.
-                        distortionPowerDb += Math.Pow(10,tonePowerDj/10);
+                        distortionPowerDb += Math.Pow(10,distTonePowerDb/10);
 
                         // On abort the sum holds only the tones read so far. The run then ends
                         // without changing the calibration arrays.
@@ -482,20 +482,20 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     // candidate; the search starts from the second setting.
                     if (vbloSettingCount > 0)	
                     {
-                        if (distortionPowerDb < totalPowerDb)   // Ensures a value for optVbloDAC is always found.
+                        if (distortionPowerDb < totalPowerDb)   // Ensures a value for optVbloDac is always found.
                         {
-                            maxPowerDac = (Int32)vbloFreqBaseband;			// Ensures a value for optVbloDAC is always found.
+                            optVbloDac = (Int32)vbloDacSetting;			// Ensures a value for optVbloDac is always found.
                             totalPowerDb = distortionPowerDb;
                             pass = true;
                         }
                         // While the best DAC so far is below 40000, any reading under
                         // maxTotalPowerDb - 10 (-80 dB) takes the slot even when it is not the
                         // lowest so far, so a later, higher DAC is favoured over the low end.
-                        if (maxPowerDac < 4e4)
+                        if (optVbloDac < 4e4)
                         {
                             if (distortionPowerDb < maxTotalPowerDb - 10)  // EMPIRICAL: This heuristic is just another 
                             {										// precaution against invalid SA measurements.
-                                maxPowerDac = (Int32)vbloFreqBaseband;
+                                optVbloDac = (Int32)vbloDacSetting;
                                 totalPowerDb = distortionPowerDb;
                                 pass = true;
                             }
@@ -504,7 +504,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         // The sweep at this frequency ends once the current setting is 5000 above
                         // the best one, e.g. best 42000 stops the sweep at 47000. A best value
                         // that keeps falling keeps the sweep going to the last setting.
-                        if (vbloFreqBaseband >= maxPowerDac + 5.0E3 || vbloFreqBaseband >= vbloDacMax)
+                        if (vbloDacSetting >= optVbloDac + 5.0E3 || vbloDacSetting >= vbloDacMax)
                         {
                             break;  // Stop looking for new Optimum DAC values at this freq
                         }
@@ -517,17 +517,17 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 #region display Optimum VBLO DAC measurements
                 msgString = "\nResults for Frequency: " + (iqVbloFreq / 1.0e6).ToString() + " MHz";
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NonContinuationMessage, msgString);				        	
-                msgString = "Optimal VBLO DAC Value: " + maxPowerDac.ToString();
+                msgString = "Optimal VBLO DAC Value: " + optVbloDac.ToString();
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NonContinuationMessage, msgString);				        	
                 msgString = "Optimal VBLO DAC Total Power: " + totalPowerDb.ToString("F2") + "dBm";
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NonContinuationMessage, msgString);				        	
     
                 // The stored value never exceeds 55000, even if the sweep found its best point
                 // higher. The logged power still belongs to the unclipped setting.
-                if (maxPowerDac > optVbloDAC)
+                if (optVbloDac > maxOptVbloDac)
                 {
-                    maxPowerDac = optVbloDAC;
-                    msgString = "Optimal VBLO DAC Value clipped to maximum desired value of: " + optVbloDAC.ToString();
+                    optVbloDac = maxOptVbloDac;
+                    msgString = "Optimal VBLO DAC Value clipped to maximum desired value of: " + maxOptVbloDac.ToString();
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NonContinuationMessage, msgString);
                 }
                 #endregion
@@ -554,8 +554,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 // Results go in the slot with the same index as the frequency. Frequencies skipped
                 // by the max-frequency break keep 0 here, and the interpolation still reads them.
-                iqVbloDacs[totFreq] = (double)maxPowerDac;
-                GraphingService.AddPointToCurve(graphProperties, curve, iqVbloFreq / 1000, maxPowerDac);
+                iqVbloDacs[totFreq] = optVbloDac;
+                GraphingService.AddPointToCurve(graphProperties, curve, iqVbloFreq / 1000, optVbloDac);
                 GraphingService.AddPointToCurve(graphDistPowerProperties, curveDistPower, iqVbloFreq / 1000, totalPowerDb);
 
                 // read and log SCPI error queue
@@ -585,16 +585,16 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     if (mCalArrayFreqIndex[i] < vbloFilterCrossFreq)
                     {
                         
-                        // stepSize (14) is the number of entries in iqVbloCalFreqs and iqVbloDacs,
+                        // numCalFreqs (14) is the number of entries in iqVbloCalFreqs and iqVbloDacs,
                         // and the interpolation uses it as the table length.
                         vbloDacMax = MiscUtils.getCalArrayElementUsingIndex(mCalArrayFreqIndex[i] + vbloFreqOffset,
-                            iqVbloDacs, iqVbloCalFreqs, stepSize, true);
+                            iqVbloDacs, iqVbloCalFreqs, numCalFreqs, true);
                         mCalArrayVbloDac[i] = Math.Round(vbloDacMax);
                     }
                     else
                     {
                        vbloDacMax = MiscUtils.getCalArrayElementUsingIndex(mCalArrayFreqIndex[i],
-                           iqVbloDacs, iqVbloCalFreqs, stepSize, true);
+                           iqVbloDacs, iqVbloCalFreqs, numCalFreqs, true);
                        mCalArrayVbloDac[i] = Math.Round(vbloDacMax);
                     }
                     msgString = String.Format("{0,-8:g4}, {1,-14:g7}, {2,-14:g7}", i,
@@ -699,8 +699,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // non-empty frequency index array.
             graph.XAxisMin = mCalArrayFreqIndex[0]/1e3;
             graph.XAxisMax = mCalArrayFreqIndex[mCalArrayFreqIndex.Count -1]/1e3;
-            graph.YAxisMin = 35000;
-            graph.YAxisMax = 60000;
+            graph.YAxisMin = MIN_VBLO_DAC_VALUE;
+            graph.YAxisMax = MAX_VBLO_DAC_VALUE;
             graph.CurveColorAutoMode = false;
             graph.SymbolTypeAutoMode = false;            
             GraphingService.PlotCurveOnGraph(graph, curve);
@@ -718,7 +718,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             graph.XAxisLabel = "Frequency (GHz)";
             graph.XAxisMin = mCalArrayFreqIndex[0]/1e3;
             graph.XAxisMax = mCalArrayFreqIndex[mCalArrayFreqIndex.Count -1]/1e3;
-            graph.YAxisMin = -90;
+            graph.YAxisMin = MIN_DISTORTION_PWR;
             graph.YAxisMax = MAX_DISTORTION_PWR_YAxis;
             graph.CurveColorAutoMode = false;
             graph.SymbolTypeAutoMode = false;
@@ -738,8 +738,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             graph.XAxisLabel = "Frequency (GHz)";
             graph.XAxisMin = mCalArrayFreqIndex[0] / 1e3;
             graph.XAxisMax = mCalArrayFreqIndex[mCalArrayFreqIndex.Count - 1] / 1e3;
-            graph.YAxisMin = 35000;
-            graph.YAxisMax = 60000;
+            graph.YAxisMin = MIN_VBLO_DAC_VALUE;
+            graph.YAxisMax = MAX_VBLO_DAC_VALUE;
             graph.CurveColorAutoMode = false;
             graph.SymbolTypeAutoMode = false;
 
