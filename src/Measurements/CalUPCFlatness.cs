@@ -189,7 +189,6 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.WriteDevice("FREQ:CW 50000000");
                         
             mDut.WriteDevice("sour:pow 0");
-            bool powerDetected, powerTooHigh;
             double power;
                         
             try
@@ -218,8 +217,6 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     return;
                 }
             }
-
-            powerDetected = true;
 
             mDut.WriteDevice("FREQ:CW 9000");
             try
@@ -429,8 +426,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         /// <param name="step">Atten step setting</param>
         private void SetAttenStep(int step)
         {
-            double latchValue = mUPCAttenStepLatch[step];
-            mDut.WriteDevice(string.Format("FREQ:EXT:ATT:SECT {0}", latchValue));
+            mDut.WriteDevice(string.Format("FREQ:EXT:ATT:SECT {0}", mUPCAttenStepLatch[step]));
         }
         /// <summary>
         /// Bypass Path Calibration, no CAL correction just UPC Bypassed

@@ -284,8 +284,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         {
             // The step number indexes the latch table directly, so it must be less than
             // mUPCAttenStepLatch.Count.
-            double latchValue = mUPCAttenStepLatch[step];            
-            mDut.WriteDevice(string.Format("FREQ:EXT:ATT:SECT {0}", latchValue));
+            mDut.WriteDevice(string.Format("FREQ:EXT:ATT:SECT {0}", mUPCAttenStepLatch[step]));
         }
 
         private void CalibrateBypassPath()
