@@ -216,7 +216,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double minIqFreq_Hz          = 0;
             double maxIqFreq_Hz          = 0;
             double alcOpen_dBm           = -15;
-            double sensorAtten_dB        = 0;
+            double sensorPower_dBm       = 0;
             double avgAbusVal            = 0;
 
             double alcModOffsetMeasGoal  = 0;
@@ -414,13 +414,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.Frequency_MHz = freq_Hz / 1e6;
             alcOpen_dBm = MxgUtilities.interpolateArray(freq_Hz, mRfChainIndex, mMidVernierPowerTotal, mNumRfChainElements);
             mDut.Amplitude_dBm = alcOpen_dBm;
-            sensorAtten_dB = MeasPowerDbm(freq_Hz);
+            sensorPower_dBm = MeasPowerDbm(freq_Hz);
             
-            if (sensorAtten_dB < minSensorPowerLimit)
+            if (sensorPower_dBm < minSensorPowerLimit)
             {
                 base.Status     = PrimaryOutcome.Error;
-                mFwErrorMessage = string.Format("Insufficient power ({0,-7:f4} dBm) for the sensor to make an accurate measurement.", sensorAtten_dB);
-                logMsg          = string.Format("Insufficient power ({0,-7:f4} dBm) for the sensor to make \nan accurate measurement.", sensorAtten_dB);
+                mFwErrorMessage = string.Format("Insufficient power ({0,-7:f4} dBm) for the sensor to make an accurate measurement.", sensorPower_dBm);
+                logMsg          = string.Format("Insufficient power ({0,-7:f4} dBm) for the sensor to make \nan accurate measurement.", sensorPower_dBm);
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Error, logMsg);
                 return (base.Status);
             }
@@ -430,13 +430,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
              mDut.Frequency_MHz = freq_Hz / 1e6;
             alcOpen_dBm = MxgUtilities.interpolateArray(freq_Hz, mRfChainIndex, mMidVernierPowerTotal, mNumRfChainElements);
             mDut.Amplitude_dBm = alcOpen_dBm;
-            sensorAtten_dB = MeasPowerDbm(freq_Hz);
+            sensorPower_dBm = MeasPowerDbm(freq_Hz);
 
-            if (sensorAtten_dB < minSensorPowerLimit)
+            if (sensorPower_dBm < minSensorPowerLimit)
             {
                 base.Status     = PrimaryOutcome.Error;
-                mFwErrorMessage = string.Format("Insufficient power ({0,-7:f4} dBm) for the sensor to make an accurate measurement.", sensorAtten_dB);
-                logMsg = string.Format("Insufficient power ({0,-7:f4} dBm) for the sensor to make \nan accurate measurement.", sensorAtten_dB);
+                mFwErrorMessage = string.Format("Insufficient power ({0,-7:f4} dBm) for the sensor to make an accurate measurement.", sensorPower_dBm);
+                logMsg = string.Format("Insufficient power ({0,-7:f4} dBm) for the sensor to make \nan accurate measurement.", sensorPower_dBm);
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Error, logMsg);
                 return (base.Status);
             }
