@@ -142,7 +142,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             int lastPrbIndex = 0;
             int firstPrbIndex = 0;
 
-            double RefFreqHz;
+            double pointFreq_Hz;
             double refPwr_dBm = 0;
             double measPwr_dBm = 0;
 
@@ -156,8 +156,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double calFreqOffset_Hz = 0;
             double logFreq_MHz;
             double alc_dBm = -20;
-            double calFreqOffsetShape_Hz;
-            double calFreqOffsetCor_Hz;
+            double refFreq_Hz;
+            double refOffset_Hz;
             double lastCorFreq = 0;
             double maxOffset_Hz;
             double xoverCorr_dB = 0;
@@ -313,20 +313,20 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     firstPrbIndex = 0;
                     bBackFillPending = false;
                     bFirstPrb = false;
-                    RefFreqHz = correctedIndex[0];
+                    pointFreq_Hz = correctedIndex[0];
 
-                    // Sweeps from reference frequency to top of segment cal arrays.
-                    for (RefFreqHz = correctedIndex[0]; RefFreqHz <= correctedIndex[1] && !AbortRequested; RefFreqHz += correctedIndex[2])
+                    // Sweeps from the bottom to the top of the segment cal arrays.
+                    for (pointFreq_Hz = correctedIndex[0]; pointFreq_Hz <= correctedIndex[1] && !AbortRequested; pointFreq_Hz += correctedIndex[2])
                     {
                         // IqFreqPoints and the magnitude arrays are filled by point count, not by
                         // frequency. lastPrbIndex must stay below NUM_RF_FLATNESS_COLS.
-                        IqFreqPoints[lastPrbIndex] = RefFreqHz;
+                        IqFreqPoints[lastPrbIndex] = pointFreq_Hz;
 
                         // A point outside the CW range is reached by clipping the carrier to the
                         // nearest segment edge and making up the rest with the baseband offset.
-                        if (RefFreqHz < corFreq_Low_Hz || RefFreqHz > corFreq_High_Hz)
+                        if (pointFreq_Hz < corFreq_Low_Hz || pointFreq_Hz > corFreq_High_Hz)
                         {
-                            newCorFreq = MiscUtils.clip(RefFreqHz, corFreq_Low_Hz, corFreq_High_Hz);
+                            newCorFreq = MiscUtils.clip(pointFreq_Hz, corFreq_Low_Hz, corFreq_High_Hz);
 
                             if (newCorFreq == corFreq_Low_Hz && newCorFreq == corFreq_High_Hz && newCorFreq == sMaxCalFreq_Hz)
                             {
@@ -352,13 +352,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             }
                             // bAdj_corFreq is true when the needed offset is beyond ±80 MHz, so
                             // the point cannot be measured and gets no new measurement this pass.
-                            bAdj_corFreq = !((RefFreqHz - newCorFreq) == (MiscUtils.clip((RefFreqHz - newCorFreq), -maxOffset_Hz, maxOffset_Hz)));
+                            bAdj_corFreq = !((pointFreq_Hz - newCorFreq) == (MiscUtils.clip((pointFreq_Hz - newCorFreq), -maxOffset_Hz, maxOffset_Hz)));
 
                             if (bAdj_corFreq)
                             {
                                 firstPrbIndex = lastPrbIndex;
                             }
-                            calFreqOffset_Hz = MiscUtils.clip((RefFreqHz - newCorFreq), -maxOffset_Hz, maxOffset_Hz);
+                            calFreqOffset_Hz = MiscUtils.clip((pointFreq_Hz - newCorFreq), -maxOffset_Hz, maxOffset_Hz);
                         }
                         else
                         {
@@ -369,11 +369,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             // stays within 80 MHz. For example, with a carrier at 1000 MHz and a 1
                             // MHz step, a point at 1081 MHz moves the carrier to 1160 MHz and then
                             // back to 1080 MHz.
-                            if (RefFreqHz > (newCorFreq + maxOffset_Hz))
+                            if (pointFreq_Hz > (newCorFreq + maxOffset_Hz))
                             {
                                 corFreqXover_Hz = newCorFreq + maxOffset_Hz;
                                 newCorFreq = MiscUtils.clip(newCorFreq + 2 * maxOffset_Hz, corFreq_Low_Hz, corFreq_High_Hz);
-                                while (Math.Abs(newCorFreq - (RefFreqHz - correctedIndex[2])) > maxOffset_Hz)
+                                while (Math.Abs(newCorFreq - (pointFreq_Hz - correctedIndex[2])) > maxOffset_Hz)
                                 {
                                     newCorFreq -= correctedIndex[2];
                                 }
@@ -385,8 +385,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                                 MsgStr = string.Format("Segment Fine Correction Max: {0,-7:f4}", maxMag);
                                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSITY_TWO, MsgStr);
                             }
-                            bAdj_corFreq = !((RefFreqHz - newCorFreq) == (MiscUtils.clip((RefFreqHz - newCorFreq), -maxOffset_Hz, maxOffset_Hz)));
-                            calFreqOffset_Hz = MiscUtils.clip((RefFreqHz - newCorFreq), -maxOffset_Hz, maxOffset_Hz);
+                            bAdj_corFreq = !((pointFreq_Hz - newCorFreq) == (MiscUtils.clip((pointFreq_Hz - newCorFreq), -maxOffset_Hz, maxOffset_Hz)));
+                            calFreqOffset_Hz = MiscUtils.clip((pointFreq_Hz - newCorFreq), -maxOffset_Hz, maxOffset_Hz);
                         }
 
                         // These flags mark edges where points could not be reached, so their
@@ -422,9 +422,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             // Compute a predictable pre-compensated reference for segment sweep.
                             if (bLastPrb)
                             {
-                                calFreqOffsetShape_Hz = MiscUtils.clip(newCorFreq + maxOffset_Hz, corFreq_Low_Hz, corFreq_High_Hz);
-                                calFreqOffsetCor_Hz = calFreqOffsetShape_Hz - newCorFreq;
-                                MsgStr = ":RAD:ARB:BAS:FREQ:OFFS:NLIM " + calFreqOffsetCor_Hz.ToString(CultureInfo.InvariantCulture);
+                                refFreq_Hz = MiscUtils.clip(newCorFreq + maxOffset_Hz, corFreq_Low_Hz, corFreq_High_Hz);
+                                refOffset_Hz = refFreq_Hz - newCorFreq;
+                                MsgStr = ":RAD:ARB:BAS:FREQ:OFFS:NLIM " + refOffset_Hz.ToString(CultureInfo.InvariantCulture);
                                 // In the last part of a segment the reference is taken at carrier
                                 // +80 MHz. Otherwise it is taken one step below the current point
                                 // and carries the previous relative power in xoverCorr_dB,
@@ -433,9 +433,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             }
                             else
                             {
-                                calFreqOffsetShape_Hz = MiscUtils.clip(RefFreqHz - correctedIndex[2], corFreq_Low_Hz, corFreq_High_Hz);
-                                calFreqOffsetCor_Hz = calFreqOffsetShape_Hz - newCorFreq;
-                                MsgStr = string.Format(":RAD:ARB:BAS:FREQ:OFFS:NLIM " + calFreqOffsetCor_Hz.ToString(CultureInfo.InvariantCulture));
+                                refFreq_Hz = MiscUtils.clip(pointFreq_Hz - correctedIndex[2], corFreq_Low_Hz, corFreq_High_Hz);
+                                refOffset_Hz = refFreq_Hz - newCorFreq;
+                                MsgStr = string.Format(":RAD:ARB:BAS:FREQ:OFFS:NLIM " + refOffset_Hz.ToString(CultureInfo.InvariantCulture));
                                 xoverCorr_dB = fineCorr_dB;
 
                                 if (!bCrossover)
@@ -458,8 +458,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             maxMag = -100000;
 
                             // Gets the Predictable Segment Reference Power.
-                            refPwr_dBm = MeasPowerDbm(calFreqOffsetShape_Hz);
-                            logFreq_MHz = calFreqOffsetShape_Hz / 1.0e6;
+                            refPwr_dBm = MeasPowerDbm(refFreq_Hz);
+                            logFreq_MHz = refFreq_Hz / 1.0e6;
                             MsgStr = "Segment Reference Frequency: " + logFreq_MHz.ToString(CultureInfo.InvariantCulture) + " MHz";
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSITY_TWO, MsgStr);
                             MsgStr = string.Format("Segment Reference Power: {0,-7:f4}", refPwr_dBm) + " dBm";
@@ -480,7 +480,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             mDut.OperationComplete();
                             MiscUtils.sleep(50);
 
-                            measPwr_dBm = MeasPowerDbm(RefFreqHz);
+                            measPwr_dBm = MeasPowerDbm(pointFreq_Hz);
 
                             if (bCompare)
                             {
@@ -518,7 +518,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             }
                             // The point at the crossover edge frequency keeps its old value and is
                             // not overwritten.
-                            if (RefFreqHz != corFreqXover_Hz)
+                            if (pointFreq_Hz != corFreqXover_Hz)
                             {
                                 iqMagFineRaw[lastPrbIndex] = MiscUtils.dbToLinear(coarse_dB + fineCorr_dB, false);
                             }
@@ -559,7 +559,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         }
 
                         MsgStr = string.Format("{0,-4:g4}\t, {1,-7:f4}\t,{2,-7:f4}\t,{3,-7:f4}\t,{4,-7:f4}\t,{5,-7:f4}\t,{6,-7:f4}",
-                                                lastPrbIndex, RefFreqHz / 1.0e6, measPwr_dBm, coarse_dB, fineCorr_dB, coarse_dB + fineCorr_dB, xoverCorr_dB);
+                                                lastPrbIndex, pointFreq_Hz / 1.0e6, measPwr_dBm, coarse_dB, fineCorr_dB, coarse_dB + fineCorr_dB, xoverCorr_dB);
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSITY_ONE, MsgStr);
 
                         lastPrbIndex++;
