@@ -239,7 +239,6 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
          int iTotalProgressSteps = 0;
 
          int iNumPairs = 3;
-         double dblSQRT2 = Math.Sqrt(2);
          double dblIQSkewPsTotal = 0;
          double dblCarrierFreqHz = 2190000000d;
          double dblTargetAmplitudedBm = -10d;
@@ -302,7 +301,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
          #region Setup
 
-         double dblSAAmplitudeFlatnessCorrection = 0;
+         double dblCarrierLevel_dBm = 0;
          double dblBaseBandGainimbalance = 0;
          double dblMaxIQMagnitudeImbalance = 0;
          double dblMaxIQPhaseImbalance = 0;
@@ -503,13 +502,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
          mSA.OperationComplete();
 
          // Make initial rough correction
-         dblSAAmplitudeFlatnessCorrection = mSAMeas.MakeMeas();
+         dblCarrierLevel_dBm = mSAMeas.MakeMeas();
 
          // Reference level not detected -> fail
-         if (dblSAAmplitudeFlatnessCorrection < dblSAMinPowerLevel)
+         if (dblCarrierLevel_dBm < dblSAMinPowerLevel)
          {
             Status = PrimaryOutcome.NotAttempted;
-            mFwErrorMessage = String.Format("Measured RF Level too low: {0,-7:f4} dBm.  Check RF and Reference connections.", dblSAAmplitudeFlatnessCorrection);
+            mFwErrorMessage = String.Format("Measured RF Level too low: {0,-7:f4} dBm.  Check RF and Reference connections.", dblCarrierLevel_dBm);
             strMessage = "Minimum RF Level not detected -> Check MXG RF Ouput to Spectrum Analzyer RF Input Connection.";
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Summary, strMessage);
             return Status;
